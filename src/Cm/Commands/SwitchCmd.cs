@@ -1,0 +1,25 @@
+using Codice.CM.Common;
+
+namespace Codice.Client.Cm.Commands
+{
+    /// <summary>
+    /// Same behaviour as SwitchToBranchCmd; only the help texts differ.
+    /// </summary>
+    internal class SwitchCmd : SwitchToBranchCmd
+    {
+        protected override string DoGetDescription()
+        {
+            return CmHelpLocalization.GetString("CMD_DESCRIPTION_SWITCH");
+        }
+
+        protected override string DoGetUsage()
+        {
+            return CmHelpLocalization.GetString("CMD_USAGE_SWITCH");
+        }
+
+        protected override string DoGetHelp()
+        {
+            return CmHelpLocalization.GetString("CMD_HELP_SWITCH");
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace renrato.fant.CM
+{
+	/// <summary>
+	/// acmtellItem 的摘要说明。
+	/// </summary>
+	public class acmtellItem : System.Web.UI.Page
+	{
+ 
+		protected String acmtellno="";
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			// 在此处放置用户代码以初始化页面
+			string DBStr=(string)Session["DBStr"];
+
+			string save=Request.QueryString["save"];
+
+			if (save!=null && save=="1")
+			{
+				System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
+				xmldoc.Load(Request.InputStream);
+				Response.ContentType="text/xml";
+				Response.Write(renrato.Components.CM.Vacmtellno.SaveItem(xmldoc,(string)Session["DBStr"]));
+			}
+			else
+			{
+				acmtellno=Request.QueryString["acmtellno"];
+				Response.ContentType="text/xml";
+				Response.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+				Response.Write(renrato.Components.CM.Vacmtellno.Getitem(acmtellno,DBStr));
+			}
+
+		}
+
+		#region Web Form 设计器生成的代码
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: 该调用是 ASP.NET Web 窗体设计器所必需的。
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// 设计器支持所需的方法 - 不要使用代码编辑器修改
+		/// 此方法的内容。
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+		#endregion
+	}
+}
