@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Codice.Client.Common;
 using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
-using Codice.Client.Commands.Status;
 using Codice.CM.Common;
 using Codice.Client.GameUI.Checkin;
 using Codice.Client.Common.Connection;
@@ -11,7 +10,7 @@ using Codice.Client.Common.Wizard;
 using Codice.Client.BaseCommands.Checkin.Errors;
 using Codice.Client.Common.EventTracking;
 using Codice.CM.Common.Checkin.Partial;
-using Codice.Client.Commands.Checkin;
+using Codice.Client.Commands.CheckIn;
 
 using Codice.Client.GameUI.Update;
 
