@@ -127,7 +127,7 @@ namespace Codice.Client.Api
         {
             List<ApiWorkspace> apiWkList = new List<ApiWorkspace>();
 
-            List<WorkspaceInfo> wkList = mObjectInfoProvider.GetWorkspaceList();
+            WorkspaceInfo[] wkList = mObjectInfoProvider.GetWorkspaceList();
 
             foreach (WorkspaceInfo wkInfo in wkList)
             {
@@ -1427,7 +1427,7 @@ namespace Codice.Client.Api
                         null,
                         null);
 
-                if (action != PendingChangesBeforeSwitchAction.Action.Proceed)
+                if (action != PendingChangesBeforeSwitchAction.Action.ContinueOperation)
                     throw new PendingChangesException(
                         "CANNOT_UPDATE_WITH_PENDING_CHANGES");
             }
@@ -1485,7 +1485,7 @@ namespace Codice.Client.Api
                         wkInfo, newWorkspaceSelector, UpdateFlags.None,
                         SetSelectorFlags.None, action, null, null);
 
-                if (switchAction != PendingChangesBeforeSwitchAction.Action.Proceed)
+                if (switchAction != PendingChangesBeforeSwitchAction.Action.ContinueOperation)
                     throw new PendingChangesException(
                         "CANNOT_SWITCH_WITH_PENDING_CHANGES");
             }

@@ -37,7 +37,7 @@ namespace Codice.Client.Cm
 
             if (cla["--decrypt"] != null)
             {
-                NotifyMessage(string.Format("ENCRYPTED: {0}",
+                NotifyMessage(string.Format("DECRYPTED: {0}",
                     Codice.Utils.CryptoServices.GetDecryptedPassword(password)));
                 return 0;
             }

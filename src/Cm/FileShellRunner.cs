@@ -40,17 +40,17 @@ namespace Codice.Client.Cm
 
             while (true)
             {
-                string unprocessedCommand = ReadCommandWithRetries(mCommunicationFile);
+                string unprocessedCommand = ReadCommandWithRetries(mCommunicationFile).Trim();
                 // TickCount is in milliseconds and is used only for the elapsed time in the log.
                 long start = Environment.TickCount;
-
-                mLog.DebugFormat("Executing command {0}", unprocessedCommand);
 
                 if (string.IsNullOrEmpty(unprocessedCommand))
                 {
                     Thread.Sleep(50);
                     continue;
                 }
+
+                mLog.DebugFormat("Executing command {0}", unprocessedCommand);
 
                 if (unprocessedCommand == "exit")
                     return 0;

@@ -27,7 +27,7 @@ namespace Codice.Client.Cm
 
             // There is always a second parameter. Otherwise it will wait
             // for what the user types.
-            if (cla.ArgumentReadCount() == 0)
+            if (strHigh == null || strLow == null)
                 return 1;
 
             long high = long.Parse(strHigh);

@@ -129,4 +129,14 @@ namespace Codice.Client.Api.Operations
         {
         }
     }
+
+    /// <summary>
+    /// Kind of background operation a watcher follows, so a status query for one kind ignores a
+    /// watcher of the other.
+    /// </summary>
+    public enum OperationType
+    {
+        Update,
+        Checkin
+    }
 }

@@ -91,7 +91,7 @@ namespace Codice.Client.Api.Operations
                 !ClientConfig.Get().MergeWithPendingChanges() &&
                 string.IsNullOrEmpty(mergeOptions.destination))
             {
-                WorkspaceStatus wkStatus = MergeCmd.GetWorkspaceStatus(wkInfo);
+                WorkspaceStatusResult wkStatus = MergeCmd.GetWorkspaceStatus(wkInfo);
                 if (wkStatus.Changes.Count > 0)
                 {
                     throw new Exception(

@@ -73,6 +73,7 @@ namespace Codice.Client.Cm.Commands
                     modFlags |= (GetStatusModifiers.IgnoredInfo);
             }
 
+            mbWithRevInfo = false;
             if (cla["--withrevinfo"] != null)
             {
                 modFlags |= (GetStatusModifiers.WithRevInfo);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Check;
 using Codice.Client.Commands;
+using Codice.Client.Common;
 using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands

@@ -1,5 +1,6 @@
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
+using Codice.Client.Commands;
 using Codice.CM.Common;
 
 

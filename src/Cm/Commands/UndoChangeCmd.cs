@@ -32,6 +32,7 @@ namespace Codice.Client.Cm.Commands
     public override int Execute(CommandLineArguments cla)
     {
       ICmdNotifier notifier = this;
+      mResult = (int)Status.OK;
 
       string errorString;
 

@@ -167,8 +167,9 @@ namespace Codice.Client.Cm.Commands
             CmAssert.AssertTrue(progress >= 0 && progress <= 1);
 
             // Two characters are the brackets, leaving 20 cells; 0.55 fills floor(20*0.55)=11. The
-            // shared builder is never reset, so filled cells stay filled.
+            // shared builder is emptied first, so a new operation starts from an empty bar.
             int progressLength = (int)Math.Floor((mProgressBar.Length - 2) * progress);
+            mProgressBar.Replace('#', '.');
             mProgressBar.Replace('.', '#', 1, progressLength);
             return mProgressBar.ToString();
         }

@@ -1,0 +1,22 @@
+using System;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Codice.Client.Api.Exceptions
+{
+    /// <summary>
+    /// Turns an exception that escaped a controller action into the JSON error sent to the client:
+    /// 404 for NotFoundException and its subclasses, 500 for anything else.
+    /// </summary>
+    internal static class ExceptionResultMapper
+    {
+        internal static ActionResult GetResult(Exception e)
+        {
+            // The message goes in as an argument, not as the format: it holds names and paths
+            // that may contain braces.
+            if (e is NotFoundException)
+                return ExceptionsBuilder.BuildNotFoundError("{0}", e.Message);
+
+            return ExceptionsBuilder.BuildServerError("{0}", e.Message);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+using Codice.Client.Common;
+
+namespace Codice.Client.Cm.Commands
+{
+    internal class ChangeRevisionTypeCmd : BaseConsoleCmd
+    {
+        protected override string DoGetDescription()
+        {
+            return CmHelpLocalization.GetString("CMD_DESCRIPTION_CHANGEREVISIONTYPE");
+        }
+
+        protected override string DoGetUsage()
+        {
+            return CmHelpLocalization.GetString("CMD_USAGE_CHANGEREVISIONTYPE");
+        }
+
+        protected override string DoGetHelp()
+        {
+            return CmHelpLocalization.GetString("CMD_HELP_CHANGEREVISIONTYPE");
+        }
+
+        public override int Execute(CommandLineArguments cla)
+        {
+            // Registered already; the work of this command is written with the rest of its area.
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+using Codice.Client.Common;
+
+namespace Codice.Client.Cm.Commands
+{
+    internal class LabelCreateCmd : BaseConsoleCmd
+    {
+        protected override string DoGetDescription()
+        {
+            return CmHelpLocalization.GetString("CMD_DESCRIPTION_LABEL_CREATE");
+        }
+
+        protected override string DoGetUsage()
+        {
+            return CmHelpLocalization.GetString("CMD_USAGE_LABEL_CREATE");
+        }
+
+        protected override string DoGetHelp()
+        {
+            return CmHelpLocalization.GetString("CMD_HELP_LABEL_CREATE");
+        }
+
+        public override int Execute(CommandLineArguments cla)
+        {
+            // Registered already; the work of this command is written with the rest of its area.
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,282 @@
+// Stand-in for the vendor's client library: the implementation of the client operations facade.
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>
+    /// Runs the client operations against the stand-in server state. The operations that need the
+    /// repository or workspace store are not written yet and throw NotImplementedException.
+    /// </summary>
+    public class BaseCommandsImpl : IBaseCommands
+    {
+        public BaseCommandsImpl() { }
+
+        /// <summary>The notifier set by SetNotifier (null when none is set).</summary>
+        public ICmdNotifier Notifier
+        {
+            get { return mNotifier; }
+        }
+
+        public void SetNotifier(ICmdNotifier notifier)
+        {
+            mNotifier = notifier;
+        }
+
+        /// <summary>The pending changes tree of a workspace, or null when it has no changes.</summary>
+        public static TreeChangedNode GetChangesTree(WorkspaceInfo wkInfo)
+        {
+            return CmConnection.Get().GetWorkspaceTreeHandler().GetChangesTree(wkInfo);
+        }
+
+        public List<RepositoryInfo> GetAllRepositories(bool bIncludeHidden)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RepositoryInfo GetRepositoryInfo(string repSpec, IUnityOrgResolver unityOrgResolver)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RepositoryInfo GetRepositoryInfo(string repName, string server)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RepositoryInfo GetRepositoryInfoFromPath(string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RepositoryInfo MkRepository(string server, string repName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RemoveRepository(RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IList GetRepositoriesFromWorkspace(WorkspaceInfo wkInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WorkspaceInfo[] GetWorkspaceList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public WorkspaceInfo MkWorkspace(string path, string wkName, string repSpec, IUnityOrgResolver unityOrgResolver)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WorkspaceInfo RenameWorkspace(WorkspaceInfo wkInfo, string newName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RmWorkspace(WorkspaceInfo wkInfo, bool bKeepMetadata)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool IsWorkspaceLocked(WorkspaceInfo wkInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public QueryResult FindQuery(RepositoryInfo repInfo, string query, IUnityOrgResolver unityOrgResolver)
+        {
+            throw new NotImplementedException();
+        }
+
+        public BranchInfo GetBranch(string branchFullName, RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public BranchInfo GetBranch(long branchId, RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public BranchInfo CreateBranch(RepositoryInfo repInfo, string name, long parentBranchId, long changesetId, string comment)
+        {
+            throw new NotImplementedException();
+        }
+
+        public BranchInfo RenameBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, string newName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DeleteBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, int flags)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ChangesetInfo GetChangeset(long changesetId, RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ChangesetInfo GetBranchParentChangeset(long branchId, RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public List<ClientDiff> DiffChangeset(RepositoryInfo repInfo, long srcChangesetId, long dstChangesetId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public MarkerInfo GetLabel(string labelName, RepositoryInfo repInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public MarkerInfo MkLabel(RepositoryInfo repInfo, string labelName, long changesetId, string comment)
+        {
+            throw new NotImplementedException();
+        }
+
+        public MarkerInfo RenameLabel(RepositoryInfo repInfo, long labelId, string newName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RemoveLabel(RepositoryInfo repInfo, long labelId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IList<ClientXlink> GetXlinksInChangesetTree(RepositoryInfo repInfo, long changesetId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void MkLabelInAllXlinkedRepositories(string labelName, string comment, IList<ClientXlink> xlinks)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RevisionInfo GetRevision(RepositoryInfo repInfo, long revisionId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void GetRevision(RepositorySpec repSpec, string destFile, RevisionInfo revInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public TreeContent GetSelectorContent(string selector, string path, bool bRecursive)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ItemHistory GetRevisionHistory(RepositoryInfo repInfo, long itemId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ItemHistory GetRevisionHistory(string wkPath, bool bProcessSymlinks)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IList GetWorkspaceChanges(WorkspaceInfo wkInfo, WorkspaceStatusOptions options, MovedMatchingOptions movedOptions)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, IList<string> skippedPaths, UndoCheckoutModifiers modifiers, IProgressNotifier progressNotifier)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WkAddResult Add(string[] paths, AddOptions options, IProgressNotifier progressNotifier, ICmdNotifier notifier, out IList originalSelection)
+        {
+            originalSelection = null;
+            throw new NotImplementedException();
+        }
+
+        public WkTriggerResult CheckOut(string[] paths, bool bRecursive)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WkCheckoutResult CheckOut(string[] paths, CheckoutModifiers modifiers)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Move(string srcPath, string dstPath, MoveModifiers modifiers)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Delete(string path, DeleteModifiers modifiers)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ICheckinOperation CreateCheckInOperation()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Update(string wkPath, string outputFormat, UpdateFlags flags, IRunMergeDuringUpdate mergeController)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IUpdateResult UpdateToLatest(WorkspaceInfo wkInfo, string outputFormat, XmlOutputConfig xmlOutputConfig, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SwitchToChangeset(WorkspaceInfo wkInfo, RepositoryInfo repInfo, BranchInfo brInfo, ChangesetInfo csetInfo, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SwitchToLabel(WorkspaceInfo wkInfo, RepositoryInfo repInfo, MarkerInfo labelInfo, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SwitchToBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, BranchInfo brInfo, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
+        {
+            throw new NotImplementedException();
+        }
+
+        public TriggerInfo[] QueryTrigger(string server)
+        {
+            throw new NotImplementedException();
+        }
+
+        public TriggerInfo[] QueryTrigger(EnumTriggerType type, EnumTriggerEventType eventType, string server)
+        {
+            throw new NotImplementedException();
+        }
+
+        ICmdNotifier mNotifier;
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the vendor's client library: query formatters for shelves and merge links (find shelve / find merge).
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>Rows of "find shelve": one row per shelve (a changeset with a negative id), columns in field order.</summary>
+    public class ShelveFormatter : ObjectFormatter
+    {
+        public ShelveFormatter(RepositoryInfo repInfo, IList result, string[] fields, string dateFormat)
+            : base(repInfo, result, fields, dateFormat)
+        {
+        }
+
+        public override string[][] Resolve()
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    /// <summary>Rows of "find merge": one row per merge link, columns in field order.</summary>
+    public class MergeFormatter : ObjectFormatter
+    {
+        public MergeFormatter(RepositoryInfo repInfo, IList result, string[] fields, string dateFormat)
+            : base(repInfo, result, fields, dateFormat)
+        {
+        }
+
+        public override string[][] Resolve()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

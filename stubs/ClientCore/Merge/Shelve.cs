@@ -1,0 +1,173 @@
+// Stand-in for the vendor's client library: shelves (specs, lookups, the questions and operations of shelving before a switch).
+using Codice.Client.Commands.CheckIn;
+
+namespace Codice.CM.Common
+{
+    /// <summary>A shelve spec, "sh:N[@rep[@server]]"; shNumber is the positive shelve number.</summary>
+    public class ShelveSpec : RepObjectSpec
+    {
+        public long shNumber;
+
+        public override string ToString()
+        {
+            string result = "sh:" + shNumber;
+            return repSpec == null ? result : result + "@" + repSpec;
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands
+{
+    public static class GetShelveSpec
+    {
+        /// <summary>Reads "sh:N[@rep[@server]]"; throws when the text is not a shelve spec.</summary>
+        public static ShelveSpec Get(string shelveSpec, IUnityOrgResolver unityOrgResolver)
+        {
+            ShelveSpec result = new SpecGenerator().GenShelveSpec(false, shelveSpec, unityOrgResolver);
+
+            if (result == null)
+                throw new CmClientException("INVALID_SHELVE_SPEC", shelveSpec);
+
+            return result;
+        }
+    }
+
+    public static class GetShelveInfoFromShelvesetId
+    {
+        /// <summary>The shelve (a changeset with a negative id) numbered shelvesetId in the repository.</summary>
+        public static ChangesetInfo Get(RepositoryInfo repInfo, long shelvesetId)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public enum ShelvePendingChangesAction
+    {
+        None = 0,
+        Shelve = 1,
+        BringChanges = 2
+    }
+
+    public interface IShelvePendingChangesQuestioner
+    {
+        ShelvePendingChangesAction ShelvePendingChanges(
+            string srcObject,
+            string dstObject,
+            bool canBringChanges,
+            bool warnOverwriteExistingShelves);
+    }
+
+    /// <summary>What is done to the workspace before a switch when its pending changes are shelved.</summary>
+    public interface IShelveBeforeSwitchOperations
+    {
+        void ApplyLocalChanges(WorkspaceInfo wkInfo);
+
+        /// <summary>Returns the id of the created shelve (negative).</summary>
+        long ShelvePendingChanges(WorkspaceInfo wkInfo);
+
+        void UndoPendingChanges(WorkspaceInfo wkInfo);
+    }
+
+    public enum ApplyShelveWithConflictsAction
+    {
+        None = 0,
+        PrintConflicts = 1,
+        Apply = 2
+    }
+
+    public interface IApplyShelveWithConflictsQuestioner
+    {
+        ApplyShelveWithConflictsAction ApplyShelveWithConflicts(string question, long shelvesetId);
+    }
+
+    /// <summary>Applying, after a switch, the shelve created before it.</summary>
+    public interface IApplyShelveAfterSwitchOperations
+    {
+        bool HasConflicts { get; }
+
+        void ApplyShelve();
+
+        void PrintConflicts();
+    }
+
+    public interface ICalculateApplyShelveAfterSwitchOperations
+    {
+        IApplyShelveAfterSwitchOperations CalculateApplyShelve(
+            WorkspaceInfo wkInfo, RepositoryInfo repInfo, long shelvesetId);
+    }
+
+    /// <summary>Shelves created earlier to carry pending changes across a switch.</summary>
+    public class ShelvedChangesInfo
+    {
+        public RepositorySpec RepSpec { get; set; }
+
+        public List<ChangesetInfo> ShelvedChanges { get; set; } = new List<ChangesetInfo>();
+    }
+
+    public interface ICalculateShelvedChanges
+    {
+        ShelvedChangesInfo GetShelvedChanges(WorkspaceInfo wkInfo);
+    }
+
+    public class CalculateShelvedChanges : ICalculateShelvedChanges
+    {
+        public CalculateShelvedChanges(IBaseCommands baseCommands)
+        {
+            mBaseCommands = baseCommands;
+        }
+
+        public ShelvedChangesInfo GetShelvedChanges(WorkspaceInfo wkInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        readonly IBaseCommands mBaseCommands;
+    }
+
+}
+
+namespace Codice.CM.Common.MergeInfo
+{
+    using Codice.Client.BaseCommands;
+
+    /// <summary>Runs, during an update, the merge of changes that cannot be updated directly.</summary>
+    public interface IRunMergeDuringUpdate
+    {
+        void ProcessMerge(WorkspaceInfo wkInfo, MergeSource mergeSource, MountPointWithPath mount);
+    }
+}
+
+namespace Codice.Client.BaseCommands.CheckIn
+{
+    /// <summary>A checkin that creates a shelve instead of a changeset.</summary>
+    public class ShelveOperation : ICheckinOperation
+    {
+        public ShelveOperation(ICmdNotifier notifier)
+        {
+            mNotifier = notifier;
+        }
+
+        public void Run(CheckinParams ciParams)
+        {
+            throw new NotImplementedException();
+        }
+
+        public CheckinStatus GetCheckinStatus()
+        {
+            throw new NotImplementedException();
+        }
+
+        readonly ICmdNotifier mNotifier;
+    }
+}
+
+namespace Codice.Client.BaseCommands.Shelveset
+{
+    public static class ShelvesetCommon
+    {
+        public static CheckinResult RunShelveOperation(CheckinParams ciParams, ICmdNotifier notifier)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the vendor's client library: namespaces of the merge stand-ins made visible to the whole stand-in.
+global using Codice.CM.Common.Merge;
+global using Codice.CM.Common.Mount;
+global using Codice.CM.Common.Serialization;
+global using Codice.CM.Common.MergeInfo;
+global using Codice.Client.BaseCommands.Merge;
+global using Codice.Client.BaseCommands.Merge.MergeTo;
+global using Codice.Client.Commands.Merge;
+global using Codice.Client.Commands.Xlinks;
+global using Codice.Client.Common.Xlinks;
+global using Codice.CM.Common.Update.Partial;
+global using Codice.CM.WorkspaceServer.DataStore.Merge;
+global using Codice.CM.Client.Differences;
+global using Codice.Client.BaseCommands.Differences;
+global using Codice.Client.BaseCommands.Filters;
+global using Codice.Client.BaseCommands.Merge.IncomingChanges;
+global using Codice.Client.BaseCommands.Checkin.Errors;
+global using Codice.Client.BaseCommands.Shelveset;
+global using Codice.Client.BaseCommands.WkStatus.Printers;
