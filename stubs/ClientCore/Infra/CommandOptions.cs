@@ -137,8 +137,12 @@ namespace Codice.Client.Commands
         public static readonly OptionGroup ApplyLocalChanges = new OptionGroup("--applylocalchanges");
         public static readonly MergeEncodingGroup MergeEncoding = new MergeEncodingGroup();
         public static readonly MergeComparisonGroup MergeComparison = new MergeComparisonGroup();
-        public static readonly OptionGroup Update = new OptionGroup("--forcedetailedprogress", "--noinput");
-        public static readonly OptionGroup MovedMatching = new OptionGroup("--similarity", "--ignorecase");
+        public static readonly OptionGroup Update = new OptionGroup(
+            "--changeset", "--cloaked", "--dontmerge", "--encoding", "--errorformat", "--fast",
+            "--forcedetailedprogress", "--format", "--last", "--override", "--recursewk", "--silent",
+            "--skipchangedcheck", "--stats", "--verbose", "--xml");
+        public static readonly OptionGroup MovedMatching = new OptionGroup(
+            "-p", "--percentofsimilarity", "--txtsameext", "--binanyext");
     }
 }
 
