@@ -48,7 +48,7 @@ namespace Codice.Client.Cm.Commands
 
       // Get output format
       mOutputFormat = FormatString.GetInfoFormatString(cla[CheckCommandOptions.VALID_OPT_OUTPUT_FORMAT],
-          BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.PASSWORD_COMMAND_RESULT),
+          BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.UNCOUNCHANGED_RESULT),
           "message", "code");
 
       // Get path to uncheck files

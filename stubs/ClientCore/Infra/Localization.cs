@@ -338,7 +338,7 @@ namespace Codice.Client.BaseCommands
             NotUpdated,
             OperationAllowedOnlyOnWorkspace,
             OwnerResultHeader,
-            PASSWORD_COMMAND_RESULT,
+            UNCOUNCHANGED_RESULT,
             PatchExecutableNotFound,
             PathInConflictWarning,
             PendingChangesBringToDesinationQuestion,
@@ -609,7 +609,6 @@ namespace Codice.CM.ConfigureHelper
             WorkingModeParamIsInvalid,
             SelectLanguage,
             InvalidLanguage,
-            YesNoQuestionSuffix,
         }
 
         public static void SetLanguage(string language)
