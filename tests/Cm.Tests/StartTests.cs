@@ -34,11 +34,11 @@ namespace Cm.Tests
 
             (code, output, _) = mCm.Run("help", "switch");
             Assert.Equal(0, code);
-            Assert.Contains("SWITCH", output);
+            Assert.Contains("Switches the workspace", output);
 
             (code, output, _) = mCm.Run("help", "profile", "create");
             Assert.Equal(0, code);
-            Assert.Contains("PROFILE_CREATE", output);
+            Assert.Contains("Creates a connection profile", output);
 
             (code, _, _) = mCm.Run("help", "nosuchcommand");
             Assert.Equal(1, code);
