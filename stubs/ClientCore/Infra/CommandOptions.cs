@@ -7,9 +7,9 @@ namespace Codice.Client.Commands
     {
         public const string VALID_OPT_ALL = "--all";
         public const string VALID_OPT_FILTER = "--filter";
-        public const string VALID_OPT_FORCE_INTERACTIVE = "--forceinteractive";
+        public const string VALID_OPT_FORCE_INTERACTIVE = "--force-interactive";
         public const string VALID_OPT_FORMAT = "--format";
-        public const string VALID_OPT_KEEP = "--keepchanges";
+        public const string VALID_OPT_KEEP = "--keep";
         public const string VALID_OPT_NAME = "--name";
         public const string VALID_OPT_OUTPUT_FORMAT = "--format";
         public const string VALID_OPT_POSITION = "--position";
