@@ -16,3 +16,4 @@ global using Codice.Client.Common.Mount;
 global using Codice.Client.BaseCommands.CheckIn.Progress;
 global using Codice.Client.BaseCommands.Irep;
 global using Codice.Client.BaseCommands.BranchExplorer;
+global using Codice.Client.Common.Store;

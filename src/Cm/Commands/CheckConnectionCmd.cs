@@ -1,5 +1,6 @@
-using System;
-
+using Codice.CM.Common;
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +22,31 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_CHECKCONNECTION");
         }
 
+        /// <summary>Checks the configured server: a valid name that answers with its working mode.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string server = ClientConfig.Get().GetWorkspaceServer();
+
+            if (!CmConnection.Get().IsValidServer(server))
+            {
+                NotifyError(BaseCommandsLocalization.GetString(
+                    BaseCommandsLocalization.Name.InvalidServer, server));
+                return 1;
+            }
+
+            NotifyMessage(BaseCommandsLocalization.GetString(
+                BaseCommandsLocalization.Name.CheckConnectionOk,
+                server,
+                CmConnection.Get().GetServerSecurityWorkingMode(server),
+                UserInfo.Get().GetCurrentUserName()));
+            return 0;
         }
     }
 }

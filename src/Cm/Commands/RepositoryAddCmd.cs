@@ -1,5 +1,5 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +21,29 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_REPOSITORY_ADD");
         }
 
+        /// <summary>"&lt;database&gt; &lt;name&gt; [server]": plugs a database in as a repository.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string database = cla.ReadArgument();
+            string repName = cla.ReadArgument();
+
+            if (database == null || repName == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string server = GetServerNameOrDefault(cla.ReadArgument(), UnityOrgResolver);
+
+            new RepositoryCmdImpl(this).AddRepository(database, repName, server);
+            return 0;
         }
     }
 }

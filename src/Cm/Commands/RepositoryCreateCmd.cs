@@ -1,5 +1,6 @@
-using System;
-
+using Codice.CM.Common;
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +24,33 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            // "[server] name": with two arguments the first one is the server; a lone argument is
+            // a repository spec, whose server defaults to the configured one.
+            string first = cla.ReadArgument();
+            string second = cla.ReadArgument();
+
+            if (first == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            RepositorySpec repSpec = second == null ?
+                new SpecGenerator().GenRepositorySpec(false, first, UnityOrgResolver) :
+                new RepositorySpec(second, GetServerNameOrDefault(first, UnityOrgResolver));
+
+            if (repSpec == null)
+                throw new CmException("INCORRECT_REP_CLIENT_SPEC", first);
+
+            new RepositoryCmdImpl(this).CreateRepository(repSpec, RepositoryType.Default);
+            return 0;
         }
     }
 }

@@ -1,5 +1,5 @@
-using System;
-
+using Codice.CM.Common;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +23,29 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string rawRepSpec = cla.ReadArgument();
+
+            if (rawRepSpec == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            IBaseCommands baseCommands = BuildBaseCommands();
+            RepositoryInfo repInfo = baseCommands.GetRepositoryInfo(rawRepSpec, UnityOrgResolver);
+
+            if (repInfo == null)
+                throw new CmException("REP_NOT_FOUND", rawRepSpec);
+
+            baseCommands.RemoveRepository(repInfo);
+            return 0;
         }
     }
 }

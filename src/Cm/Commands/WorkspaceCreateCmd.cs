@@ -1,5 +1,6 @@
-using System;
+using System.IO;
 
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +22,29 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_WORKSPACE_CREATE");
         }
 
+        /// <summary>"&lt;name&gt; &lt;path&gt; [repspec]"; without a repspec the default repository.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string wkName = cla.ReadArgument();
+            string wkPath = cla.ReadArgument();
+            string rawRepSpec = cla.ReadArgument();
+
+            if (wkName == null || wkPath == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            BuildBaseCommands().MkWorkspace(
+                Path.GetFullPath(wkPath), wkName, rawRepSpec, UnityOrgResolver);
+            return 0;
         }
     }
 }

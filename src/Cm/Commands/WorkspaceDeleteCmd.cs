@@ -1,5 +1,5 @@
-using System;
-
+using Codice.CM.Common;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +21,24 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_WORKSPACE_DELETE");
         }
 
+        /// <summary>"[path | wk:name] [--keepmetadata]"; the current workspace by default.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, new string[] { "--keepmetadata" }, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            WorkspaceInfo wkInfo = GetWorkspaceFromArgument(
+                CmConnection.Get().GetWorkspaceHandler(), cla.ReadArgument());
+
+            if (wkInfo == null)
+                return 1;
+
+            BuildBaseCommands().RmWorkspace(wkInfo, cla.ContainsOption("--keepmetadata"));
+            return 0;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 
+using Codice.CM.Common;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +25,38 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, new string[] { "--format" }, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string format = ConvertFormat(cla["--format"] ?? DEFAULT_FORMAT);
+
+            foreach (WorkspaceInfo wkInfo in BuildBaseCommands().GetWorkspaceList())
+            {
+                NotifyMessage(string.Format(format,
+                    wkInfo.Name,
+                    wkInfo.ClientMachine,
+                    wkInfo.ClientPath,
+                    wkInfo.Id));
+            }
+
+            return 0;
         }
+
+        static string ConvertFormat(string format)
+        {
+            return format
+                .Replace("{tab}", "\t")
+                .Replace("{newline}", Environment.NewLine)
+                .Replace("{wkname", "{0")
+                .Replace("{machine", "{1")
+                .Replace("{path", "{2")
+                .Replace("{wkid", "{3");
+        }
+
+        const string DEFAULT_FORMAT = "{wkname}@{machine} {path}";
     }
 }

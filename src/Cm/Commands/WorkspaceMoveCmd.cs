@@ -1,5 +1,7 @@
-using System;
+using System.IO;
 
+using Codice.CM.Common;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +23,39 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_WORKSPACE_MOVE");
         }
 
+        /// <summary>"[path | wk:name] &lt;newpath&gt;"; a lone argument moves the current workspace.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string pathOrWkSpec = cla.ReadArgument();
+            string newPath = cla.ReadArgument();
+
+            if (newPath == null)
+            {
+                newPath = pathOrWkSpec;
+                pathOrWkSpec = null;
+            }
+
+            if (newPath == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            IWorkspaceHandler wkHandler = CmConnection.Get().GetWorkspaceHandler();
+            WorkspaceInfo wkInfo = GetWorkspaceFromArgument(wkHandler, pathOrWkSpec);
+
+            if (wkInfo == null)
+                return 1;
+
+            wkHandler.MoveWorkspace(wkInfo, Path.GetFullPath(newPath));
+            return 0;
         }
     }
 }

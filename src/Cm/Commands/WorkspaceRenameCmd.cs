@@ -1,5 +1,5 @@
-using System;
-
+using Codice.CM.Common;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -21,10 +21,39 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_WORKSPACE_RENAME");
         }
 
+        /// <summary>"[path | wk:name] &lt;newname&gt;"; a lone argument renames the current workspace.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string pathOrWkSpec = cla.ReadArgument();
+            string newName = cla.ReadArgument();
+
+            if (newName == null)
+            {
+                newName = pathOrWkSpec;
+                pathOrWkSpec = null;
+            }
+
+            if (newName == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            WorkspaceInfo wkInfo = GetWorkspaceFromArgument(
+                CmConnection.Get().GetWorkspaceHandler(), pathOrWkSpec);
+
+            if (wkInfo == null)
+                return 1;
+
+            BuildBaseCommands().RenameWorkspace(wkInfo, newName);
+            return 0;
         }
     }
 }

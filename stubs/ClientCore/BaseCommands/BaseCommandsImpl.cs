@@ -2,8 +2,8 @@
 namespace Codice.Client.BaseCommands
 {
     /// <summary>
-    /// Runs the client operations against the stand-in server state. The operations that need the
-    /// repository or workspace store are not written yet and throw NotImplementedException.
+    /// Runs the client operations against the stand-in server state. The operations whose area is
+    /// not written yet throw NotImplementedException.
     /// </summary>
     public class BaseCommandsImpl : IBaseCommands
     {
@@ -28,62 +28,70 @@ namespace Codice.Client.BaseCommands
 
         public List<RepositoryInfo> GetAllRepositories(bool bIncludeHidden)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(null).GetRepositories();
         }
 
         public RepositoryInfo GetRepositoryInfo(string repSpec, IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            RepositorySpec spec = new SpecGenerator().GenRepositorySpec(false, repSpec, unityOrgResolver);
+            return new SpecResolver().GetRepInfo(spec);
         }
 
         public RepositoryInfo GetRepositoryInfo(string repName, string server)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(server).FindRepository(repName);
         }
 
         public RepositoryInfo GetRepositoryInfoFromPath(string path)
         {
-            throw new NotImplementedException();
+            return CmConnection.Get().GetWorkspaceTreeHandler().GetRepositoryFromPath(path);
         }
 
         public RepositoryInfo MkRepository(string server, string repName)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(server).CreateRepository(repName, RepositoryType.Default);
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName);
         }
 
         public void RemoveRepository(RepositoryInfo repInfo)
         {
-            throw new NotImplementedException();
+            ServerStore.For(repInfo.Server).DeleteRepository(repInfo);
         }
 
         public IList GetRepositoriesFromWorkspace(WorkspaceInfo wkInfo)
         {
-            throw new NotImplementedException();
+            return new List<RepositoryInfo> { WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo)) };
         }
 
         public WorkspaceInfo[] GetWorkspaceList()
         {
-            throw new NotImplementedException();
+            return WorkspaceStore.GetAll().ToArray();
         }
 
         public WorkspaceInfo MkWorkspace(string path, string wkName, string repSpec, IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            // Without a repository the workspace works on the one named "default".
+            string rawRepSpec = string.IsNullOrEmpty(repSpec) ? DEFAULT_REPOSITORY : repSpec;
+            RepositoryInfo repInfo = GetRepositoryInfo(rawRepSpec, unityOrgResolver);
+
+            if (repInfo == null)
+                throw new CmException("REP_NOT_FOUND", rawRepSpec);
+
+            return WorkspaceStore.Create(path, wkName, repInfo);
         }
 
         public WorkspaceInfo RenameWorkspace(WorkspaceInfo wkInfo, string newName)
         {
-            throw new NotImplementedException();
+            return WorkspaceStore.Rename(wkInfo, newName);
         }
 
         public void RmWorkspace(WorkspaceInfo wkInfo, bool bKeepMetadata)
         {
-            throw new NotImplementedException();
+            WorkspaceStore.Delete(wkInfo, bKeepMetadata);
         }
 
         public bool IsWorkspaceLocked(WorkspaceInfo wkInfo)
@@ -278,5 +286,7 @@ namespace Codice.Client.BaseCommands
         }
 
         ICmdNotifier mNotifier;
+
+        const string DEFAULT_REPOSITORY = "default";
     }
 }

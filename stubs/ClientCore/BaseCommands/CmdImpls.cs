@@ -252,12 +252,23 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo CreateRepository(RepositorySpec repSpec, RepositoryType type)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
         {
-            throw new NotImplementedException();
+            return ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName);
+        }
+
+        public List<RepositoryInfo> GetRepositories(string server)
+        {
+            return ServerStore.For(server).GetRepositories();
+        }
+
+        /// <summary>Plugs in a repository database of the server (one deleted before) under a name.</summary>
+        public RepositoryInfo AddRepository(string database, string repName, string server)
+        {
+            return ServerStore.For(server).AddRepository(database, repName);
         }
     }
 

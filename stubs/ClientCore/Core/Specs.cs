@@ -238,14 +238,20 @@ namespace Codice.Client.Common
             throw new NotImplementedException();
         }
 
+        /// <summary>Null when the server has no such repository.</summary>
         public RepositoryInfo GetRepInfo(RepositorySpec repSpec)
         {
-            throw new NotImplementedException();
+            return RepositorySpecResolverProvider.Get().GetRepInfo(repSpec);
         }
 
         public RepositoryInfo GetRepInfo(RepositorySpec repSpec, bool bThrowIfNotFound)
         {
-            throw new NotImplementedException();
+            RepositoryInfo result = GetRepInfo(repSpec);
+
+            if (result == null && bThrowIfNotFound)
+                throw new CmException("REP_NOT_FOUND", repSpec == null ? string.Empty : repSpec.ToString());
+
+            return result;
         }
 
         public List<RevisionInfo> GetRevisionInfosFromSpec(RepositorySpec repSpec, IList<BaseRevSpec> specs)
@@ -261,9 +267,13 @@ namespace Codice.Client.Common
 
         public static RepositorySpecResolverProvider Get() { return mInstance; }
 
+        /// <summary>Null when the spec names no repository of its server (the configured one when it names none).</summary>
         public RepositoryInfo GetRepInfo(RepositorySpec repSpec)
         {
-            throw new NotImplementedException();
+            if (repSpec == null || string.IsNullOrEmpty(repSpec.Name))
+                return null;
+
+            return Codice.Client.Common.Store.ServerStore.For(repSpec.Server).FindRepository(repSpec.Name);
         }
     }
 }

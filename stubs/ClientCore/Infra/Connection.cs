@@ -65,6 +65,8 @@ namespace Codice.Client.Common
         WorkspaceInfo GetWorkspaceFromName(string name);
         WorkspaceInfo GetWorkspaceInfoFromPath(string path);
         WorkspaceInfo GetWorkspaceInfoFromName(string name);
+        /// <summary>Moves the workspace folder to newPath, which must not exist yet.</summary>
+        WorkspaceInfo MoveWorkspace(WorkspaceInfo wkInfo, string newPath);
     }
 
     public interface IOperationsHandler { }
@@ -121,10 +123,10 @@ namespace Codice.Client.Common
         public Codice.CM.Interfaces.IItemHandler GetItemHandler(string server) { throw new NotImplementedException(); }
         public Codice.CM.Interfaces.IBranchHandler GetBranchHandler(string server) { throw new NotImplementedException(); }
         public ISecurityHandler GetSecurityHandler(string server) { throw new NotImplementedException(); }
-        public ISelectorHandler GetSelectorHandler() { throw new NotImplementedException(); }
-        public IWorkspaceHandler GetWorkspaceHandler() { throw new NotImplementedException(); }
+        public ISelectorHandler GetSelectorHandler() { return new Codice.Client.Common.Store.SelectorHandler(); }
+        public IWorkspaceHandler GetWorkspaceHandler() { return new Codice.Client.Common.Store.WorkspaceHandler(); }
         public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }
-        public IWorkspaceTreeHandler GetWorkspaceTreeHandler() { throw new NotImplementedException(); }
+        public IWorkspaceTreeHandler GetWorkspaceTreeHandler() { return WorkspaceTreeHandler.Get(); }
         public IReplicationHandler GetReplicationHandler(string server) { throw new NotImplementedException(); }
         public ITriggerHandler GetTriggerHandler(string server) { throw new NotImplementedException(); }
 

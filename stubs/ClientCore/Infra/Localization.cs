@@ -207,6 +207,7 @@ namespace Codice.Client.BaseCommands
             ChangeResultMovedCheckedout,
             ChangeResultMovedHijacked,
             ChangeResultReplaceCopied,
+            CheckConnectionOk,
             ChangeResultSimpleCopied,
             ChangedObjectStatus,
             ClientConfigurationSaved,

@@ -16,9 +16,11 @@ namespace Codice.Client.Common
             return mInstance;
         }
 
+        /// <summary>The user of the client configuration; the system user when it names none.</summary>
         public string GetCurrentUserName()
         {
-            return Environment.UserName;
+            string user = GetUserFromSecurityConfig(ClientConfig.Get().GetClientConfigData().SecurityConfig);
+            return string.IsNullOrEmpty(user) ? Environment.UserName : user;
         }
 
         public SEID GetCurrentSEID()

@@ -298,9 +298,11 @@ namespace Codice.CM.WorkspaceServer
             throw new NotImplementedException();
         }
 
+        /// <summary>The repository the workspace that holds path loads; null outside a workspace.</summary>
         public RepositoryInfo GetRepositoryFromPath(string path)
         {
-            throw new NotImplementedException();
+            WorkspaceInfo wkInfo = WorkspaceStore.FindByPath(path);
+            return wkInfo == null ? null : WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
         }
 
         public TreeChangedNode GetChangesTree(WorkspaceInfo wkInfo)
@@ -310,7 +312,7 @@ namespace Codice.CM.WorkspaceServer
 
         public long GetLoadedChangeset(WorkspaceInfo wkInfo, MountPointWithPath mount)
         {
-            throw new NotImplementedException();
+            return WorkspaceStore.Load(wkInfo).ChangesetId;
         }
 
         public string[] GetItemLastPath(RepositoryInfo repInfo, WorkspaceInfo wkInfo, long[] itemIds)
