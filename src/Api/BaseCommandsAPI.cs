@@ -114,7 +114,7 @@ namespace Codice.Client.Api
 
             repInfo = mBaseCommands.RenameRepository(repInfo, newName);
 
-            return new ApiRepository(repInfo);
+            return repInfo == null ? null : new ApiRepository(repInfo);
         }
 
         public void RemoveRepository(string repName, IUnityOrgResolver unityOrgResolver)
@@ -1348,9 +1348,9 @@ namespace Codice.Client.Api
                 wkInfo,
                 watcher,
                 () => partialCheckinCmdImpl.PartialCheckin(
-                    InputPathsNormalizer.BuildSelectedPathsList(wkInfo.ClientPath, checkinData.Paths),
-                    checkinData.Comment,
-                    checkinData.Recurse ?? false,
+                    InputPathsNormalizer.BuildSelectedPathsList(wkInfo.ClientPath, checkinData?.Paths),
+                    checkinData?.Comment,
+                    checkinData?.Recurse ?? false,
                     false,
                     false,
                     out List<ItemError> _));

@@ -9,7 +9,7 @@ namespace Codice.Client.Api
     {
         internal static ActionResult BuildNotFoundError(NotFoundException e)
         {
-            return BuildNotFoundError(e.Message);
+            return BuildNotFoundError("{0}", e.Message);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace Codice.Client.Api.Controllers
 
             if (!TryGetTypesList(types, out changeTypesFilter, out string errorMessage))
                 return ExceptionsBuilder.BuildBadRequestError(
-                    errorMessage);
+                    "{0}", errorMessage);
 
             // A null result from the command layer becomes an empty list, so clients always get a
             // JSON array.

@@ -9,7 +9,8 @@ namespace Codice.Client.Api.Controllers
     /// <summary>
     /// Branch endpoints for one repository. Branch names hold slashes, so catch-all routes with
     /// regex suffixes pick the action, and Order settles overlaps: history, then history/path, then
-    /// contents, then contents/path, then the plain branch.
+    /// contents, then contents/path, then the plain branch. The first "/contents/" or "/history/"
+    /// ends the branch name, so the item path after it may end in any of the suffixes.
     /// </summary>
     [Route("api/v1/repos/{repName}/branches")]
     public class BranchesController : ControllerBase
@@ -44,7 +45,7 @@ namespace Codice.Client.Api.Controllers
         }
 
         [HttpGet]
-        [Route("{*branchName:regex(/changesets$)}")]
+        [Route("{*branchName:regex(^(?!.*/(contents|history)/).*/changesets$)}")]
         public ActionResult<List<ApiChangeset>> GetBranchChangesets(
             [FromRoute] string repName,
             [FromRoute] string branchName,
@@ -65,7 +66,7 @@ namespace Codice.Client.Api.Controllers
         }
 
         [HttpGet]
-        [Route("{*branchName:regex(/diff$)}")]
+        [Route("{*branchName:regex(^(?!.*/(contents|history)/).*/diff$)}")]
         public List<ApiDiff> GetBranchDiff(
             [FromRoute] string repName,
             [FromRoute] string branchName)
@@ -98,7 +99,7 @@ namespace Codice.Client.Api.Controllers
         }
 
         [HttpGet]
-        [Route("{*branchname:regex(^.*/contents$)}", Order = 2)]
+        [Route("{*branchname:regex(^(?!.*/(contents|history)/).*/contents$)}", Order = 2)]
         public ActionResult<ApiRevisionContent> GetRootRevision(
             [FromRoute] string repName,
             [FromRoute] string branchName,
@@ -123,7 +124,7 @@ namespace Codice.Client.Api.Controllers
         /// Order 0 so the bare history route is tried before the other catch-alls.
         /// </summary>
         [HttpGet]
-        [Route("{*branchname:regex(^.*/history$)}", Order = 0)]
+        [Route("{*branchname:regex(^(?!.*/(contents|history)/).*/history$)}", Order = 0)]
         public ActionResult<List<ApiRevisionHistory>> GetRootRevisionHistory(
             [FromRoute] string repName,
             [FromRoute] string branchName,
@@ -141,7 +142,7 @@ namespace Codice.Client.Api.Controllers
         }
 
         [HttpGet]
-        [Route("{*branchname:regex(^.*/history/.*$)}", Order = 1)]
+        [Route("{*branchname:regex(^((?!/contents/).)*/history/.*$)}", Order = 1)]
         public List<ApiRevisionHistory> GetRevisionHistory(
             [FromRoute] string repName,
             [FromRoute] string branchName)
@@ -272,13 +273,9 @@ namespace Codice.Client.Api.Controllers
             return apiRevContent;
         }
 
-        /// <summary>
-        /// Uses the first occurrence of the suffix, so in "a/contents/b/contents" the branch is
-        /// taken as "/a".
-        /// </summary>
         string GetBranchNameRemovingSuffix(string branchName, string expectedSuffix)
         {
-            int rewriteSuffixPos = branchName.IndexOf(expectedSuffix);
+            int rewriteSuffixPos = branchName.LastIndexOf(expectedSuffix);
             return "/" + branchName.Remove(rewriteSuffixPos);
         }
 

@@ -35,7 +35,7 @@ namespace Codice.Client.Api.Controllers
             }
 
             if (!QueryChecker.IsValid(q, out string message))
-                return ExceptionsBuilder.BuildBadRequestError(message);
+                return ExceptionsBuilder.BuildBadRequestError("{0}", message);
 
             return mBaseCommands.GetAllChangesets(repName, q, mUnityOrgResolver) ??
                 new List<Model.ApiChangeset>();

@@ -34,7 +34,7 @@ namespace Codice.Client.Api.Controllers
 
             // A query is rejected if it starts with find or where, or names a repository.
             if (!QueryChecker.IsValid(q, out string message))
-                return ExceptionsBuilder.BuildBadRequestError(message);
+                return ExceptionsBuilder.BuildBadRequestError("{0}", message);
 
             return mBaseCommands.GetAllLabels(repName, q, mUnityOrgResolver)
                 ?? new List<ApiLabel>();

@@ -47,13 +47,12 @@ namespace Codice.Client.Api.Controllers
             if (repository != null)
                 return repository;
 
-            // The server is appended directly while the name goes through the format placeholder.
             string extraMessage = "Unable to create repository {0}";
 
             if (!string.IsNullOrEmpty(inputData.Server))
-                extraMessage += " on server " + inputData.Server;
+                extraMessage += " on server {1}";
 
-            return ExceptionsBuilder.BuildServerError(extraMessage, inputData.Name);
+            return ExceptionsBuilder.BuildServerError(extraMessage, inputData.Name, inputData.Server);
         }
 
         [HttpPut()]

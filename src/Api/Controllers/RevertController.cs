@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
+using Codice.Client.Api.Attributes;
 using Codice.Client.Api.Model;
 
 namespace Codice.Client.Api.Controllers
@@ -19,13 +20,15 @@ namespace Codice.Client.Api.Controllers
 
         [Route("")]
         [HttpPut]
+        [CheckForNullParameters]
+        [ValidateModelState]
         public WorkspaceOperationResult Revert(
             [FromRoute] string wkName, 
             [FromRoute] string path,
             [FromBody] ApiRevert revertInfo)
         {
             // The path goes on without a leading slash, unlike the changeset and label routes.
-            List<string> affectedFiles = mBaseCommands.Revert(wkName, path, revertInfo.Changeset);
+            List<string> affectedFiles = mBaseCommands.Revert(wkName, path, revertInfo.Changeset.Value);
 
             return new WorkspaceOperationResult
             {

@@ -11,10 +11,8 @@ namespace Codice.Client.Api.Exceptions
     {
         internal static ActionResult GetResult(Exception e)
         {
-            // The message goes in as an argument, not as the format: it holds names and paths
-            // that may contain braces.
             if (e is NotFoundException)
-                return ExceptionsBuilder.BuildNotFoundError("{0}", e.Message);
+                return ExceptionsBuilder.BuildNotFoundError((NotFoundException)e);
 
             return ExceptionsBuilder.BuildServerError("{0}", e.Message);
         }

@@ -9,6 +9,6 @@ namespace Codice.Client.Api.Model
     public class ApiRevert
     {
         [Required]
-        public long Changeset { get; set; }
+        public long? Changeset { get; set; }
     }
 }

@@ -35,13 +35,12 @@ namespace Codice.Client.Cm.Commands
             string clientConfFilePath = cla["--clientconf"];
 
             int port = DEFAULT_PORT;
-            // -p takes precedence over --port. Any integer of 1 or more is accepted here, so
-            // values above 65535 are not rejected at this point.
+            // -p takes precedence over --port.
             string portString = cla["-p"] ?? cla["--port"];
 
             if (portString != null)
             {
-                if (!int.TryParse(portString, out port) || port < 1)
+                if (!int.TryParse(portString, out port) || port < 1 || port > System.Net.IPEndPoint.MaxPort)
                 {
                     notifier.NotifyError(
                         BaseCommandsLocalization.GetString(

@@ -1,0 +1,145 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Cm.Tests
+{
+    /// <summary>`cm api` started as its users start it, answering on a free port of 127.0.0.1.</summary>
+    public class ApiServiceTests : IDisposable
+    {
+        readonly CmProcess mCm = new CmProcess();
+        readonly int mPort = GetFreePort();
+        readonly HttpClient mHttp = new HttpClient();
+        Process mApi;
+
+        public void Dispose()
+        {
+            if (mApi != null && !mApi.HasExited)
+                mApi.Kill();
+            mCm.Dispose();
+        }
+
+        [Fact]
+        public async Task ServesUntilALineIsRead()
+        {
+            StartApi();
+
+            // The API methods that no controller calls have no route.
+            var response = await mHttp.GetAsync(Url("api/v1/wkspaces"));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Empty(await response.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound,
+                (await mHttp.PostAsync(Url("api/v1/wkspaces/wk/update"), null)).StatusCode);
+
+            mApi.StandardInput.WriteLine();
+            Assert.True(mApi.WaitForExit(30000), "cm api did not stop");
+            Assert.Equal(0, mApi.ExitCode);
+            await Assert.ThrowsAsync<HttpRequestException>(() => mHttp.GetAsync(Url("api/v1/repos")));
+        }
+
+        [Fact]
+        public void RefusesAPortOutOfRange()
+        {
+            var (code, output, error) = mCm.Run("api", "--port=70000");
+            Assert.Equal(1, code);
+            Assert.DoesNotContain(" at ", output + error);
+        }
+
+        [Fact]
+        public async Task MissingOrInvalidInputGives400Json()
+        {
+            StartApi();
+
+            await AssertError(400, "", await mHttp.PostAsync(Url("api/v1/repos"), Json("")));
+            await AssertError(400, "", await mHttp.PutAsync(Url("api/v1/wkspaces/wk/revert/a.txt"), Json("")));
+            await AssertError(400, "Changeset", await mHttp.PutAsync(Url("api/v1/wkspaces/wk/revert/a.txt"), Json("{}")));
+            await AssertError(400, "Invalid query format: find {x}",
+                await mHttp.GetAsync(Url("api/v1/repos/r/changesets?q=find%20%7Bx%7D")));
+            await AssertError(400, "Invalid change type: a{b}",
+                await mHttp.GetAsync(Url("api/v1/wkspaces/wk/changes?types=a%7Bb%7D")));
+        }
+
+        /// <summary>Needs the stand-in's repository store.</summary>
+        [Fact]
+        public async Task UnknownObjectGives404AndOtherFailures500Json()
+        {
+            StartApi();
+
+            await AssertError(404, "Unknown repository: nosuch", await mHttp.GetAsync(Url("api/v1/repos/nosuch")));
+
+            Assert.Equal(HttpStatusCode.OK, (await mHttp.PostAsync(Url("api/v1/repos"), Json("{\"name\":\"r\"}"))).StatusCode);
+            await AssertError(500, "", await mHttp.PostAsync(Url("api/v1/repos"), Json("{\"name\":\"r\"}")));
+        }
+
+        [Fact]
+        public async Task BranchItemPathsMayEndInARouteWord()
+        {
+            StartApi();
+
+            // The root routes refuse a relative item before any lookup; the item routes ignore it.
+            await AssertError(400, "Item path must be absolute.",
+                await mHttp.GetAsync(Url("api/v1/repos/r/branches/main/history?item=x")));
+            foreach (string path in new[] { "main/contents/docs/history", "main/contents/a/contents",
+                "main/history/src/changesets", "main/contents/a/history/b" })
+            {
+                var response = await mHttp.GetAsync(Url("api/v1/repos/r/branches/" + path + "?item=x"));
+                Assert.NotEqual(HttpStatusCode.BadRequest, response.StatusCode);
+            }
+        }
+
+        void StartApi()
+        {
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
+            {
+                WorkingDirectory = mCm.Home,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.ArgumentList.Add("api");
+            info.ArgumentList.Add("--port=" + mPort);
+            info.Environment["HOME"] = mCm.Home;
+            mApi = Process.Start(info);
+            mApi.OutputDataReceived += (_, _) => { };
+            mApi.ErrorDataReceived += (_, _) => { };
+            mApi.BeginOutputReadLine();
+            mApi.BeginErrorReadLine();
+
+            for (int i = 0; i < 300 && !mApi.HasExited; i++)
+            {
+                try
+                {
+                    using var client = new TcpClient("127.0.0.1", mPort);
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            Assert.Fail("cm api did not start listening");
+        }
+
+        static async Task AssertError(int code, string message, HttpResponseMessage response)
+        {
+            Assert.Equal(code, (int)response.StatusCode);
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.Contains($"\"code\":{code}", body);
+            Assert.Contains(message, body);
+        }
+
+        string Url(string path) => $"http://127.0.0.1:{mPort}/{path}";
+
+        static StringContent Json(string body) => new StringContent(body, Encoding.UTF8, "application/json");
+
+        static int GetFreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
