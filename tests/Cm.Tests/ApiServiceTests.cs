@@ -88,7 +88,25 @@ namespace Cm.Tests
             }
         }
 
-        void StartApi()
+        [Fact(Skip = "Needs repositories, workspaces and check-in in the stand-in (issues 4, 5 and 6)")]
+        public async Task BlobIsSentThenItsTemporaryFileRemoved()
+        {
+            string tmp = Directory.CreateDirectory(Path.Combine(mCm.Home, "tmp")).FullName;
+            string wk = Directory.CreateDirectory(Path.Combine(mCm.Home, "wk")).FullName;
+            StartApi(tmp);
+            await mHttp.PostAsync(Url("api/v1/repos"), Json("{\"name\":\"r\"}"));
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk", wk, "--repository=r").Code);
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "hello");
+            Assert.Equal(0, mCm.RunIn(wk, null, "add", "a.txt").Code);
+            Assert.Equal(0, mCm.RunIn(wk, null, "checkin", "-c=one").Code);
+
+            string content = await mHttp.GetStringAsync(Url("api/v1/repos/r/changesets/1/contents/a.txt"));
+            long revId = System.Text.Json.JsonDocument.Parse(content).RootElement.GetProperty("revisionId").GetInt64();
+            Assert.Equal("hello", await mHttp.GetStringAsync(Url($"api/v1/repos/r/revisions/{revId}/blob")));
+            Assert.Empty(Directory.GetFiles(tmp, "*", SearchOption.AllDirectories));
+        }
+
+        void StartApi(string tmp = null)
         {
             var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
             {
@@ -100,6 +118,8 @@ namespace Cm.Tests
             info.ArgumentList.Add("api");
             info.ArgumentList.Add("--port=" + mPort);
             info.Environment["HOME"] = mCm.Home;
+            if (tmp != null)
+                info.Environment["TMPDIR"] = tmp;
             mApi = Process.Start(info);
             mApi.OutputDataReceived += (_, _) => { };
             mApi.ErrorDataReceived += (_, _) => { };
