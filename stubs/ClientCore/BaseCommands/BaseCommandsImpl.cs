@@ -5,7 +5,7 @@ namespace Codice.Client.BaseCommands
     /// Runs the client operations against the stand-in server state. The operations whose area is
     /// not written yet throw NotImplementedException.
     /// </summary>
-    public class BaseCommandsImpl : IBaseCommands
+    public partial class BaseCommandsImpl : IBaseCommands
     {
         public BaseCommandsImpl() { }
 

@@ -93,7 +93,7 @@ namespace Codice.Client.Common
     /// Entry point to the servers. The handlers that need the server state are filled in by
     /// later work; what does not need a server (names, tokens, profiles) works here.
     /// </summary>
-    public class CmConnection
+    public partial class CmConnection
     {
         public static CmConnection Get()
         {

@@ -3,7 +3,7 @@ using Codice.CM.Common.Selectors;
 
 namespace Codice.Client.Common.Store
 {
-    public class WorkspaceHandler : IWorkspaceHandler
+    public partial class WorkspaceHandler : IWorkspaceHandler
     {
         public WorkspaceInfo GetWorkspaceFromPath(string path)
         {

@@ -10,7 +10,7 @@ namespace Codice.Client.Common.Store
     /// ("databases/&lt;database&gt;/repository.json"). Deleting a repository unplugs it from the
     /// list and leaves its database, which "repository add" plugs in again.
     /// </summary>
-    public class ServerStore
+    public partial class ServerStore
     {
         /// <summary>The store of a server; null or empty means the configured server.</summary>
         public static ServerStore For(string server)
@@ -187,7 +187,7 @@ namespace Codice.Client.Common.Store
     }
 
     /// <summary>What a repository holds: branches and changesets (each with the tree it loads).</summary>
-    public class RepositoryState
+    public partial class RepositoryState
     {
         public long LastObjectId;
         public List<BranchInfo> Branches = new List<BranchInfo>();
@@ -254,7 +254,7 @@ namespace Codice.Client.Common.Store
         }
     }
 
-    public class ChangesetState : ChangesetInfo
+    public partial class ChangesetState : ChangesetInfo
     {
         public TreeNode Tree;
     }

@@ -8,7 +8,7 @@ namespace Codice.Client.Common.Store
     /// The list of workspaces is "workspaces.json" in the config folder; each workspace keeps its
     /// metadata in the hidden folder ".cmwk" inside it.
     /// </summary>
-    public static class WorkspaceStore
+    public static partial class WorkspaceStore
     {
         public const string METADATA_FOLDER = ".cmwk";
 
@@ -194,7 +194,7 @@ namespace Codice.Client.Common.Store
     /// The metadata of a workspace: the repository it works on (by server and id, so that a
     /// renamed repository keeps its workspaces), the selector rule, and the tree it loaded.
     /// </summary>
-    public class WorkspaceState
+    public partial class WorkspaceState
     {
         public string Server;
         public RepId RepositoryId;
