@@ -1,6 +1,10 @@
 using System;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
+using Codice.Utils;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +27,40 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            ICmdNotifier notifier = this;
+
+            string illegalOption;
+            if (!CheckCommandOptions.Check(cla, null, out illegalOption))
+            {
+                notifier.NotifyError(illegalOption);
+                return 1;
+            }
+
+            string server = GetServerNameOrDefault(null, UnityOrgResolver);
+            if (CmConnection.Get().GetServerSecurityWorkingMode(server) != SEIDWorkingMode.UPWorkingMode)
+            {
+                notifier.NotifyError(BaseCommandsLocalization.GetString("PASSWD_ONLY_UP_MODE"));
+                return 1;
+            }
+
+            Console.Write(BaseCommandsLocalization.GetString("PASSWD_CURRENT"));
+            string currentPassword = ConsoleUtils.ReadPassword() ?? string.Empty;
+
+            Console.Write(BaseCommandsLocalization.GetString("PASSWD_NEW"));
+            string newPassword = ConsoleUtils.ReadPassword();
+
+            Console.Write(BaseCommandsLocalization.GetString("PASSWD_REPEAT"));
+            if (string.IsNullOrEmpty(newPassword) || newPassword != ConsoleUtils.ReadPassword())
+            {
+                notifier.NotifyError(BaseCommandsLocalization.GetString("PASSWD_MISMATCH"));
+                return 1;
+            }
+
+            CmConnection.Get().GetSecurityHandler(server).ChangePassword(
+                UserInfo.Get().GetCurrentUserName(), currentPassword, newPassword);
+
+            notifier.NotifyMessage(BaseCommandsLocalization.GetString("PASSWD_CHANGED"));
+            return 0;
         }
     }
 }

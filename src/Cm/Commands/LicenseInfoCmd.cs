@@ -1,6 +1,7 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +24,25 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            ICmdNotifier notifier = this;
+
+            string illegalOption;
+            if (!CheckCommandOptions.Check(cla, null, out illegalOption))
+            {
+                notifier.NotifyError(illegalOption);
+                return 1;
+            }
+
+            string server = GetServerNameOrDefault(cla.ReadArgument(), UnityOrgResolver);
+
+            LicenseInfo licenseInfo = CmConnection.Get().GetSecurityHandler(server).GetLicenseInfo();
+
+            notifier.NotifyMessage(BaseCommandsLocalization.GetString(
+                "LICENSE_INFO",
+                licenseInfo.Edition,
+                licenseInfo.LicensedUsers,
+                licenseInfo.ExpirationUtcDate.ToLocalTime()));
+            return 0;
         }
     }
 }

@@ -28,9 +28,9 @@ namespace Codice.Client.Cm.Commands
         public void CalcAclInfo(AclInfo info, string server, WorkspaceInfo wkInfo, bool isInherited,
             IUnityOrgResolver unityOrgResolver)
         {
-            // On recursion this is overwritten, so the ACL id shown is the one from the last
-            // inherited ACL visited.
-            mAclInfo = info;
+            // The first call is the object's own ACL, whose id is shown.
+            if (mAclInfo == null)
+                mAclInfo = info;
 
             SpecGenerator specGenerator = new SpecGenerator();
 

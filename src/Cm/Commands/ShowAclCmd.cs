@@ -70,10 +70,10 @@ namespace Codice.Client.Cm.Commands
                 }
             }
 
-            // Usage is printed when no argument was given, but the exit code is still left at 0.
             if (cla.ArgumentReadCount() < 1)
             {
                 notifier.NotifyError(GetUsage(cla));
+                return 1;
             }
 
             return iResult;
@@ -138,10 +138,9 @@ namespace Codice.Client.Cm.Commands
             ShortAclDisplayInfo shortAclDisplayInfo =
                 new ShortAclDisplayInfo(GetConsolePrinter(), xmlOutputConfig);
 
-            // The flag passed is the negation of the one returned, so the top-level entries'
-            // isInherited follows !bInherited.
+            // The object's own entries are never inherited; only the recursion marks them so.
             shortAclDisplayInfo.CalcAclInfo(
-                aclInfo, serverName, currentWk, !bInherited, unityOrgResolver);
+                aclInfo, serverName, currentWk, false, unityOrgResolver);
 
             shortAclDisplayInfo.NotifyAcl();
             return 0;

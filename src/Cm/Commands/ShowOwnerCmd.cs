@@ -1,6 +1,8 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.BaseCommands.Acl;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +25,36 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            ICmdNotifier notifier = this;
+
+            string illegalOption;
+            if (!CheckCommandOptions.Check(cla, null, out illegalOption))
+            {
+                notifier.NotifyError(illegalOption);
+                return 1;
+            }
+
+            if (cla.PeekArgument() == null)
+            {
+                notifier.NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            RepositoryInfo currentRep = GetCurrentRepository();
+            string spec;
+            while ((spec = cla.ReadArgument()) != null)
+            {
+                ExtendedObjSpec objSpec = AclSpecHelper.GetExtendedObjectSpec(
+                    currentRep, spec, UnityOrgResolver);
+
+                ObjectInfo objectInfo = AclSpecHelper.GetObjectInfo(currentRep, objSpec.ObjSpec);
+                if (objectInfo == null)
+                    throw new CmClientException("INCORRECTSPEC", spec);
+
+                notifier.NotifyMessage(AclSeidName.GetPrintableSeidName(objSpec.Server, objectInfo.Owner));
+            }
+
+            return 0;
         }
     }
 }

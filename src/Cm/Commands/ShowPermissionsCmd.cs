@@ -1,6 +1,6 @@
-using System;
-
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +23,19 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            ICmdNotifier notifier = this;
+
+            string illegalOption;
+            if (!CheckCommandOptions.Check(cla, null, out illegalOption))
+            {
+                notifier.NotifyError(illegalOption);
+                return 1;
+            }
+
+            foreach (string permission in ClientPermissions.GetPermissionNames(Permissions.All))
+                notifier.NotifyMessage(permission);
+
+            return 0;
         }
     }
 }

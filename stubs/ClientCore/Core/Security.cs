@@ -336,12 +336,12 @@ namespace Codice.Client.BaseCommands.Acl
 
         public void SetPermissionsToObject(ObjectInfo objectInfo, string server, AclParams aclParams)
         {
-            throw new NotImplementedException();
+            new Codice.Client.Common.Store.SecurityHandler(server).SetAcl(objectInfo, aclParams);
         }
 
         public void InheritFrom(string server, ObjectInfo objectFrom, ObjectInfo inheritanceObj)
         {
-            throw new NotImplementedException();
+            new Codice.Client.Common.Store.SecurityHandler(server).InheritFrom(objectFrom, inheritanceObj);
         }
     }
 
@@ -420,9 +420,62 @@ namespace Codice.Client.BaseCommands.Acl
             return currentRep != null ? currentRep.Server : defaultServer;
         }
 
+        /// <summary>The server, repository, branch or secured path named (null for a secured path not created yet).</summary>
         public static ObjectInfo GetObjectInfo(RepositoryInfo currentRep, ObjectSpec objSpec)
         {
-            throw new NotImplementedException();
+            ServerObjectSpec serverSpec = objSpec as ServerObjectSpec;
+            if (serverSpec != null)
+            {
+                return new ServerObjectInfo
+                {
+                    Server = serverSpec.server,
+                    Owner = Codice.Client.Common.Store.ServerStore.For(serverSpec.server).LoadSecurity().ServerOwner,
+                };
+            }
+
+            RepObjectSpec repObjSpec = objSpec as RepObjectSpec;
+            if (repObjSpec == null)
+                throw new CmClientException("INCORRECTSPEC", objSpec.ToString());
+
+            RepositoryInfo repInfo = GetRepository(currentRep, repObjSpec.repSpec);
+
+            if (objSpec is RepositoryObjectSpec)
+                return Codice.Client.Common.Store.SecurityHandler.ToObjectInfo(repInfo);
+
+            BranchNameSpec branchSpec = objSpec as BranchNameSpec;
+            if (branchSpec != null)
+            {
+                BranchInfo branch = Codice.Client.Common.Store.ServerStore.For(repInfo.Server)
+                    .LoadRepository(repInfo).FindBranch(branchSpec.brName);
+                if (branch == null)
+                    throw new CmException("BRANCH_DOESNOTEXIST", branchSpec.brName);
+                return branch;
+            }
+
+            SecuredPathSpec pathSpec = objSpec as SecuredPathSpec;
+            if (pathSpec != null)
+            {
+                return Codice.Client.Common.Store.SecurityHandler.FindSecuredPath(
+                    Codice.Client.Common.Store.ServerStore.For(repInfo.Server).LoadSecurity(),
+                    repInfo.Id, pathSpec.Path, pathSpec.branches ?? new long[0]);
+            }
+
+            throw new CmClientException("INCORRECTSPEC", objSpec.ToString());
+        }
+
+        static RepositoryInfo GetRepository(RepositoryInfo currentRep, RepositorySpec repSpec)
+        {
+            if (repSpec == null)
+            {
+                if (currentRep == null)
+                    throw new CmException("ISNOT_WK", Environment.CurrentDirectory);
+                return currentRep;
+            }
+
+            RepositoryInfo result = new SpecResolver().GetRepInfo(repSpec);
+            if (result == null)
+                throw new CmException("REP_NOT_FOUND", repSpec.ToString());
+            return result;
         }
 
         public static ObjectInfo GetObjectInfo(
@@ -435,7 +488,7 @@ namespace Codice.Client.BaseCommands.Acl
         public static long[] TranslateBranchNamesToIds(
             RepositoryInfo currentRep, RepositorySpec repSpec, string[] branchNames, IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            return Codice.Client.Common.Store.SecurityHandler.GetBranchIds(GetRepository(currentRep, repSpec), branchNames);
         }
     }
 }

@@ -70,7 +70,25 @@ namespace Codice.CM.Common
         public string GetSpecFromObjectInfo(
             string server, ObjectInfo objectInfo, WorkspaceInfo wkInfo, IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            if (objectInfo is ServerObjectInfo)
+                return "repserver:" + ((ServerObjectInfo)objectInfo).Server;
+
+            RepObjectInfo repObject = (RepObjectInfo)objectInfo;
+            RepositoryInfo repInfo = Codice.Client.Common.Store.ServerStore.For(server)
+                .GetRepositories().First(r => r.Id == repObject.RepId);
+            string repPart = "@" + repInfo.GetRepSpec();
+
+            if (objectInfo is RepositoryObjectInfo)
+                return "rep:" + repInfo.GetRepSpec();
+            if (objectInfo is BranchInfo)
+                return "br:" + ((BranchInfo)objectInfo).Name + repPart;
+            if (objectInfo is MarkerInfo)
+                return "lb:" + ((MarkerInfo)objectInfo).Name + repPart;
+            if (objectInfo is SecuredPathInfo)
+                return "path:" + ((SecuredPathInfo)objectInfo).Path + repPart;
+            if (objectInfo is ChangesetInfo)
+                return "cs:" + ((ChangesetInfo)objectInfo).ChangesetId + repPart;
+            return "revid:" + objectInfo.Id + repPart;
         }
 
         /// <summary>Always throws: the spec text could not be used.</summary>

@@ -50,6 +50,11 @@ namespace Codice.Client.Common
         ObjectInfo GetSecuredPath(RepositoryInfo repInfo, string path, string[] branches);
         ObjectInfo CreateSecuredPath(RepositoryInfo repInfo, string path, string[] branches);
         void DeleteSecuredPath(RepositoryInfo repInfo, string path, string[] branches);
+        List<Codice.Client.Common.Store.UserEntry> GetUsersAndGroups();
+        void ChangePassword(string user, string currentPassword, string newPassword);
+        void SetOwner(ObjectInfo objectInfo, SEID owner);
+        AccessTokenInfo CreateAccessToken(string description);
+        LicenseInfo GetLicenseInfo();
     }
 
     public interface ISelectorHandler
@@ -122,7 +127,6 @@ namespace Codice.Client.Common
 
         public Codice.CM.Interfaces.IItemHandler GetItemHandler(string server) { throw new NotImplementedException(); }
         public Codice.CM.Interfaces.IBranchHandler GetBranchHandler(string server) { throw new NotImplementedException(); }
-        public ISecurityHandler GetSecurityHandler(string server) { throw new NotImplementedException(); }
         public ISelectorHandler GetSelectorHandler() { return new Codice.Client.Common.Store.SelectorHandler(); }
         public IWorkspaceHandler GetWorkspaceHandler() { return new Codice.Client.Common.Store.WorkspaceHandler(); }
         public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }

@@ -44,14 +44,15 @@ namespace Codice.Client.Common
             return !string.IsNullOrEmpty(name);
         }
 
+        /// <summary>The SEID of a user or group the server knows; null for an unknown name.</summary>
         public SEID GetSeidFromNameOnDefaultServer(string name, bool isGroup)
         {
-            return new SEID(name, isGroup, null);
+            return GetSeidFromNameOnServer(ClientConfig.Get().GetWorkspaceServer(), name, isGroup);
         }
 
         public SEID GetSeidFromNameOnServer(string server, string name, bool isGroup)
         {
-            return GetSeidFromNameOnDefaultServer(name, isGroup);
+            return CmConnection.Get().GetSecurityHandler(server).GetSEIDFromName(name, isGroup);
         }
 
         /// <summary>"user:&lt;encrypted password&gt;" ("" for modes without credentials).</summary>
