@@ -40,6 +40,7 @@ namespace Cm.Tests
             string extended = mCm.Run("sa", "--extended", Main).Out;
             Assert.Equal(main.Split('\n')[0].Trim(), extended.Split('\n')[0].Trim());
             Assert.Contains("Creator repserver:localhost:8087", extended);
+            Assert.Contains("<CreatorObject>rep:proj@localhost:8087</CreatorObject>", mCm.Run("sa", "--extended", "--xml", Main).Out);
 
             // A cut ACL keeps its own entries as its own (C-6).
             Assert.Equal(0, mCm.Run("acl", "-cut", Main).Code);

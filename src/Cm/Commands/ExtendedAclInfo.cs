@@ -5,7 +5,7 @@ namespace Codice.Client.Cm.Commands
     /// <summary>
     /// Data shape for the extended ACL report and its XML serialization.
     /// </summary>
-    class ExtendedAclInfo
+    public class ExtendedAclInfo
     {
         public long AclId;
         public string CreatorObject;
@@ -15,7 +15,7 @@ namespace Codice.Client.Cm.Commands
     /// <summary>
     /// Each category holds space-separated permission names, or null when none apply.
     /// </summary>
-    class UserPermissions
+    public class UserPermissions
     {
         public string UserName;
         public string Allowed;
