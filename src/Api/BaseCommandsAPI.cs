@@ -242,10 +242,9 @@ namespace Codice.Client.Api
 
         public void DeleteBranch(ApiBranch branch)
         {
-            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(branch.Repository.Name);
+            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(branch.Repository.Name, branch.Repository.Server);
 
-            // The repository is resolved from the name stored in the ApiBranch, which is assumed
-            // to already carry the resolved server.
+            // The repository is resolved from the name and server stored in the ApiBranch.
             mBaseCommands.DeleteBranch(null, repInfo, branch.Name, 0);
         }
 
@@ -319,7 +318,7 @@ namespace Codice.Client.Api
 
         public ApiLabel RenameLabel(ApiLabel label, string newName)
         {
-            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(label.Repository.Name);
+            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(label.Repository.Name, label.Repository.Server);
             MarkerInfo lbInfo = mObjectInfoProvider.GetLabelInfo(label.Name, repInfo);
 
             lbInfo = mBaseCommands.RenameLabel(repInfo, lbInfo.Id, newName);
@@ -334,7 +333,7 @@ namespace Codice.Client.Api
 
         public void RemoveLabel(ApiLabel label)
         {
-            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(label.Repository.Name);
+            RepositoryInfo repInfo = mObjectInfoProvider.GetRepositoryInfoFromResolvedServer(label.Repository.Name, label.Repository.Server);
 
             mBaseCommands.RemoveLabel(repInfo, label.Id);
         }

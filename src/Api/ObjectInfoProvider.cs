@@ -50,9 +50,9 @@ namespace Codice.Client.Api
             return result;
         }
 
-        internal RepositoryInfo GetRepositoryInfoFromResolvedServer(string repName)
+        internal RepositoryInfo GetRepositoryInfoFromResolvedServer(string repName, string server)
         {
-            return GetRepositoryInfo(repName, null);
+            return GetRepositoryInfo(RepositorySpec.BuildFromNameAndResolvedServer(repName, server));
         }
 
         internal RepositoryInfo GetRepositoryInfo(RepositorySpec repSpec)

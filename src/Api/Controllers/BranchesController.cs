@@ -25,7 +25,7 @@ namespace Codice.Client.Api.Controllers
         [Route("")]
         public ActionResult<List<ApiBranch>> GetAllBranches(
             [FromRoute] string repName,
-            [FromRoute] string q = null)
+            [FromQuery] string q = null)
         {
             // An invalid query is answered with 400 before any lookup.
             if (!QueryChecker.IsValid(q, out var error))
@@ -49,7 +49,7 @@ namespace Codice.Client.Api.Controllers
         public ActionResult<List<ApiChangeset>> GetBranchChangesets(
             [FromRoute] string repName,
             [FromRoute] string branchName,
-            [FromRoute] string q = null)
+            [FromQuery] string q = null)
         {
             // Rebuilds the branch spec: "main/child/changesets" gives "/main/child".
             string branchSpec = "/" + branchName.Remove(

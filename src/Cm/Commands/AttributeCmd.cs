@@ -1,5 +1,4 @@
-using System;
-
+using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +22,59 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (cla.PeekArgument() == "edit")
+            {
+                cla.ReadArgument();
+                string attributeSpec = cla.ReadArgument();
+                string comment = cla.ReadArgument();
+
+                if (comment == null)
+                {
+                    NotifyError(GetUsage(cla));
+                    return 1;
+                }
+
+                new AttributeCmdImpl(this).EditAttributeComment(
+                    GetCurrentRepository(), attributeSpec, comment, UnityOrgResolver);
+                return 0;
+            }
+
+            BaseConsoleCmd subCmd = SubCommandFactory.GetSubCommand(cla, this, CreateSubCommand);
+
+            if (subCmd == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            return subCmd.Execute(cla);
+        }
+
+        /// <summary>The sub-command word is consumed; any other first argument names no sub-command.</summary>
+        static BaseConsoleCmd CreateSubCommand(CommandLineArguments cla)
+        {
+            switch (cla.PeekArgument())
+            {
+                case "create":
+                case "mk":
+                    cla.ReadArgument();
+                    return new AttributeCreateCmd();
+                case "delete":
+                case "rm":
+                    cla.ReadArgument();
+                    return new AttributeDeleteCmd();
+                case "rename":
+                    cla.ReadArgument();
+                    return new AttributeRenameCmd();
+                case "set":
+                    cla.ReadArgument();
+                    return new AttributeSetCmd();
+                case "unset":
+                    cla.ReadArgument();
+                    return new AttributeUnsetCmd();
+            }
+
+            return null;
         }
     }
 }

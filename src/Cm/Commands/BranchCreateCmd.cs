@@ -1,5 +1,5 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +23,31 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, new string[] { "--changeset", "--label", "-c", "--comment", "--commentsfile" }, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string branchSpec = cla.ReadArgument();
+
+            if (branchSpec == null || cla.ReadArgument() != null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            new BranchCmdImpl(this).CreateBranch(
+                GetCurrentWorkspace(false),
+                GetCurrentRepository(),
+                branchSpec,
+                cla["--changeset"],
+                cla["--label"],
+                GetComment(cla),
+                UnityOrgResolver);
+            return 0;
         }
     }
 }

@@ -1,5 +1,7 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +25,28 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, null, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            List<string> branchSpecs = new List<string>();
+
+            string spec;
+            while ((spec = cla.ReadArgument()) != null)
+                branchSpecs.Add(spec);
+
+            if (branchSpecs.Count == 0)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            new BranchCmdImpl(this).DeleteBranches(GetCurrentRepository(), branchSpecs, UnityOrgResolver);
+            return 0;
         }
     }
 }

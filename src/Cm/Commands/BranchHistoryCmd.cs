@@ -1,6 +1,7 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +24,29 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, new string[] { "--dateformat", "--machinereadable" }, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string branchSpec = cla.ReadArgument();
+
+            if (branchSpec == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            RepositorySpec repSpec;
+            BranchHistory history = new BranchCmdImpl(this).GetBranchHistory(
+                GetCurrentRepository(), branchSpec, UnityOrgResolver, out repSpec);
+
+            new BranchHistoryPrinter(
+                this, history, repSpec, cla["--dateformat"], cla["--machinereadable"] != null).PrintResults();
+            return 0;
         }
     }
 }

@@ -1,5 +1,5 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +23,40 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, null, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string action = cla.ReadArgument();
+            string changesetSpec = cla.ReadArgument();
+            string target = cla.ReadArgument();
+            ChangesetCmdImpl cmd = new ChangesetCmdImpl(this);
+
+            switch (action)
+            {
+                case "move":
+                    if (target == null)
+                        break;
+                    cmd.MoveChangeset(GetCurrentRepository(), changesetSpec, target, UnityOrgResolver);
+                    return 0;
+                case "delete":
+                    if (changesetSpec == null)
+                        break;
+                    cmd.DeleteChangeset(GetCurrentRepository(), changesetSpec, UnityOrgResolver);
+                    return 0;
+                case "editcomment":
+                    if (target == null)
+                        break;
+                    cmd.EditComment(GetCurrentRepository(), changesetSpec, target, UnityOrgResolver);
+                    return 0;
+            }
+
+            NotifyError(GetUsage(cla));
+            return 1;
         }
     }
 }

@@ -1,6 +1,8 @@
-using System;
-
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.Client.BaseCommands.Config;
+using Codice.Client.IssueTracker;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +25,34 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, null, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string action = cla.ReadArgument() ?? "status";
+            string wkPath = cla.ReadArgument();
+            WorkspaceInfo wkInfo = wkPath == null ? GetCurrentWorkspace(true) : GetWorkspaceFromPath(wkPath, true);
+            IssueTrackerExtension tracker = IssueTrackerExtensionCache.GetIssueTracker(
+                GlobalConfig.Instance, wkInfo.ClientPath);
+
+            switch (action)
+            {
+                case "status":
+                    NotifyMessage(tracker == null ?
+                        ExtensionWorkingMode.Off.ToString() :
+                        string.Format("{0} {1}", tracker.GetWorkingMode(), tracker.AttributePrefix));
+                    return 0;
+                case "connection":
+                    NotifyMessage((tracker != null).ToString());
+                    return tracker != null ? 0 : 1;
+            }
+
+            NotifyError(GetUsage(cla));
+            return 1;
         }
     }
 }

@@ -1,5 +1,7 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +25,30 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, null, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            List<string> labelSpecs = new List<string>();
+
+            string spec;
+            while ((spec = cla.ReadArgument()) != null)
+                labelSpecs.Add(spec);
+
+            if (labelSpecs.Count == 0)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            foreach (string labelSpec in labelSpecs)
+                new LabelCmdImpl(this).DeleteLabel(GetCurrentRepository(), labelSpec, UnityOrgResolver);
+
+            return 0;
         }
     }
 }

@@ -1,5 +1,5 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +23,25 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorMsg;
+            if (!CheckCommandOptions.Check(cla, null, out errorMsg))
+            {
+                NotifyError(errorMsg);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string labelSpec = cla.ReadArgument();
+            string newName = cla.ReadArgument();
+
+            if (newName == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            new LabelCmdImpl(this).RenameLabel(GetCurrentRepository(), labelSpec, newName, UnityOrgResolver);
+            return 0;
         }
     }
 }

@@ -104,77 +104,7 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public QueryResult FindQuery(RepositoryInfo repInfo, string query, IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
-
-        public BranchInfo GetBranch(string branchFullName, RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public BranchInfo GetBranch(long branchId, RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public BranchInfo CreateBranch(RepositoryInfo repInfo, string name, long parentBranchId, long changesetId, string comment)
-        {
-            throw new NotImplementedException();
-        }
-
-        public BranchInfo RenameBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, string newName)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void DeleteBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, int flags)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ChangesetInfo GetChangeset(long changesetId, RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ChangesetInfo GetBranchParentChangeset(long branchId, RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         public List<ClientDiff> DiffChangeset(RepositoryInfo repInfo, long srcChangesetId, long dstChangesetId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public MarkerInfo GetLabel(string labelName, RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public MarkerInfo MkLabel(RepositoryInfo repInfo, string labelName, long changesetId, string comment)
-        {
-            throw new NotImplementedException();
-        }
-
-        public MarkerInfo RenameLabel(RepositoryInfo repInfo, long labelId, string newName)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void RemoveLabel(RepositoryInfo repInfo, long labelId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IList<ClientXlink> GetXlinksInChangesetTree(RepositoryInfo repInfo, long changesetId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void MkLabelInAllXlinkedRepositories(string labelName, string comment, IList<ClientXlink> xlinks)
         {
             throw new NotImplementedException();
         }

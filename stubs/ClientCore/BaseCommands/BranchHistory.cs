@@ -102,7 +102,12 @@ namespace Codice.Client.Common
 
         public BranchInfo GetBranchInfo(RepositorySpec repSpec, long branchId)
         {
-            throw new NotImplementedException();
+            RepositoryInfo repInfo = RepositorySpecResolverProvider.Get().GetRepInfo(repSpec);
+
+            if (repInfo == null)
+                throw new CmException("REP_NOT_FOUND", repSpec.ToString());
+
+            return Store.RepositoryState.Of(repInfo).Branches.FirstOrDefault(b => b.Id == branchId);
         }
     }
 }

@@ -112,59 +112,6 @@ namespace Codice.Client.BaseCommands
         }
     }
 
-    /// <summary>Branch explorer data: the data set, the tree and its layout.</summary>
-    public class BrExCmdImpl : NotifierCmdImpl
-    {
-        public BrExCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public void GetExplorerDataSet(RepositoryInfo repInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void GetExplorerTree(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string outputFile)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void GetLayoutFromExplorerTree(RepositoryInfo repInfo, string treeFile, string outputFile)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    /// <summary>Branch operations: rename, unhide, merges still needed.</summary>
-    public class BranchCmdImpl : NotifierCmdImpl
-    {
-        public BranchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public void RenameBranch(
-            WorkspaceInfo wkInfo,
-            RepositoryInfo repInfo,
-            string branchSpec,
-            string newName,
-            IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void UnhideBranches(
-            RepositoryInfo repInfo,
-            List<string> branchSpecs,
-            IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>For each path, the branches that still have to be merged into it.</summary>
-        public Dictionary<string, MergeNeededBranchResult> GetMergeNeededBranches(
-            WorkspaceInfo wkInfo,
-            List<string> paths)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Code reviews: create, read, assign, delete.</summary>
     public class CodeReviewCmdImpl : NotifierCmdImpl
     {
@@ -229,17 +176,6 @@ namespace Codice.Client.BaseCommands
         public string DateFormat { get; private set; }
 
         public QueryResult FindQuery(string query, IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    /// <summary>Finds the branches linked to an issue-tracker task.</summary>
-    public class GetTaskBranchesCmdImpl : NotifierCmdImpl
-    {
-        public GetTaskBranchesCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public List<TaskBranchResult> GetTaskBranches(WorkspaceInfo wkInfo, string taskId)
         {
             throw new NotImplementedException();
         }

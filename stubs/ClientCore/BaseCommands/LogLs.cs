@@ -1,6 +1,9 @@
 // Stand-in for the vendor's client library: the log and ls command implementations.
 namespace Codice.Client.BaseCommands.Log
 {
+    using Codice.Client.Common.Store;
+    using DiffNodeStatus = Codice.CM.Common.Merge.Difference.DiffNodeStatus;
+
     /// <summary>What a log lists.</summary>
     [Flags]
     public enum LogOptions
@@ -32,7 +35,87 @@ namespace Codice.Client.BaseCommands.Log
             ChangesetInfo toCs,
             LogOptions options)
         {
-            throw new NotImplementedException();
+            RepositoryState state = RepositoryState.Of(repInfo);
+            IEnumerable<ChangesetState> csets;
+
+            if ((options & (LogOptions.Tree | LogOptions.Ancestors)) != 0 && toCs != null)
+                csets = GetAncestors(state, toCs.ChangesetId, fromCs);
+            else if (toCs == null && fromCs == null)
+                csets = state.Changesets;
+            else
+                csets = state.Changesets.Where(c =>
+                    (toCs == null || c.ChangesetId <= toCs.ChangesetId) &&
+                    (fromCs == null ? toCs == null || c.ChangesetId == toCs.ChangesetId : c.ChangesetId > fromCs.ChangesetId) &&
+                    ((options & LogOptions.Branch) != 0 || toCs == null || c.BranchId == toCs.BranchId));
+
+            return csets.OrderBy(c => c.ChangesetId).Select(c => new LogChangesetInfo
+            {
+                ChangesetId = c.ChangesetId,
+                ObjId = c.Id,
+                GUID = c.GUID,
+                Branch = GetBranchName(state, c.BranchId),
+                Date = c.LocalTimeStamp,
+                Owner = state.GetOwnerName(c.Owner),
+                Comment = c.Comment,
+                Changes = (options & LogOptions.OnlyData) != 0 ? new List<LogChangeInfo>() : GetChanges(state, c),
+            }).ToList();
+        }
+
+        static IEnumerable<ChangesetState> GetAncestors(RepositoryState state, long changesetId, ChangesetInfo fromCs)
+        {
+            for (ChangesetState cset = state.FindChangeset(changesetId);
+                cset != null && (fromCs == null || cset.ChangesetId > fromCs.ChangesetId);
+                cset = state.FindChangeset(cset.ParentId))
+                yield return cset;
+        }
+
+        /// <summary>The items whose revision differs from the parent changeset's, matched by item id.</summary>
+        static List<LogChangeInfo> GetChanges(RepositoryState state, ChangesetState cset)
+        {
+            ChangesetState parent = state.FindChangeset(cset.ParentId);
+            Dictionary<long, TreeNodePath> before = parent == null ? new Dictionary<long, TreeNodePath>() :
+                state.Walk(parent.Tree, "/").Skip(1).ToDictionary(n => n.Node.RevInfo.ItemId);
+            Dictionary<long, TreeNodePath> after = state.Walk(cset.Tree, "/").Skip(1).ToDictionary(n => n.Node.RevInfo.ItemId);
+            List<LogChangeInfo> result = new List<LogChangeInfo>();
+
+            foreach (TreeNodePath node in after.Values)
+            {
+                TreeNodePath old;
+                if (!before.TryGetValue(node.Node.RevInfo.ItemId, out old))
+                    result.Add(ToChange(state, DiffNodeStatus.Added, node, null));
+                else if (old.Path != node.Path)
+                    result.Add(ToChange(state, DiffNodeStatus.Modified, node, old));
+                else if (old.Node.RevInfo.Id != node.Node.RevInfo.Id)
+                    result.Add(ToChange(state, DiffNodeStatus.Changed, node, old));
+            }
+
+            foreach (TreeNodePath node in before.Values.Where(n => !after.ContainsKey(n.Node.RevInfo.ItemId)))
+                result.Add(ToChange(state, DiffNodeStatus.Deleted, node, node));
+
+            return result;
+        }
+
+        static LogChangeInfo ToChange(RepositoryState state, DiffNodeStatus type, TreeNodePath node, TreeNodePath old)
+        {
+            RevisionInfo rev = node.Node.RevInfo;
+
+            return new LogChangeInfo
+            {
+                Type = type,
+                Branch = GetBranchName(state, rev.BranchId),
+                RevNo = rev.Changeset,
+                Owner = state.GetOwnerName(rev.Owner),
+                Date = rev.LocalTimeStamp,
+                RevId = rev.Id,
+                ParentRevId = old == null ? -1 : old.Node.RevInfo.Id,
+                SrcCmPath = old == null ? null : old.Path,
+                DstCmPath = node.Path,
+            };
+        }
+
+        static string GetBranchName(RepositoryState state, long branchId)
+        {
+            return state.Branches.Where(b => b.Id == branchId).Select(b => b.Name).FirstOrDefault();
         }
 
         readonly ICmdNotifier mNotifier;

@@ -29,9 +29,15 @@ namespace Codice.CM.Common
             return SpecParser.ParseRepositorySpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
         }
 
+        /// <summary>Without a repository part the spec names the default repository, if one was given.</summary>
         public ChangesetSpec GenChangesetSpec(bool bPrefixMandatory, string spec, IUnityOrgResolver unityOrgResolver)
         {
-            return SpecParser.ParseChangesetSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+            ChangesetSpec result = SpecParser.ParseChangesetSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+
+            if (result != null && result.repSpec == null && mDefaultRep != null)
+                result.repSpec = mDefaultRep.GetRepSpec();
+
+            return result;
         }
 
         public MarkerSpec GenMarkerSpec(bool bPrefixMandatory, string spec, IUnityOrgResolver unityOrgResolver)

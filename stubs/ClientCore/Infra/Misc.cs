@@ -347,7 +347,7 @@ namespace Codice.Client.IssueTracker
         TaskOnChangeset,
     }
 
-    /// <summary>An issue-tracker link of a workspace (none exist in the stand-in).</summary>
+    /// <summary>An issue-tracker link of a workspace.</summary>
     public class IssueTrackerExtension
     {
         public string AttributePrefix { get; set; }
@@ -361,11 +361,38 @@ namespace Codice.Client.IssueTracker
 
     public static class IssueTrackerExtensionCache
     {
-        /// <summary>The issue tracker configured for the workspace; none is configured here.</summary>
+        /// <summary>
+        /// The issue tracker configured in "issuetracker.conf" ("mode=TaskOnBranch", "prefix=task"
+        /// lines), in the workspace or else in the config folder; null when there is none.
+        /// </summary>
         public static IssueTrackerExtension GetIssueTracker(GlobalConfig globalConfig, string wkPath)
         {
-            return null;
+            string path = System.IO.Path.Combine(wkPath, CONF_FILE);
+
+            if (!System.IO.File.Exists(path))
+                path = globalConfig.GetConfigFilePath(CONF_FILE);
+
+            if (path == null)
+                return null;
+
+            Dictionary<string, string> values = System.IO.File.ReadAllLines(path)
+                .Select(line => line.Split('=', 2))
+                .Where(parts => parts.Length == 2)
+                .ToDictionary(parts => parts[0].Trim(), parts => parts[1].Trim());
+
+            string mode;
+            string prefix;
+            values.TryGetValue("mode", out mode);
+            values.TryGetValue("prefix", out prefix);
+
+            return new IssueTrackerExtension
+            {
+                WorkingMode = (ExtensionWorkingMode)Enum.Parse(typeof(ExtensionWorkingMode), mode ?? "Off", true),
+                AttributePrefix = prefix ?? string.Empty,
+            };
         }
+
+        const string CONF_FILE = "issuetracker.conf";
     }
 }
 
