@@ -157,16 +157,16 @@ namespace Cm.Tests
             }
         }
 
-        static StringContent Json(string text) => new StringContent(text, Encoding.UTF8, "application/json");
+        internal static StringContent Json(string text) => new StringContent(text, Encoding.UTF8, "application/json");
 
-        static int GetFreePort()
+        internal static int GetFreePort()
         {
             using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        static async Task WaitForService(HttpClient http)
+        internal static async Task WaitForService(HttpClient http)
         {
             for (int i = 0; i < 100; i++)
             {

@@ -333,7 +333,8 @@ namespace Codice.Client.BaseCommands
             }
 
             return RepositoryState.Edit(target, s =>
-                s.CreateBranch(spec.brName, parent == null ? -1 : parent.Id, changesetId, comment, target.Id));
+                s.CreateBranch(spec.brName.Substring(parentName.Length + 1), parent == null ? -1 : parent.Id,
+                    changesetId, comment, target.Id));
         }
 
         public void RenameBranch(

@@ -54,22 +54,19 @@ namespace Codice.Client.Common.Store
             return result;
         }
 
-        /// <summary>A child of parentId (or top-level with -1) starting at changesetId; its head is that changeset.</summary>
+        /// <summary>A child named name of parentId (or top-level with -1) starting at changesetId; its head is that changeset.</summary>
         public BranchInfo CreateBranch(string name, long parentId, long changesetId, string comment, RepId repId)
         {
-            CheckBranchName(name);
-            GetChangeset(changesetId);
-
             BranchInfo parent = Branches.FirstOrDefault(b => b.Id == parentId);
-            string parentName = name.Substring(0, name.LastIndexOf('/'));
+            string fullName = (parent == null ? string.Empty : parent.Name) + "/" + name;
 
-            if (parent == null ? parentName != string.Empty : parent.Name != parentName)
-                throw new CmException("BRANCH_DOESNOTEXIST", parentName);
+            CheckBranchName(fullName);
+            GetChangeset(changesetId);
 
             BranchInfo result = new BranchInfo
             {
                 Id = NewObjectId(),
-                Name = name,
+                Name = fullName,
                 ParentBranch = parentId,
                 Changeset = changesetId,
                 BaseChangeset = changesetId,
