@@ -599,7 +599,7 @@ namespace Codice.Client.BaseCommands
             ObjectInfo objectInfo = new SpecResolver(target).GetObjectInfoFromSpec(spec);
 
             if (objectInfo == null)
-                throw new CmException("OBJECT_NOT_FOUND", objectSpec);
+                throw new CmException("OBJECT_SPEC_NOT_FOUND", objectSpec);
 
             RepositoryState.Edit(target, s =>
             {
