@@ -1,10 +1,13 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common.Checkin.Partial;
 
 namespace Codice.Client.Cm.Commands
 {
-    internal class AutoCheckinCmd : BaseConsoleCmd
+    internal class AutoCheckinCmd : CheckinCmd
     {
         protected override string DoGetDescription()
         {
@@ -21,10 +24,25 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_AUTOCHECKIN");
         }
 
+        /// <summary>Checks in every local change under the paths (changed, moved, deleted and private).</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string error;
+            if (!CheckCommandOptions.Check(cla, new List<string> { "-c", "--comment" }, out error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            bool bSuggestConflictResolution;
+            List<string> sources = PartialCheckinArguments.ReadPathsFromArguments(
+                cla, false, out bSuggestConflictResolution);
+
+            ApplyLocalChangesOptions applyOptions = ApplyLocalChangesOptionsFromArguments.Get(
+                bSuggestConflictResolution, false, cla);
+
+            return Checkin(GetWorkspaceFromPath(sources[0]), sources, GetComment(cla), applyOptions, true, true);
         }
     }
 }

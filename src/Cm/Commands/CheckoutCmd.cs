@@ -116,12 +116,9 @@ namespace Codice.Client.Cm.Commands
                     itemNames,
                     options);
 
-                // With --silent the method returns here, so skipped errors and a failed
-                // after-trigger are not reported and the exit code is 0.
-                if (outputFormat == null)
-                    return 0;
-
-                foreach (WorkspaceTreeNode wkNode in checkoutResult.WkNodes)
+                // With --silent only the per-node lines are left out.
+                foreach (WorkspaceTreeNode wkNode in outputFormat == null
+                    ? new List<WorkspaceTreeNode>() : checkoutResult.WkNodes)
                 {
                     string formatedMessage = string.Format(outputFormat, wkNode.Name);
                     // The result format gets an empty message and code 0 as its two fields, and

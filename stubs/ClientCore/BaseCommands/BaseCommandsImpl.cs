@@ -225,27 +225,7 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public WkCheckoutResult CheckOut(string[] paths, CheckoutModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Move(string srcPath, string dstPath, MoveModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Delete(string path, DeleteModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
         public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ICheckinOperation CreateCheckInOperation()
         {
             throw new NotImplementedException();
         }

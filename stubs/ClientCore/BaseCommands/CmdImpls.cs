@@ -19,7 +19,7 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>Adds private items to version control.</summary>
-    public class AddCmdImpl : NotifierCmdImpl
+    public partial class AddCmdImpl : NotifierCmdImpl
     {
         public AddCmdImpl(ICmdNotifier notifier) : base(notifier) { }
 
@@ -33,11 +33,6 @@ namespace Codice.Client.BaseCommands
         public string InfoFormat { get; private set; }
         public string ErrorFormat { get; private set; }
 
-        public WkAddResult Add(string[] paths, AddOptions options, out IList originalSelection)
-        {
-            originalSelection = null;
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Annotates (blames) the lines of a file revision.</summary>

@@ -83,7 +83,9 @@ namespace Codice.Client.Commands
     {
         None = 0,
         /// <summary>Delete even when the item or its parent is not checked out.</summary>
-        Force = 1 << 0
+        Force = 1 << 0,
+        /// <summary>Leave the item on disk (as a private item).</summary>
+        KeepOnDisk = 1 << 1
     }
 }
 

@@ -10,12 +10,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.Merge
         IList<string> GetMergesForItem(string fullPath);
     }
 
-    public static class MergeDataStoreFactory
+    public static partial class MergeDataStoreFactory
     {
-        public static IChangedItemsMergesFinder BuildChangedItemsMergesFinder(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
     }
 }
 

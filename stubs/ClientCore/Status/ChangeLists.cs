@@ -138,24 +138,14 @@ namespace Codice.CM.WorkspaceServer.DataStore.ChangeList
     }
 
     /// <summary>The changelists stored in a workspace's metadata.</summary>
-    public class ChangeListStorage
+    public partial class ChangeListStorage
     {
         public ChangeListStorage(WorkspaceInfo wkInfo)
         {
             mWkInfo = wkInfo;
         }
 
-        public static ChangeListStorage CreateFromWorkspace(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         public List<StoredChangeList> ChangeLists { get; } = new List<StoredChangeList>();
-
-        public void ReplaceAll(List<StoredChangeList> changeLists)
-        {
-            throw new NotImplementedException();
-        }
 
         readonly WorkspaceInfo mWkInfo;
     }

@@ -184,7 +184,7 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>Applies the local changes of some paths.</summary>
-    public class ApplyLocalChangesCmdImpl
+    public partial class ApplyLocalChangesCmdImpl
     {
         public ApplyLocalChangesCmdImpl(WorkspaceInfo wkInfo, ICmdNotifier notifier)
         {
@@ -192,28 +192,13 @@ namespace Codice.Client.BaseCommands
             mNotifier = notifier;
         }
 
-        public ApplyLocalChangesResult ApplyLocalChanges(List<string> paths, ApplyLocalChangesOptions options)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly WorkspaceInfo mWkInfo;
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>Applies local changes inside the current workspace transaction.</summary>
-    public static class ApplyChanges
+    public static partial class ApplyChanges
     {
-        public static bool Apply(
-            WorkspaceInfo wkInfo,
-            List<string> paths,
-            ApplyLocalChangesOptions options,
-            ICmdNotifier notifier,
-            out List<string> skippedLocks,
-            out List<ItemError> skippedItemErrors)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Builds the apply-local options used by a partial checkin or shelve.</summary>
@@ -238,7 +223,7 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>Checks in (or shelves) a set of paths of a partial workspace.</summary>
-    public class PartialCheckinCmdImpl
+    public partial class PartialCheckinCmdImpl
     {
         public PartialCheckinCmdImpl(ICmdNotifier notifier, WorkspaceInfo wkInfo)
         {
@@ -247,23 +232,6 @@ namespace Codice.Client.BaseCommands
         }
 
         public CheckinProgress Progress { get; } = new CheckinProgress();
-
-        public bool ApplyChanged(
-            ApplyLocalChangesOptions options, List<string> paths, out List<ItemError> errors)
-        {
-            throw new NotImplementedException();
-        }
-
-        public CheckinTree PartialCheckin(
-            IList<string> paths,
-            string comment,
-            bool bRecurse,
-            bool bIgnoreFailed,
-            bool bShelve,
-            out List<ItemError> ignoredErrors)
-        {
-            throw new NotImplementedException();
-        }
 
         readonly ICmdNotifier mNotifier;
         readonly WorkspaceInfo mWkInfo;

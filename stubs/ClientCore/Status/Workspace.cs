@@ -174,36 +174,11 @@ namespace Codice.CM.WorkspaceServer
         void RollbackMainWorkspaceTransaction(WorkspaceInfo wkInfo);
     }
 
-    public class TransactionManager : ITransactionManager
+    public partial class TransactionManager : ITransactionManager
     {
         public static ITransactionManager Get()
         {
             return mInstance;
-        }
-
-        public void LockWorkspace(WorkspaceInfo wkInfo, LockingOperationType operation)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void UnlockWorkspace(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void CreateMainWorkspaceTransaction(WorkspaceInfo wkInfo, LockingOperationType operation)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void CommitMainWorkspaceTransaction(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void RollbackMainWorkspaceTransaction(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
         }
 
         static readonly TransactionManager mInstance = new TransactionManager();
@@ -276,7 +251,7 @@ namespace Codice.CM.WorkspaceServer
     }
 
     /// <summary>The workspace tree handler of the stand-in.</summary>
-    public class WorkspaceTreeHandler : IWorkspaceTreeHandler, IWorkspaceMountFinder
+    public partial class WorkspaceTreeHandler : IWorkspaceTreeHandler, IWorkspaceMountFinder
     {
         public static WorkspaceTreeHandler Get()
         {
@@ -325,11 +300,6 @@ namespace Codice.CM.WorkspaceServer
             throw new NotImplementedException();
         }
 
-        public MountPointWithPath GetMountPointFromPath(string path)
-        {
-            throw new NotImplementedException();
-        }
-
         static readonly WorkspaceTreeHandler mInstance = new WorkspaceTreeHandler();
     }
 }
@@ -346,21 +316,13 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>The branch a workspace (mount) works on.</summary>
-    public static class WorkingBranchCalculator
+    public static partial class WorkingBranchCalculator
     {
-        public static BranchInfo GetWorkingBranch(WorkspaceInfo wkInfo, MountPointWithPath mount)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Tells whether the changeset the workspace is on was deleted.</summary>
-    public static class IsWorkspaceChangesetDeleted
+    public static partial class IsWorkspaceChangesetDeleted
     {
-        public static bool Check(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Progress of a long server-side calculation (can be canceled).</summary>
@@ -418,7 +380,7 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>Tells whether a path is cloaked (by the rules of its workspace and the global ones).</summary>
-    public class CloakedFilesFilter
+    public partial class CloakedFilesFilter
     {
         public CloakedFilesFilter(GlobalConfig globalConfig, bool bIncludeGlobalRules)
         {
@@ -426,50 +388,16 @@ namespace Codice.Client.BaseCommands
             mbIncludeGlobalRules = bIncludeGlobalRules;
         }
 
-        public bool IsCloaked(string path)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly GlobalConfig mGlobalConfig;
         readonly bool mbIncludeGlobalRules;
     }
 
     /// <summary>Workspace status: header, pending changes, pending merge links.</summary>
-    public class WorkspaceStatusCmdImpl
+    public partial class WorkspaceStatusCmdImpl
     {
         public WorkspaceStatusCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
-        }
-
-        /// <summary>The header lines (WorkspaceStatus items); with bSelector, the selector too.</summary>
-        public IList GetStatus(WorkspaceInfo wkInfo, bool bSelector)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IDictionary<MountPoint, IList<PendingMergeLink>> GetPendingMergeLinks(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceStatusResult GetChanges(
-            WorkspaceInfo wkInfo,
-            WorkspaceStatusOptions options,
-            MovedMatchingOptions matchingOptions)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceStatusResult GetChanges(
-            WorkspaceInfo wkInfo,
-            string path,
-            WorkspaceStatusOptions options,
-            MovedMatchingOptions matchingOptions,
-            RecursionDepth recursionDepth)
-        {
-            throw new NotImplementedException();
         }
 
         public ChangesMergesSearcher GetChangesMergesSeacher(
@@ -516,16 +444,11 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>getstatus: the status of items (displayed through the notifier).</summary>
-    public class GetStatusCmdImpl
+    public partial class GetStatusCmdImpl
     {
         public GetStatusCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
-        }
-
-        public void GetStatus(string path, GetStatusModifiers modifiers)
-        {
-            throw new NotImplementedException();
         }
 
         public GetStatusTimer GetStatistics()
@@ -538,87 +461,62 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>findchanged: displays a ChangedItem for each changed item.</summary>
-    public class FindChangedCmdImpl
+    public partial class FindChangedCmdImpl
     {
         public FindChangedCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
         }
 
-        public void FindChanged(string path, FindChangedModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>findcheckouts: displays { RepositoryInfo, RevisionCheckoutInfo } for each checkout.</summary>
-    public class FindCheckedoutCmdImpl
+    public partial class FindCheckedoutCmdImpl
     {
         public FindCheckedoutCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
         }
 
-        public void FindCheckedout(WorkspaceInfo wkInfo, string basePath)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>findprivate: prints the private items below a directory.</summary>
-    public class FindPrivateCmdImpl
+    public partial class FindPrivateCmdImpl
     {
         public FindPrivateCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
         }
 
-        public void FindPrivate(string path, bool bRecursive, bool bUseExclusions, bool bShowPrivates)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>uncounchanged: undoes the checkouts of unchanged items.</summary>
-    public class UncoUnchangedCmdImpl
+    public partial class UncoUnchangedCmdImpl
     {
         public UncoUnchangedCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
         }
 
-        public void UncoUnchanged(WorkspaceInfo wkInfo, List<string> paths, UncoUnchangedModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>undochange: reverts the changes of the given paths.</summary>
-    public class UndoChangeCmdImpl
+    public partial class UndoChangeCmdImpl
     {
         public UndoChangeCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
         }
 
-        public void UndoChange(IList<string> paths)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly ICmdNotifier mNotifier;
     }
 
     /// <summary>undocheckout: undoes the pending changes of paths.</summary>
-    public class UndoCheckoutCmdImpl
+    public partial class UndoCheckoutCmdImpl
     {
         public UndoCheckoutCmdImpl(WorkspaceInfo wkInfo, ICmdNotifier notifier, IProgressNotifier progressNotifier)
         {
@@ -632,33 +530,17 @@ namespace Codice.Client.BaseCommands
             return (flags & flag) == flag;
         }
 
-        public static bool IsAllowedUpdateOnDeletedObject(WorkspaceInfo wkInfo, bool bMachineReadable)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>skippedLocks may be null.</summary>
-        public void UndoCheckout(List<string> paths, List<string> skippedLocks, UndoCheckoutModifiers flags)
-        {
-            throw new NotImplementedException();
-        }
-
         readonly WorkspaceInfo mWkInfo;
         readonly ICmdNotifier mNotifier;
         readonly IProgressNotifier mProgressNotifier;
     }
 
     /// <summary>wktreenodestatus: the status of an item of the workspace tree.</summary>
-    public class WkTreeNodeStatusCmdImpl
+    public partial class WkTreeNodeStatusCmdImpl
     {
         public WkTreeNodeStatusCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
-        }
-
-        public Status GetStatus(string path)
-        {
-            throw new NotImplementedException();
         }
 
         readonly ICmdNotifier mNotifier;
@@ -689,17 +571,11 @@ namespace Codice.Client.BaseCommands.UndoCmdImpl
     }
 
     /// <summary>undo: reverts pending changes.</summary>
-    public class UndoCmdImpl
+    public partial class UndoCmdImpl
     {
         public UndoCmdImpl(ICmdNotifier notifier)
         {
             mNotifier = notifier;
-        }
-
-        /// <summary>Returns the exit code.</summary>
-        public int Execute(UndoOptions options, FsReader fsReader)
-        {
-            throw new NotImplementedException();
         }
 
         readonly ICmdNotifier mNotifier;

@@ -1,0 +1,641 @@
+// Stand-in for the vendor's client library: the pending-changes operations (add, checkout, move, delete, status, find, undo, check-in) answered from the workspace store.
+using System.IO;
+using Codice.Client.BaseCommands.UndoCmdImpl;
+using Codice.Client.Commands.CheckIn;
+using Codice.Client.Commands.WkTree;
+using Codice.Client.GameUI.Checkin;
+using Codice.CM.Common.Tree;
+using Codice.CM.WorkspaceServer;
+using Codice.CM.WorkspaceServer.DataStore.ChangeList;
+using Codice.CM.WorkspaceServer.DataStore.Merge;
+
+namespace Codice.Client.BaseCommands
+{
+    public partial class AddCmdImpl
+    {
+        public WkAddResult Add(string[] paths, AddOptions options, out IList originalSelection)
+        {
+            originalSelection = paths.ToList();
+            WkAddResult result = new WkAddResult();
+            foreach (string path in paths)
+            {
+                try
+                {
+                    PendingWorkspace wk = PendingWorkspace.ForPath(path);
+                    foreach (string added in wk.Add(path, options.Recurse))
+                    {
+                        if (InfoFormat != null && mNotifier != null)
+                            mNotifier.NotifyMessage(string.Format(InfoFormat, added, 0));
+                    }
+                    wk.Save();
+                }
+                catch (CmException ex) when (options.IgnoreFailed)
+                {
+                    result.SkippedErrors.Add(new ItemError(path, ex));
+                }
+            }
+            return result;
+        }
+    }
+
+    public partial class BaseCommandsImpl
+    {
+        public WkCheckoutResult CheckOut(string[] paths, CheckoutModifiers modifiers)
+        {
+            WkCheckoutResult result = new WkCheckoutResult();
+            foreach (string path in paths)
+            {
+                try
+                {
+                    PendingWorkspace wk = PendingWorkspace.ForPath(path);
+                    WkItem item = wk.Checkout(path);
+                    wk.Save();
+                    result.WkNodes.Add(new WorkspaceTreeNode(path, item.Node == null ? null : item.Node.RevInfo, null));
+                }
+                catch (CmException ex) when ((modifiers & CheckoutModifiers.IgnoreFailed) != 0)
+                {
+                    result.SkippedErrors.Add(new ItemError(path, ex));
+                }
+            }
+            return result;
+        }
+
+        public void Move(string srcPath, string dstPath, MoveModifiers modifiers)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(srcPath);
+            wk.Move(srcPath, dstPath);
+            wk.Save();
+        }
+
+        public void Delete(string path, DeleteModifiers modifiers)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            wk.Delete(path, (modifiers & DeleteModifiers.KeepOnDisk) != 0);
+            wk.Save();
+        }
+
+        public ICheckinOperation CreateCheckInOperation()
+        {
+            return new CheckinOperation();
+        }
+    }
+
+    /// <summary>A full check-in of the given paths (their pending changes) with a comment.</summary>
+    public class CheckinOperation : ICheckinOperation
+    {
+        public void Run(CheckinParams ciParams)
+        {
+            PartialCheckinCmdImpl impl = new PartialCheckinCmdImpl(null, WorkspaceStore.FindByPath(ciParams.paths[0]));
+            mProgress = impl.Progress;
+            impl.PartialCheckin(ciParams.paths, ciParams.comment, true, false, false, out List<ItemError> _);
+        }
+
+        public CheckinStatus GetCheckinStatus()
+        {
+            CheckinProgress progress = mProgress ?? new CheckinProgress();
+            return new CheckinStatus
+            {
+                StatusString = progress.GetStatusStringForCheckin(),
+                TotalSize = progress.SizeToUpload,
+                TransferredSize = progress.UploadedSize,
+            };
+        }
+
+        CheckinProgress mProgress;
+    }
+
+    public partial class PartialCheckinCmdImpl
+    {
+        /// <summary>Turns the local changes of the paths (as the options ask) into pending ones.</summary>
+        public bool ApplyChanged(ApplyLocalChangesOptions options, List<string> paths, out List<ItemError> errors)
+        {
+            errors = new List<ItemError>();
+            PendingLocal.Apply(mWkInfo, paths, options.TypesToApply);
+            return true;
+        }
+
+        public CheckinTree PartialCheckin(
+            IList<string> paths,
+            string comment,
+            bool bRecurse,
+            bool bIgnoreFailed,
+            bool bShelve,
+            out List<ItemError> ignoredErrors)
+        {
+            if (bShelve)
+                throw new NotImplementedException();
+
+            ignoredErrors = new List<ItemError>();
+            Progress.CurrentStage = CheckinProgress.Stage.Calculating;
+            PendingWorkspace wk = new PendingWorkspace(mWkInfo);
+            List<ChangeInfo> changes = PendingLocal.Select(wk, paths, CHECKIN_TYPES, bRecurse);
+            if (changes.Count == 0)
+                throw new CmClientException("NO_CHANGES_TO_CHECKIN");
+
+            Progress.CurrentStage = CheckinProgress.Stage.Uploading;
+            Progress.FilesToUpload = changes.Count(c => !c.IsDirectory && !c.Is(ChangeTypes.Deleted));
+            Progress.SizeToUpload = changes.Sum(c => c.LocalInfo.Size);
+            CheckinResult result = wk.Checkin(changes, comment);
+            Progress.UploadedFiles = Progress.FilesToUpload;
+            Progress.UploadedSize = Progress.SizeToUpload;
+            Progress.CurrentStage = CheckinProgress.Stage.Finished;
+
+            return new CheckinTree
+            {
+                HeadChgTree = result.ChangedTree,
+                RepInfo = WorkspaceStore.GetRepository(wk.State),
+                CreatedChangesetId = result.LastCreatedChangesetId,
+            };
+        }
+
+        const WorkspaceStatusOptions CHECKIN_TYPES = WorkspaceStatusOptions.FindAdded |
+            WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved;
+    }
+
+    /// <summary>Picks the changes under some paths and applies local changes to the pending ones.</summary>
+    public static class PendingLocal
+    {
+        public static List<ChangeInfo> Select(
+            PendingWorkspace wk, IList<string> paths, WorkspaceStatusOptions options, bool bRecurse)
+        {
+            List<string> cmPaths = paths.Select(p => wk.ToCmPath(p)).ToList();
+            return wk.GetChanges(options).Where(c => cmPaths.Any(p =>
+                Matches(wk.ToCmPath(c.Path), p, bRecurse) ||
+                (c.OldPath != null && Matches(wk.ToCmPath(c.OldPath), p, bRecurse)))).ToList();
+        }
+
+        static bool Matches(string cmPath, string given, bool bRecurse)
+        {
+            return bRecurse ? PendingWorkspace.IsSameOrUnder(cmPath, given) : cmPath == given;
+        }
+
+        /// <summary>Locally deleted items become deleted, locally moved ones moved, changed ones checked out.</summary>
+        public static List<ChangeInfo> Apply(WorkspaceInfo wkInfo, List<string> paths, ChangeTypes types)
+        {
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            List<ChangeInfo> result = new List<ChangeInfo>();
+            foreach (ChangeInfo change in Select(wk, paths, WorkspaceStatusOptions.FindChanged |
+                WorkspaceStatusOptions.FindLocallyDeleted | WorkspaceStatusOptions.FindLocallyMoved, true))
+            {
+                ChangeTypes applied = change.ChangeTypes & types &
+                    (ChangeTypes.Changed | ChangeTypes.LocalDeleted | ChangeTypes.LocalMoved);
+                if (applied == ChangeTypes.None)
+                    continue;
+                long itemId = change.RevInfo.ItemId;
+                if ((applied & ChangeTypes.LocalDeleted) != 0)
+                    wk.State.Deleted.Add(itemId);
+                else if ((applied & ChangeTypes.LocalMoved) != 0)
+                    wk.State.Moved[itemId] = wk.ToCmPath(change.Path);
+                else if (!wk.State.CheckedOut.Contains(itemId))
+                    wk.State.CheckedOut.Add(itemId);
+                result.Add(change);
+            }
+            wk.Save();
+            return result;
+        }
+    }
+
+    public partial class ApplyLocalChangesCmdImpl
+    {
+        public ApplyLocalChangesResult ApplyLocalChanges(List<string> paths, ApplyLocalChangesOptions options)
+        {
+            ApplyLocalChangesResult result = new ApplyLocalChangesResult();
+            foreach (ChangeInfo change in PendingLocal.Apply(mWkInfo, paths, options.TypesToApply))
+                result.AppliedChanges.Add(change);
+            return result;
+        }
+    }
+
+    public static partial class ApplyChanges
+    {
+        public static bool Apply(
+            WorkspaceInfo wkInfo,
+            List<string> paths,
+            ApplyLocalChangesOptions options,
+            ICmdNotifier notifier,
+            out List<string> skippedLocks,
+            out List<ItemError> skippedItemErrors)
+        {
+            skippedLocks = new List<string>();
+            skippedItemErrors = new List<ItemError>();
+            PendingLocal.Apply(wkInfo, paths, options.TypesToApply);
+            return true;
+        }
+    }
+
+    public partial class WorkspaceStatusCmdImpl
+    {
+        /// <summary>The loaded changeset and the repository, as the header shows them.</summary>
+        public IList GetStatus(WorkspaceInfo wkInfo, bool bSelector)
+        {
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            return new List<WorkspaceStatus>
+            {
+                new WorkspaceStatus("cs", "cs:" + state.ChangesetId,
+                    WorkspaceStore.GetRepository(state).GetRepSpec().ToString()),
+            };
+        }
+
+        /// <summary>The stand-in has no merges yet, so no pending merge links.</summary>
+        public IDictionary<MountPoint, IList<PendingMergeLink>> GetPendingMergeLinks(WorkspaceInfo wkInfo)
+        {
+            return new Dictionary<MountPoint, IList<PendingMergeLink>>();
+        }
+
+        public WorkspaceStatusResult GetChanges(
+            WorkspaceInfo wkInfo,
+            WorkspaceStatusOptions options,
+            MovedMatchingOptions matchingOptions)
+        {
+            return new WorkspaceStatusResult(new PendingWorkspace(wkInfo).GetChanges(options));
+        }
+
+        public WorkspaceStatusResult GetChanges(
+            WorkspaceInfo wkInfo,
+            string path,
+            WorkspaceStatusOptions options,
+            MovedMatchingOptions matchingOptions,
+            RecursionDepth recursionDepth)
+        {
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            return new WorkspaceStatusResult(PendingLocal.Select(wk, new[] { path ?? wkInfo.ClientPath }, options, true));
+        }
+    }
+
+    public partial class GetStatusCmdImpl
+    {
+        public void GetStatus(string path, GetStatusModifiers modifiers)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            Dictionary<string, WkItem> view = wk.GetView();
+            string cmPath = wk.ToCmPath(path);
+            List<ChangeInfo> changes = wk.GetChanges(WorkspaceStatusOptions.All);
+            IEnumerable<string> paths = (modifiers & GetStatusModifiers.Recursive) != 0 && Directory.Exists(path)
+                ? new[] { path }.Concat(Directory.GetFileSystemEntries(path, "*", SearchOption.AllDirectories)
+                    .Where(p => !wk.ToCmPath(p).StartsWith("/" + WorkspaceStore.METADATA_FOLDER)).OrderBy(p => p, StringComparer.Ordinal))
+                : new[] { path };
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(wk.State);
+
+            foreach (string itemPath in paths)
+            {
+                string fullPath = Path.GetFullPath(itemPath);
+                Status status = PendingStatus.Of(wk, view, changes, fullPath);
+                WkItem item;
+                if ((modifiers & GetStatusModifiers.WithRevInfo) != 0 && view.TryGetValue(wk.ToCmPath(fullPath), out item) && item.Node != null)
+                    mNotifier.DisplayObject(new object[] { fullPath, status, item.Node.RevInfo, repInfo, null });
+                else
+                    mNotifier.DisplayObject(new object[] { fullPath, status });
+            }
+        }
+    }
+
+    /// <summary>The status of one path, from the changes found.</summary>
+    public static class PendingStatus
+    {
+        public static Status Of(PendingWorkspace wk, Dictionary<string, WkItem> view, List<ChangeInfo> changes, string fullPath)
+        {
+            ChangeInfo change = changes.FirstOrDefault(c => c.Path == fullPath);
+            if (change == null)
+                return view.ContainsKey(wk.ToCmPath(fullPath)) ? Status.Controlled : Status.NONE;
+            if (change.Is(ChangeTypes.Added)) return Status.Added;
+            if (change.Is(ChangeTypes.CheckedOut)) return Status.CheckedOut;
+            if (change.Is(ChangeTypes.Changed)) return Status.Changed;
+            if (change.Is(ChangeTypes.Ignored)) return Status.Ignored;
+            if (change.Is(ChangeTypes.Private)) return Status.Private;
+            return Status.Controlled;
+        }
+    }
+
+    public partial class FindChangedCmdImpl
+    {
+        public void FindChanged(string path, FindChangedModifiers modifiers)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            WorkspaceStatusOptions options = WorkspaceStatusOptions.FindChanged;
+            if ((modifiers & FindChangedModifiers.OnlyChanged) == 0)
+                options |= WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts;
+            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, options,
+                (modifiers & FindChangedModifiers.Recursive) != 0 || Directory.Exists(path)))
+            {
+                mNotifier.DisplayObject(new ChangedItem(change.Path,
+                    new WorkspaceTreeNode(Path.GetFileName(change.Path), change.RevInfo, null)));
+            }
+        }
+    }
+
+    public partial class FindCheckedoutCmdImpl
+    {
+        public void FindCheckedout(WorkspaceInfo wkInfo, string basePath)
+        {
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(wk.State);
+            RepositoryState repState = wk.Server.LoadRepository(repInfo);
+            BranchInfo branch = repState.FindBranch(wk.State.Rule.branch.name);
+            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { basePath ?? wkInfo.ClientPath },
+                WorkspaceStatusOptions.FindCheckouts, true).Where(c => c.Is(ChangeTypes.CheckedOut)))
+            {
+                mNotifier.DisplayObject(new object[] { repInfo, new RevisionCheckoutInfo
+                {
+                    wkPath = change.Path, revInfo = change.RevInfo, wkInfo = wkInfo, brInfo = branch,
+                } });
+            }
+        }
+    }
+
+    public partial class FindPrivateCmdImpl
+    {
+        public void FindPrivate(string path, bool bRecursive, bool bUseExclusions, bool bShowPrivates)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            WorkspaceStatusOptions options = WorkspaceStatusOptions.FindPrivates;
+            if (!bUseExclusions)
+                options |= WorkspaceStatusOptions.FindIgnored;
+            string cmPath = wk.ToCmPath(path);
+            foreach (ChangeInfo change in wk.GetChanges(options))
+            {
+                string changeCmPath = wk.ToCmPath(change.Path);
+                if (bRecursive ? PendingWorkspace.IsSameOrUnder(changeCmPath, cmPath) : PendingWorkspace.GetParent(changeCmPath) == cmPath)
+                    mNotifier.NotifyMessage(change.Path);
+            }
+        }
+    }
+
+    public partial class WkTreeNodeStatusCmdImpl
+    {
+        public Status GetStatus(string path)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            return PendingStatus.Of(wk, wk.GetView(), wk.GetChanges(WorkspaceStatusOptions.All), Path.GetFullPath(path));
+        }
+    }
+
+    public partial class UncoUnchangedCmdImpl
+    {
+        public void UncoUnchanged(WorkspaceInfo wkInfo, List<string> paths, UncoUnchangedModifiers modifiers)
+        {
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            foreach (ChangeInfo change in PendingLocal.Select(wk, paths, WorkspaceStatusOptions.FindCheckouts,
+                (modifiers & UncoUnchangedModifiers.EnableRecursive) != 0))
+            {
+                if (change.ChangeTypes != ChangeTypes.CheckedOut)
+                    continue;
+                wk.Undo(change, false);
+                mNotifier.DisplayObject(change.Path);
+            }
+            wk.Save();
+        }
+    }
+
+    public partial class UndoChangeCmdImpl
+    {
+        /// <summary>Puts back the loaded content of changed files, keeping them checked out.</summary>
+        public void UndoChange(IList<string> paths)
+        {
+            foreach (string path in paths)
+            {
+                try
+                {
+                    PendingWorkspace wk = PendingWorkspace.ForPath(path);
+                    WkItem item = wk.GetItem(path);
+                    string fullPath = Path.GetFullPath(path);
+                    if (item.Node == null || item.IsDir || !File.Exists(fullPath) ||
+                        !PendingWorkspace.IsChanged(item.Node, fullPath))
+                        throw new CmException("CMD_GENERIC_ITEMDOESNOTEXIST", path);
+                    wk.Restore(item.Node, fullPath);
+                    mNotifier.DisplayObject(fullPath);
+                }
+                catch (CmException ex)
+                {
+                    mNotifier.NotifyException(ex, path);
+                }
+            }
+        }
+    }
+
+    public partial class UndoCheckoutCmdImpl
+    {
+        public static bool IsAllowedUpdateOnDeletedObject(WorkspaceInfo wkInfo, bool bMachineReadable)
+        {
+            return true;
+        }
+
+        /// <summary>skippedLocks may be null.</summary>
+        public void UndoCheckout(List<string> paths, List<string> skippedLocks, UndoCheckoutModifiers flags)
+        {
+            PendingWorkspace wk = new PendingWorkspace(mWkInfo);
+            foreach (ChangeInfo change in PendingLocal.Select(wk, paths,
+                WorkspaceStatusOptions.Controlled, true))
+            {
+                if (change.ChangeTypes == ChangeTypes.Changed || change.ChangeTypes == ChangeTypes.LocalDeleted)
+                    continue;
+                wk.Undo(change, IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
+                if (!IsFlagEnabled(flags, UndoCheckoutModifiers.Silent))
+                    mNotifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(
+                        BaseCommandsLocalization.Name.FORMAT_ITEM_AS_MERGE), change.Path));
+            }
+            wk.Save();
+        }
+    }
+
+    public static partial class WorkingBranchCalculator
+    {
+        public static BranchInfo GetWorkingBranch(WorkspaceInfo wkInfo, MountPointWithPath mount)
+        {
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(state);
+            return ServerStore.For(state.Server).LoadRepository(repInfo)
+                .Branches.FirstOrDefault(b => state.Rule.branch != null && b.Name == state.Rule.branch.name);
+        }
+    }
+
+    public static partial class IsWorkspaceChangesetDeleted
+    {
+        public static bool Check(WorkspaceInfo wkInfo)
+        {
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(state);
+            return ServerStore.For(state.Server).LoadRepository(repInfo).FindChangeset(state.ChangesetId) == null;
+        }
+    }
+
+    public partial class CloakedFilesFilter
+    {
+        /// <summary>The stand-in keeps no cloaked rules.</summary>
+        public bool IsCloaked(string path)
+        {
+            return false;
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands.UndoCmdImpl
+{
+    public partial class UndoCmdImpl
+    {
+        /// <summary>Undoes the changes of the items, and of what is in the directories.</summary>
+        public int Execute(UndoOptions options, FsReader fsReader)
+        {
+            PendingWorkspace wk = new PendingWorkspace(options.wkInfo);
+            List<ChangeInfo> changes = wk.GetChanges(WorkspaceStatusOptions.Controlled).Where(c =>
+                IsSelected(c.Path, options) || (c.OldPath != null && IsSelected(c.OldPath, options))).ToList();
+
+            foreach (ChangeInfo change in changes)
+            {
+                if (!IsWanted(change, options))
+                    continue;
+                wk.Undo(change, false);
+                if (!options.IsSilent)
+                    mNotifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(
+                        BaseCommandsLocalization.Name.FORMAT_ITEM_AS_MERGE), change.Path));
+            }
+            wk.Save();
+            return 0;
+        }
+
+        static bool IsSelected(string path, UndoOptions options)
+        {
+            string parent = Path.GetDirectoryName(path);
+            return options.Items.Any(i => path == i || (options.IsRecursive && path.StartsWith(i + Path.DirectorySeparatorChar))) ||
+                options.Directories.Any(d => parent == d || (options.IsRecursive && path.StartsWith(d + Path.DirectorySeparatorChar)));
+        }
+
+        static bool IsWanted(ChangeInfo change, UndoOptions options)
+        {
+            if (options.OnlyCheckedOut && !change.Is(ChangeTypes.CheckedOut))
+                return false;
+            if (options.OnlyUnchanged && change.ChangeTypes != ChangeTypes.CheckedOut)
+                return false;
+            if (options.DirOnly && !change.IsDirectory)
+                return false;
+            ChangeTypes wanted = ChangeTypes.None;
+            if ((options.Flags & UndoFlags.Changed) != 0) wanted |= ChangeTypes.CheckedOut | ChangeTypes.Changed;
+            if ((options.Flags & UndoFlags.Deleted) != 0) wanted |= ChangeTypes.Deleted | ChangeTypes.LocalDeleted;
+            if ((options.Flags & UndoFlags.Moved) != 0) wanted |= ChangeTypes.Moved | ChangeTypes.LocalMoved;
+            if ((options.Flags & UndoFlags.Added) != 0) wanted |= ChangeTypes.Added;
+            return change.Is(wanted);
+        }
+    }
+}
+
+namespace Codice.CM.WorkspaceServer
+{
+    /// <summary>The stand-in runs one command at a time on a workspace: its transactions do nothing.</summary>
+    public partial class TransactionManager
+    {
+        public void LockWorkspace(WorkspaceInfo wkInfo, LockingOperationType operation) { }
+
+        public void UnlockWorkspace(WorkspaceInfo wkInfo) { }
+
+        public void CreateMainWorkspaceTransaction(WorkspaceInfo wkInfo, LockingOperationType operation) { }
+
+        public void CommitMainWorkspaceTransaction(WorkspaceInfo wkInfo) { }
+
+        public void RollbackMainWorkspaceTransaction(WorkspaceInfo wkInfo) { }
+    }
+
+    public partial class WorkspaceTreeHandler
+    {
+        public MountPointWithPath GetMountPointFromPath(string path)
+        {
+            WorkspaceInfo wkInfo = WorkspaceStore.FindByPath(path);
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
+            return new MountPointWithPath(new MountPoint(repInfo.GetRepSpec()), MountPointWithPath.ROOT_PATH);
+        }
+    }
+
+    namespace DataStore.ChangeList
+    {
+        public partial class ChangeListStorage
+        {
+            public static ChangeListStorage CreateFromWorkspace(WorkspaceInfo wkInfo)
+            {
+                ChangeListStorage result = new ChangeListStorage(wkInfo);
+                result.ChangeLists.AddRange(WorkspaceStore.Load(wkInfo).ChangeLists);
+                return result;
+            }
+
+            public void ReplaceAll(List<StoredChangeList> changeLists)
+            {
+                WorkspaceState state = WorkspaceStore.Load(mWkInfo);
+                state.ChangeLists = changeLists.Where(l => !l.Info.IsDefault).ToList();
+                WorkspaceStore.Save(mWkInfo, state);
+                ChangeLists.Clear();
+                ChangeLists.AddRange(state.ChangeLists);
+            }
+        }
+    }
+
+    namespace DataStore.Merge
+    {
+        public static partial class MergeDataStoreFactory
+        {
+            /// <summary>The stand-in has no merges yet: no change comes from one.</summary>
+            public static IChangedItemsMergesFinder BuildChangedItemsMergesFinder(WorkspaceInfo wkInfo)
+            {
+                return new NoMergesFinder();
+            }
+
+            class NoMergesFinder : IChangedItemsMergesFinder
+            {
+                public IList<string> GetMergesForItem(string fullPath)
+                {
+                    return new List<string>();
+                }
+            }
+        }
+    }
+}
+
+namespace Codice.Client.Common
+{
+    using System.Data;
+    using Codice.CM.Common.Purge;
+    using Codice.CM.Interfaces;
+
+    public partial class CmConnection
+    {
+        public IItemHandler GetItemHandler(string server)
+        {
+            return new StoreItemHandler(server);
+        }
+    }
+
+    /// <summary>The item handler of a stand-in server: changesets read from its repositories.</summary>
+    public class StoreItemHandler : IItemHandler
+    {
+        public StoreItemHandler(string server)
+        {
+            mStore = ServerStore.For(server);
+        }
+
+        public ChangesetInfo GetChangesetInfo(long repId, long changesetId)
+        {
+            return LoadRepository(repId).FindChangeset(changesetId);
+        }
+
+        public ChangesetInfo GetLastChangesetOnBranch(long repId, long branchId)
+        {
+            RepositoryState state = LoadRepository(repId);
+            BranchInfo branch = state.Branches.FirstOrDefault(b => b.Id == branchId);
+            return branch == null ? null : state.FindChangeset(branch.Changeset);
+        }
+
+        RepositoryState LoadRepository(long repId)
+        {
+            return mStore.LoadRepository(mStore.GetRepositories().First(r => r.Id == repId));
+        }
+
+        public DataSet ExecuteQuery(long repId, string query) { throw new NotImplementedException(); }
+        public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
+        public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
+        public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
+        public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
+        public Guid RegisterPurgeRequest(long repId, List<PurgeFileTypeRequest> requests) { throw new NotImplementedException(); }
+        public PurgeReport GetPurgeReport(Guid purgeId, PurgeReportOptions options) { throw new NotImplementedException(); }
+        public PurgeHistoryResult GetPurgeHistory(int start, int limit, OrderType sortType, PurgeHistoryOptions options) { throw new NotImplementedException(); }
+        public bool TryExecutePurge(Guid purgeId) { throw new NotImplementedException(); }
+        public bool TryUnregisterPurgeRequest(Guid purgeId) { throw new NotImplementedException(); }
+
+        readonly ServerStore mStore;
+    }
+}
