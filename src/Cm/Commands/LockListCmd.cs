@@ -1,6 +1,9 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +26,30 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            List<string> options = new List<string>
+                { "--server", "--onlycurrentuser", "--onlycurrentworkspace", "--format" };
+            string error;
+            if (!CheckCommandOptions.Check(cla, options, out error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            WorkspaceInfo wkInfo = cla["--onlycurrentworkspace"] != null ? GetCurrentWorkspace(true) : null;
+            string format = FormatString.GetInfoFormatString(
+                cla["--format"], DEFAULT_FORMAT,
+                new string[] { "guid", "date", "owner", "workspace", "branch", "path" });
+
+            foreach (LockInfo lockInfo in new LockCmdImpl().ListLocks(
+                cla["--server"], cla["--onlycurrentuser"] != null, wkInfo))
+            {
+                NotifyMessage(string.Format(format, lockInfo.Id, lockInfo.LocalTimeStamp,
+                    lockInfo.Owner, lockInfo.WorkspaceName, lockInfo.Branch, lockInfo.Path));
+            }
+            return 0;
         }
+
+        const string DEFAULT_FORMAT = "{0} {2} {3} {5}";
     }
 }

@@ -89,11 +89,11 @@ namespace Codice.Client.Cm.Commands
     }
 
     /// <summary>
-    /// Item output goes through NotifyError; the second format argument is always 0.
+    /// The second format argument is always 0.
     /// </summary>
     protected override void DoDisplayObject(object obj)
     {
-      NotifyError(string.Format(mOutputFormat, obj, 0));
+      NotifyMessage(string.Format(mOutputFormat, obj, 0));
     }
 
     /// <summary>

@@ -279,12 +279,28 @@ namespace Codice.Client.BaseCommands
             foreach (string itemPath in paths)
             {
                 string fullPath = Path.GetFullPath(itemPath);
-                Status status = PendingStatus.Of(wk, view, changes, fullPath);
+                Status status = ToGetStatus(PendingStatus.Of(wk, view, changes, fullPath));
                 WkItem item;
                 if ((modifiers & GetStatusModifiers.WithRevInfo) != 0 && view.TryGetValue(wk.ToCmPath(fullPath), out item) && item.Node != null)
                     mNotifier.DisplayObject(new object[] { fullPath, status, item.Node.RevInfo, repInfo, null });
                 else
                     mNotifier.DisplayObject(new object[] { fullPath, status });
+            }
+        }
+    }
+
+    public partial class GetStatusCmdImpl
+    {
+        /// <summary>getstatus tells the pending states in their item-status form.</summary>
+        static Status ToGetStatus(Status status)
+        {
+            switch (status)
+            {
+                case Status.Added: return Status.PrivateAdded;
+                case Status.CheckedOut: return Status.PrivateChanged;
+                case Status.Changed: return Status.LocalChanged;
+                case Status.Ignored: return Status.ExcludedRule;
+                default: return status;
             }
         }
     }
@@ -637,5 +653,64 @@ namespace Codice.Client.Common
         public bool TryUnregisterPurgeRequest(Guid purgeId) { throw new NotImplementedException(); }
 
         readonly ServerStore mStore;
+    }
+}
+
+namespace Codice.Client.BaseCommands
+{
+    using System.IO;
+
+    /// <summary>An exclusive lock as listed: the item, who holds it and where.</summary>
+    public class LockInfo
+    {
+        public Guid Id { get; set; }
+        public string Owner { get; set; }
+        public string WorkspaceName { get; set; }
+        public string Path { get; set; }
+        public string Branch { get; set; }
+        public DateTime LocalTimeStamp { get; set; }
+    }
+
+    /// <summary>Lists and releases the exclusive locks that checkouts of files took.</summary>
+    public class LockCmdImpl
+    {
+        /// <summary>The locks held in the workspaces working on the server (null for the configured one).</summary>
+        public List<LockInfo> ListLocks(string server, bool bOnlyCurrentUser, WorkspaceInfo onlyWkInfo)
+        {
+            string serverName = ServerStore.For(server).Server;
+            string user = UserInfo.Get().GetCurrentUserName();
+            List<LockInfo> result = new List<LockInfo>();
+            foreach (WorkspaceInfo wkInfo in WorkspaceStore.GetAll())
+            {
+                if (onlyWkInfo != null && !wkInfo.Equals(onlyWkInfo))
+                    continue;
+                PendingWorkspace wk = new PendingWorkspace(wkInfo);
+                if (!string.Equals(wk.State.Server, serverName, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                result.AddRange(wk.State.Locks.Where(l => !bOnlyCurrentUser || l.Owner == user).Select(l => new LockInfo
+                {
+                    Id = l.Id, Owner = l.Owner, WorkspaceName = wkInfo.Name, Path = wk.ToFullPath(l.CmPath),
+                    Branch = l.Branch, LocalTimeStamp = l.UtcTimeStamp.ToLocalTime(),
+                }));
+            }
+            return result;
+        }
+
+        /// <summary>Releases the lock given by its id or by the path of the locked item.</summary>
+        public LockInfo Unlock(string guidOrPath)
+        {
+            Guid id;
+            bool bIsId = Guid.TryParse(guidOrPath, out id);
+            string fullPath = bIsId ? null : Path.GetFullPath(guidOrPath);
+            LockInfo result = ListLocks(null, false, null).FirstOrDefault(l => bIsId ? l.Id == id : l.Path == fullPath);
+            if (result == null)
+                throw new CmException("ITEM_NOT_LOCKED", guidOrPath);
+
+            WorkspaceInfo wkInfo = WorkspaceStore.FindByName(result.WorkspaceName);
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            wk.State.Locks.RemoveAll(l => l.Id == result.Id);
+            wk.Save();
+            return result;
+        }
     }
 }
