@@ -94,11 +94,6 @@ namespace Codice.Client.BaseCommands
             WorkspaceStore.Delete(wkInfo, bKeepMetadata);
         }
 
-        public bool IsWorkspaceLocked(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)
         {
             throw new NotImplementedException();
@@ -200,16 +195,6 @@ namespace Codice.Client.BaseCommands
         }
 
         public ItemHistory GetRevisionHistory(string wkPath, bool bProcessSymlinks)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IList GetWorkspaceChanges(WorkspaceInfo wkInfo, WorkspaceStatusOptions options, MovedMatchingOptions movedOptions)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, IList<string> skippedPaths, UndoCheckoutModifiers modifiers, IProgressNotifier progressNotifier)
         {
             throw new NotImplementedException();
         }

@@ -295,11 +295,6 @@ namespace Codice.CM.WorkspaceServer
             throw new NotImplementedException();
         }
 
-        public bool IsGameUIWorkspace(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         static readonly WorkspaceTreeHandler mInstance = new WorkspaceTreeHandler();
     }
 }

@@ -74,6 +74,26 @@ namespace Codice.Client.BaseCommands
             wk.Save();
         }
 
+        /// <summary>The stand-in runs one operation at a time on a workspace: none is left locked.</summary>
+        public bool IsWorkspaceLocked(WorkspaceInfo wkInfo)
+        {
+            return false;
+        }
+
+        public IList GetWorkspaceChanges(WorkspaceInfo wkInfo, WorkspaceStatusOptions options, MovedMatchingOptions movedOptions)
+        {
+            return new PendingWorkspace(wkInfo).GetChanges(options);
+        }
+
+        public void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, IList<string> skippedPaths, UndoCheckoutModifiers modifiers, IProgressNotifier progressNotifier)
+        {
+            PendingLocal.UndoCheckout(wkInfo, paths, modifiers, path =>
+            {
+                progressNotifier.SetProgressElement(new ProgressEventArgs(path));
+                progressNotifier.NotifyProgress();
+            });
+        }
+
         public ICheckinOperation CreateCheckInOperation()
         {
             return new CheckinOperation();
@@ -167,6 +187,20 @@ namespace Codice.Client.BaseCommands
         static bool Matches(string cmPath, string given, bool bRecurse)
         {
             return bRecurse ? PendingWorkspace.IsSameOrUnder(cmPath, given) : cmPath == given;
+        }
+
+        /// <summary>Undoes the pending changes under the paths (local-only changes stay); tells each undone path.</summary>
+        public static void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, UndoCheckoutModifiers flags, Action<string> undone)
+        {
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            foreach (ChangeInfo change in Select(wk, paths, WorkspaceStatusOptions.Controlled, true))
+            {
+                if (change.ChangeTypes == ChangeTypes.Changed || change.ChangeTypes == ChangeTypes.LocalDeleted)
+                    continue;
+                wk.Undo(change, UndoCheckoutCmdImpl.IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
+                undone(change.Path);
+            }
+            wk.Save();
         }
 
         /// <summary>Locally deleted items become deleted, locally moved ones moved, changed ones checked out.</summary>
@@ -438,18 +472,12 @@ namespace Codice.Client.BaseCommands
         /// <summary>skippedLocks may be null.</summary>
         public void UndoCheckout(List<string> paths, List<string> skippedLocks, UndoCheckoutModifiers flags)
         {
-            PendingWorkspace wk = new PendingWorkspace(mWkInfo);
-            foreach (ChangeInfo change in PendingLocal.Select(wk, paths,
-                WorkspaceStatusOptions.Controlled, true))
+            PendingLocal.UndoCheckout(mWkInfo, paths, flags, path =>
             {
-                if (change.ChangeTypes == ChangeTypes.Changed || change.ChangeTypes == ChangeTypes.LocalDeleted)
-                    continue;
-                wk.Undo(change, IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
                 if (!IsFlagEnabled(flags, UndoCheckoutModifiers.Silent))
                     mNotifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(
-                        BaseCommandsLocalization.Name.FORMAT_ITEM_AS_MERGE), change.Path));
-            }
-            wk.Save();
+                        BaseCommandsLocalization.Name.FORMAT_ITEM_AS_MERGE), path));
+            });
         }
     }
 
@@ -551,6 +579,12 @@ namespace Codice.CM.WorkspaceServer
 
     public partial class WorkspaceTreeHandler
     {
+        /// <summary>The stand-in's workspaces load whole trees; none is partial.</summary>
+        public bool IsGameUIWorkspace(WorkspaceInfo wkInfo)
+        {
+            return false;
+        }
+
         public MountPointWithPath GetMountPointFromPath(string path)
         {
             WorkspaceInfo wkInfo = WorkspaceStore.FindByPath(path);
