@@ -134,7 +134,8 @@ namespace Codice.Client.Commands
 
         public static readonly MachineReadableGroup MachineReadable = new MachineReadableGroup();
         public static readonly SkipInteractiveGroup SkipInterative = new SkipInteractiveGroup();
-        public static readonly OptionGroup ApplyLocalChanges = new OptionGroup("--applylocalchanges");
+        public static readonly OptionGroup ApplyLocalChanges = new OptionGroup(
+            "-a", "--all", "--dependencies", "-p", "--percentofsimilarity", "--txtsameext", "--binanyext");
         public static readonly MergeEncodingGroup MergeEncoding = new MergeEncodingGroup();
         public static readonly MergeComparisonGroup MergeComparison = new MergeComparisonGroup();
         public static readonly OptionGroup Update = new OptionGroup(
