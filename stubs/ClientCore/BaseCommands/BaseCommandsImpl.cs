@@ -94,11 +94,6 @@ namespace Codice.Client.BaseCommands
             WorkspaceStore.Delete(wkInfo, bKeepMetadata);
         }
 
-        public bool IsWorkspaceLocked(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)
         {
             throw new NotImplementedException();
@@ -134,16 +129,6 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public IList GetWorkspaceChanges(WorkspaceInfo wkInfo, WorkspaceStatusOptions options, MovedMatchingOptions movedOptions)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, IList<string> skippedPaths, UndoCheckoutModifiers modifiers, IProgressNotifier progressNotifier)
-        {
-            throw new NotImplementedException();
-        }
-
         public WkAddResult Add(string[] paths, AddOptions options, IProgressNotifier progressNotifier, ICmdNotifier notifier, out IList originalSelection)
         {
             originalSelection = null;
@@ -155,27 +140,7 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public WkCheckoutResult CheckOut(string[] paths, CheckoutModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Move(string srcPath, string dstPath, MoveModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Delete(string path, DeleteModifiers modifiers)
-        {
-            throw new NotImplementedException();
-        }
-
         public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ICheckinOperation CreateCheckInOperation()
         {
             throw new NotImplementedException();
         }
