@@ -1,6 +1,7 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +24,47 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, new string[] {
+                CheckCommandOptions.VALID_OPT_POSITION,
+                CheckCommandOptions.VALID_OPT_FILTER,
+                CheckCommandOptions.VALID_OPT_SERVER }, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string strType = cla.ReadArgument();
+            string name = cla.ReadArgument();
+            string script = cla.ReadArgument();
+
+            if (string.IsNullOrEmpty(strType) || string.IsNullOrEmpty(name) || string.IsNullOrEmpty(script))
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            if (!TriggerTypeParser.Parse(strType, out EnumTriggerType type, out EnumTriggerEventType eventType))
+            {
+                NotifyError(BaseCommandsLocalization.GetString(
+                    BaseCommandsLocalization.Name.TriggerNotValid, strType));
+                return 1;
+            }
+
+            string position = cla[CheckCommandOptions.VALID_OPT_POSITION];
+
+            TriggerInfo trigger = new TriggerInfo
+            {
+                Type = type,
+                EventType = eventType,
+                Name = name,
+                Path = script,
+                Filter = cla[CheckCommandOptions.VALID_OPT_FILTER],
+                Position = position == null ? 0 : CheckValidPosition(position),
+            };
+
+            Trigger.Create(trigger, GetServerNameOrDefault(cla[CheckCommandOptions.VALID_OPT_SERVER], UnityOrgResolver));
+            return 0;
         }
     }
 }

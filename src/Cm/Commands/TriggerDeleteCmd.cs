@@ -1,6 +1,7 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +24,34 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, new string[] { CheckCommandOptions.VALID_OPT_SERVER }, out string error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string strType = cla.ReadArgument();
+            string strPosition = cla.ReadArgument();
+
+            if (string.IsNullOrEmpty(strType) || string.IsNullOrEmpty(strPosition))
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            int position = TriggerCreateCmd.CheckValidPosition(strPosition);
+
+            if (!TriggerTypeParser.Parse(strType, out EnumTriggerType type, out EnumTriggerEventType eventType))
+            {
+                NotifyError(BaseCommandsLocalization.GetString(
+                    BaseCommandsLocalization.Name.TriggerNotValid, strType));
+                return 1;
+            }
+
+            Trigger.Delete(type, eventType, position,
+                GetServerNameOrDefault(cla[CheckCommandOptions.VALID_OPT_SERVER], UnityOrgResolver));
+            return 0;
         }
     }
 }

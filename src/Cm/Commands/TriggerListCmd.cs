@@ -77,12 +77,11 @@ namespace Codice.Client.Cm.Commands
       }
       else
       {
-        // When this fails, type is still passed to the message, not strType.
         if (!TriggerTypeParser.Parse(strType,
             out type, out eventType))
         {
           notifier.NotifyError(BaseCommandsLocalization.GetString(
-              BaseCommandsLocalization.Name.TriggerNotValid, type));
+              BaseCommandsLocalization.Name.TriggerNotValid, strType));
           return 1;
         }
         // Query all triggers filtered by type

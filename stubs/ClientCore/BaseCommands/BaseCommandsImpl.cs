@@ -275,16 +275,6 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public TriggerInfo[] QueryTrigger(string server)
-        {
-            throw new NotImplementedException();
-        }
-
-        public TriggerInfo[] QueryTrigger(EnumTriggerType type, EnumTriggerEventType eventType, string server)
-        {
-            throw new NotImplementedException();
-        }
-
         ICmdNotifier mNotifier;
 
         const string DEFAULT_REPOSITORY = "default";

@@ -252,7 +252,19 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo CreateRepository(RepositorySpec repSpec, RepositoryType type)
         {
-            return ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
+            Dictionary<string, string> environment = new Dictionary<string, string>
+            {
+                { "CM_REPOSITORY_NAME", repSpec.Name },
+            };
+            TriggerRunner.RunBefore(repSpec.Server, EnumTriggerType.mkrep, environment);
+
+            RepositoryInfo result = ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
+
+            Exception afterTriggerFailure = TriggerRunner.RunAfter(repSpec.Server, EnumTriggerType.mkrep, environment);
+            if (afterTriggerFailure != null && mNotifier != null)
+                mNotifier.NotifyError(afterTriggerFailure.Message);
+
+            return result;
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)

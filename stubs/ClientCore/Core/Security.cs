@@ -199,15 +199,6 @@ namespace Codice.CM.Common
         }
     }
 
-    /// <summary>Changes to the triggers of a server.</summary>
-    public static class Trigger
-    {
-        public static void Edit(TriggerInfo trigger, string server)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     public enum CodeReviewStatus
     {
         UnderReview = 0,

@@ -128,7 +128,6 @@ namespace Codice.Client.Common
         public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }
         public IWorkspaceTreeHandler GetWorkspaceTreeHandler() { return WorkspaceTreeHandler.Get(); }
         public IReplicationHandler GetReplicationHandler(string server) { throw new NotImplementedException(); }
-        public ITriggerHandler GetTriggerHandler(string server) { throw new NotImplementedException(); }
 
         public BuildPlasticServer GetBuildPlasticServer()
         {
