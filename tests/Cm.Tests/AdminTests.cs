@@ -29,5 +29,30 @@ namespace Cm.Tests
             Assert.Equal(0, mCm.Run("mkrep", "badtwo").Code);
             Assert.Contains("\tbefore-checkin", mCm.Run("stt").Out);
         }
+
+        void EnablePurge()
+        {
+            mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",
+                "--password=x", "--server=localhost:8087");
+            string conf = Path.Combine(mCm.Home, ".cmclient", "client.conf");
+            File.WriteAllText(conf, File.ReadAllText(conf).Replace("<PurgeEnabled>false", "<PurgeEnabled>true"));
+        }
+
+        [Fact]
+        public void PurgeIsRefusedUntilEnabledThenRegisteredRunAndListed()
+        {
+            mCm.Run("mkrep", "r1");
+            Assert.Equal(1, mCm.Run("purge", "register", ".png", "2020-01-01", "--repository=r1").Code);
+            EnablePurge();
+
+            string id = mCm.Run("purge", "register", ".png", "2020-01-01", "--repository=r1").Out.Trim();
+            Assert.Contains("Status: Ready", mCm.Run("purge", "show", id).Out);
+            Assert.Contains("'png' is not valid", mCm.Run("purge", "register", "png", "2020-01-01", "--repository=r1").Err);
+            Assert.Equal("", mCm.Run("purge", "history").Out.Trim());
+
+            Assert.Equal(0, mCm.RunIn(mCm.Home, "y\n", "purge", "execute", id).Code);
+            Assert.Equal(id + " Completed", mCm.Run("purge", "history").Out.Trim());
+            Assert.Contains("cannot be deleted in its current state", mCm.Run("purge", "unregister", id).Err);
+        }
     }
 }

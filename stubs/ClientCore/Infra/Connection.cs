@@ -120,7 +120,6 @@ namespace Codice.Client.Common
 
         public IUnityOrgResolver UnityOrgResolver { get { return mUnityOrgResolver; } }
 
-        public Codice.CM.Interfaces.IItemHandler GetItemHandler(string server) { throw new NotImplementedException(); }
         public Codice.CM.Interfaces.IBranchHandler GetBranchHandler(string server) { throw new NotImplementedException(); }
         public ISecurityHandler GetSecurityHandler(string server) { throw new NotImplementedException(); }
         public ISelectorHandler GetSelectorHandler() { return new Codice.Client.Common.Store.SelectorHandler(); }
