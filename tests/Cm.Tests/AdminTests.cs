@@ -54,5 +54,36 @@ namespace Cm.Tests
             Assert.Equal(id + " Completed", mCm.Run("purge", "history").Out.Trim());
             Assert.Contains("cannot be deleted in its current state", mCm.Run("purge", "unregister", id).Err);
         }
+
+        string MakeWorkspace(string repository)
+        {
+            mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",
+                "--password=x", "--server=localhost:8087");
+            string wk = Path.Combine(mCm.Home, "wk_" + repository);
+            mCm.Run("mkrep", repository);
+            Assert.Equal(0, mCm.Run("wk", "create", "w_" + repository, wk, repository).Code);
+            return wk;
+        }
+
+        [Fact]
+        public void CodeReviewsAreCreatedEditedListedAndDeleted()
+        {
+            string wk = MakeWorkspace("r1");
+            string id = mCm.RunIn(wk, null, "cr", "br:/main", "review main").Out.Trim();
+            string[] second = mCm.RunIn(wk, null, "codereview", "cs:0", "review zero", "--status=Reviewed",
+                "--format={id} {guid}").Out.Trim().Split(' ');
+
+            // A status-only edit of a review without assignee is stored, and an edit without
+            // --status keeps the status.
+            Assert.Equal(0, mCm.RunIn(wk, null, "cr", "-e", id, "--status=rework required").Code);
+            Assert.Equal(0, mCm.RunIn(wk, null, "cr", "-e", second[1], "--assignee=alice").Code);
+            Assert.Equal(new[] { id + " ReworkRequired  br:/main", second[0] + " Reviewed alice cs:0" },
+                mCm.RunIn(wk, null, "find", "review", "--format={id} {status} {assignee} {target}", "--nototal")
+                    .Out.Trim().Split(Environment.NewLine));
+
+            Assert.Contains("'bad' does not exist", mCm.RunIn(wk, null, "cr", "br:/main", "t", "--status=bad").Err);
+            Assert.Equal(0, mCm.RunIn(wk, null, "cr", "-d", id, second[0]).Code);
+            Assert.Contains("code review " + id + " does not exist", mCm.RunIn(wk, null, "cr", "-e", id).Err);
+        }
     }
 }

@@ -281,9 +281,7 @@ namespace Codice.Client.Cm.Commands
                 repInfo,
                 GetCodeReviewId(repInfo, reviewId));
 
-            // When no status is given, it resets to the default "Under review" and does not keep
-            // the current status.
-            CodeReviewStatus newStatus = (CodeReviewStatus)DEFAULT_STATUS;
+            CodeReviewStatus newStatus = reviewInfo.Status;
             SEID newAssignee = reviewInfo.Assignee;
 
             if (!string.IsNullOrEmpty(newStatusString))
@@ -291,11 +289,6 @@ namespace Codice.Client.Cm.Commands
 
             if (!string.IsNullOrEmpty(newAssigneeString))
                 newAssignee = GetAssigneeSEID(newAssigneeString);
-
-            // A review with no assignee that is edited without --assignee gets no update, even if
-            // --status was given.
-            if (newAssignee == null)
-                return;
 
             CodeReviewCmdImpl cmdImpl = new CodeReviewCmdImpl(notifier);
             cmdImpl.AddOrUpdateAssignee(repInfo, reviewInfo.Id, newAssignee, newStatus);

@@ -165,57 +165,8 @@ namespace Codice.Client.BaseCommands
         }
     }
 
-    /// <summary>Code reviews: create, read, assign, delete.</summary>
-    public class CodeReviewCmdImpl : NotifierCmdImpl
-    {
-        public CodeReviewCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public ReviewInfo CreateCodeReviewForChangeset(
-            RepositoryInfo repInfo,
-            ChangesetInfo csetInfo,
-            string title,
-            int status,
-            SEID assignee)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ReviewInfo CreateCodeReviewForBranch(
-            RepositoryInfo repInfo,
-            BranchInfo brInfo,
-            string title,
-            int status,
-            SEID assignee)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>Null when the review does not exist.</summary>
-        public ReviewInfo GetCodeReviewInfo(
-            IBaseCommands baseCommands,
-            RepositoryInfo repInfo,
-            long reviewId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void AddOrUpdateAssignee(
-            RepositoryInfo repInfo,
-            long reviewId,
-            SEID assignee,
-            CodeReviewStatus status)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void DeleteCodeReview(RepositoryInfo repInfo, long reviewId)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Runs "find" queries, on the workspace's repository unless the query names one.</summary>
-    public class FindQueryCmdImpl
+    public partial class FindQueryCmdImpl
     {
         public FindQueryCmdImpl(WorkspaceInfo wkInfo, ICmdNotifier notifier, string dateFormat)
         {
@@ -228,10 +179,6 @@ namespace Codice.Client.BaseCommands
         public ICmdNotifier Notifier { get; private set; }
         public string DateFormat { get; private set; }
 
-        public QueryResult FindQuery(string query, IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Finds the branches linked to an issue-tracker task.</summary>

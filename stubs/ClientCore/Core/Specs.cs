@@ -211,7 +211,7 @@ namespace Codice.Client.Common
     }
 
     /// <summary>Resolves specs against the store of the server they name (or of the default repository).</summary>
-    public class SpecResolver : IObjectSpecResolver
+    public partial class SpecResolver : IObjectSpecResolver
     {
         readonly RepositoryInfo mDefaultRep;
 
@@ -233,14 +233,12 @@ namespace Codice.Client.Common
             throw new NotImplementedException();
         }
 
-        public ObjectInfo GetObjectInfoFromSpec(ObjectSpec spec)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>Null when the server has no such repository.</summary>
+        /// <summary>Null when the server has no such repository; no spec means the default repository.</summary>
         public RepositoryInfo GetRepInfo(RepositorySpec repSpec)
         {
+            if (repSpec == null)
+                return mDefaultRep;
+
             return RepositorySpecResolverProvider.Get().GetRepInfo(repSpec);
         }
 

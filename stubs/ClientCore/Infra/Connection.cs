@@ -126,7 +126,6 @@ namespace Codice.Client.Common
         public IWorkspaceHandler GetWorkspaceHandler() { return new Codice.Client.Common.Store.WorkspaceHandler(); }
         public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }
         public IWorkspaceTreeHandler GetWorkspaceTreeHandler() { return WorkspaceTreeHandler.Get(); }
-        public IReplicationHandler GetReplicationHandler(string server) { throw new NotImplementedException(); }
 
         public BuildPlasticServer GetBuildPlasticServer()
         {
