@@ -1,6 +1,8 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.Client.Common.Store;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -21,10 +23,36 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_CLONE");
         }
 
+        /// <summary>
+        /// "&lt;source repspec&gt; [&lt;destination repspec&gt;]": creates the destination (by default a
+        /// repository of the source's name on the default server) and copies every branch into it.
+        /// </summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                return 1;
+            }
+
+            string srcSpec = cla.ReadArgument();
+            string dstSpec = cla.ReadArgument();
+
+            if (srcSpec == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            RepositoryInfo srcRep = ReplicateCmd.GetRepository(srcSpec, UnityOrgResolver);
+            RepositorySpec dstRepSpec = dstSpec == null ?
+                new RepositorySpec(srcRep.Name, GetServerNameOrDefault(null, UnityOrgResolver)) :
+                new SpecGenerator().GenRepositorySpec(false, dstSpec, UnityOrgResolver);
+
+            RepositoryInfo dstRep = new RepositoryCmdImpl(this).CreateRepository(dstRepSpec, RepositoryType.Default);
+
+            ReplicateCmd.PrintResult(this, Replicator.ReplicateAll(srcRep, dstRep), dstRep);
+            return 0;
         }
     }
 }

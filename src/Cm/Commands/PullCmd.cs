@@ -1,5 +1,3 @@
-using System;
-
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +21,7 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            return ReplicateCmd.ReplicateBranch(this, cla);
         }
     }
 }
