@@ -53,6 +53,74 @@ namespace Cm.Tests
             Assert.Equal(0, mCm.RunIn(mCm.Home, "y\n", "purge", "execute", id).Code);
             Assert.Equal(id + " Completed", mCm.Run("purge", "history").Out.Trim());
             Assert.Contains("cannot be deleted in its current state", mCm.Run("purge", "unregister", id).Err);
+
+            // The first revision of old.png is purged; the head's revision keeps its data.
+            File.WriteAllText(Path.Combine(mCm.Home, "png.dat"), Commit("main", 1, "first", "old.png", "PNG")
+                + Commit("main", 2, "second", "old.png", "PNG2"));
+            mCm.Run("fi", "r2", "png.dat");
+            id = mCm.Run("purge", "register", ".png", "2010-01-01", "--repository=r2").Out.Trim();
+            Assert.Contains(".png: 1 revisions, 3 bytes", mCm.Run("purge", "show", id).Out);
+            Assert.Equal(0, mCm.RunIn(mCm.Home, "y\n", "purge", "execute", id).Code);
+            mCm.Run("fe", "r2", "out.dat");
+            string exported = File.ReadAllText(Path.Combine(mCm.Home, "out.dat"));
+            Assert.Contains("old.png\ndata 0\n", exported);
+            Assert.Contains("old.png\ndata 4\nPNG2", exported);
+        }
+
+        static string Commit(string branch, int mark, string comment, string file, string content, string from = null)
+        {
+            return "commit refs/heads/" + branch + "\nmark :" + mark + "\ncommitter ann <ann@x> " + (978307200 + mark * 1000)
+                + " +0000\ndata " + comment.Length + "\n" + comment + "\n" + (from == null ? "" : "from " + from + "\n")
+                + "M 100644 inline " + file + "\ndata " + content.Length + "\n" + content + "\n\n";
+        }
+
+        [Fact]
+        public void FastExportOfAnImportIsImportedBackToTheSameHistory()
+        {
+            string stream = "blob\nmark :9\ndata 6\nhello\n" + Commit("main", 1, "first", "src/a.txt", "a").TrimEnd('\n')
+                + "\nM 100644 :9 b.txt\n\n" + Commit("main", 2, "second", "src/a.txt", "aa")
+                + Commit("main-task", 3, "task", "\"q \\\"x\\\".txt\"", "q", ":1") + "done\n";
+            File.WriteAllText(Path.Combine(mCm.Home, "s.dat"), stream);
+            Assert.Contains("Imported 3 changesets; the repository has 2 branches.", mCm.Run("fi", "r1", "s.dat", "--stats").Out);
+
+            Assert.Equal(0, mCm.Run("fe", "r1", "a.dat").Code);
+            Assert.Equal(0, mCm.Run("fast-import", "r2", "a.dat").Code);
+            Assert.Equal(0, mCm.Run("fast-export", "r2", "b.dat").Code);
+            string a = File.ReadAllText(Path.Combine(mCm.Home, "a.dat"));
+            Assert.Equal(a, File.ReadAllText(Path.Combine(mCm.Home, "b.dat")));
+            Assert.Contains("commit refs/heads/main-task\nmark :3\ncommitter ann <ann> 978310200 +0000\ndata 4\ntask\nfrom :1\n"
+                + "M 100644 inline \"q \\\"x\\\".txt\"\ndata 1\nq\n", a);
+            Assert.Contains("M 100644 inline b.txt\ndata 6\nhello\n", a);
+
+            File.WriteAllText(Path.Combine(mCm.Home, "bad.dat"), "commit refs/heads/main\ncommitter a <a> 1 +0000\ndata 0\nfrom :7\n");
+            Assert.Contains("mark :7 is not defined", mCm.Run("fi", "r3", "bad.dat").Err);
+        }
+
+        [Fact]
+        public void BranchesArePushedPulledClonedAndRefusedWhenDiverged()
+        {
+            File.WriteAllText(Path.Combine(mCm.Home, "s.dat"), Commit("main", 1, "first", "a.txt", "a")
+                + Commit("main", 2, "second", "a.txt", "b") + Commit("main-task", 3, "task", "t.txt", "t", ":1"));
+            mCm.Run("fi", "r1", "s.dat");
+            mCm.Run("fe", "r1", "r1.dat");
+            mCm.Run("mkrep", "r2");
+            mCm.Run("mkrep", "r3@other:9000");
+
+            Assert.Equal("Copied 2 changesets and 0 new branches to r2@localhost:8087.", mCm.Run("push", "br:/main@r1", "r2").Out.Trim());
+            Assert.StartsWith("Copied 0 changesets", mCm.Run("push", "br:/main@r1", "r2").Out);
+            Assert.Equal("Copied 1 changesets and 1 new branches to r2@localhost:8087.", mCm.Run("pull", "br:/main/task@r1", "r2").Out.Trim());
+            Assert.Equal(0, mCm.Run("replicate", "br:/main/task@r2", "r3@other:9000").Code);
+            Assert.Equal(0, mCm.Run("clone", "r2@localhost:8087", "r4").Code);
+            foreach (string copy in new[] { "r2", "r4" })
+            {
+                mCm.Run("fe", copy, copy + ".dat");
+                Assert.Equal(File.ReadAllText(Path.Combine(mCm.Home, "r1.dat")), File.ReadAllText(Path.Combine(mCm.Home, copy + ".dat")));
+            }
+
+            mCm.Run("fi", "r5", "s.dat");
+            Assert.Contains("The branch /main has changesets in r1 that the source does not have",
+                mCm.Run("push", "br:/main@r5", "r1").Err);
+            Assert.Contains("does not exist", mCm.Run("push", "br:/nope@r1", "r2").Err);
         }
 
         string MakeWorkspace(string repository)
