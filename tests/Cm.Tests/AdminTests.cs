@@ -153,5 +153,27 @@ namespace Cm.Tests
             Assert.Equal(0, mCm.RunIn(wk, null, "cr", "-d", id, second[0]).Code);
             Assert.Contains("code review " + id + " does not exist", mCm.RunIn(wk, null, "cr", "-e", id).Err);
         }
+
+        [Fact]
+        public void ServerCommandsWorkOnTheServerState()
+        {
+            File.WriteAllText(Path.Combine(mCm.Home, "s.dat"), Commit("main", 1, "first", "a.txt", "a"));
+            mCm.Run("fi", "r1", "s.dat");
+            Assert.Equal("Repository r1@localhost:8087: 2 changesets and 1 file revisions checked, 0 errors.", mCm.Run("chkdb").Out.Trim());
+            string blobs = Path.Combine(mCm.Home, ".cmclient", "servers", "localhost_8087", "blobs");
+            File.Delete(Directory.GetFiles(blobs).Single());
+            var (code, output, _) = mCm.Run("checkdatabase", "rep:r1");
+            Assert.Equal(1, code);
+            Assert.Contains("1 errors.", output);
+
+            Assert.Equal(0, mCm.Run("admin", "readonly", "enter").Code);
+            Assert.Contains("localhost:8087 is in read-only mode", mCm.Run("mkrep", "r2").Err);
+            Assert.Contains("is not in read-only mode", mCm.Run("admin", "readonly", "leave").Out);
+            Assert.Equal(0, mCm.Run("mkrep", "r2").Code);
+
+            Assert.Contains("wrote 4096 KB in", mCm.Run("iostats").Out);
+            mCm.Run("configure", "--language=en", "--server=localhost:8087", "--workingmode=upworkingmode", "--user=a", "--password=b");
+            Assert.Contains("Wrote 1 files to", mCm.Run("support", "bundle", "s.zip").Out);
+        }
     }
 }

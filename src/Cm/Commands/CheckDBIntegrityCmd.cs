@@ -1,6 +1,11 @@
-using System;
+using System.Collections.Generic;
+using System.Linq;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.Client.Common.Store;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -21,10 +26,43 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_CHECKDATABASE");
         }
 
+        /// <summary>"[&lt;repspec&gt; | &lt;server&gt;]": checks the repository, or every repository of the server.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                return 1;
+            }
+
+            string spec = cla.ReadArgument();
+            List<RepositoryInfo> repositories;
+
+            if (spec != null && (spec.StartsWith("rep:") || spec.Contains('@')))
+            {
+                repositories = new List<RepositoryInfo> { ReplicateCmd.GetRepository(spec, UnityOrgResolver) };
+            }
+            else
+            {
+                repositories = ServerStore.For(GetServerNameOrDefault(spec, UnityOrgResolver)).GetRepositories();
+            }
+
+            int result = 0;
+            foreach (RepositoryInfo repInfo in repositories)
+            {
+                List<string> faults = ServerStore.For(repInfo.Server).CheckRepository(
+                    repInfo, out int changesets, out int revisions);
+
+                NotifyMessage(BaseCommandsLocalization.GetString("CHECKDB_RESULT",
+                    repInfo.GetRepSpec().ToString(), changesets, revisions, faults.Count));
+                foreach (string fault in faults)
+                    NotifyMessage(BaseCommandsLocalization.GetString("CHECKDB_ERROR", fault));
+
+                if (faults.Count > 0)
+                    result = 1;
+            }
+
+            return result;
         }
     }
 }

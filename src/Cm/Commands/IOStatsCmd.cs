@@ -1,6 +1,10 @@
 using System;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.Client.Common.Store;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -21,10 +25,28 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_IOSTATS");
         }
 
+        /// <summary>The server is a folder of this machine: its figures are those of writing and reading it.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                return 1;
+            }
+
+            string server = GetServerNameOrDefault(cla.ReadArgument(), UnityOrgResolver);
+            ServerStore.For(server).MeasureDisk(SIZE_IN_BYTES, out TimeSpan write, out TimeSpan read);
+
+            NotifyMessage(BaseCommandsLocalization.GetString("IOSTATS_RESULT", server, SIZE_IN_BYTES / 1024,
+                (long)write.TotalMilliseconds, GetSpeed(write), (long)read.TotalMilliseconds, GetSpeed(read)));
+            return 0;
         }
+
+        static double GetSpeed(TimeSpan time)
+        {
+            return SIZE_IN_BYTES / 1048576.0 / Math.Max(time.TotalSeconds, 0.000001);
+        }
+
+        const int SIZE_IN_BYTES = 4 * 1024 * 1024;
     }
 }

@@ -116,6 +116,7 @@ namespace Codice.Client.Common.Store
 
         public void SaveRepository(RepositoryInfo repInfo, RepositoryState state)
         {
+            CheckWritable();
             StoredRepository stored = repInfo as StoredRepository ?? GetStored(LoadServer(), repInfo);
             JsonStore.Write(GetRepositoryFile(stored.Database), state);
         }
@@ -152,6 +153,7 @@ namespace Codice.Client.Common.Store
 
         void SaveServer(ServerState state)
         {
+            CheckWritable();
             JsonStore.Write(Path.Combine(mFolder, "server.json"), state);
         }
 
