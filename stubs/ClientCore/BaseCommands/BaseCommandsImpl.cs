@@ -170,16 +170,6 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public TriggerInfo[] QueryTrigger(string server)
-        {
-            throw new NotImplementedException();
-        }
-
-        public TriggerInfo[] QueryTrigger(EnumTriggerType type, EnumTriggerEventType eventType, string server)
-        {
-            throw new NotImplementedException();
-        }
-
         ICmdNotifier mNotifier;
 
         const string DEFAULT_REPOSITORY = "default";

@@ -107,57 +107,8 @@ namespace Codice.Client.BaseCommands
         }
     }
 
-    /// <summary>Code reviews: create, read, assign, delete.</summary>
-    public class CodeReviewCmdImpl : NotifierCmdImpl
-    {
-        public CodeReviewCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public ReviewInfo CreateCodeReviewForChangeset(
-            RepositoryInfo repInfo,
-            ChangesetInfo csetInfo,
-            string title,
-            int status,
-            SEID assignee)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ReviewInfo CreateCodeReviewForBranch(
-            RepositoryInfo repInfo,
-            BranchInfo brInfo,
-            string title,
-            int status,
-            SEID assignee)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>Null when the review does not exist.</summary>
-        public ReviewInfo GetCodeReviewInfo(
-            IBaseCommands baseCommands,
-            RepositoryInfo repInfo,
-            long reviewId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void AddOrUpdateAssignee(
-            RepositoryInfo repInfo,
-            long reviewId,
-            SEID assignee,
-            CodeReviewStatus status)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void DeleteCodeReview(RepositoryInfo repInfo, long reviewId)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Runs "find" queries, on the workspace's repository unless the query names one.</summary>
-    public class FindQueryCmdImpl
+    public partial class FindQueryCmdImpl
     {
         public FindQueryCmdImpl(WorkspaceInfo wkInfo, ICmdNotifier notifier, string dateFormat)
         {
@@ -170,10 +121,6 @@ namespace Codice.Client.BaseCommands
         public ICmdNotifier Notifier { get; private set; }
         public string DateFormat { get; private set; }
 
-        public QueryResult FindQuery(string query, IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Repository operations: create and rename.</summary>
@@ -183,7 +130,19 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo CreateRepository(RepositorySpec repSpec, RepositoryType type)
         {
-            return ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
+            Dictionary<string, string> environment = new Dictionary<string, string>
+            {
+                { "CM_REPOSITORY_NAME", repSpec.Name },
+            };
+            TriggerRunner.RunBefore(repSpec.Server, EnumTriggerType.mkrep, environment);
+
+            RepositoryInfo result = ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
+
+            Exception afterTriggerFailure = TriggerRunner.RunAfter(repSpec.Server, EnumTriggerType.mkrep, environment);
+            if (afterTriggerFailure != null && mNotifier != null)
+                mNotifier.NotifyError(afterTriggerFailure.Message);
+
+            return result;
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)

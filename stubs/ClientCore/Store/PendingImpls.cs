@@ -636,28 +636,15 @@ namespace Codice.CM.WorkspaceServer
     }
 }
 
-namespace Codice.Client.Common
+namespace Codice.Client.Common.Store
 {
     using System.Data;
     using Codice.CM.Common.Purge;
     using Codice.CM.Interfaces;
 
-    public partial class CmConnection
+    /// <summary>The changesets of a server's repositories, as status reads them.</summary>
+    public partial class ItemHandler
     {
-        public IItemHandler GetItemHandler(string server)
-        {
-            return new StoreItemHandler(server);
-        }
-    }
-
-    /// <summary>The item handler of a stand-in server: changesets read from its repositories.</summary>
-    public class StoreItemHandler : IItemHandler
-    {
-        public StoreItemHandler(string server)
-        {
-            mStore = ServerStore.For(server);
-        }
-
         public ChangesetInfo GetChangesetInfo(long repId, long changesetId)
         {
             return LoadRepository(repId).FindChangeset(changesetId);
@@ -674,19 +661,6 @@ namespace Codice.Client.Common
         {
             return mStore.LoadRepository(mStore.GetRepositories().First(r => r.Id == repId));
         }
-
-        public DataSet ExecuteQuery(long repId, string query) { throw new NotImplementedException(); }
-        public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
-        public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
-        public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
-        public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
-        public Guid RegisterPurgeRequest(long repId, List<PurgeFileTypeRequest> requests) { throw new NotImplementedException(); }
-        public PurgeReport GetPurgeReport(Guid purgeId, PurgeReportOptions options) { throw new NotImplementedException(); }
-        public PurgeHistoryResult GetPurgeHistory(int start, int limit, OrderType sortType, PurgeHistoryOptions options) { throw new NotImplementedException(); }
-        public bool TryExecutePurge(Guid purgeId) { throw new NotImplementedException(); }
-        public bool TryUnregisterPurgeRequest(Guid purgeId) { throw new NotImplementedException(); }
-
-        readonly ServerStore mStore;
     }
 }
 
