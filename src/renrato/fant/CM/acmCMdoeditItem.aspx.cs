@@ -54,7 +54,7 @@ namespace renrato.fant.CM
 							danno=Request.QueryString["danno"];
 							cmno=Request.QueryString["cmno"];
 							SqlHelper.ExecuteNonQuery(DBStr,"AcmcmBom_sp",danno.ToString(),                         
-								cmno.ToString());
+								cmno.ToString(),"0");
 						}
 						catch(System.Exception exp)
 						{

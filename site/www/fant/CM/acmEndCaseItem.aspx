@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="CM.fant.CM.acmEndCaseItem" AutoEventWireup="false" %>

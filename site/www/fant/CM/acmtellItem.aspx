@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="renrato.fant.CM.acmtellItem" AutoEventWireup="false" %>

@@ -1,0 +1,57 @@
+using System.Collections;
+using System.Data;
+using System.Data.SqlClient;
+using com.midarex.elvavan.DataAccessLayer;
+
+namespace renrato.Components.common
+{
+	/// <summary>
+	/// Base of the pages that show no workflow: the connection string and the language tags for the markup.
+	/// </summary>
+	public class NoFlowPage : System.Web.UI.Page
+	{
+		protected string DBStr="";
+		public string leditmode="";
+		protected Hashtable LangTags=new Hashtable();
+
+		protected void Page_Load()
+		{
+			Page_Load("");
+		}
+
+		protected void Page_Load(string funcno)
+		{
+			DBStr=(string)Session["DBStr"];
+		}
+
+		protected void LoadLanguageTags(string module)
+		{
+			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select tagid,tagtext from asylang where module=@module",new SqlParameter("@module",module));
+			foreach (DataRow dr in ds.Tables[0].Rows)
+				LangTags[dr[0].ToString()]=dr[1].ToString();
+		}
+	}
+
+	/// <summary>
+	/// Base of the pages of a document under a workflow: its state decides whether it may still be edited.
+	/// </summary>
+	public class FlowPage : NoFlowPage
+	{
+		public string flowtype="";
+		protected bool dook;
+
+		protected void Page_Load(string table,string histTable,string keyField,string keyValue)
+		{
+			Page_Load(table,histTable,keyField,keyValue,"");
+		}
+
+		protected void Page_Load(string table,string histTable,string keyField,string keyValue,string funcno)
+		{
+			Page_Load(funcno);
+			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select dook from "+table+" where "+keyField+"=@key",new SqlParameter("@key",keyValue ?? ""));
+			dook=ds.Tables[0].Rows.Count>0 && ds.Tables[0].Rows[0][0].ToString()=="1";
+			if (dook)
+				leditmode="0";
+		}
+	}
+}
