@@ -193,7 +193,7 @@ namespace renrato.Components.CM
 					if(bomkey.Trim().Length<temlen)
 					{
 						s=bomkey.Trim().Length;
-						for(j=0;j<=temlen-s;j++)  bomkey	="0"+bomkey;
+						for(j=0;j<temlen-s;j++)  bomkey	="0"+bomkey;
 					}
 					if (lhd.GetAttribute("editmode")!="1" && lhd.GetAttribute("editmode")!="3" && lhd.GetAttribute("editmode")!="")
 					{//只修改位阶KEY
@@ -211,6 +211,7 @@ namespace renrato.Components.CM
 							lsqlCmd.CommandText = "update acmcmdoi set bomkey='"+bomkey+"' where seqno='"+lhd.GetAttribute("seqno")+"'";
 							lsqlCmd.ExecuteNonQuery();
 						}
+						laySqlDataReader.Close();
 					}
 					switch (lhd.GetAttribute("editmode"))
 					{

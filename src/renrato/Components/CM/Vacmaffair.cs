@@ -322,7 +322,7 @@ namespace renrato.Components.CM
           rowT.SetAttribute("danno", "");
           rowT.SetAttribute("dodt", NowDate.ToShortDateString());
           rowT.SetAttribute("doby", rowT.GetAttribute("pers_no"));
-          rowT.SetAttribute("remarks", "");
+          rowT.SetAttribute("remark", "");
 
 
           SaveItem(domC.InnerXml, DBStr);

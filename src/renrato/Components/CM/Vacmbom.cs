@@ -92,8 +92,7 @@ namespace renrato.Components.CM
                         ltran.CommandText = "select bomkey from acmcmbom where seqno=@seqno";
                         ltran.Parameters.AddWithValue("@seqno", lRow.GetAttribute("seqno"));
                         SqlDataReader dtr = ltran.ExecuteReader();
-                        // If the seqno has no stored row, nothing is re-keyed. In that case the
-                        // reader stays open until the next command.
+                        // If the seqno has no stored row, nothing is re-keyed.
                         if (dtr.Read())
                         {
                             string lbomkey_old = dtr[0].ToString().Trim();
@@ -111,7 +110,7 @@ namespace renrato.Components.CM
                             ltran.Parameters.AddWithValue("@danno", lDanno);
                             ltran.ExecuteNonQuery();
                         }
-
+                        dtr.Close();
                     }
 					switch (lRow.GetAttribute("editmode"))
 					{
@@ -268,7 +267,7 @@ namespace renrato.Components.CM
                 // selected columns, so identical lines count once. If no rows match, the sum is
                 // NULL.
                 strSql = "update acmcmdoh set precost=(select sum(qty*price)" +
-                          "from (select danno,cpartno,qty,price from acmcmbom UNION select partno,cpartno,qty,price from acmcmdoi) a " +
+                          "from (select danno,cpartno,qty,price from acmcmbom UNION select danno,cpartno,qty,price from acmcmdoi) a " +
                           " where a.danno=@danno) where acmcmdoh.danno=@danno";
                 ltran.Parameters.Clear();
                 ltran.Parameters.AddWithValue("@danno", lDanno);

@@ -243,7 +243,7 @@ namespace renrato.Components.CM
 							ExecNonQuery(command,"update acmtellh set dook=1 where acmtellno=@acmtellno",
 								new SqlParameter("@acmtellno",Acmtellno));    //确认
 
-							returnValue = FlowConfirm(Acmtellno,0 ,command);
+							returnValue = FlowConfirm(Acmtellno,1 ,command);
 							if (returnValue!="") goto errLine;
 						}
 						else  
@@ -264,7 +264,7 @@ namespace renrato.Components.CM
 						{
 							ExecNonQuery(command,"update acmtellh set dook=1 where acmtellno=@acmtellno",
 								new SqlParameter("@acmtellno",Acmtellno));    //确认
-							returnValue = FlowConfirm(Acmtellno,0,command);
+							returnValue = FlowConfirm(Acmtellno,1,command);
 							if (returnValue!="") goto errLine;
 						}
 						else 
