@@ -74,9 +74,7 @@ namespace Codice.Client.Cm.Commands
             string buffer;
             while ((buffer = cla.ReadArgument()) != null)
             {
-                // Words are joined with no space between them, so the query text is normally
-                // passed as a single quoted argument.
-                query += buffer;
+                query += buffer + " ";
             }
 
             ReadColumns(cla["--solveuser"], mUserColumnsToSolve);

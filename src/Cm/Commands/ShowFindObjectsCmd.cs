@@ -1,6 +1,8 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +25,31 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            ICmdNotifier notifier = this;
+
+            foreach (KeyValuePair<EnumQueryObjectType, List<string>> entry in new FieldTable(notifier).Fields)
+            {
+                notifier.NotifyMessage(string.Format("{0}: {1}",
+                    entry.Key.ToString().ToLower(), string.Join(", ", entry.Value)));
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Exposes the per-type field table the formatter checks its format against.
+        /// </summary>
+        class FieldTable : QueryFormatter
+        {
+            internal FieldTable(ICmdNotifier notifier)
+                : base(notifier, EnumQueryObjectType.BRANCH, null, null, null, null)
+            {
+            }
+
+            internal Dictionary<EnumQueryObjectType, List<string>> Fields
+            {
+                get { return mFomatters; }
+            }
         }
     }
 }

@@ -135,41 +135,6 @@ namespace Codice.Client.BaseCommands
 {
     public partial class BaseCommandsImpl
     {
-        /// <summary>
-        /// The queries the REST service builds: "find branches|labels|changesets", optionally
-        /// "where branch = N"; the rest of the query language is not read here.
-        /// </summary>
-        public QueryResult FindQuery(RepositoryInfo repInfo, string query, IUnityOrgResolver unityOrgResolver)
-        {
-            string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            long branchId = -1;
-
-            if (words.Length < 2 || words[0] != "find" ||
-                (words.Length > 2 && (words.Length != 6 || words[2] != "where" || words[3] != "branch" ||
-                    words[4] != "=" || !long.TryParse(words[5], out branchId))))
-                throw new CmException("QUERY_NOT_SUPPORTED", query);
-
-            RepositoryState state = RepositoryState.Of(repInfo);
-            IList rows;
-
-            switch (words[1])
-            {
-                case "branches":
-                    rows = state.Branches.Where(b => !b.IsHidden && (branchId == -1 || b.Id == branchId)).ToList();
-                    return new QueryResult(EnumQueryObjectType.BRANCH, new[] { rows }, new[] { repInfo });
-                case "labels":
-                    rows = state.Labels.Where(l => branchId == -1 || l.BranchId == branchId)
-                        .Select(l => ToExtended(state, l)).ToList();
-                    return new QueryResult(EnumQueryObjectType.LABEL, new[] { rows }, new[] { repInfo });
-                case "changesets":
-                    rows = state.Changesets.Where(c => branchId == -1 || c.BranchId == branchId)
-                        .Select(c => ToInfo(c)).ToList();
-                    return new QueryResult(EnumQueryObjectType.CHANGESET, new[] { rows }, new[] { repInfo });
-            }
-
-            throw new CmException("QUERY_NOT_SUPPORTED", query);
-        }
-
         public BranchInfo GetBranch(string branchFullName, RepositoryInfo repInfo)
         {
             return RepositoryState.Of(repInfo).FindBranch(branchFullName);

@@ -162,7 +162,7 @@ namespace Codice.Client.BaseCommands
     }
 
     /// <summary>Runs "find" queries, on the workspace's repository unless the query names one.</summary>
-    public class FindQueryCmdImpl
+    public partial class FindQueryCmdImpl
     {
         public FindQueryCmdImpl(WorkspaceInfo wkInfo, ICmdNotifier notifier, string dateFormat)
         {
@@ -174,11 +174,6 @@ namespace Codice.Client.BaseCommands
         public WorkspaceInfo WkInfo { get; private set; }
         public ICmdNotifier Notifier { get; private set; }
         public string DateFormat { get; private set; }
-
-        public QueryResult FindQuery(string query, IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Repository operations: create and rename.</summary>

@@ -145,14 +145,30 @@ namespace Codice.CM.Common
         /// <summary>The full name of a branch of the formatter's repository.</summary>
         protected virtual string GetBranchName(long branchId)
         {
-            throw new NotImplementedException();
+            BranchInfo branch = State == null ? null : State.Branches.FirstOrDefault(b => b.Id == branchId);
+            return branch == null ? string.Empty : branch.Name;
         }
 
         /// <summary>The repository path of a revision of the formatter's repository.</summary>
         protected virtual string GetRevisionPath(RevisionInfo revInfo)
         {
-            throw new NotImplementedException();
+            ChangesetState cset = State == null ? null : State.FindChangeset(revInfo.Changeset);
+            TreeNodePath node = cset == null ? null :
+                State.Walk(cset.Tree, "/").FirstOrDefault(n => n.Node.RevInfo.Id == revInfo.Id);
+            return node == null ? string.Empty : node.Path;
         }
+
+        RepositoryState State
+        {
+            get
+            {
+                if (mState == null && mRepInfo != null)
+                    mState = RepositoryState.Of(mRepInfo);
+                return mState;
+            }
+        }
+
+        RepositoryState mState;
 
         protected static string ValueToString(object value)
         {

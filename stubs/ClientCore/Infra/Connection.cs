@@ -125,7 +125,6 @@ namespace Codice.Client.Common
 
         public IUnityOrgResolver UnityOrgResolver { get { return mUnityOrgResolver; } }
 
-        public Codice.CM.Interfaces.IItemHandler GetItemHandler(string server) { throw new NotImplementedException(); }
         public ISelectorHandler GetSelectorHandler() { return new Codice.Client.Common.Store.SelectorHandler(); }
         public IWorkspaceHandler GetWorkspaceHandler() { return new Codice.Client.Common.Store.WorkspaceHandler(); }
         public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }
