@@ -58,7 +58,8 @@ namespace Codice.Client.Cm.Commands
             bool writeXml = cla["--xml"] != null || cla["-x"] != null;
             // "--xml" or "-x" may carry the output file name as its value when --file is missing.
             if (string.IsNullOrEmpty(outputFile) && writeXml)
-                outputFile = !string.IsNullOrEmpty(cla["--xml"]) ? cla["--xml"] : cla["-x"];
+                outputFile = !string.IsNullOrEmpty(cla["--xml"]) ? cla["--xml"] :
+                    (string.IsNullOrEmpty(cla["-x"]) ? null : cla["-x"]);
 
             // Totals are never shown with XML, since text after the document would corrupt it.
             bool showTotal = cla["--nototal"] == null && !writeXml;
