@@ -8,11 +8,6 @@ namespace Codice.Client.BaseCommands
             : base(repInfo, result, fields, dateFormat)
         {
         }
-
-        public override string[][] Resolve()
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Rows of "find merge": one row per merge link, columns in field order.</summary>
@@ -21,11 +16,6 @@ namespace Codice.Client.BaseCommands
         public MergeFormatter(RepositoryInfo repInfo, IList result, string[] fields, string dateFormat)
             : base(repInfo, result, fields, dateFormat)
         {
-        }
-
-        public override string[][] Resolve()
-        {
-            throw new NotImplementedException();
         }
     }
 }

@@ -68,6 +68,18 @@ namespace Codice.Client.BaseCommands
                 "id itemid branch changeset item path comment date owner" + REP_FIELDS),
             Kind(EnumQueryObjectType.MOVEDREALIZATION, typeof(MoveRealizationInfo),
                 "id itemid srcbranch srcchangeset dstbranch dstchangeset srcpath dstpath comment date owner" + REP_FIELDS),
+            Kind(EnumQueryObjectType.SECUREDPATH, typeof(object), "id owner date path tag branches",
+                (s, r) => ServerStore.For(r.Server).LoadSecurity().SecuredPaths.Where(p => p.RepId == r.Id)
+                    .Select(p => new Dictionary<string, object> { { "id", p.Id }, { "owner", p.Owner }, { "date", p.LocalTimeStamp },
+                        { "path", p.Path }, { "branches", string.Join(",", s.Branches.Where(b => p.Branches.Contains(b.Id))) } })),
+            Kind(EnumQueryObjectType.LINK, typeof(object),
+                "id comment date owner type srcid srccomment srcdate srcowner srcrepid srcrepname srcrepserver" +
+                " dstid dstcomment dstdate dstowner dstrepid dstrepname dstrepserver"),
+            Kind(EnumQueryObjectType.LINKENTITY, typeof(object), "id comment date owner name" + REP_FIELDS),
+            Kind(EnumQueryObjectType.REPLICATIONSOURCE, typeof(object), "id server guid" + REP_FIELDS),
+            Kind(EnumQueryObjectType.REVIEWCOMMENT, typeof(object), "id owner date comment revisionid reviewid location"),
+            Kind(EnumQueryObjectType.CHANGEREVIEWCOMMENT, typeof(object),
+                "id owner date comment revisionid reviewid location type parent changeset appliedinchangeset guid"),
         };
 
         /// <summary>One row per value an attribute has on an object: type and name are the attribute, src the object.</summary>
