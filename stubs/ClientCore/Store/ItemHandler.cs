@@ -12,7 +12,6 @@ namespace Codice.Client.Common.Store
             mStore = ServerStore.For(server);
         }
 
-        public DataSet ExecuteQuery(long repId, string query) { throw new NotImplementedException(); }
         public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
         public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
         public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }

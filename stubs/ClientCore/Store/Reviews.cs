@@ -82,29 +82,6 @@ namespace Codice.Client.BaseCommands
             store.SaveRepository(repInfo, state);
         }
     }
-
-    public partial class FindQueryCmdImpl
-    {
-        /// <summary>
-        /// "find review[s]" lists the code reviews of the workspace's repository; other queries go to
-        /// the facade's FindQuery on the same repository.
-        /// </summary>
-        public QueryResult FindQuery(string query, IUnityOrgResolver unityOrgResolver)
-        {
-            RepositoryInfo repInfo = WkInfo == null ? null : WorkspaceStore.GetRepository(WorkspaceStore.Load(WkInfo));
-            if (repInfo == null)
-                throw new CmException("REP_NEEDED");
-
-            string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 2 && (words[1] == "review" || words[1] == "reviews"))
-            {
-                IList rows = ServerStore.For(repInfo.Server).LoadRepository(repInfo).Reviews;
-                return new QueryResult(EnumQueryObjectType.REVIEW, new[] { rows }, new[] { repInfo });
-            }
-
-            return new BaseCommandsImpl().FindQuery(repInfo, query, unityOrgResolver);
-        }
-    }
 }
 
 namespace Codice.Client.Common
