@@ -1,5 +1,3 @@
-using System;
-
 using Codice.Client.Common;
 
 namespace Codice.Client.Cm.Commands
@@ -23,8 +21,28 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            return SubCommandFactory.GetSubCommand(cla, this, CreateSubCommand).Execute(cla);
+        }
+
+        /// <summary>The sub-command word is consumed; any other first argument is left to the create command.</summary>
+        static BaseConsoleCmd CreateSubCommand(CommandLineArguments cla)
+        {
+            switch (cla.PeekArgument())
+            {
+                case "create":
+                case "mk":
+                    cla.ReadArgument();
+                    return new ShelvesetCreateCmd();
+                case "delete":
+                case "rm":
+                    cla.ReadArgument();
+                    return new ShelvesetDeleteCmd();
+                case "apply":
+                    cla.ReadArgument();
+                    return new ShelvesetApplyCmd();
+            }
+
+            return new ShelvesetCreateCmd();
         }
     }
 }

@@ -1,6 +1,12 @@
-using System;
+using System.Collections.Generic;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.BaseCommands.WkStatus.Printers;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
+using Codice.CM.Common.Merge;
+using Codice.CM.Common.Mount;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +29,27 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string error;
+            if (!CheckCommandOptions.Check(cla, null, out error))
+            {
+                NotifyError(error);
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            string path = cla.ReadArgument();
+            WorkspaceInfo wkInfo = path == null ? GetCurrentWorkspace(true) : GetWorkspaceFromPath(path);
+
+            IDictionary<MountPoint, IList<PendingMergeLink>> links =
+                new WorkspaceStatusCmdImpl(this).GetPendingMergeLinks(wkInfo);
+
+            foreach (KeyValuePair<MountPoint, IList<PendingMergeLink>> mountLinks in links)
+            {
+                foreach (PendingMergeLink link in mountLinks.Value)
+                    NotifyMessage(PendingMergeLinkPrinter.GetText(mountLinks.Key.RepSpec, link));
+            }
+
+            return 0;
         }
     }
 }

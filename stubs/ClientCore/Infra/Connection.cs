@@ -127,7 +127,6 @@ namespace Codice.Client.Common
 
         public ISelectorHandler GetSelectorHandler() { return new Codice.Client.Common.Store.SelectorHandler(); }
         public IWorkspaceHandler GetWorkspaceHandler() { return new Codice.Client.Common.Store.WorkspaceHandler(); }
-        public IOperationsHandler GetOperationsHandler() { throw new NotImplementedException(); }
         public IWorkspaceTreeHandler GetWorkspaceTreeHandler() { return WorkspaceTreeHandler.Get(); }
         public IReplicationHandler GetReplicationHandler(string server) { throw new NotImplementedException(); }
         public ITriggerHandler GetTriggerHandler(string server) { throw new NotImplementedException(); }

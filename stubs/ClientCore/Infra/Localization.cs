@@ -410,7 +410,8 @@ namespace Codice.Client.BaseCommands
             WantToConfigureCacheServer,
             WorkspaceChangesetWasDeleted,
             XmlCannotBeUsedWithShortFormat,
-            YesMsg
+            YesMsg,
+            ChooseFileContributor
         }
 
         public static void SetLanguage(string language)

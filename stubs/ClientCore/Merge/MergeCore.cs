@@ -194,7 +194,7 @@ namespace Codice.Client.BaseCommands.Merge
         public static void SetMergeInProgressAsCompleted(
             WorkspaceInfo wkInfo, StoreMergeProgress storeMergeProgress)
         {
-            throw new NotImplementedException();
+            // The stand-in applies a merge whole, so no unfinished progress is ever stored.
         }
     }
 
@@ -279,7 +279,7 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             MergeResolutionOptions resolutionOptions)
         {
-            throw new NotImplementedException();
+            StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, filteredResult, resolutionOptions, Notifier);
         }
 
         public void ProcessIncomingChanges(
@@ -292,13 +292,24 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             MergeResolutionOptions resolutionOptions)
         {
-            throw new NotImplementedException();
+            StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, filteredResult, resolutionOptions, Notifier);
         }
 
         /// <summary>Merges straight into the destination branch and creates one changeset.</summary>
         public MergeToResult MergeTo(MergeSource mergeSource, string comment)
         {
-            throw new NotImplementedException();
+            MergeResult result = StoreMerge.Calculate(null, mergeSource, null);
+            if (!IsValidMergeResultStatus.Check(result) || MergeConflictsAre.Empty(result))
+                throw new CmClientException("MERGE_TO_NOTHING_TO_MERGE", mergeSource.srcCsetId, mergeSource.dstBranch.Name);
+            AssertNoPendingDirectoryConflicts.Check(result);
+            if (result.ResultConflicts.FileConflicts.Count > 0)
+                throw new CmClientException("MERGE_TO_PENDING_FILE_CONFLICTS");
+
+            return new MergeToResult
+            {
+                MergeResult = result,
+                CreatedChangesetId = StoreMerge.ApplyToBranch(mergeSource, result, null, comment, Notifier),
+            };
         }
     }
 
@@ -316,7 +327,7 @@ namespace Codice.Client.BaseCommands.Merge
             IWorkspaceTreeHandler workspaceTreeHandler,
             ICloakedRulesLoader cloakedRulesLoader)
         {
-            throw new NotImplementedException();
+            return StoreMerge.Calculate(wkInfo, mergeSource, mergeSource.PreviousSolvedConflicts);
         }
 
         public static MergeResult FindWithSolvedConflicts(
@@ -331,7 +342,7 @@ namespace Codice.Client.BaseCommands.Merge
             IWorkspaceTreeHandler workspaceTreeHandler,
             ICloakedRulesLoader cloakedRulesLoader)
         {
-            throw new NotImplementedException();
+            return StoreMerge.Calculate(wkInfo, mergeSource, solvedConflicts);
         }
     }
 
@@ -352,7 +363,8 @@ namespace Codice.Client.BaseCommands.Merge
             MergeSource mergeSource,
             MergeConflictArray solvedConflicts)
         {
-            throw new NotImplementedException();
+            return storeMergeProgress.WkInfo == null ||
+                !StoreMerge.HasPendingLink(storeMergeProgress.WkInfo, mergeSource.srcCsetId);
         }
 
         public MergeResult GetMergeResult(
@@ -366,7 +378,7 @@ namespace Codice.Client.BaseCommands.Merge
             string mergeResultFile,
             string solvedConflictsFile)
         {
-            throw new NotImplementedException();
+            return StoreMerge.Calculate(wkInfo, mergeSource, solvedConflicts);
         }
 
         public MergeResult FindMerge(
@@ -378,7 +390,7 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             ICloakedRulesLoader cloakedRulesLoader)
         {
-            throw new NotImplementedException();
+            return StoreMerge.Calculate(wkInfo, mergeSource, solvedConflicts);
         }
 
         public void ProcessMerges(
@@ -390,7 +402,10 @@ namespace Codice.Client.BaseCommands.Merge
             MergeResolutionOptions resolutionOptions,
             List<string> pathsToApply)
         {
-            throw new NotImplementedException();
+            MergeResult filtered = MergeResultFilter.FilterChangedOnSourceAndDestination(
+                mergeResult, mount, pathsToApply, false);
+            applyMerge.ProcessMerges(mergeSource, filtered, mergeResult, mount,
+                new MergeSolvedFileConflicts(), null, solvedConflicts, resolutionOptions);
         }
 
         /// <summary>Asks the server to run the whole merge-to (xlinks included); returns the exit code.</summary>
@@ -602,7 +617,12 @@ namespace Codice.Client.BaseCommands.Merge
         public static RepObjectSpec ResolveMergeSourceSpec(
             string spec, RepositorySpec defaultRepSpec, IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(spec))
+                return null;
+
+            SpecGenerator generator = new SpecGenerator();
+            return generator.GetRepObjectSpec(spec, unityOrgResolver)
+                ?? generator.GenBranchSpec(false, spec, unityOrgResolver);
         }
 
         /// <summary>A null or empty ancestor gives null (the ancestor is calculated).</summary>
@@ -612,7 +632,10 @@ namespace Codice.Client.BaseCommands.Merge
             if (string.IsNullOrEmpty(ancestor))
                 return null;
 
-            throw new NotImplementedException();
+            ChangesetSpec result = new SpecGenerator().GenChangesetSpec(false, ancestor, unityOrgResolver);
+            if (result == null)
+                throw new CmClientException("INVALID_MERGESPEC", ancestor);
+            return result;
         }
 
         /// <summary>A null or empty destination gives null (the workspace is the destination).</summary>
@@ -622,7 +645,10 @@ namespace Codice.Client.BaseCommands.Merge
             if (string.IsNullOrEmpty(destination))
                 return null;
 
-            throw new NotImplementedException();
+            BranchSpec result = ResolveMergeSourceSpec(destination, null, unityOrgResolver) as BranchSpec;
+            if (result == null)
+                throw new CmClientException("INVALID_MERGESPEC", destination);
+            return result;
         }
     }
 
@@ -635,7 +661,39 @@ namespace Codice.Client.BaseCommands.Merge
             RepObjectSpec destinationSpec,
             MergeParameters parameters)
         {
-            throw new NotImplementedException();
+            RepositoryInfo rep = RepositoryState.Resolve(sourceSpec.repSpec, repInfo, sourceSpec.ToString());
+            RepositoryState state = StoreMerge.Load(rep);
+            MergeSource result = new MergeSource
+            {
+                repInfo = rep,
+                srcCsetId = GetChangesetId(state, sourceSpec),
+                mergeOptions = parameters.ToMergeOptions(),
+                strategy = parameters.Strategy,
+            };
+            if (ancestorSpec != null)
+                result.ancestorCsetId = state.GetChangeset(ancestorSpec.csNumber).ChangesetId;
+            if (destinationSpec != null)
+            {
+                result.dstBranch = state.GetBranch(((BranchNameSpec)destinationSpec).brName);
+                result.dstCsetId = result.dstBranch.Changeset;
+            }
+            return result;
+        }
+
+        static long GetChangesetId(RepositoryState state, RepObjectSpec spec)
+        {
+            if (spec is ChangesetSpec)
+                return state.GetChangeset(((ChangesetSpec)spec).csNumber).ChangesetId;
+            if (spec is ShelveSpec)
+                return GetShelveInfoFromShelvesetId.Get(state, ((ShelveSpec)spec).shNumber).ChangesetId;
+            if (spec is MarkerSpec)
+            {
+                MarkerInfo label = state.FindLabel(((MarkerSpec)spec).markerName);
+                if (label == null)
+                    throw new CmException("LABEL_DOESNTEXIST", ((MarkerSpec)spec).markerName);
+                return label.Changeset;
+            }
+            return state.GetBranch(((BranchNameSpec)spec).brName).Changeset;
         }
     }
 
@@ -700,7 +758,8 @@ namespace Codice.Client.BaseCommands.Merge
             List<string> paths,
             UpdateProgress progress)
         {
-            throw new NotImplementedException();
+            StoreMerge.ApplyShelve(wkInfo, shelveInfo.ChangesetId, mNotifier);
+            return new List<ErrorMessage>();
         }
 
         readonly ICmdNotifier mNotifier;

@@ -37,7 +37,15 @@ namespace Codice.Client.BaseCommands
         /// <summary>The shelve (a changeset with a negative id) numbered shelvesetId in the repository.</summary>
         public static ChangesetInfo Get(RepositoryInfo repInfo, long shelvesetId)
         {
-            throw new NotImplementedException();
+            return Get(StoreMerge.Load(repInfo), shelvesetId);
+        }
+
+        public static ChangesetState Get(RepositoryState state, long shelvesetId)
+        {
+            ChangesetState result = state.FindChangesetOrShelve(-Math.Abs(shelvesetId));
+            if (result == null)
+                throw new CmException("SHELVE_DOESNTEXIST", "sh:" + Math.Abs(shelvesetId));
+            return result;
         }
     }
 
@@ -149,13 +157,18 @@ namespace Codice.Client.BaseCommands.CheckIn
 
         public void Run(CheckinParams ciParams)
         {
-            throw new NotImplementedException();
+            mResult = ShelvesetCommon.RunShelveOperation(ciParams, mNotifier);
         }
 
         public CheckinStatus GetCheckinStatus()
         {
-            throw new NotImplementedException();
+            return new CheckinStatus
+            {
+                StatusString = mResult == null ? string.Empty : string.Join(Environment.NewLine, mResult.CreatedChangesets),
+            };
         }
+
+        CheckinResult mResult;
 
         readonly ICmdNotifier mNotifier;
     }
@@ -165,9 +178,16 @@ namespace Codice.Client.BaseCommands.Shelveset
 {
     public static class ShelvesetCommon
     {
+        /// <summary>Shelves the pending changes under the paths; the workspace keeps them.</summary>
         public static CheckinResult RunShelveOperation(CheckinParams ciParams, ICmdNotifier notifier)
         {
-            throw new NotImplementedException();
+            PendingWorkspace wk = PendingWorkspace.ForPath(ciParams.paths[0]);
+            List<ChangeInfo> changes = PendingLocal.Select(wk, ciParams.paths, WorkspaceStatusOptions.FindAdded |
+                WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved,
+                (ciParams.flags & CheckinFlags.Recursive) != 0);
+            if (changes.Count == 0)
+                throw new CmClientException("NO_CHANGES_TO_CHECKIN");
+            return wk.Checkin(changes, ciParams.comment, true);
         }
     }
 }

@@ -519,18 +519,20 @@ namespace Codice.Client.Common.Store
         /// them): a new tree where changed, added and moved items get new revisions (item ids stay),
         /// and the workspace then loads it with those changes no longer pending.
         /// </summary>
-        public CheckinResult Checkin(List<ChangeInfo> changes, string comment)
+        /// With bShelve the changeset is a shelve (negative number, on no branch head) and the
+        /// workspace keeps its changes.
+        public CheckinResult Checkin(List<ChangeInfo> changes, string comment, bool bShelve = false)
         {
             RepositoryInfo repInfo = WorkspaceStore.GetRepository(State);
             RepositoryState repState = Server.LoadRepository(repInfo);
             BranchInfo branch = repState.FindBranch(State.Rule.branch == null ? null : State.Rule.branch.name);
-            if (branch == null || branch.Changeset != State.ChangesetId)
+            if (!bShelve && (branch == null || branch.Changeset != State.ChangesetId))
                 throw new CmException("CHECKIN_OUT_OF_DATE", branch == null ? string.Empty : branch.Name);
 
             ChangesetState cset = new ChangesetState
             {
                 Id = repState.NewObjectId(),
-                ChangesetId = repState.Changesets.Max(c => c.ChangesetId) + 1,
+                ChangesetId = bShelve ? -(++repState.LastShelveNumber) : repState.Changesets.Max(c => c.ChangesetId) + 1,
                 BranchId = branch.Id,
                 ParentId = State.ChangesetId,
                 RepId = repInfo.Id,
@@ -607,9 +609,13 @@ namespace Codice.Client.Common.Store
                 Forget(itemId, change.Path);
             }
 
+            if (!bShelve)
+                StoreMerge.OnCheckin(State, cset, tree);
             NewRevision(tree, cset, repState, null);
             cset.Tree = tree;
             cset.RootRevisionId = tree.RevInfo.Id;
+            if (bShelve)
+                return Shelve(cset, repState, repInfo, result);
             repState.Changesets.Add(cset);
             branch.Changeset = cset.ChangesetId;
             Server.SaveRepository(repInfo, repState);
@@ -635,6 +641,18 @@ namespace Codice.Client.Common.Store
             ciResult.CreatedChangesets.Add(string.Format("cs:{0}@br:{1}@{2}@{3}",
                 cset.ChangesetId, branch.Name, repInfo.Name, repInfo.Server));
             return ciResult;
+        }
+
+        CheckinResult Shelve(ChangesetState cset, RepositoryState repState, RepositoryInfo repInfo, TreeChangedNode changed)
+        {
+            repState.Shelves.Add(cset);
+            Server.SaveRepository(repInfo, repState);
+            CheckinResult result = new CheckinResult
+            {
+                ChangedTree = changed, wkInfo = WkInfo, RepSpec = repInfo.GetRepSpec(), LastCreatedChangesetId = cset.ChangesetId,
+            };
+            result.CreatedChangesets.Add(string.Format("sh:{0}@{1}@{2}", -cset.ChangesetId, repInfo.Name, repInfo.Server));
+            return result;
         }
 
         void Forget(long itemId, string fullPath)

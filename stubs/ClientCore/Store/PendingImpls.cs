@@ -142,9 +142,6 @@ namespace Codice.Client.BaseCommands
             bool bShelve,
             out List<ItemError> ignoredErrors)
         {
-            if (bShelve)
-                throw new NotImplementedException();
-
             ignoredErrors = new List<ItemError>();
             Progress.CurrentStage = CheckinProgress.Stage.Calculating;
             PendingWorkspace wk = new PendingWorkspace(mWkInfo);
@@ -155,7 +152,7 @@ namespace Codice.Client.BaseCommands
             Progress.CurrentStage = CheckinProgress.Stage.Uploading;
             Progress.FilesToUpload = changes.Count(c => !c.IsDirectory && !c.Is(ChangeTypes.Deleted));
             Progress.SizeToUpload = changes.Sum(c => c.LocalInfo.Size);
-            CheckinResult result = wk.Checkin(changes, comment);
+            CheckinResult result = wk.Checkin(changes, comment, bShelve);
             Progress.UploadedFiles = Progress.FilesToUpload;
             Progress.UploadedSize = Progress.SizeToUpload;
             Progress.CurrentStage = CheckinProgress.Stage.Finished;
@@ -270,10 +267,19 @@ namespace Codice.Client.BaseCommands
             };
         }
 
-        /// <summary>The stand-in has no merges yet, so no pending merge links.</summary>
+        /// <summary>The merge links the next check-in records, under the root mount; none without a pending merge.</summary>
         public IDictionary<MountPoint, IList<PendingMergeLink>> GetPendingMergeLinks(WorkspaceInfo wkInfo)
         {
-            return new Dictionary<MountPoint, IList<PendingMergeLink>>();
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            Dictionary<MountPoint, IList<PendingMergeLink>> result = new Dictionary<MountPoint, IList<PendingMergeLink>>();
+            if (state.PendingMergeLinks.Count > 0)
+                result[new MountPoint(WorkspaceStore.GetRepository(state).GetRepSpec())] = state.PendingMergeLinks
+                    .Select(l => new PendingMergeLink
+                    {
+                        MergeType = l.Type, SourceChangesetId = l.SourceChangesetId,
+                        SourceChangesetGuid = l.SourceChangesetGuid, BaseChangesetId = l.BaseChangesetId,
+                    }).ToList();
+            return result;
         }
 
         public WorkspaceStatusResult GetChanges(
@@ -660,7 +666,7 @@ namespace Codice.Client.Common
 
         public ChangesetInfo GetChangesetInfo(long repId, long changesetId)
         {
-            return LoadRepository(repId).FindChangeset(changesetId);
+            return LoadRepository(repId).FindChangesetOrShelve(changesetId);
         }
 
         public ChangesetInfo GetLastChangesetOnBranch(long repId, long branchId)
@@ -677,7 +683,19 @@ namespace Codice.Client.Common
 
         public DataSet ExecuteQuery(long repId, string query) { throw new NotImplementedException(); }
         public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
-        public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
+        public void DeleteChangeset(long repId, long changesetId)
+        {
+            RepositoryInfo repInfo = mStore.GetRepositories().First(r => r.Id == repId);
+            RepositoryState state = mStore.LoadRepository(repInfo);
+            ChangesetState cset = state.FindChangesetOrShelve(changesetId);
+            if (cset == null)
+                throw new CmException(changesetId < 0 ? "SHELVE_DOESNTEXIST" : "CHANGESET_DOESNTEXIST", changesetId < 0 ? "sh:" + (-changesetId) : changesetId.ToString());
+            if (changesetId < 0)
+                state.Shelves.Remove(cset);
+            else
+                state.DeleteChangeset(cset);
+            mStore.SaveRepository(repInfo, state);
+        }
         public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
         public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
         public Guid RegisterPurgeRequest(long repId, List<PurgeFileTypeRequest> requests) { throw new NotImplementedException(); }
