@@ -381,7 +381,7 @@ namespace Codice.Client.BaseCommands
             return RepositoryState.Of(repInfo).Branches.Where(b => !b.IsHidden).ToList();
         }
 
-        /// <summary>Where the branch starts, its merges (none are recorded here yet) and the labels of those changesets.</summary>
+        /// <summary>Where the branch starts, the merges into it and out of it, and the labels of those changesets.</summary>
         public BranchHistory GetBranchHistory(
             RepositoryInfo repInfo, string branchSpec, IUnityOrgResolver unityOrgResolver, out RepositorySpec repSpec)
         {
@@ -404,13 +404,31 @@ namespace Codice.Client.BaseCommands
             if (start != null)
                 result.ChangesetLabels[start.GUID] = state.Labels.Where(l => l.Changeset == start.ChangesetId).ToList();
 
+            foreach (ChangesetState dst in state.Changesets.OrderBy(c => c.ChangesetId))
+                foreach (StoredMergeLink link in dst.MergeLinks)
+                {
+                    ChangesetState src = state.FindChangeset(link.SourceChangesetId);
+                    if (src == null || (dst.BranchId != branch.Id && src.BranchId != branch.Id))
+                        continue;
+                    result.Entries.Add(new MergeHistoryEntry
+                    {
+                        OperationType = dst.BranchId == branch.Id ? BranchHistoryEntryType.MergeFrom : BranchHistoryEntryType.MergeTo,
+                        Source = BaseCommandsImpl.ToInfo(src),
+                        Destination = BaseCommandsImpl.ToInfo(dst),
+                        BaseChangeset = link.BaseChangesetId < 0 ? null : BaseCommandsImpl.ToInfo(state.GetChangeset(link.BaseChangesetId)),
+                        MergeType = link.Type,
+                    });
+                    foreach (ChangesetState cset in new[] { src, dst })
+                        result.ChangesetLabels[cset.GUID] = state.Labels.Where(l => l.Changeset == cset.ChangesetId).ToList();
+                }
+
             repSpec = target.GetRepSpec();
             return result;
         }
 
         /// <summary>
         /// For each workspace path, the latest other branch that changed its item since it started
-        /// (no merge links are recorded, so every such change still needs a merge).
+        /// and is not merged into the workspace's changeset yet.
         /// </summary>
         public Dictionary<string, MergeNeededBranchResult> GetMergeNeededBranches(
             WorkspaceInfo wkInfo,
@@ -420,6 +438,7 @@ namespace Codice.Client.BaseCommands
             RepositoryInfo repInfo = WorkspaceStore.GetRepository(wkState);
             RepositoryState state = RepositoryState.Of(repInfo);
             long wkBranchId = state.GetChangeset(wkState.ChangesetId).BranchId;
+            HashSet<long> merged = state.GetAncestors(wkState.ChangesetId);
             Dictionary<string, MergeNeededBranchResult> result = new Dictionary<string, MergeNeededBranchResult>();
 
             foreach (string path in paths)
@@ -432,7 +451,7 @@ namespace Codice.Client.BaseCommands
                     throw new CmException("ITEM_NOT_FOUND", path);
 
                 BranchInfo branch = state.Branches
-                    .Where(b => b.Id != wkBranchId && b.Changeset != b.BaseChangeset &&
+                    .Where(b => b.Id != wkBranchId && b.Changeset != b.BaseChangeset && !merged.Contains(b.Changeset) &&
                         GetRevisionId(state, b.Changeset, item.Node.RevInfo.ItemId) !=
                         GetRevisionId(state, b.BaseChangeset, item.Node.RevInfo.ItemId))
                     .OrderByDescending(b => b.Changeset)
