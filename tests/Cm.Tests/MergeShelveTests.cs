@@ -1,0 +1,108 @@
+namespace Cm.Tests
+{
+    /// <summary>Merges (preview, into the workspace, to a branch), pending merge links and shelves.</summary>
+    public class MergeShelveTests : IDisposable
+    {
+        readonly CmProcess mCm = new CmProcess();
+        readonly string mWk;
+
+        public MergeShelveTests()
+        {
+            mWk = Path.Combine(mCm.Home, "wk");
+            mCm.Run("repo", "create", "r");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk", mWk, "r").Code);
+            Write("a.txt", "a");
+            Write("b.txt", "b");
+            Assert.Equal(0, Cm("add", "a.txt", "b.txt").Code);
+            Assert.Equal(0, Cm("ci", "-c=first").Code);
+        }
+
+        public void Dispose() => mCm.Dispose();
+
+        void Write(string path, string text) => File.WriteAllText(Path.Combine(mWk, path), text);
+
+        string Read(string path) => File.ReadAllText(Path.Combine(mWk, path));
+
+        (int Code, string Out, string Err) Cm(params string[] args) => mCm.RunIn(mWk, null, args);
+
+        void Change(string path, string text, string comment)
+        {
+            Assert.Equal(0, Cm("co", path).Code);
+            Write(path, text);
+            Assert.Equal(0, Cm("ci", "-c=" + comment).Code);
+        }
+
+        /// <summary>cs:2 on /main changes b and adds c; it is cherry-picked to /main/task as cs:3; /main then changes b as cs:4.</summary>
+        void MakeConflict()
+        {
+            Assert.Equal(0, Cm("br", "br:/main/task").Code);
+            Write("c.txt", "c");
+            Assert.Equal(0, Cm("add", "c.txt").Code);
+            Change("b.txt", "b2", "second");
+
+            Assert.Contains("Add /c.txt", Cm("merge", "cs:2", "--cherrypicking", "--to=br:/main/task").Out);
+            var (code, output, _) = Cm("merge", "cs:2", "--cherrypicking", "--to=br:/main/task", "--merge", "-c=pick");
+            Assert.Equal(0, code);
+            Assert.Contains("Changeset 3 created.", output);
+
+            Change("b.txt", "b5", "main");
+        }
+
+        [Fact]
+        public void MergeFromBranchPreviewsAndResolvesTheFileConflictEachWay()
+        {
+            MakeConflict();
+
+            string preview = Cm("merge", "br:/main/task", "--printcontributors").Out;
+            Assert.Contains("Base: changeset cs:1@r@localhost:8087 on branch /main", preview);
+            Assert.Contains("Conflict in /b.txt: source cs:3, destination cs:4, base cs:1.", preview);
+            Assert.StartsWith("FILE_CONFLICT /b.txt 1 3 4", Cm("merge", "br:/main/task", "--machinereadable").Out);
+            Assert.Contains("<Path>/b.txt</Path>", Cm("merge", "cs:3", "--xml").Out);
+
+            var (code, _, err) = Cm("merge", "br:/main/task", "--merge", "--nointeractiveresolution");
+            Assert.Equal(1, code);
+            Assert.Contains("changed on both sides", err);
+
+            Assert.Equal(0, Cm("merge", "br:/main/task", "--merge", "--keepsource").Code);
+            Assert.Equal("b2", Read("b.txt"));
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+            Assert.Equal(0, mCm.RunIn(mWk, "dst\n", "merge", "br:/main/task", "--merge").Code);
+            Assert.Equal("b5", Read("b.txt"));
+
+            Assert.Equal("Merge from cs:3@r@localhost:8087", Cm("showpendinglinks").Out.Trim());
+            Assert.Equal(0, Cm("ci", "-c=merged").Code);
+            Assert.Equal(string.Empty, Cm("spl").Out.Trim());
+            Assert.Contains("No merge is needed.", Cm("merge", "br:/main/task").Out);
+            Assert.Contains("No merge is needed.", Cm("merge", "br:/main").Out);
+            Assert.Contains("Merge to", Cm("branchhistory", "br:/main/task").Out);
+            Assert.Equal(string.Empty, Cm("getmergeneededbranches", "b.txt").Out.Trim());
+        }
+
+        [Fact]
+        public void MergeToRefusesAFileConflict()
+        {
+            MakeConflict();
+            var (code, _, err) = Cm("merge", "br:/main", "--to=br:/main/task", "--merge");
+            Assert.Equal(1, code);
+            Assert.Contains("cannot solve them", err);
+        }
+
+        [Fact]
+        public void ShelveIsCreatedAppliedToAnotherWorkspaceAndDeleted()
+        {
+            Assert.Equal(0, Cm("co", "a.txt").Code);
+            Write("a.txt", "shelved");
+            Assert.Contains("sh:1@r@localhost:8087", Cm("shelve", "-c=keep").Out);
+            Assert.Contains("sh:2@r@localhost:8087", Cm("stash").Out);
+
+            string other = Path.Combine(mCm.Home, "wk2");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk2", other, "r").Code);
+            Assert.Equal(0, mCm.RunIn(other, null, "shelveset", "apply", "sh:1").Code);
+            Assert.Equal("shelved", File.ReadAllText(Path.Combine(other, "a.txt")));
+
+            Assert.Contains("Shelve sh:2 deleted.", Cm("shelve", "--delete=sh:2").Out);
+            Assert.Contains("Shelve sh:1 deleted.", Cm("shelveset", "delete", "sh:1").Out);
+            Assert.Contains("The shelve sh:1 does not exist.", Cm("shelve", "--apply=sh:1").Err);
+        }
+    }
+}
