@@ -57,7 +57,7 @@ namespace Codice.Client.BaseCommands
                 (s, r) => ServerStore.For(r.Server).LoadUsers().Select(u => new Dictionary<string, object>
                     { { "name", u.Name }, { "code", u.Name }, { "group", u.IsGroup } })),
             Kind(EnumQueryObjectType.SHELVE, typeof(ChangesetInfo),
-                "id shelveid comment date owner parent guid" + REP_FIELDS),
+                "id shelveid comment date owner parent guid" + REP_FIELDS, (s, r) => s.Shelves),
             Kind(EnumQueryObjectType.REVIEW, typeof(ReviewInfo),
                 "id owner date title status assignee targettype target", (s, r) => s.Reviews),
             Kind(EnumQueryObjectType.MERGE, typeof(object),

@@ -13,7 +13,6 @@ namespace Codice.Client.Common.Store
         }
 
         public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
-        public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
         public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
         public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
 
