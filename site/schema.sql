@@ -164,3 +164,13 @@ insert into acmbacase (cmno, cmname) values ('C01', 'Gearbox change');
 insert into acmbabusie values ('B01', 'Drawing review');
 insert into aacbasecur values ('CNY');
 insert into aaccur values ('CNY', 'Renminbi', 1), ('USD', 'US dollar', 7.1);
+-- the pages' labels; the affairs go through a one-step approval flow
+insert into asylang values ('CM', 'acmBAbusieEdit', 'Business item'), ('CM', 'acmBAcase', 'Case'),
+    ('CM', 'acmCMdoedit', 'CM document'), ('CM', 'acmCMdoeditONE', 'CM document, single form'),
+    ('CM', 'acmEndCaseEdit', 'End case'), ('CM', 'acmStatusList', 'CM status'), ('CM', 'acmaffairedit', 'Affair'),
+    ('CM', 'acmaffairList', 'Affairs'), ('CM', 'busino', 'Business no.'), ('CM', 'businame', 'Business'),
+    ('CM', 'cmno', 'Case no.'), ('CM', 'cmname', 'Case name'), ('CM', 'danno', 'Document no.'),
+    ('CM', 'mendcontent', 'Change content'), ('CM', 'deptno', 'Department'), ('CM', 'endno', 'End case no.'),
+    ('CM', 'curcode', 'Currency'), ('CM', 'flowstep', 'Flow step'), ('CM', 'docount', 'Documents'),
+    ('CM', 'endcount', 'End cases'), ('CM', 'dodt', 'Date'), ('CM', 'doby', 'By'), ('CM', 'remark', 'Remark');
+insert into asyflow values ('CM_CM_AFFAIR', 'm', '1');

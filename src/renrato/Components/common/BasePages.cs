@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
@@ -33,12 +34,14 @@ namespace renrato.Components.common
 	}
 
 	/// <summary>
-	/// Base of the pages of a document under a workflow: its state decides whether it may still be edited.
+	/// Base of the pages of a document under a workflow. A new document is edited as an insert (1), a saved one as an
+	/// update (2); one waiting at a flow step or already passed through the flow (its history table has rows) only shown (0).
 	/// </summary>
 	public class FlowPage : NoFlowPage
 	{
 		public string flowtype="";
 		protected bool dook;
+		protected string flowstep="";
 
 		protected void Page_Load(string table,string histTable,string keyField,string keyValue)
 		{
@@ -48,10 +51,21 @@ namespace renrato.Components.common
 		protected void Page_Load(string table,string histTable,string keyField,string keyValue,string funcno)
 		{
 			Page_Load(funcno);
-			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select dook from "+table+" where "+keyField+"=@key",new SqlParameter("@key",keyValue ?? ""));
-			dook=ds.Tables[0].Rows.Count>0 && ds.Tables[0].Rows[0][0].ToString()=="1";
-			if (dook)
+			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select dook,(select count(*) from "+histTable+" where "+keyField+"=@key),"
+				+"(select max(dotype) from asyalert where refno=@key and reffld=@field"+(funcno=="" ? "" : " and funcno=@funcno")+") from "+table+" where "+keyField+"=@key",
+				new SqlParameter("@key",keyValue ?? ""),new SqlParameter("@field",keyField),new SqlParameter("@funcno",funcno));
+			if (ds.Tables[0].Rows.Count==0)
+			{
+				leditmode="1";
+				return;
+			}
+			DataRow dr=ds.Tables[0].Rows[0];
+			dook=dr[0].ToString()=="1";
+			flowstep=dr[2].ToString();
+			if (flowstep!="" || Convert.ToInt32(dr[1])>0)
 				leditmode="0";
+			else if (leditmode==null || leditmode=="")
+				leditmode="2";
 		}
 	}
 }
