@@ -168,8 +168,8 @@ insert into aaccur values ('CNY', 'Renminbi', 1), ('USD', 'US dollar', 7.1);
 insert into asylang values ('CM', 'acmBAbusieEdit', 'Business item'), ('CM', 'acmBAcase', 'Case'),
     ('CM', 'acmCMdoedit', 'CM document'), ('CM', 'acmCMdoeditONE', 'CM document, single form'),
     ('CM', 'acmEndCaseEdit', 'End case'), ('CM', 'acmStatusList', 'CM status'), ('CM', 'acmaffairedit', 'Affair'),
-    ('CM', 'acmaffairList', 'Affairs'), ('CM', 'busino', 'Business no.'), ('CM', 'businame', 'Business'),
-    ('CM', 'cmno', 'Case no.'), ('CM', 'cmname', 'Case name'), ('CM', 'danno', 'Document no.'),
+    ('CM', 'acmaffairList', 'Affairs'), ('CM', 'busino', 'Business no.'), ('CM', 'cmno', 'Case no.'),
+    ('CM', 'cmname', 'Case name'), ('CM', 'danno', 'Document no.'),
     ('CM', 'mendcontent', 'Change content'), ('CM', 'deptno', 'Department'), ('CM', 'endno', 'End case no.'),
     ('CM', 'curcode', 'Currency'), ('CM', 'flowstep', 'Flow step'), ('CM', 'docount', 'Documents'),
     ('CM', 'endcount', 'End cases'), ('CM', 'dodt', 'Date'), ('CM', 'doby', 'By'), ('CM', 'remark', 'Remark');

@@ -40,7 +40,6 @@ namespace renrato.Components.common
 	public class FlowPage : NoFlowPage
 	{
 		public string flowtype="";
-		protected bool dook;
 		protected string flowstep="";
 
 		protected void Page_Load(string table,string histTable,string keyField,string keyValue)
@@ -51,7 +50,7 @@ namespace renrato.Components.common
 		protected void Page_Load(string table,string histTable,string keyField,string keyValue,string funcno)
 		{
 			Page_Load(funcno);
-			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select dook,(select count(*) from "+histTable+" where "+keyField+"=@key),"
+			DataSet ds=SqlHelper.ExecuteDataset(DBStr,CommandType.Text,"select (select count(*) from "+histTable+" where "+keyField+"=@key),"
 				+"(select max(dotype) from asyalert where refno=@key and reffld=@field"+(funcno=="" ? "" : " and funcno=@funcno")+") from "+table+" where "+keyField+"=@key",
 				new SqlParameter("@key",keyValue ?? ""),new SqlParameter("@field",keyField),new SqlParameter("@funcno",funcno));
 			if (ds.Tables[0].Rows.Count==0)
@@ -60,9 +59,8 @@ namespace renrato.Components.common
 				return;
 			}
 			DataRow dr=ds.Tables[0].Rows[0];
-			dook=dr[0].ToString()=="1";
-			flowstep=dr[2].ToString();
-			if (flowstep!="" || Convert.ToInt32(dr[1])>0)
+			flowstep=dr[1].ToString();
+			if (flowstep!="" || Convert.ToInt32(dr[0])>0)
 				leditmode="0";
 			else if (leditmode==null || leditmode=="")
 				leditmode="2";
