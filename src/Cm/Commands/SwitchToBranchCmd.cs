@@ -115,7 +115,7 @@ namespace Codice.Client.Cm.Commands
                     continueWithPendingQuestioner,
                     shelvePendingChangesQuestioner,
                     shelveBeforeSwitchOperations,
-                    cla.ContainsOption("--xml"),
+                    cla.ContainsOption("--xml") || cla.ContainsOption("--machinereadable"),
                     null, notifier);
 
             CliCalculateApplyShelveAfterSwitchOperations
@@ -400,9 +400,7 @@ namespace Codice.Client.Cm.Commands
                     repInfoLocal, branchInfo.Name, csetInfo.ChangesetId.ToString());
             }
 
-            // GetBranchInfo has no try/catch, so a name that is not a valid branch spec throws
-            // here before label, shelve or changeset are tried.
-            BranchInfo brInfo = GetBranchInfo(
+            BranchInfo brInfo = SafeGetBranchInfo(
                 switchOptions.ObjectName, ref repInfoLocal, unityOrgResolver);
 
             if (brInfo != null)
@@ -475,6 +473,20 @@ namespace Codice.Client.Cm.Commands
                 wkInfo, null,
                 xmlConfig, updateFlags, setSelectorFlags,
                 null, notifier, updNotifier, null);
+        }
+
+        static BranchInfo SafeGetBranchInfo(string branch, ref RepositoryInfo repInfo,
+            IUnityOrgResolver unityOrgResolver)
+        {
+            try
+            {
+                return GetBranchInfo(branch, ref repInfo, unityOrgResolver);
+            }
+            catch
+            {
+                mLog.WarnFormat("Branch not found: {0}.", branch);
+                return null;
+            }
         }
 
         /// <summary>

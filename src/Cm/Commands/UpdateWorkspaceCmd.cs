@@ -782,7 +782,11 @@ namespace Codice.Client.Cm.Commands
             do
             {
                 mPrinter.WriteLine(message);
-                userAnswer = GetAnswer(mReader.ReadLine());
+                string line = mReader.ReadLine();
+                // The end of the input answers no.
+                if (line == null)
+                    return Answer.No;
+                userAnswer = GetAnswer(line);
             } while (userAnswer == Answer.NotValid);
 
             return userAnswer;

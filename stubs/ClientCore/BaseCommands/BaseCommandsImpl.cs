@@ -150,11 +150,6 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
 
-        public IUpdateResult UpdateToLatest(WorkspaceInfo wkInfo, string outputFormat, XmlOutputConfig xmlOutputConfig, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
-        {
-            throw new NotImplementedException();
-        }
-
         public void SwitchToChangeset(WorkspaceInfo wkInfo, RepositoryInfo repInfo, BranchInfo brInfo, ChangesetInfo csetInfo, UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
         {
             throw new NotImplementedException();

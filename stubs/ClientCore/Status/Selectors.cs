@@ -344,7 +344,8 @@ namespace Codice.Client.BaseCommands
             IRunMergeDuringUpdate mergeController,
             UpdateNotifier updateNotifier)
         {
-            throw new NotImplementedException();
+            return WorkspaceLoader.Update(wkInfo, SelectorManager.ParseSelector(selector), null, false,
+                formatString, xmlConfig, updateFlags, mNotifier, updateNotifier);
         }
 
         readonly ICmdNotifier mNotifier;
@@ -445,9 +446,11 @@ namespace Codice.Client.BaseCommands
             throw new CmClientException("SWITCH_OPERATION_NOT_SUPPORTED");
         }
 
+        /// <summary>Pending changes left in the workspace stay: locally changed files are not overwritten.</summary>
         public IUpdateResult SetSelectorAndUpdate(string selector)
         {
-            throw new NotImplementedException();
+            return WorkspaceLoader.Update(mWkInfo, SelectorManager.ParseSelector(selector), null, false,
+                mFormatString, mXmlConfig, mUpdateFlags, mNotifier, mUpdateNotifier);
         }
 
         readonly WorkspaceInfo mWkInfo;

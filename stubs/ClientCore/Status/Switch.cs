@@ -46,7 +46,7 @@ namespace Codice.Client.BaseCommands
             IProgressNotifier progressNotifier,
             ICmdNotifier notifier)
         {
-            throw new NotImplementedException();
+            return Calculate(wkInfo, userAction);
         }
 
         public static Action CalculateForSwitch(
@@ -58,7 +58,7 @@ namespace Codice.Client.BaseCommands
             IProgressNotifier progressNotifier,
             ICmdNotifier notifier)
         {
-            throw new NotImplementedException();
+            return Calculate(wkInfo, userAction);
         }
 
         public static Action CalculateForPartialSwitch(
@@ -67,7 +67,23 @@ namespace Codice.Client.BaseCommands
             IProgressNotifier progressNotifier,
             ICmdNotifier notifier)
         {
-            throw new NotImplementedException();
+            return Calculate(wkInfo, userAction);
+        }
+
+        /// <summary>
+        /// Without pending changes, or with the None action, the operation goes on; Fail refuses,
+        /// Warn asks whether to go on leaving them, Shelve offers to shelve them.
+        /// </summary>
+        static Action Calculate(WorkspaceInfo wkInfo, UserAction userAction)
+        {
+            if (userAction == UserAction.None ||
+                new PendingWorkspace(wkInfo).GetChanges(WorkspaceLoader.LOCAL_CHANGES).Count == 0)
+                return Action.ContinueOperation;
+
+            if (userAction == UserAction.Fail)
+                return Action.FailByNonAddedIgnored;
+
+            return userAction == UserAction.Warn ? Action.FailByNonHijacked : Action.WarnAboutNonHijacked;
         }
     }
 
@@ -140,13 +156,39 @@ namespace Codice.Client.BaseCommands
 
         public List<OutOfDateItemsByMount> PartialUpdate(WorkspaceInfo wkInfo, IList<string> paths, bool bMerge)
         {
-            throw new NotImplementedException();
+            return Update(wkInfo, paths, WorkspaceStore.Load(wkInfo).Rule);
         }
 
         public List<OutOfDateItemsByMount> PartialUpdateToChangeset(
             WorkspaceInfo wkInfo, IList<string> paths, long changesetId, bool bMerge)
         {
-            throw new NotImplementedException();
+            ItemSelector rule = WorkspaceStore.Load(wkInfo).Rule;
+            return Update(wkInfo, paths, new ItemSelector("/")
+            {
+                branch = new BranchSelector(rule.branch == null ? null : rule.branch.name, changesetId.ToString()),
+            });
+        }
+
+        /// <summary>The stand-in merges nothing: a local change on an item the update changes is an error.</summary>
+        List<OutOfDateItemsByMount> Update(WorkspaceInfo wkInfo, IList<string> paths, ItemSelector rule)
+        {
+            List<OutOfDateItemsByMount> result = new List<OutOfDateItemsByMount>();
+            PendingWorkspace pw = new PendingWorkspace(wkInfo);
+            List<string> scopes = paths == null || paths.Count == 0
+                ? new List<string> { "/" } : paths.Select(p => pw.ToCmPath(p)).ToList();
+
+            foreach (string scope in scopes)
+            {
+                try
+                {
+                    result.Add(WorkspaceLoader.Run(wkInfo, rule, scope, true, false, null, null, Progress));
+                }
+                catch (CmClientException ex)
+                {
+                    Progress.ErrorMessages.Add(new ErrorMessage(pw.ToFullPath(scope), ex.Message));
+                }
+            }
+            return result;
         }
 
         readonly ICmdNotifier mNotifier;
@@ -167,7 +209,8 @@ namespace Codice.Client.BaseCommands
             SetSelectorFlags flags,
             UpdateProgress progress)
         {
-            throw new NotImplementedException();
+            WorkspaceLoader.Run(wkInfo, new ItemSelector("/") { branch = new BranchSelector(branchName, null) },
+                null, false, false, null, null, progress);
         }
 
         public void SetSelectorAndUpdateToChangeset(
@@ -178,7 +221,10 @@ namespace Codice.Client.BaseCommands
             SetSelectorFlags flags,
             UpdateProgress progress)
         {
-            throw new NotImplementedException();
+            WorkspaceLoader.Run(wkInfo, new ItemSelector("/")
+            {
+                branch = new BranchSelector(branchName, changesetId.ToString()),
+            }, null, false, false, null, null, progress);
         }
 
         public void SetSelectorAndConfigure(
@@ -191,7 +237,10 @@ namespace Codice.Client.BaseCommands
             bool bIgnoreCase,
             bool bIgnoreFailed)
         {
-            throw new NotImplementedException();
+            ItemSelector rule = new ItemSelector("/") { branch = new BranchSelector(branchName, null) };
+            WorkspaceLoader.Run(wkInfo, rule, null, false, false,
+                PartialConfigureCmdImpl.Configure(wkInfo, rule, false, configuredPaths, bIgnoreFailed, progress),
+                null, progress);
         }
 
         readonly ICmdNotifier mNotifier;
@@ -214,7 +263,58 @@ namespace Codice.Client.BaseCommands
             List<ConfiguredPath> configuredPaths,
             bool bIgnoreFailed)
         {
-            throw new NotImplementedException();
+            ItemSelector rule = WorkspaceStore.Load(wkInfo).Rule;
+            OutOfDateItemsByMount items = WorkspaceLoader.Run(wkInfo, rule, null, false, true,
+                Configure(wkInfo, null, bIgnoreCase, configuredPaths, bIgnoreFailed, Progress), null, Progress);
+            WorkspaceLoader.Report(items, wkInfo, null, mNotifier);
+        }
+
+        /// <summary>
+        /// The workspace's load rules with the paths added: a path that the changeset the rule
+        /// loads (the loaded one when rule is null) does not hold fails, or is skipped with
+        /// bIgnoreFailed. A whole workspace starts with nothing loaded.
+        /// </summary>
+        internal static Dictionary<string, bool> Configure(
+            WorkspaceInfo wkInfo, ItemSelector rule, bool bIgnoreCase, List<ConfiguredPath> configuredPaths,
+            bool bIgnoreFailed, UpdateProgress progress)
+        {
+            PendingWorkspace pw = new PendingWorkspace(wkInfo);
+            RepositoryState repState = pw.Server.LoadRepository(WorkspaceStore.GetRepository(pw.State));
+            TreeNode tree = (rule == null ? repState.GetChangeset(pw.State.ChangesetId) : WorkspaceLoader.Resolve(repState, rule)).Tree;
+            Dictionary<string, bool> result = new Dictionary<string, bool>(pw.State.Partial ?? new Dictionary<string, bool>());
+
+            foreach (ConfiguredPath path in configuredPaths)
+            {
+                string cmPath = FindPath(tree, pw.ToCmPath(path.Path), bIgnoreCase);
+                if (cmPath == null)
+                {
+                    if (!bIgnoreFailed)
+                        throw new CmException("CMD_ITEM_DOES_NOT_EXIST", path.Path);
+                    progress.ErrorMessages.Add(new ErrorMessage(path.Path,
+                        Localization.GetCorrectExceptionMessage(new CmException("CMD_ITEM_DOES_NOT_EXIST", path.Path).Message)));
+                    continue;
+                }
+                foreach (string under in result.Keys.Where(k => PendingWorkspace.IsSameOrUnder(k, cmPath)).ToList())
+                    result.Remove(under);
+                result[cmPath] = path.Load;
+            }
+            return result;
+        }
+
+        /// <summary>The path as the tree spells it; null when the tree does not hold it.</summary>
+        static string FindPath(TreeNode tree, string cmPath, bool bIgnoreCase)
+        {
+            string result = "/";
+            TreeNode node = tree;
+            foreach (string part in cmPath.Split('/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                node = node.GetChildrenCopy().FirstOrDefault(c => string.Equals(c.Name, part,
+                    bIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
+                if (node == null)
+                    return null;
+                result = PendingWorkspace.Join(result, node.Name);
+            }
+            return result;
         }
 
         readonly ICmdNotifier mNotifier;

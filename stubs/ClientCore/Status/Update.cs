@@ -218,7 +218,18 @@ namespace Codice.Client.BaseCommands
             IRunMergeDuringUpdate mergeController,
             WorkspaceSelector selector)
         {
-            throw new NotImplementedException();
+            if (mWkInfo != null)
+            {
+                return WorkspaceLoader.Update(mWkInfo, selector, new PendingWorkspace(mWkInfo).ToCmPath(path),
+                    true, formatString, xmlConfig, mFlags, mNotifier, null);
+            }
+
+            // Without a workspace, every workspace below the folder is updated.
+            UpdateResult result = new UpdateResult();
+            foreach (WorkspaceInfo wkInfo in WorkspaceStore.GetAll().Where(
+                wk => wk.ClientPath.StartsWith(path.TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar)))
+                WorkspaceLoader.Update(wkInfo, null, null, true, formatString, xmlConfig, mFlags, mNotifier, null);
+            return result;
         }
 
         readonly WorkspaceInfo mWkInfo;

@@ -280,11 +280,6 @@ namespace Codice.CM.WorkspaceServer
             return wkInfo == null ? null : WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
         }
 
-        public TreeChangedNode GetChangesTree(WorkspaceInfo wkInfo)
-        {
-            throw new NotImplementedException();
-        }
-
         public long GetLoadedChangeset(WorkspaceInfo wkInfo, MountPointWithPath mount)
         {
             return WorkspaceStore.Load(wkInfo).ChangesetId;

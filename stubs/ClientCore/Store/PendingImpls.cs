@@ -579,10 +579,10 @@ namespace Codice.CM.WorkspaceServer
 
     public partial class WorkspaceTreeHandler
     {
-        /// <summary>The stand-in's workspaces load whole trees; none is partial.</summary>
+        /// <summary>A partial workspace loads only the paths its load rules name.</summary>
         public bool IsGameUIWorkspace(WorkspaceInfo wkInfo)
         {
-            return false;
+            return WorkspaceStore.Load(wkInfo).Partial != null;
         }
 
         public MountPointWithPath GetMountPointFromPath(string path)
