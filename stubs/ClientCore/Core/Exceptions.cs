@@ -2,8 +2,8 @@
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// An error named by a localization key. Message is "KEY" or "KEY|arg1|arg2", the form that
-    /// Localization.GetCorrectExceptionMessage turns into text; the key and its arguments stay
+    /// An error named by a localization key, built as "KEY" or "KEY|arg1|arg2"; Message gives its
+    /// text (Localization.GetCorrectExceptionMessage), and the key and its arguments stay
     /// available as ExceptionKey and ExceptionArgs.
     /// </summary>
     public class CmException : Exception
@@ -52,6 +52,12 @@ namespace Codice.CM.Common
         {
             ExceptionKey = key;
             ExceptionArgs = new object[0];
+        }
+
+        /// <summary>The text of the key, for the callers that print Message as it is.</summary>
+        public override string Message
+        {
+            get { return Localization.GetCorrectExceptionMessage(base.Message); }
         }
 
         /// <summary>"KEY" or "KEY|arg1|arg2" (inner exceptions among the args are left out).</summary>

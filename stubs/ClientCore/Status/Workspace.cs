@@ -590,9 +590,20 @@ namespace Codice.Client.Commands.Filter
             return new WkCloakedFilesFilter(globalConfig, wkPath, bIncludeGlobalRules);
         }
 
+        /// <summary>
+        /// By the workspace's cloaked.conf: a rule starting with "/" cloaks that path and below,
+        /// another rule cloaks the items of that name.
+        /// </summary>
         public bool IsCloaked(string path)
         {
-            throw new NotImplementedException();
+            string file = System.IO.Path.Combine(mWkPath, "cloaked.conf");
+            string cmPath = WorkspacePath.ClientToCM(path, mWkPath);
+            if (cmPath == null || !System.IO.File.Exists(file))
+                return false;
+
+            return System.IO.File.ReadAllLines(file).Select(l => l.Trim()).Any(rule => rule.Length > 0 &&
+                (rule.StartsWith("/") ? PendingWorkspace.IsSameOrUnder(cmPath, rule.TrimEnd('/'))
+                    : cmPath.Split('/').Contains(rule)));
         }
 
         readonly GlobalConfig mGlobalConfig;

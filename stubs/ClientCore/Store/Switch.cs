@@ -308,10 +308,11 @@ namespace Codice.Client.Common.Store
                 AddAll(child, PendingWorkspace.Join(cmPath, child.Name), result);
         }
 
+        /// <summary>The changes a switch or update keeps (a file missing from the disk is loaded again).</summary>
         public const WorkspaceStatusOptions LOCAL_CHANGES =
             WorkspaceStatusOptions.FindChanged | WorkspaceStatusOptions.FindCheckouts |
             WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindDeleted |
-            WorkspaceStatusOptions.FindMoved | WorkspaceStatusOptions.FindLocallyDeleted;
+            WorkspaceStatusOptions.FindMoved;
     }
 }
 
