@@ -31,7 +31,8 @@ namespace Codice.Client.Common
 
         /// <summary>
         /// args[0] is the command word; the rest are options (tokens starting with '-' that are
-        /// not negative numbers, with an optional "=value") and positional arguments.
+        /// not negative numbers or single-dash paths, with an optional "=value") and positional
+        /// arguments.
         /// </summary>
         public CommandLineArguments(string[] args)
         {
@@ -312,10 +313,12 @@ namespace Codice.Client.Common
             if (double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                 return false;
 
-            return true;
+            // "-path/" or "-/path": a path to unload (partial configure), not an option.
+            return token[1] == '-' || token.Split('=')[0].IndexOfAny(PATH_SEPARATORS) < 0;
         }
 
         static readonly char[] WILDCARD_CHARS = new char[] { '*', '?' };
+        static readonly char[] PATH_SEPARATORS = new char[] { '/', '\\' };
 
         readonly string[] mRaw;
         readonly Dictionary<string, string> mOptions = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -31,7 +31,10 @@ namespace Codice.Client.Common.Store
         }
     }
 
-    /// <summary>A workspace's selector: its rule for the repository it loads, named as it is now.</summary>
+    /// <summary>
+    /// A workspace's selector: its rule for the repository it loads, named as it is now; the
+    /// equivalent one pins a branch rule to the loaded changeset.
+    /// </summary>
     public class SelectorHandler : ISelectorHandler
     {
         public WorkspaceSelector GetSelector(WorkspaceInfo wkInfo, bool bUseEquivalent)
@@ -43,7 +46,12 @@ namespace Codice.Client.Common.Store
                 throw new CmException("REP_NOT_FOUND", state.RepositoryId.ToString());
 
             RepositorySelector rep = new RepositorySelector(SelectorBuilder.GetRepositoryName(repInfo));
-            rep.items.Add(state.Rule);
+            rep.items.Add(bUseEquivalent && state.Rule.branch != null
+                ? new ItemSelector(state.Rule.path)
+                {
+                    branch = new BranchSelector(state.Rule.branch.name, state.ChangesetId.ToString()),
+                }
+                : state.Rule);
 
             WorkspaceSelector result = new WorkspaceSelector();
             result.Selectors.Add(rep);
