@@ -79,7 +79,7 @@ namespace Cm.Tests
             Assert.Equal(0, code);
             Assert.Contains("Do you want to continue?", output);
             Assert.Equal("mine", Read("a.txt"));
-            Assert.Contains(" CH ", Cm("status", "--machinereadable").Out.Replace(Path.Combine(mWk, "a.txt"), " "));
+            Assert.Contains("CH " + Path.Combine(mWk, "a.txt"), Cm("status", "--machinereadable").Out);
 
             Assert.Equal(0, Cm("switch", "main", "--noinput").Code);
             Assert.Equal("Branch /main@r@localhost:8087", Cm("wi").Out.Trim());
