@@ -507,13 +507,16 @@ namespace Codice.CM.WorkspaceServer
 
     public partial class WorkspaceTreeHandler
     {
-        /// <summary>The pending changes of the workspace, one node each under the root.</summary>
+        /// <summary>The pending changes of the workspace, one node each under the root; null when it has none.</summary>
         public TreeChangedNode GetChangesTree(WorkspaceInfo wkInfo)
         {
             PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            List<ChangeInfo> changes = wk.GetChanges(WorkspaceLoader.LOCAL_CHANGES);
+            if (changes.Count == 0)
+                return null;
+
             TreeChangedNode result = new TreeChangedNode(string.Empty, "/") { Normal = true };
-            foreach (ChangeInfo change in wk.GetChanges(WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts |
-                WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved))
+            foreach (ChangeInfo change in changes)
                 result.AddChild(new TreeChangedNode(Path.GetFileName(change.Path), wk.ToCmPath(change.Path))
                 {
                     RevInfo = change.RevInfo,
