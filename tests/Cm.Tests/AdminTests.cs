@@ -30,6 +30,29 @@ namespace Cm.Tests
             Assert.Contains("\tbefore-checkin", mCm.Run("stt").Out);
         }
 
+        [Fact]
+        public void TriggersStopOrFollowCheckinAddAndBranchCreation()
+        {
+            string wk = Path.Combine(mCm.Home, "wk"), log = Path.Combine(mCm.Home, "log.txt");
+            mCm.Run("mkrep", "r");
+            mCm.Run("mkwk", "wk", wk, "r@localhost:8087");
+            mCm.Run("mktr", "before-checkin", "guard", "case \"$CM_COMMENT\" in *wip*) echo no wip; exit 1;; esac");
+            mCm.Run("mktr", "after-checkin", "log", "echo \"$CM_CHANGESET\" >> " + log);
+            mCm.Run("mktr", "after-add", "late", "echo too late; exit 2");
+            mCm.Run("mktr", "before-mkbranch", "nobranch", "exit 1");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "a");
+
+            var (code, _, err) = mCm.RunIn(wk, null, "add", "a.txt");
+            Assert.Equal(1, code);
+            Assert.Contains("late (after-add) failed: too late", err);
+            Assert.Contains("The trigger guard (before-checkin) failed: no wip", mCm.RunIn(wk, null, "ci", "-c=wip").Err);
+            Assert.False(File.Exists(log));
+            Assert.Contains("Created cs:1@r@localhost:8087", mCm.RunIn(wk, null, "ci", "-c=done").Out);
+            Assert.Equal("cs:1@r@localhost:8087", File.ReadAllText(log).Trim());
+            Assert.Equal(1, mCm.RunIn(wk, null, "br", "create", "/main/x").Code);
+            Assert.DoesNotContain("/main/x", mCm.RunIn(wk, null, "branch", "list").Out);
+        }
+
         void EnablePurge()
         {
             mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",

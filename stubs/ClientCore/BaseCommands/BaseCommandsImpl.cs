@@ -54,12 +54,16 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
         {
-            return ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName);
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.rnrep,
+                () => ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName), null,
+                "CM_REPOSITORY_NAME", repInfo.Name, "CM_REPOSITORY_NEW_NAME", newName);
         }
 
         public void RemoveRepository(RepositoryInfo repInfo)
         {
-            ServerStore.For(repInfo.Server).DeleteRepository(repInfo);
+            TriggerRunner.Around(repInfo.Server, EnumTriggerType.rmrep,
+                () => { ServerStore.For(repInfo.Server).DeleteRepository(repInfo); return 0; }, null,
+                "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public IList GetRepositoriesFromWorkspace(WorkspaceInfo wkInfo)
@@ -81,7 +85,9 @@ namespace Codice.Client.BaseCommands
             if (repInfo == null)
                 throw new CmException("REP_NOT_FOUND", rawRepSpec);
 
-            return WorkspaceStore.Create(path, wkName, repInfo);
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.mkworkspace,
+                () => WorkspaceStore.Create(path, wkName, repInfo), null,
+                "CM_WORKSPACE_NAME", wkName, "CM_WORKSPACE_PATH", System.IO.Path.GetFullPath(path), "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public WorkspaceInfo RenameWorkspace(WorkspaceInfo wkInfo, string newName)
@@ -91,7 +97,9 @@ namespace Codice.Client.BaseCommands
 
         public void RmWorkspace(WorkspaceInfo wkInfo, bool bKeepMetadata)
         {
-            WorkspaceStore.Delete(wkInfo, bKeepMetadata);
+            TriggerRunner.Around(WorkspaceStore.Load(wkInfo).Server, EnumTriggerType.rmworkspace,
+                () => { WorkspaceStore.Delete(wkInfo, bKeepMetadata); return 0; }, null,
+                "CM_WORKSPACE_NAME", wkInfo.Name, "CM_WORKSPACE_PATH", wkInfo.ClientPath);
         }
 
         public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)

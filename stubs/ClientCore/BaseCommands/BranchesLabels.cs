@@ -182,17 +182,23 @@ namespace Codice.Client.BaseCommands
 
         public BranchInfo CreateBranch(RepositoryInfo repInfo, string name, long parentBranchId, long changesetId, string comment)
         {
-            return RepositoryState.Edit(repInfo, s => s.CreateBranch(name, parentBranchId, changesetId, comment, repInfo.Id));
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.mkbranch,
+                () => RepositoryState.Edit(repInfo, s => s.CreateBranch(name, parentBranchId, changesetId, comment, repInfo.Id)),
+                null, "CM_BRANCH_NAME", name, "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public BranchInfo RenameBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, string newName)
         {
-            return RepositoryState.Edit(repInfo, s => s.RenameBranch(s.GetBranch(branchFullName), newName));
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.rnbranch,
+                () => RepositoryState.Edit(repInfo, s => s.RenameBranch(s.GetBranch(branchFullName), newName)),
+                null, "CM_BRANCH_NAME", branchFullName, "CM_BRANCH_NEW_NAME", newName, "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public void DeleteBranch(WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchFullName, int flags)
         {
-            RepositoryState.Edit(repInfo, s => { s.DeleteBranch(s.GetBranch(branchFullName)); return 0; });
+            TriggerRunner.Around(repInfo.Server, EnumTriggerType.rmbranch,
+                () => RepositoryState.Edit(repInfo, s => { s.DeleteBranch(s.GetBranch(branchFullName)); return 0; }),
+                null, "CM_BRANCH_NAME", branchFullName, "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public ChangesetInfo GetChangeset(long changesetId, RepositoryInfo repInfo)
@@ -216,17 +222,23 @@ namespace Codice.Client.BaseCommands
 
         public MarkerInfo MkLabel(RepositoryInfo repInfo, string labelName, long changesetId, string comment)
         {
-            return RepositoryState.Edit(repInfo, s => s.CreateLabel(labelName, changesetId, comment, repInfo.Id));
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.mklabel,
+                () => RepositoryState.Edit(repInfo, s => s.CreateLabel(labelName, changesetId, comment, repInfo.Id)),
+                null, "CM_LABEL_NAME", labelName, "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public MarkerInfo RenameLabel(RepositoryInfo repInfo, long labelId, string newName)
         {
-            return RepositoryState.Edit(repInfo, s => s.RenameLabel(labelId, newName));
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.rnlabel,
+                () => RepositoryState.Edit(repInfo, s => s.RenameLabel(labelId, newName)), null,
+                "CM_LABEL_NEW_NAME", newName, "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public void RemoveLabel(RepositoryInfo repInfo, long labelId)
         {
-            RepositoryState.Edit(repInfo, s => { s.RemoveLabel(labelId); return 0; });
+            TriggerRunner.Around(repInfo.Server, EnumTriggerType.rmlabel,
+                () => RepositoryState.Edit(repInfo, s => { s.RemoveLabel(labelId); return 0; }), null,
+                "CM_REPOSITORY_NAME", repInfo.Name);
         }
 
         public IList<ClientXlink> GetXlinksInChangesetTree(RepositoryInfo repInfo, long changesetId)
@@ -332,9 +344,9 @@ namespace Codice.Client.BaseCommands
                 changesetId = parent == null ? 0 : parent.Changeset;
             }
 
-            return RepositoryState.Edit(target, s =>
+            return TriggerRunner.Around(target.Server, EnumTriggerType.mkbranch, () => RepositoryState.Edit(target, s =>
                 s.CreateBranch(spec.brName.Substring(parentName.Length + 1), parent == null ? -1 : parent.Id,
-                    changesetId, comment, target.Id));
+                    changesetId, comment, target.Id)), mNotifier, "CM_BRANCH_NAME", spec.brName, "CM_REPOSITORY_NAME", target.Name);
         }
 
         public void RenameBranch(
@@ -345,8 +357,10 @@ namespace Codice.Client.BaseCommands
             IUnityOrgResolver unityOrgResolver)
         {
             BranchNameSpec spec = ParseBranch(repInfo, branchSpec, unityOrgResolver);
-            RepositoryState.Edit(RepositoryState.Resolve(spec.repSpec, repInfo, branchSpec),
-                s => s.RenameBranch(s.GetBranch(spec.brName), newName));
+            RepositoryInfo target = RepositoryState.Resolve(spec.repSpec, repInfo, branchSpec);
+            TriggerRunner.Around(target.Server, EnumTriggerType.rnbranch,
+                () => RepositoryState.Edit(target, s => s.RenameBranch(s.GetBranch(spec.brName), newName)), mNotifier,
+                "CM_BRANCH_NAME", spec.brName, "CM_BRANCH_NEW_NAME", newName, "CM_REPOSITORY_NAME", target.Name);
         }
 
         public void DeleteBranches(RepositoryInfo repInfo, List<string> branchSpecs, IUnityOrgResolver unityOrgResolver)
@@ -354,8 +368,10 @@ namespace Codice.Client.BaseCommands
             foreach (string branchSpec in branchSpecs)
             {
                 BranchNameSpec spec = ParseBranch(repInfo, branchSpec, unityOrgResolver);
-                RepositoryState.Edit(RepositoryState.Resolve(spec.repSpec, repInfo, branchSpec),
-                    s => { s.DeleteBranch(s.GetBranch(spec.brName)); return 0; });
+                RepositoryInfo target = RepositoryState.Resolve(spec.repSpec, repInfo, branchSpec);
+                TriggerRunner.Around(target.Server, EnumTriggerType.rmbranch,
+                    () => RepositoryState.Edit(target, s => { s.DeleteBranch(s.GetBranch(spec.brName)); return 0; }),
+                    mNotifier, "CM_BRANCH_NAME", spec.brName, "CM_REPOSITORY_NAME", target.Name);
             }
         }
 
@@ -520,15 +536,19 @@ namespace Codice.Client.BaseCommands
         public void DeleteLabel(RepositoryInfo repInfo, string labelSpec, IUnityOrgResolver unityOrgResolver)
         {
             MarkerSpec spec = ParseLabel(repInfo, labelSpec, unityOrgResolver);
-            RepositoryState.Edit(RepositoryState.Resolve(spec.repSpec, repInfo, labelSpec),
-                s => { s.RemoveLabel(GetLabel(s, spec.markerName).Id); return 0; });
+            RepositoryInfo target = RepositoryState.Resolve(spec.repSpec, repInfo, labelSpec);
+            TriggerRunner.Around(target.Server, EnumTriggerType.rmlabel,
+                () => RepositoryState.Edit(target, s => { s.RemoveLabel(GetLabel(s, spec.markerName).Id); return 0; }),
+                mNotifier, "CM_LABEL_NAME", spec.markerName, "CM_REPOSITORY_NAME", target.Name);
         }
 
         public MarkerInfo RenameLabel(RepositoryInfo repInfo, string labelSpec, string newName, IUnityOrgResolver unityOrgResolver)
         {
             MarkerSpec spec = ParseLabel(repInfo, labelSpec, unityOrgResolver);
-            return RepositoryState.Edit(RepositoryState.Resolve(spec.repSpec, repInfo, labelSpec),
-                s => s.RenameLabel(GetLabel(s, spec.markerName).Id, newName));
+            RepositoryInfo target = RepositoryState.Resolve(spec.repSpec, repInfo, labelSpec);
+            return TriggerRunner.Around(target.Server, EnumTriggerType.rnlabel,
+                () => RepositoryState.Edit(target, s => s.RenameLabel(GetLabel(s, spec.markerName).Id, newName)), mNotifier,
+                "CM_LABEL_NAME", spec.markerName, "CM_LABEL_NEW_NAME", newName, "CM_REPOSITORY_NAME", target.Name);
         }
 
         static MarkerInfo GetLabel(RepositoryState state, string name)

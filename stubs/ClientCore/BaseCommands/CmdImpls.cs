@@ -130,24 +130,16 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo CreateRepository(RepositorySpec repSpec, RepositoryType type)
         {
-            Dictionary<string, string> environment = new Dictionary<string, string>
-            {
-                { "CM_REPOSITORY_NAME", repSpec.Name },
-            };
-            TriggerRunner.RunBefore(repSpec.Server, EnumTriggerType.mkrep, environment);
-
-            RepositoryInfo result = ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
-
-            Exception afterTriggerFailure = TriggerRunner.RunAfter(repSpec.Server, EnumTriggerType.mkrep, environment);
-            if (afterTriggerFailure != null && mNotifier != null)
-                mNotifier.NotifyError(afterTriggerFailure.Message);
-
-            return result;
+            return TriggerRunner.Around(repSpec.Server, EnumTriggerType.mkrep,
+                () => ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type), mNotifier,
+                "CM_REPOSITORY_NAME", repSpec.Name);
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
         {
-            return ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName);
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.rnrep,
+                () => ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName), mNotifier,
+                "CM_REPOSITORY_NAME", repInfo.Name, "CM_REPOSITORY_NEW_NAME", newName);
         }
 
         public List<RepositoryInfo> GetRepositories(string server)

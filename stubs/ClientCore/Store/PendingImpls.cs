@@ -17,6 +17,9 @@ namespace Codice.Client.BaseCommands
         {
             originalSelection = paths.ToList();
             WkAddResult result = new WkAddResult();
+            string server = TriggerRunner.ServerOf(paths);
+            Dictionary<string, string> environment = TriggerRunner.Items(paths);
+            TriggerRunner.RunBefore(server, EnumTriggerType.add, environment);
             foreach (string path in paths)
             {
                 try
@@ -34,6 +37,7 @@ namespace Codice.Client.BaseCommands
                     result.SkippedErrors.Add(new ItemError(path, ex));
                 }
             }
+            result.AfterTriggerException = TriggerRunner.RunAfter(server, EnumTriggerType.add, environment);
             return result;
         }
     }
@@ -43,6 +47,9 @@ namespace Codice.Client.BaseCommands
         public WkCheckoutResult CheckOut(string[] paths, CheckoutModifiers modifiers)
         {
             WkCheckoutResult result = new WkCheckoutResult();
+            string server = TriggerRunner.ServerOf(paths);
+            Dictionary<string, string> environment = TriggerRunner.Items(paths);
+            TriggerRunner.RunBefore(server, EnumTriggerType.checkout, environment);
             foreach (string path in paths)
             {
                 try
@@ -57,6 +64,7 @@ namespace Codice.Client.BaseCommands
                     result.SkippedErrors.Add(new ItemError(path, ex));
                 }
             }
+            result.AfterTriggerException = TriggerRunner.RunAfter(server, EnumTriggerType.checkout, environment);
             return result;
         }
 
@@ -152,6 +160,10 @@ namespace Codice.Client.BaseCommands
             if (changes.Count == 0)
                 throw new CmClientException("NO_CHANGES_TO_CHECKIN");
 
+            Dictionary<string, string> environment = TriggerRunner.Items(changes.Select(c => c.Path));
+            environment["CM_COMMENT"] = comment ?? string.Empty;
+            TriggerRunner.RunBefore(wk.State.Server, EnumTriggerType.checkin, environment);
+
             Progress.CurrentStage = CheckinProgress.Stage.Uploading;
             Progress.FilesToUpload = changes.Count(c => !c.IsDirectory && !c.Is(ChangeTypes.Deleted));
             Progress.SizeToUpload = changes.Sum(c => c.LocalInfo.Size);
@@ -160,10 +172,14 @@ namespace Codice.Client.BaseCommands
             Progress.UploadedSize = Progress.SizeToUpload;
             Progress.CurrentStage = CheckinProgress.Stage.Finished;
 
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(wk.State);
+            environment["CM_CHANGESET"] = string.Format("cs:{0}@{1}@{2}", result.LastCreatedChangesetId, repInfo.Name, repInfo.Server);
+            TriggerRunner.Report(TriggerRunner.RunAfter(wk.State.Server, EnumTriggerType.checkin, environment), mNotifier);
+
             return new CheckinTree
             {
                 HeadChgTree = result.ChangedTree,
-                RepInfo = WorkspaceStore.GetRepository(wk.State),
+                RepInfo = repInfo,
                 CreatedChangesetId = result.LastCreatedChangesetId,
             };
         }
@@ -193,14 +209,18 @@ namespace Codice.Client.BaseCommands
         public static void UndoCheckout(WorkspaceInfo wkInfo, IList<string> paths, UndoCheckoutModifiers flags, Action<string> undone)
         {
             PendingWorkspace wk = new PendingWorkspace(wkInfo);
-            foreach (ChangeInfo change in Select(wk, paths, WorkspaceStatusOptions.Controlled, true))
+            TriggerRunner.Around(wk.State.Server, EnumTriggerType.undocheckout, () =>
             {
-                if (change.ChangeTypes == ChangeTypes.Changed || change.ChangeTypes == ChangeTypes.LocalDeleted)
-                    continue;
-                wk.Undo(change, UndoCheckoutCmdImpl.IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
-                undone(change.Path);
-            }
-            wk.Save();
+                foreach (ChangeInfo change in Select(wk, paths, WorkspaceStatusOptions.Controlled, true))
+                {
+                    if (change.ChangeTypes == ChangeTypes.Changed || change.ChangeTypes == ChangeTypes.LocalDeleted)
+                        continue;
+                    wk.Undo(change, UndoCheckoutCmdImpl.IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
+                    undone(change.Path);
+                }
+                wk.Save();
+                return 0;
+            }, null, "CM_ITEMS", string.Join("\n", paths));
         }
 
         /// <summary>Locally deleted items become deleted, locally moved ones moved, changed ones checked out.</summary>

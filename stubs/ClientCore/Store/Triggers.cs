@@ -77,10 +77,53 @@ namespace Codice.Client.Common.Store
             return Run(server, type, EnumTriggerEventType.after, environment, false);
         }
 
+        /// <summary>
+        /// Runs the operation between the before- and after-triggers of type, which get the environment given
+        /// as name, value pairs; an after-trigger failure is reported to the notifier, or to standard error.
+        /// </summary>
+        public static T Around<T>(string server, EnumTriggerType type, Func<T> operation, ICmdNotifier notifier,
+            params string[] environment)
+        {
+            Dictionary<string, string> variables = new Dictionary<string, string>();
+            for (int i = 0; i < environment.Length; i += 2)
+                variables[environment[i]] = environment[i + 1];
+
+            RunBefore(server, type, variables);
+            T result = operation();
+            Report(RunAfter(server, type, variables), notifier);
+            return result;
+        }
+
+        /// <summary>The server of the workspace holding the first path; null outside a workspace (no triggers run).</summary>
+        public static string ServerOf(string[] paths)
+        {
+            WorkspaceInfo wkInfo = paths.Length == 0 ? null : WorkspaceStore.FindByPath(paths[0]);
+            return wkInfo == null ? null : WorkspaceStore.Load(wkInfo).Server;
+        }
+
+        /// <summary>CM_ITEMS: the paths, one a line.</summary>
+        public static Dictionary<string, string> Items(IEnumerable<string> paths)
+        {
+            return new Dictionary<string, string> { { "CM_ITEMS", string.Join("\n", paths) } };
+        }
+
+        public static void Report(Exception failure, ICmdNotifier notifier)
+        {
+            if (failure == null)
+                return;
+
+            if (notifier != null)
+                notifier.NotifyError(Localization.GetCorrectExceptionMessage(failure.Message));
+            else
+                Console.Error.WriteLine(Localization.GetCorrectExceptionMessage(failure.Message));
+        }
+
         static Exception Run(string server, EnumTriggerType type, EnumTriggerEventType eventType,
             IDictionary<string, string> environment, bool bStopOnFailure)
         {
             Exception result = null;
+            if (server == null)
+                return result;
 
             foreach (TriggerInfo trigger in ServerStore.For(server).LoadTriggers()
                 .Where(t => t.Type == type && t.EventType == eventType).OrderBy(t => t.Position))
