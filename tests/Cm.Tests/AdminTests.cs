@@ -53,6 +53,40 @@ namespace Cm.Tests
             Assert.DoesNotContain("/main/x", mCm.RunIn(wk, null, "branch", "list").Out);
         }
 
+        [Fact]
+        public void XlinksLoadTheLinkedTreeAndAreCheckedInEditedAndShown()
+        {
+            string lib = Path.Combine(mCm.Home, "lib"), app = Path.Combine(mCm.Home, "app");
+            foreach (string rep in new[] { "lib", "app" })
+            {
+                mCm.Run("mkrep", rep);
+                mCm.Run("mkwk", rep, Path.Combine(mCm.Home, rep), rep + "@localhost:8087");
+            }
+            Directory.CreateDirectory(Path.Combine(lib, "src"));
+            File.WriteAllText(Path.Combine(lib, "src", "lib.c"), "v1");
+            mCm.RunIn(lib, null, "add", "-R", "src");
+            mCm.RunIn(lib, null, "ci", "-c=one");
+            File.WriteAllText(Path.Combine(lib, "src", "lib.c"), "v2");
+            mCm.RunIn(lib, null, "ci", "--all", "-c=two");
+
+            string ext = Path.Combine(app, "ext");
+            Assert.Equal(ext + " --> cs:1@lib@localhost:8087 (writable)", mCm.RunIn(app, null, "xlink", "-w", "ext", "/", "cs:1@lib").Out.Trim());
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(ext, "src", "lib.c")));
+            Assert.Contains("Created cs:1@app", mCm.RunIn(app, null, "ci", "-c=link").Out);
+            Assert.Equal(0, mCm.RunIn(app, null, "xlink", "-e", "ext", "cs:2@lib").Code);
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(ext, "src", "lib.c")));
+            mCm.RunIn(app, null, "ci", "-c=edit");
+            Assert.Equal(ext + " --> cs:2@lib@localhost:8087 (writable)", mCm.RunIn(app, null, "xlink", "-s", "ext").Out.Trim());
+
+            Assert.Equal(Path.Combine(app, "src") + " --> cs:2@lib@localhost:8087 (relative)",
+                mCm.RunIn(app, null, "xlink", "-rr", "src", "/src", "cs:2@lib").Out.Trim());
+            Assert.True(File.Exists(Path.Combine(app, "src", "lib.c")));
+            Assert.Contains("already exists", mCm.RunIn(app, null, "xlink", "ext", "/", "cs:1@lib").Err);
+            Assert.Contains("The changeset 9 does not exist", mCm.RunIn(app, null, "xlink", "x", "/", "cs:9@lib").Err);
+            Assert.Contains("Only xlinks to root (/)", mCm.RunIn(app, null, "xlink", "-w", "y", "/src", "cs:2@lib").Out);
+            Assert.Contains("There is no xlink at", mCm.RunIn(app, null, "xlink", "-s", "src/lib.c").Err);
+        }
+
         void EnablePurge()
         {
             mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",

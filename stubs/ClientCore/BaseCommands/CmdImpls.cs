@@ -169,51 +169,6 @@ namespace Codice.Client.BaseCommands
             throw new NotImplementedException();
         }
     }
-
-    /// <summary>Xlink operations: show, create, edit and expansion rules.</summary>
-    public class XLinkCmdImpl : NotifierCmdImpl
-    {
-        public XLinkCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        /// <summary>What to create or edit.</summary>
-        public class XlinkParams
-        {
-            public string path;
-            public ChangesetSpec csetSpec;
-            public RepositoryInfo parentRepInfo;
-            public string rootPath = "/";
-            public bool bWritable;
-            public bool bRelativeServer;
-            public bool bRelativeRepository;
-            public List<XlinkExpansionRule> expansionRules;
-        }
-
-        /// <summary>The xlink at a workspace path; null when there is none.</summary>
-        public ClientXlink GetXlink(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink CreateXlink(XlinkParams xlinkParams)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink EditXlink(XlinkParams xlinkParams)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink AddXlinkExpansionRules(string path, IList<string> rules, RepositoryInfo parentRepInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink RemoveXlinkExpansionRules(string path, IList<string> rules, RepositoryInfo parentRepInfo)
-        {
-            throw new NotImplementedException();
-        }
-    }
 }
 
 namespace Codice.Client.BaseCommands.Download

@@ -23,6 +23,9 @@ namespace Codice.Client.Commands.Xlinks
 
         public long ChangesetId { get; set; }
 
+        public List<Codice.Client.Common.Xlinks.XlinkExpansionRule> ExpansionRules { get; set; } =
+            new List<Codice.Client.Common.Xlinks.XlinkExpansionRule>();
+
         /// <summary>True when the target changeset could not be found.</summary>
         public bool IsUnresolved { get; set; }
 

@@ -243,7 +243,7 @@ namespace Codice.Client.Common.Store
                 bool bIsDir = Directory.Exists(entry);
                 if (view.ContainsKey(cmPath))
                 {
-                    if (bIsDir)
+                    if (bIsDir && !PendingXlinks.IsXlink(State, view[cmPath]))
                         FindPrivates(entry, view, ignoreRules, result);
                     continue;
                 }
@@ -540,7 +540,9 @@ namespace Codice.Client.Common.Store
                 UtcTimeStamp = DateTime.UtcNow,
             };
 
-            TreeNode tree = JsonConvert.DeserializeObject<TreeNode>(JsonConvert.SerializeObject(State.Tree));
+            // Typed, so that xlink nodes stay xlink nodes.
+            JsonSerializerSettings typed = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
+            TreeNode tree = JsonConvert.DeserializeObject<TreeNode>(JsonConvert.SerializeObject(State.Tree, typed), typed);
             Dictionary<long, TreeNode> parents = new Dictionary<long, TreeNode>();
             Dictionary<long, TreeNode> nodes = new Dictionary<long, TreeNode>();
             IndexTree(tree, null, parents, nodes);
@@ -588,6 +590,7 @@ namespace Codice.Client.Common.Store
                     ItemId = repState.NewObjectId(),
                     Type = change.IsDirectory ? EnumRevisionType.Directory : EnumRevisionType.Text,
                 });
+                node = PendingXlinks.ToNode(State, cmPath, node);
                 FindDir(tree, GetParent(cmPath)).AddChild(node);
                 NewRevision(node, cset, repState, change.IsDirectory ? null : change.Path);
                 result.AddChild(new TreeChangedNode(node.Name, cmPath) { Added = true });
@@ -600,6 +603,8 @@ namespace Codice.Client.Common.Store
                 long itemId = change.RevInfo.ItemId;
                 if (!change.IsDirectory && IsChanged(nodes[itemId], change.Path))
                     NewRevision(nodes[itemId], cset, repState, change.Path);
+                else if (change.IsDirectory && State.Xlinks.ContainsKey(ToCmPath(change.Path)))
+                    NewRevision(PendingXlinks.ToNode(State, ToCmPath(change.Path), nodes[itemId]), cset, repState, null);
                 result.AddChild(new TreeChangedNode(Path.GetFileName(change.Path), ToCmPath(change.Path))
                 {
                     Normal = true, CheckedOut = true
