@@ -87,6 +87,30 @@ namespace Cm.Tests
             Assert.Contains("There is no xlink at", mCm.RunIn(app, null, "xlink", "-s", "src/lib.c").Err);
         }
 
+        [Fact]
+        public void ArchiveMovesARevisionsDataOutAndBack()
+        {
+            string wk = Path.Combine(mCm.Home, "w"), archive = Path.Combine(mCm.Home, "arch");
+            mCm.Run("mkrep", "r");
+            mCm.Run("mkwk", "w", wk, "r@localhost:8087");
+            File.WriteAllText(Path.Combine(wk, "big.bin"), "one");
+            mCm.RunIn(wk, null, "add", "big.bin");
+            mCm.RunIn(wk, null, "ci", "-c=1");
+            File.WriteAllText(Path.Combine(wk, "big.bin"), "two");
+            mCm.RunIn(wk, null, "ci", "--all", "-c=2");
+            string blobs = Path.Combine(mCm.Home, ".cmclient");
+            int Blobs() => Directory.GetFiles(blobs, "*", SearchOption.AllDirectories).Count(f => f.Contains("blob"));
+
+            Assert.Contains("Archived revid:", mCm.RunIn(wk, null, "archive", "big.bin#cs:1", "--file=" + archive).Out);
+            Assert.Single(Directory.GetFiles(archive));
+            Assert.Equal(1, Blobs());
+            Assert.Contains("is already archived", mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--file=" + archive).Err);
+            Assert.Equal(0, mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--restore", "--file=" + archive).Code);
+            Assert.Equal(2, Blobs());
+            Assert.Contains("is not archived", mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--restore", "--file=" + archive).Err);
+            Assert.Equal(1, mCm.RunIn(wk, null, "arch", "big.bin").Code);
+        }
+
         void EnablePurge()
         {
             mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",
