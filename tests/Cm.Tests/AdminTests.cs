@@ -30,6 +30,87 @@ namespace Cm.Tests
             Assert.Contains("\tbefore-checkin", mCm.Run("stt").Out);
         }
 
+        [Fact]
+        public void TriggersStopOrFollowCheckinAddAndBranchCreation()
+        {
+            string wk = Path.Combine(mCm.Home, "wk"), log = Path.Combine(mCm.Home, "log.txt");
+            mCm.Run("mkrep", "r");
+            mCm.Run("mkwk", "wk", wk, "r@localhost:8087");
+            mCm.Run("mktr", "before-checkin", "guard", "case \"$CM_COMMENT\" in *wip*) echo no wip; exit 1;; esac");
+            mCm.Run("mktr", "after-checkin", "log", "echo \"$CM_CHANGESET\" >> " + log);
+            mCm.Run("mktr", "after-add", "late", "echo too late; exit 2");
+            mCm.Run("mktr", "before-mkbranch", "nobranch", "exit 1");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "a");
+
+            var (code, _, err) = mCm.RunIn(wk, null, "add", "a.txt");
+            Assert.Equal(1, code);
+            Assert.Contains("late (after-add) failed: too late", err);
+            Assert.Contains("The trigger guard (before-checkin) failed: no wip", mCm.RunIn(wk, null, "ci", "-c=wip").Err);
+            Assert.False(File.Exists(log));
+            Assert.Contains("Created cs:1@r@localhost:8087", mCm.RunIn(wk, null, "ci", "-c=done").Out);
+            Assert.Equal("cs:1@r@localhost:8087", File.ReadAllText(log).Trim());
+            Assert.Equal(1, mCm.RunIn(wk, null, "br", "create", "/main/x").Code);
+            Assert.DoesNotContain("/main/x", mCm.RunIn(wk, null, "branch", "list").Out);
+        }
+
+        [Fact]
+        public void XlinksLoadTheLinkedTreeAndAreCheckedInEditedAndShown()
+        {
+            string lib = Path.Combine(mCm.Home, "lib"), app = Path.Combine(mCm.Home, "app");
+            foreach (string rep in new[] { "lib", "app" })
+            {
+                mCm.Run("mkrep", rep);
+                mCm.Run("mkwk", rep, Path.Combine(mCm.Home, rep), rep + "@localhost:8087");
+            }
+            Directory.CreateDirectory(Path.Combine(lib, "src"));
+            File.WriteAllText(Path.Combine(lib, "src", "lib.c"), "v1");
+            mCm.RunIn(lib, null, "add", "-R", "src");
+            mCm.RunIn(lib, null, "ci", "-c=one");
+            File.WriteAllText(Path.Combine(lib, "src", "lib.c"), "v2");
+            mCm.RunIn(lib, null, "ci", "--all", "-c=two");
+
+            string ext = Path.Combine(app, "ext");
+            Assert.Equal(ext + " --> cs:1@lib@localhost:8087 (writable)", mCm.RunIn(app, null, "xlink", "-w", "ext", "/", "cs:1@lib").Out.Trim());
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(ext, "src", "lib.c")));
+            Assert.Contains("Created cs:1@app", mCm.RunIn(app, null, "ci", "-c=link").Out);
+            Assert.Equal(0, mCm.RunIn(app, null, "xlink", "-e", "ext", "cs:2@lib").Code);
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(ext, "src", "lib.c")));
+            mCm.RunIn(app, null, "ci", "-c=edit");
+            Assert.Equal(ext + " --> cs:2@lib@localhost:8087 (writable)", mCm.RunIn(app, null, "xlink", "-s", "ext").Out.Trim());
+
+            Assert.Equal(Path.Combine(app, "src") + " --> cs:2@lib@localhost:8087 (relative)",
+                mCm.RunIn(app, null, "xlink", "-rr", "src", "/src", "cs:2@lib").Out.Trim());
+            Assert.True(File.Exists(Path.Combine(app, "src", "lib.c")));
+            Assert.Contains("already exists", mCm.RunIn(app, null, "xlink", "ext", "/", "cs:1@lib").Err);
+            Assert.Contains("The changeset 9 does not exist", mCm.RunIn(app, null, "xlink", "x", "/", "cs:9@lib").Err);
+            Assert.Contains("Only xlinks to root (/)", mCm.RunIn(app, null, "xlink", "-w", "y", "/src", "cs:2@lib").Out);
+            Assert.Contains("There is no xlink at", mCm.RunIn(app, null, "xlink", "-s", "src/lib.c").Err);
+        }
+
+        [Fact]
+        public void ArchiveMovesARevisionsDataOutAndBack()
+        {
+            string wk = Path.Combine(mCm.Home, "w"), archive = Path.Combine(mCm.Home, "arch");
+            mCm.Run("mkrep", "r");
+            mCm.Run("mkwk", "w", wk, "r@localhost:8087");
+            File.WriteAllText(Path.Combine(wk, "big.bin"), "one");
+            mCm.RunIn(wk, null, "add", "big.bin");
+            mCm.RunIn(wk, null, "ci", "-c=1");
+            File.WriteAllText(Path.Combine(wk, "big.bin"), "two");
+            mCm.RunIn(wk, null, "ci", "--all", "-c=2");
+            string blobs = Path.Combine(mCm.Home, ".cmclient");
+            int Blobs() => Directory.GetFiles(blobs, "*", SearchOption.AllDirectories).Count(f => f.Contains("blob"));
+
+            Assert.Contains("Archived revid:", mCm.RunIn(wk, null, "archive", "big.bin#cs:1", "--file=" + archive).Out);
+            Assert.Single(Directory.GetFiles(archive));
+            Assert.Equal(1, Blobs());
+            Assert.Contains("is already archived", mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--file=" + archive).Err);
+            Assert.Equal(0, mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--restore", "--file=" + archive).Code);
+            Assert.Equal(2, Blobs());
+            Assert.Contains("is not archived", mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--restore", "--file=" + archive).Err);
+            Assert.Equal(1, mCm.RunIn(wk, null, "arch", "big.bin").Code);
+        }
+
         void EnablePurge()
         {
             mCm.Run("configure", "--language=en", "--workingmode=upworkingmode", "--user=alice",

@@ -130,24 +130,16 @@ namespace Codice.Client.BaseCommands
 
         public RepositoryInfo CreateRepository(RepositorySpec repSpec, RepositoryType type)
         {
-            Dictionary<string, string> environment = new Dictionary<string, string>
-            {
-                { "CM_REPOSITORY_NAME", repSpec.Name },
-            };
-            TriggerRunner.RunBefore(repSpec.Server, EnumTriggerType.mkrep, environment);
-
-            RepositoryInfo result = ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type);
-
-            Exception afterTriggerFailure = TriggerRunner.RunAfter(repSpec.Server, EnumTriggerType.mkrep, environment);
-            if (afterTriggerFailure != null && mNotifier != null)
-                mNotifier.NotifyError(afterTriggerFailure.Message);
-
-            return result;
+            return TriggerRunner.Around(repSpec.Server, EnumTriggerType.mkrep,
+                () => ServerStore.For(repSpec.Server).CreateRepository(repSpec.Name, type), mNotifier,
+                "CM_REPOSITORY_NAME", repSpec.Name);
         }
 
         public RepositoryInfo RenameRepository(RepositoryInfo repInfo, string newName)
         {
-            return ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName);
+            return TriggerRunner.Around(repInfo.Server, EnumTriggerType.rnrep,
+                () => ServerStore.For(repInfo.Server).RenameRepository(repInfo, newName), mNotifier,
+                "CM_REPOSITORY_NAME", repInfo.Name, "CM_REPOSITORY_NEW_NAME", newName);
         }
 
         public List<RepositoryInfo> GetRepositories(string server)
@@ -173,51 +165,6 @@ namespace Codice.Client.BaseCommands
             WorkspaceInfo wkInfo,
             RevSpec revSpec,
             string destinationPath)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    /// <summary>Xlink operations: show, create, edit and expansion rules.</summary>
-    public class XLinkCmdImpl : NotifierCmdImpl
-    {
-        public XLinkCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        /// <summary>What to create or edit.</summary>
-        public class XlinkParams
-        {
-            public string path;
-            public ChangesetSpec csetSpec;
-            public RepositoryInfo parentRepInfo;
-            public string rootPath = "/";
-            public bool bWritable;
-            public bool bRelativeServer;
-            public bool bRelativeRepository;
-            public List<XlinkExpansionRule> expansionRules;
-        }
-
-        /// <summary>The xlink at a workspace path; null when there is none.</summary>
-        public ClientXlink GetXlink(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink CreateXlink(XlinkParams xlinkParams)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink EditXlink(XlinkParams xlinkParams)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink AddXlinkExpansionRules(string path, IList<string> rules, RepositoryInfo parentRepInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ClientXlink RemoveXlinkExpansionRules(string path, IList<string> rules, RepositoryInfo parentRepInfo)
         {
             throw new NotImplementedException();
         }
