@@ -94,41 +94,6 @@ namespace Codice.Client.BaseCommands
             WorkspaceStore.Delete(wkInfo, bKeepMetadata);
         }
 
-        public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public List<ClientDiff> DiffChangeset(RepositoryInfo repInfo, long srcChangesetId, long dstChangesetId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public RevisionInfo GetRevision(RepositoryInfo repInfo, long revisionId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void GetRevision(RepositorySpec repSpec, string destFile, RevisionInfo revInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public TreeContent GetSelectorContent(string selector, string path, bool bRecursive)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ItemHistory GetRevisionHistory(RepositoryInfo repInfo, long itemId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ItemHistory GetRevisionHistory(string wkPath, bool bProcessSymlinks)
-        {
-            throw new NotImplementedException();
-        }
-
         public WkAddResult Add(string[] paths, AddOptions options, IProgressNotifier progressNotifier, ICmdNotifier notifier, out IList originalSelection)
         {
             originalSelection = null;
@@ -136,11 +101,6 @@ namespace Codice.Client.BaseCommands
         }
 
         public WkTriggerResult CheckOut(string[] paths, bool bRecursive)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
         {
             throw new NotImplementedException();
         }

@@ -112,7 +112,7 @@ namespace Codice.Client.Common
             RepObjectSpec repObjectSpec = spec as RepObjectSpec;
 
             if (repObjectSpec == null)
-                throw new NotImplementedException();
+                return ResolveRevision((BaseRevSpec)spec, null);
 
             RepositoryState state = RepositoryState.Of(
                 RepositoryState.Resolve(repObjectSpec.repSpec, mDefaultRep, spec.ToString()));

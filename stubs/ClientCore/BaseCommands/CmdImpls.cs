@@ -35,49 +35,6 @@ namespace Codice.Client.BaseCommands
 
     }
 
-    /// <summary>Annotates (blames) the lines of a file revision.</summary>
-    public class AnnotateCmdImpl : NotifierCmdImpl
-    {
-        public AnnotateCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        /// <summary>Resolves a path or revision spec to the revision and its repository.</summary>
-        public void SolveAnnotateSpec(
-            string spec,
-            string path,
-            IUnityOrgResolver unityOrgResolver,
-            out RevisionInfo revInfo,
-            out RepositorySpec repSpec)
-        {
-            revInfo = null;
-            repSpec = null;
-            throw new NotImplementedException();
-        }
-
-        public List<AnnotateInfo> Annotate(
-            RepositorySpec repSpec,
-            RevisionInfo revInfo,
-            string path,
-            bool bEnableStats,
-            string comparisonMethod,
-            string encoding)
-        {
-            throw new NotImplementedException();
-        }
-
-        public List<AnnotateInfo> AnnotateOnServer(
-            string remoteRepSpec,
-            RepositorySpec repSpec,
-            RevisionInfo revInfo,
-            string path,
-            bool bEnableStats,
-            string comparisonMethod,
-            string encoding,
-            IUnityOrgResolver unityOrgResolver)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Applies a patch file to a workspace.</summary>
     public class ApplyPatchCmdImpl : NotifierCmdImpl
     {
@@ -204,21 +161,6 @@ namespace Codice.Client.BaseCommands
     }
 
 
-    /// <summary>Brings back a deleted item into the workspace.</summary>
-    public class UndeleteCmdImpl : NotifierCmdImpl
-    {
-        public UndeleteCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public void Undelete(
-            RepositorySpec repSpec,
-            WorkspaceInfo wkInfo,
-            RevSpec revSpec,
-            string destinationPath)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Xlink operations: show, create, edit and expansion rules.</summary>
     public class XLinkCmdImpl : NotifierCmdImpl
     {
@@ -259,66 +201,6 @@ namespace Codice.Client.BaseCommands
         }
 
         public ClientXlink RemoveXlinkExpansionRules(string path, IList<string> rules, RepositoryInfo parentRepInfo)
-        {
-            throw new NotImplementedException();
-        }
-    }
-}
-
-namespace Codice.Client.BaseCommands.Download
-{
-    /// <summary>Downloads the content of revisions to files (cat / getfile).</summary>
-    public class GetFileCmdImpl : NotifierCmdImpl
-    {
-        public GetFileCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public bool IsOnDebugMode { get; private set; }
-        public bool SaveSymlinkContentToFile { get; private set; }
-
-        public void SetIsOnDebugMode(bool bDebug)
-        {
-            IsOnDebugMode = bDebug;
-        }
-
-        /// <summary>For a symlink, write its target as the file content.</summary>
-        public void SetSaveSymlinkContentToFile(bool bSave)
-        {
-            SaveSymlinkContentToFile = bSave;
-        }
-
-        /// <summary>
-        /// Downloads revInfos[i] of repSpecs[i] into outputFiles[i]; one result per entry, with an
-        /// error text when that download failed.
-        /// </summary>
-        public IList<DownloadFileInfo> DownloadRevisionDatas(
-            RepositorySpec[] repSpecs,
-            RevisionInfo[] revInfos,
-            string[] outputFiles)
-        {
-            throw new NotImplementedException();
-        }
-    }
-}
-
-namespace Codice.CM.Common.FileSystem
-{
-    /// <summary>Reverts a workspace item to the content of another revision.</summary>
-    public class RevertCmdImpl : NotifierCmdImpl
-    {
-        RevertCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public static RevertCmdImpl Build(ICmdNotifier notifier)
-        {
-            return new RevertCmdImpl(notifier);
-        }
-
-        public void Revert(
-            string path,
-            WorkspaceInfo wkInfo,
-            RevisionInfo workspaceRevision,
-            RevisionInfo targetRevision,
-            RevSpec targetRevSpec,
-            string spec)
         {
             throw new NotImplementedException();
         }

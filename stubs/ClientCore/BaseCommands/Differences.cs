@@ -77,7 +77,20 @@ namespace Codice.CM.Client.Differences
             Encoding encoding,
             IUnityOrgResolver unityOrgResolver)
         {
-            throw new NotImplementedException();
+            return Revisions.Metrics(ReadLines(srcSpec, unityOrgResolver), ReadLines(dstSpec, unityOrgResolver));
+        }
+
+        internal static string[] ReadLines(string spec, IUnityOrgResolver unityOrgResolver)
+        {
+            BaseRevSpec revSpec = SpecParser.ParseRevSpec(
+                false, spec, ClientConfig.Get().GetWorkspaceServer(), unityOrgResolver);
+            if (revSpec == null)
+                throw new CmException("INCORRECTSPEC", spec);
+            RepositoryInfo repInfo;
+            RevisionInfo rev = Revisions.Resolve(revSpec, Revisions.CurrentRepository(), out repInfo);
+            if (rev == null)
+                throw new CmException("REVISION_CANT_BE_FOUND", spec);
+            return Revisions.ReadLines(repInfo, rev);
         }
 
         readonly ICmdNotifier mNotifier;
@@ -117,7 +130,7 @@ namespace Codice.Client.BaseCommands.Differences
             long dstChangesetId,
             DiffModifiers modifiers)
         {
-            throw new NotImplementedException();
+            return Revisions.Diff(repInfo, srcChangesetId, dstChangesetId);
         }
 
         /// <summary>The differences of a branch without the ones that came from merges.</summary>
@@ -157,7 +170,21 @@ namespace Codice.Client.BaseCommands.Differences
             IToolLauncher toolLauncher,
             bool bWaitForExit)
         {
-            throw new NotImplementedException();
+            string[] dst = DiffMetricsCmdImpl.ReadLines(dstSpec, null);
+            string[] src = srcSpec == null ? PreviousLines(dstSpec) : DiffMetricsCmdImpl.ReadLines(srcSpec, null);
+            foreach (string line in LineDiff.Unified(src, dst))
+                mNotifier.NotifyMessage(line);
+        }
+
+        /// <summary>The lines of the revision before the one a spec names; none for a first revision.</summary>
+        static string[] PreviousLines(string spec)
+        {
+            RepositoryInfo repInfo;
+            RevisionInfo rev = Revisions.Resolve(
+                SpecParser.ParseRevSpec(false, spec, ClientConfig.Get().GetWorkspaceServer(), null),
+                Revisions.CurrentRepository(), out repInfo);
+            TreeNodePath previous = RepositoryState.Of(repInfo).FindRevision(rev.ParentId);
+            return previous == null ? new string[0] : Revisions.ReadLines(repInfo, previous.Node.RevInfo);
         }
 
         readonly ICmdNotifier mNotifier;

@@ -35,7 +35,49 @@ namespace Codice.Client.BaseCommands.Fileinfo
         /// <summary>One entry per path, in the order given.</summary>
         public IList<FileInfo> GetFileInfos(List<string> paths)
         {
-            throw new NotImplementedException();
+            PendingWorkspace wk = new PendingWorkspace(WkInfo);
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(wk.State);
+            RepositoryState state = RepositoryState.Of(repInfo);
+            BranchInfo branch = state.FindBranch(wk.State.Rule.branch == null ? null : wk.State.Rule.branch.name);
+            ChangesetState head = branch == null ? null : state.FindChangeset(branch.Changeset);
+            List<ChangeInfo> changes = wk.GetChanges(WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindAdded |
+                WorkspaceStatusOptions.FindChanged | WorkspaceStatusOptions.FindMoved | WorkspaceStatusOptions.FindLocallyDeleted);
+            List<FileInfo> result = new List<FileInfo>();
+
+            foreach (string path in paths)
+            {
+                string fullPath = System.IO.Path.GetFullPath(path);
+                string cmPath = wk.ToCmPath(fullPath);
+                WkItem item = wk.GetView().GetValueOrDefault(cmPath);
+                ChangeInfo change = changes.FirstOrDefault(c => c.Path == fullPath);
+                FileInfo info = new FileInfo
+                {
+                    ClientPath = fullPath,
+                    RelativePath = cmPath,
+                    ServerPath = cmPath,
+                    RepSpec = repInfo.GetRepSpec(),
+                    Status = change != null ? change.ChangeTypes.ToString()
+                        : item != null ? "Controlled" : "Private",
+                    Changelist = wk.State.ChangeLists.Where(l => l.Paths.Contains(fullPath)).Select(l => l.Info.Name).FirstOrDefault(),
+                };
+                RevisionInfo rev = item == null || item.Node == null ? null : item.Node.RevInfo;
+                if (rev != null)
+                {
+                    TreeNodePath headItem = head == null ? null : RepositoryState.FindItem(head.Tree, rev.ItemId);
+                    info.Size = rev.Size;
+                    info.Hash = rev.Hash;
+                    info.Owner = state.GetOwnerName(rev.Owner);
+                    info.RevisionChangeset = rev.Changeset;
+                    info.RevisionHeadChangeset = headItem == null ? -1 : headItem.Node.RevInfo.Changeset;
+                    info.Type = StringItemType.GetItemType(rev.Type);
+                    ItemLock itemLock = wk.State.Locks.FirstOrDefault(l => l.ItemId == rev.ItemId);
+                    info.IsLocked = itemLock != null;
+                    info.LockedBy = itemLock == null ? null : itemLock.Owner;
+                    info.LockedWhere = itemLock == null ? null : WkInfo.Name;
+                }
+                result.Add(info);
+            }
+            return result;
         }
 
         readonly ICmdNotifier mNotifier;

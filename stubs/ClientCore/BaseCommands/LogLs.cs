@@ -124,6 +124,8 @@ namespace Codice.Client.BaseCommands.Log
 
 namespace Codice.Client.BaseCommands.Ls
 {
+    using Codice.Client.Common.Store;
+
     /// <summary>Lists the trees of workspaces, selectors and changesets.</summary>
     public class LsCmdImpl
     {
@@ -135,25 +137,33 @@ namespace Codice.Client.BaseCommands.Ls
         public TreeContent LsFromChangeset(
             RepositoryInfo repInfo, long changesetId, string cmPath, bool bRecursive)
         {
-            throw new NotImplementedException();
+            ChangesetState cset = RepositoryState.Of(repInfo).FindChangeset(changesetId);
+            if (cset == null)
+                throw new CmException("CS_NOT_FOUND", changesetId);
+            return new TreeContent(Revisions.CopyTree(cset.Tree, cmPath, bRecursive), repInfo);
         }
 
         public TreeContent LsFromSelector(string selector, string cmPath, bool bRecursive)
         {
-            throw new NotImplementedException();
+            return Revisions.GetSelectorContent(selector, cmPath, bRecursive);
         }
 
         /// <summary>path comes back as the full workspace path that was listed.</summary>
         public WorkspaceTreeNode LsFromWorkspace(WorkspaceInfo wkInfo, ref string path, bool bRecursive)
         {
-            throw new NotImplementedException();
+            path = System.IO.Path.GetFullPath(path);
+            WorkspaceTreeNode result = Revisions.GetWorkspaceNode(wkInfo, path, bRecursive, true);
+            if (result == null)
+                throw new CmException("CMD_ITEM_DOES_NOT_EXIST", path);
+            return result;
         }
 
         public TreeContent LsFromWorkspaceSelector(
             WorkspaceInfo wkInfo, string path, bool bRecursive, out string fullWorkspacePath)
         {
-            fullWorkspacePath = null;
-            throw new NotImplementedException();
+            fullWorkspacePath = System.IO.Path.GetFullPath(path);
+            return Revisions.GetSelectorContent(new SelectorHandler().GetSelectorText(wkInfo),
+                new PendingWorkspace(wkInfo).ToCmPath(fullWorkspacePath), bRecursive);
         }
 
         readonly ICmdNotifier mNotifier;

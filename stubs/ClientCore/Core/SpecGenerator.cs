@@ -45,9 +45,15 @@ namespace Codice.CM.Common
             return SpecParser.ParseMarkerSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
         }
 
+        /// <summary>Without a repository part the spec names the default repository, if one was given.</summary>
         public BranchSpec GenBranchSpec(bool bPrefixMandatory, string spec, IUnityOrgResolver unityOrgResolver)
         {
-            return SpecParser.ParseBranchSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+            BranchSpec result = SpecParser.ParseBranchSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+
+            if (result != null && result.repSpec == null && mDefaultRep != null)
+                result.repSpec = mDefaultRep.GetRepSpec();
+
+            return result;
         }
 
         public ShelveSpec GenShelveSpec(bool bPrefixMandatory, string spec, IUnityOrgResolver unityOrgResolver)

@@ -248,11 +248,6 @@ namespace Codice.Client.Common
 
             return result;
         }
-
-        public List<RevisionInfo> GetRevisionInfosFromSpec(RepositorySpec repSpec, IList<BaseRevSpec> specs)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     /// <summary>Finds the repository a repository spec names.</summary>

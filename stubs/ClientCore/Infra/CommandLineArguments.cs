@@ -241,7 +241,7 @@ namespace Codice.Client.Common
         }
 
         /// <summary>
-        /// The regex for the wildcard in the last component of item, or null when it has none;
+        /// The regex for the wildcard in the last component of item, or one matching every name when it has none;
         /// pattern is the item without that component (or the item itself).
         /// </summary>
         public static Regex GetWildcardPattern(string item, out string pattern)
@@ -249,7 +249,7 @@ namespace Codice.Client.Common
             if (!ContainsWildcards(item))
             {
                 pattern = item;
-                return null;
+                return WildcardToRegex("*");
             }
 
             WildcardArgument arg = GetWildCardArgument(item);

@@ -5,7 +5,7 @@ using Codice.Client.BaseCommands.Config;
 
 namespace Codice.Client.Common.FsNodeReaders
 {
-    /// <summary>Reads file-system entries (the base reader).</summary>
+    /// <summary>Reads file-system entries (the base reader); the workspace metadata folder is not listed.</summary>
     public class FsNodeReader
     {
         public virtual FsNode GetFsNodeFromPath(string path)
@@ -21,7 +21,8 @@ namespace Codice.Client.Common.FsNodeReaders
                 if (!dir.Exists)
                     return null;
                 List<FsNode> result = new List<FsNode>();
-                foreach (FileSystemInfo info in dir.EnumerateFileSystemInfos())
+                foreach (FileSystemInfo info in dir.EnumerateFileSystemInfos()
+                    .Where(i => i.Name != Store.WorkspaceStore.METADATA_FOLDER))
                     result.Add(FsNode.FromInfo(info));
                 result.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
                 return result;

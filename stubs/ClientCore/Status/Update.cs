@@ -365,7 +365,7 @@ namespace Codice.Client.Common
 
         /// <summary>
         /// A repository path starts with '/'. Where '/' also starts local paths, an existing local
-        /// file or directory is taken as a local path.
+        /// file or directory inside a workspace is taken as a local path.
         /// </summary>
         public static bool IsServerPath(string path)
         {
@@ -375,7 +375,8 @@ namespace Codice.Client.Common
             if (System.IO.Path.DirectorySeparatorChar != CM_SEPARATOR)
                 return true;
 
-            return !System.IO.Directory.Exists(path) && !System.IO.File.Exists(path);
+            return !System.IO.Directory.Exists(path) && !System.IO.File.Exists(path)
+                || Store.WorkspaceStore.FindByPath(path) == null;
         }
 
         public static char GetDirectorySeparator(string path)

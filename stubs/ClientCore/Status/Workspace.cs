@@ -258,21 +258,6 @@ namespace Codice.CM.WorkspaceServer
             return mInstance;
         }
 
-        public WorkspaceTreeNode GetWorkspaceTree(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceTreeNode GetWorkspaceTree(WorkspaceInfo wkInfo, string path, bool bRecursive)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceTreeNode WkGetWorkspaceTreeNode(string path)
-        {
-            throw new NotImplementedException();
-        }
-
         /// <summary>The repository the workspace that holds path loads; null outside a workspace.</summary>
         public RepositoryInfo GetRepositoryFromPath(string path)
         {

@@ -1,0 +1,331 @@
+// Stand-in for the vendor's client library: the content jobs (cat, annotate, revert, undelete, history, the workspace tree) answered from the changeset trees and blobs.
+using System.IO;
+using Codice.Client.Common.Store;
+using Codice.CM.Common.Info;
+
+namespace Codice.Client.Common
+{
+    public partial class SpecResolver
+    {
+        /// <summary>One revision per spec, null where the spec names none.</summary>
+        public List<RevisionInfo> GetRevisionInfosFromSpec(RepositorySpec repSpec, IList<BaseRevSpec> specs)
+        {
+            return specs.Select(s => ResolveRevision(s, repSpec)).ToList();
+        }
+
+        RevisionInfo ResolveRevision(BaseRevSpec spec, RepositorySpec repSpec)
+        {
+            if (spec.repSpec == null && repSpec != null)
+                spec.repSpec = repSpec;
+            RepositoryInfo repInfo;
+            return Revisions.Resolve(spec, mDefaultRep ?? Revisions.CurrentRepository(), out repInfo);
+        }
+    }
+}
+
+namespace Codice.Client.Common.Store
+{
+    public static partial class Revisions
+    {
+        /// <summary>The repository of the workspace at the current directory; null outside one.</summary>
+        public static RepositoryInfo CurrentRepository()
+        {
+            WorkspaceInfo wkInfo = WorkspaceStore.FindByPath(Environment.CurrentDirectory);
+            return wkInfo == null ? null : WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
+        }
+
+        public static RepositoryInfo GetRepInfo(RepositorySpec repSpec)
+        {
+            return RepositoryState.Resolve(repSpec, CurrentRepository(), repSpec == null ? string.Empty : repSpec.ToString());
+        }
+
+        /// <summary>For each line of the revision, the revision that last changed it.</summary>
+        public static List<AnnotateInfo> Annotate(RepositoryInfo repInfo, RevisionInfo rev)
+        {
+            List<AnnotateInfo> result = new List<AnnotateInfo>();
+            string[] previous = new string[0];
+            foreach (RevisionInfo each in RepositoryState.Of(repInfo).GetItemRevisions(rev))
+            {
+                string[] lines = ReadLines(repInfo, each);
+                int[] match = LineDiff.Match(previous, lines);
+                result = lines.Select((line, i) => match[i] >= 0
+                    ? new AnnotateInfo(result[match[i]].Rev, line, false)
+                    : new AnnotateInfo(each, line, false)).ToList();
+                previous = lines;
+            }
+            return result;
+        }
+
+        /// <summary>Writes the content of a revision where the workspace has the item, as a checkout.</summary>
+        public static void LoadIntoWorkspace(string path, RepositoryInfo repInfo, RevisionInfo rev)
+        {
+            if (rev.Type == EnumRevisionType.Directory)
+                throw new CmException("GET_REVISION_DIRECTORY_NOT_SUPPORTED");
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            wk.Checkout(path);
+            File.WriteAllBytes(Path.GetFullPath(path), ReadContent(repInfo, rev));
+            wk.Save();
+        }
+    }
+
+    /// <summary>Which lines two texts share, by their longest common subsequence.</summary>
+    public static class LineDiff
+    {
+        /// <summary>For each line of b, the index of the same line in a; -1 for a line a does not have.</summary>
+        public static int[] Match(string[] a, string[] b)
+        {
+            int[,] common = new int[a.Length + 1, b.Length + 1];
+            for (int i = a.Length - 1; i >= 0; i--)
+                for (int j = b.Length - 1; j >= 0; j--)
+                    common[i, j] = a[i] == b[j] ? common[i + 1, j + 1] + 1 : Math.Max(common[i + 1, j], common[i, j + 1]);
+
+            int[] result = Enumerable.Repeat(-1, b.Length).ToArray();
+            for (int i = 0, j = 0; i < a.Length && j < b.Length;)
+            {
+                if (a[i] == b[j])
+                    result[j++] = i++;
+                else if (common[i + 1, j] >= common[i, j + 1])
+                    i++;
+                else
+                    j++;
+            }
+            return result;
+        }
+
+        /// <summary>The lines of a not in b ("-") and of b not in a ("+"), in order.</summary>
+        public static List<string> Unified(string[] a, string[] b)
+        {
+            int[] match = Match(a, b);
+            List<string> result = new List<string>();
+            int nextA = 0;
+            for (int j = 0; j <= b.Length; j++)
+            {
+                int nextMatch = match.Skip(j).Where(i => i >= 0).DefaultIfEmpty(a.Length).First();
+                for (; nextA < nextMatch; nextA++)
+                    result.Add("- " + a[nextA]);
+                if (j == b.Length)
+                    break;
+                if (match[j] < 0)
+                    result.Add("+ " + b[j]);
+                else
+                    nextA = match[j] + 1;
+            }
+            return result;
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>Annotates (blames) the lines of a file revision.</summary>
+    public class AnnotateCmdImpl : NotifierCmdImpl
+    {
+        public AnnotateCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        /// <summary>Resolves a path or revision spec to the revision and its repository.</summary>
+        public void SolveAnnotateSpec(
+            string spec,
+            string path,
+            IUnityOrgResolver unityOrgResolver,
+            out RevisionInfo revInfo,
+            out RepositorySpec repSpec)
+        {
+            BaseRevSpec revSpec = SpecParser.ParseRevSpec(
+                false, spec, ClientConfig.Get().GetWorkspaceServer(), unityOrgResolver);
+            if (revSpec == null)
+                throw new CmException("INCORRECTSPEC", spec);
+            RepositoryInfo repInfo;
+            revInfo = Revisions.Resolve(revSpec, Revisions.CurrentRepository(), out repInfo);
+            if (revInfo == null)
+                throw new CmException("REVISION_CANT_BE_FOUND", spec);
+            repSpec = repInfo.GetRepSpec();
+        }
+
+        public List<AnnotateInfo> Annotate(
+            RepositorySpec repSpec,
+            RevisionInfo revInfo,
+            string path,
+            bool bEnableStats,
+            string comparisonMethod,
+            string encoding)
+        {
+            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo);
+        }
+
+        public List<AnnotateInfo> AnnotateOnServer(
+            string remoteRepSpec,
+            RepositorySpec repSpec,
+            RevisionInfo revInfo,
+            string path,
+            bool bEnableStats,
+            string comparisonMethod,
+            string encoding,
+            IUnityOrgResolver unityOrgResolver)
+        {
+            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo);
+        }
+    }
+
+    /// <summary>Brings back a deleted item into the workspace, as an added item with its old content.</summary>
+    public class UndeleteCmdImpl : NotifierCmdImpl
+    {
+        public UndeleteCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        public void Undelete(
+            RepositorySpec repSpec,
+            WorkspaceInfo wkInfo,
+            RevSpec revSpec,
+            string destinationPath)
+        {
+            RepositoryInfo repInfo;
+            RevisionInfo rev = Revisions.Resolve(revSpec, Revisions.GetRepInfo(repSpec), out repInfo);
+            if (rev == null)
+                throw new CmException("REVISION_CANT_BE_FOUND", revSpec.ToString());
+
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            if (File.Exists(destinationPath) || Directory.Exists(destinationPath))
+                throw new CmException("WK_PATH_ALREADY_EXISTS", destinationPath);
+            string cmPath = wk.ToCmPath(destinationPath);
+            if (rev.Type == EnumRevisionType.Directory)
+                Directory.CreateDirectory(destinationPath);
+            else
+                File.WriteAllBytes(destinationPath, Revisions.ReadContent(repInfo, rev));
+            wk.Add(destinationPath, true);
+            wk.Save();
+            if (mNotifier != null)
+                mNotifier.NotifyMessage(destinationPath);
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands.Download
+{
+    /// <summary>Downloads the content of revisions to files (cat / getfile).</summary>
+    public class GetFileCmdImpl : NotifierCmdImpl
+    {
+        public GetFileCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        public bool IsOnDebugMode { get; private set; }
+        public bool SaveSymlinkContentToFile { get; private set; }
+
+        public void SetIsOnDebugMode(bool bDebug)
+        {
+            IsOnDebugMode = bDebug;
+        }
+
+        /// <summary>For a symlink, write its target as the file content.</summary>
+        public void SetSaveSymlinkContentToFile(bool bSave)
+        {
+            SaveSymlinkContentToFile = bSave;
+        }
+
+        /// <summary>
+        /// Downloads revInfos[i] of repSpecs[i] into outputFiles[i]; one result per entry, with an
+        /// error text when that download failed.
+        /// </summary>
+        public IList<DownloadFileInfo> DownloadRevisionDatas(
+            RepositorySpec[] repSpecs,
+            RevisionInfo[] revInfos,
+            string[] outputFiles)
+        {
+            List<DownloadFileInfo> result = new List<DownloadFileInfo>();
+            for (int i = 0; i < revInfos.Length; i++)
+            {
+                DownloadFileInfo info = new DownloadFileInfo
+                {
+                    repSpec = repSpecs[i], revInfo = revInfos[i], outputFile = outputFiles[i],
+                };
+                result.Add(info);
+                if (revInfos[i] == null)
+                    continue;
+                try
+                {
+                    RepositoryInfo repInfo = Revisions.GetRepInfo(repSpecs[i]);
+                    File.WriteAllBytes(outputFiles[i], Revisions.ReadContent(repInfo, revInfos[i]));
+                }
+                catch (Exception ex) when (ex is CmException || ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    info.error = ex.Message;
+                }
+            }
+            return result;
+        }
+    }
+}
+
+namespace Codice.CM.Common.FileSystem
+{
+    /// <summary>Reverts a workspace item to the content of another revision: a checkout with that content.</summary>
+    public class RevertCmdImpl : NotifierCmdImpl
+    {
+        RevertCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        public static RevertCmdImpl Build(ICmdNotifier notifier)
+        {
+            return new RevertCmdImpl(notifier);
+        }
+
+        public void Revert(
+            string path,
+            WorkspaceInfo wkInfo,
+            RevisionInfo workspaceRevision,
+            RevisionInfo targetRevision,
+            RevSpec targetRevSpec,
+            string spec)
+        {
+            Revisions.LoadIntoWorkspace(path, Revisions.GetRepInfo(targetRevSpec.repSpec), targetRevision);
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands
+{
+    public partial class BaseCommandsImpl
+    {
+        public WorkspaceTreeNode GetWorkspaceTreeNodeFromPath(string path)
+        {
+            return CmConnection.Get().GetWorkspaceTreeHandler().WkGetWorkspaceTreeNode(path);
+        }
+
+        public List<ClientDiff> DiffChangeset(RepositoryInfo repInfo, long srcChangesetId, long dstChangesetId)
+        {
+            return Revisions.Diff(repInfo, srcChangesetId, dstChangesetId);
+        }
+
+        /// <summary>Null when the repository has no such revision.</summary>
+        public RevisionInfo GetRevision(RepositoryInfo repInfo, long revisionId)
+        {
+            TreeNodePath found = RepositoryState.Of(repInfo).FindRevision(revisionId);
+            return found == null ? null : found.Node.RevInfo;
+        }
+
+        public void GetRevision(RepositorySpec repSpec, string destFile, RevisionInfo revInfo)
+        {
+            File.WriteAllBytes(destFile, Revisions.ReadContent(Revisions.GetRepInfo(repSpec), revInfo));
+        }
+
+        public TreeContent GetSelectorContent(string selector, string path, bool bRecursive)
+        {
+            return Revisions.GetSelectorContent(selector, path, bRecursive);
+        }
+
+        public ItemHistory GetRevisionHistory(RepositoryInfo repInfo, long itemId)
+        {
+            return Revisions.GetHistory(repInfo, itemId);
+        }
+
+        public ItemHistory GetRevisionHistory(string wkPath, bool bProcessSymlinks)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(wkPath);
+            WkItem item = wk.GetItem(wkPath);
+            if (item.Node == null)
+                throw new CmException("ITEM_NOT_FOUND", wkPath);
+            return Revisions.GetHistory(WorkspaceStore.GetRepository(wk.State), item.Node.RevInfo.ItemId);
+        }
+
+        public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
+        {
+            Revisions.LoadIntoWorkspace(path, WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo)), targetRevision);
+        }
+    }
+}
