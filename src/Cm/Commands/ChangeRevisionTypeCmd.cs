@@ -1,6 +1,9 @@
 using System;
 
+using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -23,8 +26,41 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            string errorString;
+            if (!CheckCommandOptions.Check(cla, new string[] { "--type" }, out errorString))
+            {
+                NotifyError(errorString);
+                NotifyError(GetHelp(cla));
+                return 1;
+            }
+
+            string[] paths = cla.GetPathsFromArguments();
+            EnumRevisionType type;
+
+            switch (cla["--type"])
+            {
+                case "bin":
+                    type = EnumRevisionType.Binary;
+                    break;
+                case "txt":
+                    type = EnumRevisionType.Text;
+                    break;
+                default:
+                    NotifyError(GetUsage(cla));
+                    return 1;
+            }
+
+            if (paths.Length == 0)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            ChangeRevisionTypeCmdImpl impl = new ChangeRevisionTypeCmdImpl(this);
+            foreach (string path in paths)
+                impl.ChangeRevisionType(path, type);
+
+            return 0;
         }
     }
 }

@@ -64,7 +64,7 @@ namespace Codice.Client.Cm.Commands
 
             // A spec without a repository is taken to mean the workspace's repository.
             if (baseRevSpec.repSpec != null &&
-                !repInfo.Equals(baseRevSpec.repSpec))
+                !baseRevSpec.repSpec.EqualsToRepInfo(repInfo))
                 throw new CmClientException("MUST_BE_ON_SAME_REP", revSpec, toPath);
 
             RevSpec revSpecFromPath = ConvertToRevSpec(repInfo, baseRevSpec, revSpec);

@@ -875,9 +875,7 @@ namespace Codice.Client.Cm.Commands
             if (wkInfo == null)
                 return cmPath;
 
-            // This is a reference comparison, so two equal but separate RepositoryInfo objects
-            // still print the repository path.
-            if (wkRootRepInfo != specifiedRepInfo)
+            if (!Equals(wkRootRepInfo, specifiedRepInfo))
                 return cmPath;
 
             // An absolute path is the workspace root joined with the repository path, using the

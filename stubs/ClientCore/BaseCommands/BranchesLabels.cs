@@ -144,6 +144,10 @@ namespace Codice.Client.BaseCommands
             string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             long branchId = -1;
 
+            if (words.Length == 6 && words[3] == "itemid" && (words[1] == "removed" || words[1] == "moved"))
+                return new QueryResult(words[1] == "removed" ? EnumQueryObjectType.REMOVEDREALIZATION : EnumQueryObjectType.MOVEDREALIZATION,
+                    new[] { Revisions.FindRealizations(repInfo, words[1], long.Parse(words[5])) }, new[] { repInfo });
+
             if (words.Length < 2 || words[0] != "find" ||
                 (words.Length > 2 && (words.Length != 6 || words[2] != "where" || words[3] != "branch" ||
                     words[4] != "=" || !long.TryParse(words[5], out branchId))))

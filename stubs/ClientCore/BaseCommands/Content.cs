@@ -18,7 +18,11 @@ namespace Codice.Client.Common
             if (spec.repSpec == null && repSpec != null)
                 spec.repSpec = repSpec;
             RepositoryInfo repInfo;
-            return Revisions.Resolve(spec, mDefaultRep ?? Revisions.CurrentRepository(), out repInfo);
+            RevisionInfo result = Revisions.Resolve(spec, mDefaultRep ?? Revisions.CurrentRepository(), out repInfo);
+            // The spec now names the repository it was found in, for the caller's next lookups.
+            if (spec.repSpec == null && !(spec is PathUserRevSpec))
+                spec.repSpec = repInfo.GetRepSpec();
+            return result;
         }
     }
 }
@@ -192,8 +196,6 @@ namespace Codice.Client.BaseCommands
                 File.WriteAllBytes(destinationPath, Revisions.ReadContent(repInfo, rev));
             wk.Add(destinationPath, true);
             wk.Save();
-            if (mNotifier != null)
-                mNotifier.NotifyMessage(destinationPath);
         }
     }
 }
@@ -326,6 +328,40 @@ namespace Codice.Client.BaseCommands
         public void Revert(string path, WorkspaceInfo wkInfo, RevisionInfo currentRevision, RevisionInfo targetRevision, string repSpec)
         {
             Revisions.LoadIntoWorkspace(path, WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo)), targetRevision);
+        }
+    }
+}
+
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>Sets the revision type (binary or text) of a controlled file, in every changeset and in its workspace.</summary>
+    public class ChangeRevisionTypeCmdImpl : NotifierCmdImpl
+    {
+        public ChangeRevisionTypeCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        public void ChangeRevisionType(string path, EnumRevisionType type)
+        {
+            PendingWorkspace wk = PendingWorkspace.ForPath(path);
+            WkItem item = wk.GetItem(path);
+            if (item.Node == null || item.IsDir)
+                throw new CmException("ITEM_NOT_FOUND", path);
+
+            long itemId = item.Node.RevInfo.ItemId;
+            RepositoryState.Edit(WorkspaceStore.GetRepository(wk.State), state =>
+            {
+                foreach (ChangesetState cset in state.Changesets)
+                    SetType(cset.Tree, itemId, type);
+                return state;
+            });
+            SetType(wk.State.Tree, itemId, type);
+            wk.Save();
+        }
+
+        static void SetType(TreeNode tree, long itemId, EnumRevisionType type)
+        {
+            TreeNodePath found = RepositoryState.FindItem(tree, itemId);
+            if (found != null)
+                found.Node.RevInfo.Type = type;
         }
     }
 }

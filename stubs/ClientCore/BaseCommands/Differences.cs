@@ -170,7 +170,7 @@ namespace Codice.Client.BaseCommands.Differences
             IToolLauncher toolLauncher,
             bool bWaitForExit)
         {
-            string[] dst = DiffMetricsCmdImpl.ReadLines(dstSpec, null);
+            string[] dst = dstSpec == null ? new string[0] : DiffMetricsCmdImpl.ReadLines(dstSpec, null);
             string[] src = srcSpec == null ? PreviousLines(dstSpec) : DiffMetricsCmdImpl.ReadLines(srcSpec, null);
             foreach (string line in LineDiff.Unified(src, dst))
                 mNotifier.NotifyMessage(line);

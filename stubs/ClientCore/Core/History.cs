@@ -128,7 +128,8 @@ namespace Codice.CM.Common.Info
 
         string LookupBranchName(long branchId)
         {
-            throw new NotImplementedException();
+            BranchInfo branch = Codice.Client.Common.Store.RepositoryState.Of(mRepInfo).Branches.FirstOrDefault(b => b.Id == branchId);
+            return branch == null ? string.Empty : branch.Name;
         }
     }
 }

@@ -40,7 +40,17 @@ namespace Codice.Client.Commands
     {
         public static WorkspaceInfo Check(IList<string> paths, string commandName)
         {
-            throw new NotImplementedException();
+            WorkspaceInfo result = null;
+            foreach (string path in paths)
+            {
+                WorkspaceInfo wkInfo = Codice.Client.Common.Store.WorkspaceStore.FindByPath(path);
+                if (wkInfo == null)
+                    throw new CmException("ISNOT_WK", path);
+                if (result != null && !result.Equals(wkInfo))
+                    throw new CmException("PATHS_IN_SEVERAL_WKS", commandName);
+                result = wkInfo;
+            }
+            return result;
         }
     }
 }

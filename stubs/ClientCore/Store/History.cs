@@ -221,3 +221,38 @@ namespace Codice.CM.WorkspaceServer
         }
     }
 }
+
+namespace Codice.Client.Common
+{
+    using Codice.Client.Common.Store;
+
+    public partial class StoreItemHandler
+    {
+        /// <summary>The changeset a branch starts from.</summary>
+        public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId)
+        {
+            RepositoryState state = LoadRepository(repId);
+            BranchInfo branch = state.Branches.FirstOrDefault(b => b.Id == branchId);
+            return branch == null ? null : state.FindChangeset(branch.BaseChangeset);
+        }
+
+        /// <summary>The GUIDs of branches, changesets and revisions by object id; empty for an unknown id.</summary>
+        public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds)
+        {
+            RepositoryState state = LoadRepository(repId);
+            Dictionary<long, Guid> guids = new Dictionary<long, Guid>();
+            foreach (ObjectInfo obj in state.Branches.Cast<ObjectInfo>().Concat(state.Changesets)
+                .Concat(state.Changesets.SelectMany(c => RepositoryState.AllNodes(c.Tree, "/")).Select(n => n.Node.RevInfo)))
+                guids[obj.Id] = obj.GUID;
+            return objectIds.Values.Select(id => guids.GetValueOrDefault(id)).ToArray();
+        }
+
+        /// <summary>Throws when the item has no revision in the changeset the spec names.</summary>
+        public void ResolveRevSpec(long repId, RevSpec revSpec)
+        {
+            ChangesetState cset = LoadRepository(repId).FindChangeset(revSpec.changesetNumber);
+            if (cset == null || RepositoryState.FindItem(cset.Tree, revSpec.itemId) == null)
+                throw new CmException("REVISION_CANT_BE_FOUND", revSpec.ToString());
+        }
+    }
+}

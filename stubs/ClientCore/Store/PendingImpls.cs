@@ -651,7 +651,7 @@ namespace Codice.Client.Common
     }
 
     /// <summary>The item handler of a stand-in server: changesets read from its repositories.</summary>
-    public class StoreItemHandler : IItemHandler
+    public partial class StoreItemHandler : IItemHandler
     {
         public StoreItemHandler(string server)
         {
@@ -676,10 +676,7 @@ namespace Codice.Client.Common
         }
 
         public DataSet ExecuteQuery(long repId, string query) { throw new NotImplementedException(); }
-        public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
         public void DeleteChangeset(long repId, long changesetId) { throw new NotImplementedException(); }
-        public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
-        public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
         public Guid RegisterPurgeRequest(long repId, List<PurgeFileTypeRequest> requests) { throw new NotImplementedException(); }
         public PurgeReport GetPurgeReport(Guid purgeId, PurgeReportOptions options) { throw new NotImplementedException(); }
         public PurgeHistoryResult GetPurgeHistory(int start, int limit, OrderType sortType, PurgeHistoryOptions options) { throw new NotImplementedException(); }
