@@ -35,35 +35,6 @@ namespace Codice.Client.BaseCommands
 
     }
 
-    /// <summary>Applies a patch file to a workspace.</summary>
-    public class ApplyPatchCmdImpl : NotifierCmdImpl
-    {
-        public ApplyPatchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        /// <summary>Returns the exit code of the patch tool.</summary>
-        public int ApplyPatch(string patchFile, string patchExecutable, string wkPath)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    /// <summary>Creates a patch file from the differences between two changesets.</summary>
-    public class CreatePatchCmdImpl : NotifierCmdImpl
-    {
-        public CreatePatchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
-
-        public void CreatePatch(
-            IBaseCommands baseCommands,
-            string diffExecutable,
-            long srcChangesetId,
-            long dstChangesetId,
-            RepositoryInfo repInfo,
-            string outputFile)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
     /// <summary>Code reviews: create, read, assign, delete.</summary>
     public class CodeReviewCmdImpl : NotifierCmdImpl
     {

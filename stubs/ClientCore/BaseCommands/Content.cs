@@ -365,3 +365,88 @@ namespace Codice.Client.BaseCommands
         }
     }
 }
+
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>Applies a patch file to a workspace.</summary>
+    public class ApplyPatchCmdImpl : NotifierCmdImpl
+    {
+        public ApplyPatchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        /// <summary>Returns the exit code of the patch tool (run in the workspace, paths "a/..." and "b/...").</summary>
+        public int ApplyPatch(string patchFile, string patchExecutable, string wkPath)
+        {
+            string output;
+            int result = Patches.Run(patchExecutable, wkPath, out output, "-p1", "-i", Path.GetFullPath(patchFile));
+            if (mNotifier != null && output.Length > 0)
+                mNotifier.NotifyMessageWrite(output);
+            return result;
+        }
+    }
+
+    /// <summary>Creates a unified patch of the files that differ between two changesets.</summary>
+    public class CreatePatchCmdImpl : NotifierCmdImpl
+    {
+        public CreatePatchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
+
+        public void CreatePatch(
+            IBaseCommands baseCommands,
+            string diffExecutable,
+            long srcChangesetId,
+            long dstChangesetId,
+            RepositoryInfo repInfo,
+            string outputFile)
+        {
+            string tmpDir = Directory.CreateTempSubdirectory("cmpatch").FullName;
+            try
+            {
+                StringBuilder patch = new StringBuilder();
+                foreach (ClientDiff clientDiff in Revisions.Diff(repInfo, srcChangesetId, dstChangesetId))
+                {
+                    Difference diff = clientDiff.Diff;
+                    if (diff.IsDirectory || diff.Status == Difference.DiffNodeStatus.Moved)
+                        continue;
+                    string oldFile = Write(tmpDir, "old", repInfo, diff.Status == Difference.DiffNodeStatus.Added ? null : diff.Base);
+                    string newFile = Write(tmpDir, "new", repInfo, diff.Status == Difference.DiffNodeStatus.Deleted ? null : diff.RevInfo);
+                    string output;
+                    Patches.Run(diffExecutable, tmpDir, out output, "-u", "--label", "a" + diff.Path,
+                        "--label", "b" + diff.Path, oldFile, newFile);
+                    patch.Append(output);
+                }
+                File.WriteAllText(outputFile, patch.ToString());
+            }
+            finally
+            {
+                Directory.Delete(tmpDir, true);
+            }
+        }
+
+        static string Write(string dir, string name, RepositoryInfo repInfo, RevisionInfo rev)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllBytes(path, rev == null ? new byte[0] : Revisions.ReadContent(repInfo, rev));
+            return path;
+        }
+    }
+
+    static class Patches
+    {
+        internal static int Run(string executable, string workingDir, out string output, params string[] args)
+        {
+            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(executable)
+            {
+                WorkingDirectory = workingDir,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(info))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+}
