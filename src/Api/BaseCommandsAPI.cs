@@ -840,7 +840,7 @@ namespace Codice.Client.Api
         {
             WorkspaceInfo wkInfo = mObjectInfoProvider.GetWorkspaceInfo(wkName);
             var cmdImpl = new Codice.Client.BaseCommands.Fileinfo.FileInfoCmdImpl(wkInfo, Codice.Client.BaseCommands.Fileinfo.FileInfoFlags.Base | Codice.Client.BaseCommands.Fileinfo.FileInfoFlags.Status, null);
-            string fullPath = Path.GetFullPath(Path.Combine(wkInfo.ClientPath, filePath));
+            string fullPath = Path.GetFullPath(Path.Combine(wkInfo.ClientPath, filePath ?? string.Empty));
             List<string> paths = new List<string>() { fullPath };
 
             // Returns info for the single requested file. The value is null when the file has

@@ -93,21 +93,25 @@ namespace Codice.Client.Api.Model
 
         public void BuildContentsUri(HttpRequest request)
         {
+            BuildContentsUri(request, Repository.Name);
+        }
+
+        // Child entries have no Repository of their own: they take the name of the listed one.
+        void BuildContentsUri(HttpRequest request, string repName)
+        {
+            if (Items != null)
+            {
+                foreach (ApiRevisionContent apiRev in Items)
+                {
+                    apiRev.BuildContentsUri(request, repName);
+                }
+            }
+
             if (!IsDownloadable() || !RevisionId.HasValue)
                 return;
 
-            // Repository must be non-null here; child entries built without one would fail if this
-            // line were reached for them.
             Content = string.Format("{0}://{1}/api/v1/repos/{2}/revisions/{3}/blob",
-                request.Scheme, request.Host, Repository.Name, RevisionId);
-
-            if (Items == null || (Items.Count == 0))
-                return;
-
-            foreach (ApiRevisionContent apiRev in Items)
-            {
-                apiRev.BuildContentsUri(request);
-            }
+                request.Scheme, request.Host, repName, RevisionId);
         }
         public bool IsFile()
         {

@@ -145,13 +145,15 @@ namespace Codice.CM.Common
         /// <summary>The full name of a branch of the formatter's repository.</summary>
         protected virtual string GetBranchName(long branchId)
         {
-            throw new NotImplementedException();
+            return new Codice.CM.Common.Info.BranchNameResolver(mRepInfo).GetBranchName(branchId);
         }
 
-        /// <summary>The repository path of a revision of the formatter's repository.</summary>
+        /// <summary>The repository path of a revision of the formatter's repository (where it was first loaded).</summary>
         protected virtual string GetRevisionPath(RevisionInfo revInfo)
         {
-            throw new NotImplementedException();
+            Codice.Client.Common.Store.TreeNodePath found =
+                Codice.Client.Common.Store.RepositoryState.Of(mRepInfo).FindRevision(revInfo.Id);
+            return found == null ? string.Empty : found.Path;
         }
 
         protected static string ValueToString(object value)
