@@ -88,14 +88,14 @@ namespace Cm.Tests
             }
         }
 
-        [Fact(Skip = "Needs repositories, workspaces and check-in in the stand-in (issues 4, 5 and 6)")]
+        [Fact]
         public async Task BlobIsSentThenItsTemporaryFileRemoved()
         {
             string tmp = Directory.CreateDirectory(Path.Combine(mCm.Home, "tmp")).FullName;
             string wk = Directory.CreateDirectory(Path.Combine(mCm.Home, "wk")).FullName;
             StartApi(tmp);
             await mHttp.PostAsync(Url("api/v1/repos"), Json("{\"name\":\"r\"}"));
-            Assert.Equal(0, mCm.Run("workspace", "create", "wk", wk, "--repository=r").Code);
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk", wk, "r").Code);
             File.WriteAllText(Path.Combine(wk, "a.txt"), "hello");
             Assert.Equal(0, mCm.RunIn(wk, null, "add", "a.txt").Code);
             Assert.Equal(0, mCm.RunIn(wk, null, "checkin", "-c=one").Code);
@@ -119,7 +119,11 @@ namespace Cm.Tests
             info.ArgumentList.Add("--port=" + mPort);
             info.Environment["HOME"] = mCm.Home;
             if (tmp != null)
+            {
                 info.Environment["TMPDIR"] = tmp;
+                // The runtime's own diagnostic pipes would live in the temporary folder too.
+                info.Environment["DOTNET_EnableDiagnostics"] = "0";
+            }
             mApi = Process.Start(info);
             mApi.OutputDataReceived += (_, _) => { };
             mApi.ErrorDataReceived += (_, _) => { };
