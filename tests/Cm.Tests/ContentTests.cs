@@ -94,6 +94,9 @@ namespace Cm.Tests
             Assert.Contains("M \"/src/b.txt\" \"/src/b2.txt\"", diff);
             Assert.Contains($"C \"{Path.Combine(mWk, "a.txt")}\"", Cm("diff", "cs:1", "cs:4", "--fullpaths").Out);
             Assert.Equal("D|\"/c.txt\"\n", Cm("diff", "cs:3", "cs:4", "--format={status}|{path}").Out);
+            Cm("label", "create", "lb:L1", "cs:1");
+            Cm("label", "create", "lb:L2", "cs:2");
+            Assert.Equal("C \"/a.txt\"\n", Cm("diff", "lb:L1", "lb:L2").Out);
             Assert.Equal("- two\n+ TWO\n+ four\n", Cm("diff", "cs:1", "cs:2", "a.txt").Out);
             Assert.Equal("- two\n+ TWO\n+ four\n", Cm("diff", "a.txt").Out);
             Assert.Contains("no changes for nothere", Cm("diff", "cs:1", "cs:2", "nothere").Err);
@@ -156,6 +159,8 @@ namespace Cm.Tests
 
             Assert.Equal(0, Cm("branch", "create", "br:/main/task", "--changeset=3").Code);
             Assert.Equal(0, Cm("changeset", "move", "cs:4", "br:/main/task").Code);
+            Assert.Equal("D \"/c.txt\"\n", Cm("diff", "br:/main/task").Out);
+            Assert.Contains("/main/task", Cm("ls", "/", "--tree=br:/main/task").Out);
             string all = Cm("log", "--from=cs:2", "cs:4", "--allbranches", "--csFormat={changesetid}:{branch} ").Out;
             Assert.Contains("3:/main ", all);
             Assert.Contains("4:/main/task ", all);

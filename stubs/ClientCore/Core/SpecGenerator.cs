@@ -40,9 +40,15 @@ namespace Codice.CM.Common
             return result;
         }
 
+        /// <summary>Without a repository part the spec names the default repository, if one was given.</summary>
         public MarkerSpec GenMarkerSpec(bool bPrefixMandatory, string spec, IUnityOrgResolver unityOrgResolver)
         {
-            return SpecParser.ParseMarkerSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+            MarkerSpec result = SpecParser.ParseMarkerSpec(bPrefixMandatory, spec, DefaultServer, unityOrgResolver);
+
+            if (result != null && result.repSpec == null && mDefaultRep != null)
+                result.repSpec = mDefaultRep.GetRepSpec();
+
+            return result;
         }
 
         /// <summary>Without a repository part the spec names the default repository, if one was given.</summary>

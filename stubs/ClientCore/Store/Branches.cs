@@ -213,6 +213,9 @@ namespace Codice.Client.Common.Store
 
             foreach (MarkerInfo label in Labels.Where(l => l.Changeset == cset.ChangesetId))
                 label.BranchId = dst.Id;
+
+            foreach (TreeNodePath node in Walk(cset.Tree, "/").Where(n => n.Node.RevInfo.Changeset == cset.ChangesetId))
+                node.Node.RevInfo.BranchId = dst.Id;
         }
 
         /// <summary>Only a changeset that no other changeset, branch or label starts from can go.</summary>
