@@ -189,11 +189,9 @@ namespace Codice.Client.BaseCommands
             PendingWorkspace wk = new PendingWorkspace(wkInfo);
             if (File.Exists(destinationPath) || Directory.Exists(destinationPath))
                 throw new CmException("WK_PATH_ALREADY_EXISTS", destinationPath);
-            string cmPath = wk.ToCmPath(destinationPath);
-            if (rev.Type == EnumRevisionType.Directory)
-                Directory.CreateDirectory(destinationPath);
-            else
-                File.WriteAllBytes(destinationPath, Revisions.ReadContent(repInfo, rev));
+            // Refuses a destination outside the workspace.
+            wk.ToCmPath(destinationPath);
+            wk.Restore(RepositoryState.Of(repInfo).FindRevision(rev.Id).Node, destinationPath);
             wk.Add(destinationPath, true);
             wk.Save();
         }
