@@ -121,6 +121,9 @@ namespace Cm.Tests
             Assert.Contains("priv.txt|||(private)", ls);
             Assert.DoesNotContain(".cmwk", ls);
             Assert.Contains("b2.txt|3", Cm("ls", "-R", "--format={name}|{changeset}").Out);
+            Write("src/new.txt", "new");
+            Assert.Equal(0, Cm("add", "src/new.txt").Code);
+            Assert.Equal("b2.txt:2:\nnew.txt:3:CO\n", Cm("ls", "src/*.txt", "--format={name}:{size}:{checkout}").Out);
             Assert.Contains("/c.txt", Cm("ls", "/", "--tree=cs:1").Out);
             Assert.Contains("c.txt", Cm("ls", "-s=rep \"r\" path \"/\" br \"/main\" changeset \"1\"").Out);
 

@@ -72,7 +72,7 @@ namespace Codice.Client.Common.Store
         public List<BranchInfo> GetBranchInfos(long repId, IEnumerable<long> branchIds)
         {
             RepositoryState state = Load(repId);
-            return branchIds.Select(id => state.Branches.FirstOrDefault(b => b.Id == id)).ToList();
+            return branchIds.Select(id => state.Branches.FirstOrDefault(b => b.Id == id)).Where(b => b != null).ToList();
         }
 
         public BranchInfo GetMainBranch(long repId)

@@ -167,9 +167,14 @@ namespace Codice.Client.Common.Store
             if (item == null)
                 return null;
 
-            RevisionInfo rev = item.Node == null
-                ? new RevisionInfo { Type = item.IsDir ? EnumRevisionType.Directory : EnumRevisionType.Text, CheckedOut = true }
-                : item.Node.RevInfo;
+            string fullPath = wk.ToFullPath(cmPath);
+            RevisionInfo rev = item.Node == null ? new RevisionInfo
+            {
+                Type = item.IsDir ? EnumRevisionType.Directory : EnumRevisionType.Text,
+                Size = item.IsDir || !File.Exists(fullPath) ? 0 : new FileInfo(fullPath).Length,
+                UtcTimeStamp = File.GetLastWriteTimeUtc(fullPath),
+                CheckedOut = true,
+            } : item.Node.RevInfo;
             if (item.Node != null && wk.State.CheckedOut.Contains(rev.ItemId))
                 rev = new RevisionInfo
                 {
