@@ -72,7 +72,7 @@ namespace Codice.Client.Common.Store
         public List<BranchInfo> GetBranchInfos(long repId, IEnumerable<long> branchIds)
         {
             RepositoryState state = Load(repId);
-            return branchIds.Select(id => state.Branches.FirstOrDefault(b => b.Id == id)).ToList();
+            return branchIds.Select(id => state.Branches.FirstOrDefault(b => b.Id == id)).Where(b => b != null).ToList();
         }
 
         public BranchInfo GetMainBranch(long repId)
@@ -112,7 +112,7 @@ namespace Codice.Client.Common
             RepObjectSpec repObjectSpec = spec as RepObjectSpec;
 
             if (repObjectSpec == null)
-                throw new NotImplementedException();
+                return ResolveRevision((BaseRevSpec)spec, null);
 
             RepositoryState state = RepositoryState.Of(
                 RepositoryState.Resolve(repObjectSpec.repSpec, mDefaultRep, spec.ToString()));

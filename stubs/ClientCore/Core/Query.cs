@@ -149,7 +149,7 @@ namespace Codice.CM.Common
             return branch == null ? string.Empty : branch.Name;
         }
 
-        /// <summary>The repository path of a revision of the formatter's repository.</summary>
+        /// <summary>The repository path of a revision of the formatter's repository (where it was first loaded).</summary>
         protected virtual string GetRevisionPath(RevisionInfo revInfo)
         {
             ChangesetState cset = State == null ? null : State.FindChangeset(revInfo.Changeset);

@@ -40,7 +40,17 @@ namespace Codice.Client.Commands
     {
         public static WorkspaceInfo Check(IList<string> paths, string commandName)
         {
-            throw new NotImplementedException();
+            WorkspaceInfo result = null;
+            foreach (string path in paths)
+            {
+                WorkspaceInfo wkInfo = Codice.Client.Common.Store.WorkspaceStore.FindByPath(path);
+                if (wkInfo == null)
+                    throw new CmException("ISNOT_WK", path);
+                if (result != null && !result.Equals(wkInfo))
+                    throw new CmException("PATHS_IN_SEVERAL_WKS", commandName);
+                result = wkInfo;
+            }
+            return result;
         }
     }
 }
@@ -256,21 +266,6 @@ namespace Codice.CM.WorkspaceServer
         public static WorkspaceTreeHandler Get()
         {
             return mInstance;
-        }
-
-        public WorkspaceTreeNode GetWorkspaceTree(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceTreeNode GetWorkspaceTree(WorkspaceInfo wkInfo, string path, bool bRecursive)
-        {
-            throw new NotImplementedException();
-        }
-
-        public WorkspaceTreeNode WkGetWorkspaceTreeNode(string path)
-        {
-            throw new NotImplementedException();
         }
 
         /// <summary>The repository the workspace that holds path loads; null outside a workspace.</summary>

@@ -8,6 +8,13 @@ namespace Codice.Client.BaseCommands
     {
         public QueryResult FindQuery(RepositoryInfo repInfo, string query, IUnityOrgResolver unityOrgResolver)
         {
+            // The history of an item asks for its removals and moves by item id.
+            string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (repInfo != null && words.Length == 6 && (words[1] == "removed" || words[1] == "moved") &&
+                words[2] == "where" && words[3] == "itemid" && words[4] == "=" && long.TryParse(words[5], out long itemId))
+                return new QueryResult(words[1] == "removed" ? EnumQueryObjectType.REMOVEDREALIZATION : EnumQueryObjectType.MOVEDREALIZATION,
+                    new[] { Revisions.FindRealizations(repInfo, words[1], itemId) }, new[] { repInfo });
+
             return new FindQueryRunner(query, unityOrgResolver).Run(repInfo);
         }
 

@@ -4,7 +4,7 @@ using Codice.CM.Interfaces;
 
 namespace Codice.Client.Common.Store
 {
-    /// <summary>Each area writes its members in its own file; these are not written yet.</summary>
+    /// <summary>Each area writes its members in its own file.</summary>
     public partial class ItemHandler : IItemHandler
     {
         public ItemHandler(string server)
@@ -12,9 +12,6 @@ namespace Codice.Client.Common.Store
             mStore = ServerStore.For(server);
         }
 
-        public ChangesetInfo GetParentChangesetForBranch(long repId, long branchId) { throw new NotImplementedException(); }
-        public Guid[] GetObjectGuids(long repId, Codice.CM.Common.Serialization.LongArray objectIds) { throw new NotImplementedException(); }
-        public void ResolveRevSpec(long repId, RevSpec revSpec) { throw new NotImplementedException(); }
 
         readonly ServerStore mStore;
     }
