@@ -103,6 +103,9 @@ namespace Cm.Tests
             string content = await mHttp.GetStringAsync(Url("api/v1/repos/r/changesets/1/contents/a.txt"));
             long revId = System.Text.Json.JsonDocument.Parse(content).RootElement.GetProperty("revisionId").GetInt64();
             Assert.Equal("hello", await mHttp.GetStringAsync(Url($"api/v1/repos/r/revisions/{revId}/blob")));
+            // The file goes once the response has been sent, which the client may see first.
+            for (int i = 0; i < 50 && Directory.GetFiles(tmp, "*", SearchOption.AllDirectories).Length > 0; i++)
+                await Task.Delay(100);
             Assert.Empty(Directory.GetFiles(tmp, "*", SearchOption.AllDirectories));
         }
 
