@@ -1,6 +1,8 @@
-using System;
-
+using Codice.Client.BaseCommands;
+using Codice.Client.BaseCommands.Sync;
+using Codice.Client.Commands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {
@@ -21,10 +23,38 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_SYNC");
         }
 
+        /// <summary>"&lt;repspec&gt; git &lt;path&gt;": pulls the new commits of the Git repository, then pushes the new changesets.</summary>
         public override int Execute(CommandLineArguments cla)
         {
-            // Registered already; the work of this command is written with the rest of its area.
-            throw new NotImplementedException();
+            if (!CheckCommandOptions.Check(cla, null, out string error))
+            {
+                NotifyError(error);
+                return 1;
+            }
+
+            string repSpec = cla.ReadArgument();
+            string kind = cla.ReadArgument();
+            string gitRepository = cla.ReadArgument();
+
+            if (repSpec == null || kind != "git" || gitRepository == null)
+            {
+                NotifyError(GetUsage(cla));
+                return 1;
+            }
+
+            RepositoryInfo repInfo = ReplicateCmd.GetRepository(repSpec, UnityOrgResolver);
+            GitSyncCmdImpl.Result result = new GitSyncCmdImpl(this).Sync(
+                repInfo, gitRepository, FastExportCmd.DEFAULT_BRANCH_SEPARATOR);
+
+            if (result.Pulled == 0 && result.Pushed == 0)
+            {
+                NotifyMessage(BaseCommandsLocalization.GetString("GIT_SYNC_UP_TO_DATE", repSpec, gitRepository));
+                return 0;
+            }
+
+            NotifyMessage(BaseCommandsLocalization.GetString("GIT_SYNC_PULLED", result.Pulled, gitRepository));
+            NotifyMessage(BaseCommandsLocalization.GetString("GIT_SYNC_PUSHED", result.Pushed, gitRepository));
+            return 0;
         }
     }
 }

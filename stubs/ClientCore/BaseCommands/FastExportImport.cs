@@ -47,16 +47,30 @@ namespace Codice.Client.BaseCommands.FastExport
             bool bSimple,
             FastExportRange range)
         {
-            ServerStore store = ServerStore.For(RepInfo.Server);
-            RepositoryState state = store.LoadRepository(RepInfo);
             long from = ParseChangeset(range.From, 1);
             long to = ParseChangeset(range.To, long.MaxValue);
+            List<string> marks = Export(exportFileName, branchSeparator,
+                c => c.ChangesetId >= from && c.ChangesetId <= to, c => c.ChangesetId >= from);
+
+            if (exportMarksFile != null)
+                File.WriteAllLines(exportMarksFile, marks);
+        }
+
+        /// <summary>
+        /// Writes the changesets that include accepts, naming a parent by its mark (its number)
+        /// when hasMark accepts it; returns the marks written.
+        /// </summary>
+        internal List<string> Export(string exportFileName, string branchSeparator,
+            Func<ChangesetState, bool> include, Func<ChangesetState, bool> hasMark)
+        {
+            ServerStore store = ServerStore.For(RepInfo.Server);
+            RepositoryState state = store.LoadRepository(RepInfo);
             List<string> marks = new List<string>();
 
             using (FileStream output = File.Create(exportFileName))
             {
                 foreach (ChangesetState cset in state.Changesets
-                    .Where(c => c.ChangesetId > 0 && c.ChangesetId >= from && c.ChangesetId <= to)
+                    .Where(c => c.ChangesetId > 0 && include(c))
                     .OrderBy(c => c.ChangesetId))
                 {
                     BranchInfo branch = state.Branches.First(b => b.Id == cset.BranchId);
@@ -68,7 +82,7 @@ namespace Codice.Client.BaseCommands.FastExport
                     Write(output, string.Format("committer {0} <{0}> {1} +0000\n",
                         name, new DateTimeOffset(DateTime.SpecifyKind(cset.UtcTimeStamp, DateTimeKind.Utc)).ToUnixTimeSeconds()));
                     WriteData(output, Encoding.UTF8.GetBytes(cset.Comment ?? string.Empty));
-                    if (parent != null && parent.ChangesetId >= from)
+                    if (parent != null && hasMark(parent))
                         Write(output, "from :" + parent.ChangesetId + "\n");
 
                     Dictionary<string, TreeNode> before = parent == null ?
@@ -92,8 +106,7 @@ namespace Codice.Client.BaseCommands.FastExport
                 }
             }
 
-            if (exportMarksFile != null)
-                File.WriteAllLines(exportMarksFile, marks);
+            return marks;
         }
 
         /// <summary>Prints the files that differ between changeset srcCset of srcBranch and dstCset of dstBranch.</summary>
