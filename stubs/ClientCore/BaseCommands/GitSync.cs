@@ -70,6 +70,7 @@ namespace Codice.Client.BaseCommands.Sync
                     synced[gitMarks[mark.Key]] = cset;
                     result.Pulled++;
                 }
+                store.SaveRepository(repInfo, state);
 
                 HashSet<Guid> syncedGuids = new HashSet<Guid>(synced.Values.Select(c => c.GUID));
                 if (state.Changesets.Any(c => c.ChangesetId > 0 && !syncedGuids.Contains(c.GUID)))
