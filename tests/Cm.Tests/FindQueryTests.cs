@@ -53,6 +53,32 @@ namespace Cm.Tests
         }
 
         [Fact]
+        public void FindListsTheMergeLinksAndTheReplicationsIntoARepository()
+        {
+            Cm("switch", "br:/main/task1");
+            File.WriteAllText(Path.Combine(mWk, "a.txt"), "a");
+            Cm("add", "a.txt");
+            Cm("ci", "-c=work");
+            Cm("switch", "br:/main");
+            Cm("merge", "br:/main/task1", "--merge");
+            Assert.Equal(0, Cm("ci", "-c=merged").Code);
+
+            Assert.Equal("cs:1@quake@localhost:8087 --> cs:2@quake@localhost:8087", Cm("find", "merge", "where",
+                "dstchangeset = 2 and srcbranch = main/task1", "--nototal").Out.Trim());
+            Assert.Equal("Merge|work|/main", Cm("find", "merges", "where", "dstbranch = br:/main",
+                "--format={type}|{srccomment}|{dstbranch}", "--nototal").Out.Trim());
+            Assert.Contains("Total records: 0", Cm("find", "merge", "where", "dstchangeset = 1").Out);
+
+            mCm.Run("repo", "create", "copy");
+            mCm.Run("push", "br:/main@quake", "copy");
+            mCm.Run("pull", "br:/main/task2@quake", "copy");
+            Assert.Equal(new[] { "quake@localhost:8087 False", "quake@localhost:8087 False" }, Lines(mCm.Run("find",
+                "replicationlog", "where", "repname = quake on repository 'copy'", "--format={repository}@{server} {package}", "--nototal").Out));
+            Assert.Single(Lines(mCm.Run("find", "replicationsource", "on repository 'copy'", "--nototal").Out));
+            Assert.Contains("Total records: 0", Cm("find", "replicationlog").Out);
+        }
+
+        [Fact]
         public void MistakesInTheQueryGiveTheirErrors()
         {
             Assert.Contains("'items' is not known", Cm("find", "items").Err);

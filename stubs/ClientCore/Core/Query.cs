@@ -410,16 +410,25 @@ namespace Codice.CM.Common
             : base(null, result, fields, null) { }
     }
 
-    public class ReplicationSourceFormatter : ObjectFormatter
+    public class ReplicationSourceFormatter : ReplicationLogFormatter
     {
         public ReplicationSourceFormatter(RepositoryInfo repInfo, IList result, string[] fields, string dateFormat)
             : base(repInfo, result, fields, dateFormat) { }
     }
 
+    /// <summary>The repository of a replication log (or source) is the one replicated from.</summary>
     public class ReplicationLogFormatter : ObjectFormatter
     {
         public ReplicationLogFormatter(RepositoryInfo repInfo, IList result, string[] fields, string dateFormat)
             : base(repInfo, result, fields, dateFormat) { }
+
+        protected override string ResolveField(object row, string field)
+        {
+            ReplicationLogState log = row as ReplicationLogState;
+            if (log != null && (field == "repository" || field == "repname"))
+                return log.Repository;
+            return base.ResolveField(row, field);
+        }
     }
 
     public class ReviewFormatter : ObjectFormatter

@@ -68,9 +68,9 @@ namespace Codice.Client.BaseCommands
             Kind(EnumQueryObjectType.REVIEW, typeof(ReviewInfo),
                 "id owner date title status assignee targettype target", (s, r) => s.Reviews),
             Kind(EnumQueryObjectType.MERGE, typeof(object),
-                "id date owner type srcchangeset srcbranch dstchangeset dstbranch basechangeset basebranch src dst"),
-            Kind(EnumQueryObjectType.REPLICATIONLOG, typeof(object),
-                "id owner date server package" + REP_FIELDS),
+                "id date owner type src dst" + MergeFields("src") + MergeFields("dst") + MergeFields("base"), GetMergeRows),
+            Kind(EnumQueryObjectType.REPLICATIONLOG, typeof(ReplicationLogState),
+                "id owner date server repository repname package", (s, r) => s.ReplicationLogs),
             Kind(EnumQueryObjectType.REMOVEDREALIZATION, typeof(RemovedRealizationInfo),
                 "id itemid branch changeset item path comment date owner" + REP_FIELDS),
             Kind(EnumQueryObjectType.MOVEDREALIZATION, typeof(MoveRealizationInfo),
@@ -83,11 +83,47 @@ namespace Codice.Client.BaseCommands
                 "id comment date owner type srcid srccomment srcdate srcowner srcrepid srcrepname srcrepserver" +
                 " dstid dstcomment dstdate dstowner dstrepid dstrepname dstrepserver"),
             Kind(EnumQueryObjectType.LINKENTITY, typeof(object), "id comment date owner name" + REP_FIELDS),
-            Kind(EnumQueryObjectType.REPLICATIONSOURCE, typeof(object), "id server guid" + REP_FIELDS),
+            Kind(EnumQueryObjectType.REPLICATIONSOURCE, typeof(ReplicationLogState), "id server repository repname guid",
+                (s, r) => s.ReplicationLogs.GroupBy(l => l.GUID).Select(g => g.First())),
             Kind(EnumQueryObjectType.REVIEWCOMMENT, typeof(object), "id owner date comment revisionid reviewid location"),
             Kind(EnumQueryObjectType.CHANGEREVIEWCOMMENT, typeof(object),
                 "id owner date comment revisionid reviewid location type parent changeset appliedinchangeset guid"),
         };
+
+        static string MergeFields(string side)
+        {
+            return string.Concat(new[] { "id", "comment", "date", "owner", "changeset", "branch" }.Select(f => " " + side + f));
+        }
+
+        /// <summary>One row per merge link: dst is the changeset that holds it, src the one merged from, base the start of an interval.</summary>
+        static IEnumerable GetMergeRows(RepositoryState state, RepositoryInfo repInfo)
+        {
+            foreach (ChangesetState dst in state.Changesets)
+            {
+                foreach (StoredMergeLink link in dst.MergeLinks)
+                {
+                    Dictionary<string, object> row = new Dictionary<string, object>
+                        { { "id", link.Id }, { "date", dst.LocalTimeStamp }, { "owner", dst.Owner }, { "type", link.Type } };
+                    AddMergeSide(row, "src", state.FindChangeset(link.SourceChangesetId), state, repInfo);
+                    AddMergeSide(row, "dst", dst, state, repInfo);
+                    AddMergeSide(row, "base", link.BaseChangesetId < 0 ? null : state.FindChangeset(link.BaseChangesetId), state, repInfo);
+                    yield return row;
+                }
+            }
+        }
+
+        static void AddMergeSide(Dictionary<string, object> row, string side, ChangesetState cset, RepositoryState state, RepositoryInfo repInfo)
+        {
+            if (cset == null)
+                return;
+            row[side] = "cs:" + cset.ChangesetId + "@" + repInfo.GetRepSpec().ToDisplayString();
+            row[side + "id"] = cset.Id;
+            row[side + "comment"] = cset.Comment;
+            row[side + "date"] = cset.LocalTimeStamp;
+            row[side + "owner"] = cset.Owner;
+            row[side + "changeset"] = cset.ChangesetId;
+            row[side + "branch"] = state.Branches.First(b => b.Id == cset.BranchId).Name;
+        }
 
         /// <summary>One row per value an attribute has on an object: type and name are the attribute, src the object.</summary>
         static IEnumerable GetAttributeRows(RepositoryState state, RepositoryInfo repInfo)
@@ -197,6 +233,8 @@ namespace Codice.Client.BaseCommands
                     case EnumQueryObjectType.LABEL: return new MarkerFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REVISION: return new RevisionFormatter(repInfo, null, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REVIEW: return new ReviewFormatter(repInfo, rows, fields, DATE_FORMAT);
+                    case EnumQueryObjectType.REPLICATIONLOG:
+                    case EnumQueryObjectType.REPLICATIONSOURCE: return new ReplicationLogFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REMOVEDREALIZATION: return new RemovedRealizationFormater(repInfo, null, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.MOVEDREALIZATION: return new MoveRealizationFormater(repInfo, null, rows, fields, DATE_FORMAT);
                     default: return new ObjectFormatter(repInfo, rows, fields, DATE_FORMAT);

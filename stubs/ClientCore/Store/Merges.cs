@@ -7,6 +7,7 @@ namespace Codice.Client.Common.Store
     /// <summary>A merge link: the changeset merged from, its kind, and the base of an interval.</summary>
     public class StoredMergeLink
     {
+        public long Id;
         public long SourceChangesetId;
         public Guid SourceChangesetGuid;
         public long BaseChangesetId = -1;
@@ -428,7 +429,9 @@ namespace Codice.Client.Common.Store
                 tree.RevInfo = NewRevision(tree.RevInfo, cset, repState);
                 cset.Tree = tree;
                 cset.RootRevisionId = tree.RevInfo.Id;
-                cset.MergeLinks.Add(NewLink(source));
+                StoredMergeLink link = NewLink(source);
+                link.Id = repState.NewObjectId();
+                cset.MergeLinks.Add(link);
                 repState.Changesets.Add(cset);
                 branch.Changeset = cset.ChangesetId;
                 return cset.ChangesetId;
@@ -471,7 +474,7 @@ namespace Codice.Client.Common.Store
         }
 
         /// <summary>At check-in: merged adds keep their item ids and the changeset records the pending merge links.</summary>
-        internal static void OnCheckin(WorkspaceState state, ChangesetState cset, TreeNode tree)
+        internal static void OnCheckin(WorkspaceState state, ChangesetState cset, TreeNode tree, RepositoryState repState)
         {
             foreach (KeyValuePair<string, long> merged in state.MergedItemIds)
             {
@@ -479,6 +482,8 @@ namespace Codice.Client.Common.Store
                 if (node != null)
                     node.RevInfo.ItemId = merged.Value;
             }
+            foreach (StoredMergeLink link in state.PendingMergeLinks)
+                link.Id = repState.NewObjectId();
             cset.MergeLinks.AddRange(state.PendingMergeLinks);
             state.MergedItemIds.Clear();
             state.PendingMergeLinks.Clear();

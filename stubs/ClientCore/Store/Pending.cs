@@ -615,7 +615,7 @@ namespace Codice.Client.Common.Store
             }
 
             if (!bShelve)
-                StoreMerge.OnCheckin(State, cset, tree);
+                StoreMerge.OnCheckin(State, cset, tree, repState);
             NewRevision(tree, cset, repState, null);
             cset.Tree = tree;
             cset.RootRevisionId = tree.RevInfo.Id;

@@ -88,6 +88,7 @@ namespace Codice.Client.Common.Store
                 result.Changesets++;
             }
 
+            dst.AddReplicationLog(srcRep);
             ServerStore.For(dstRep.Server).SaveRepository(dstRep, dst);
             return result;
         }
