@@ -230,7 +230,8 @@ namespace Codice.Client.Common
         /// <summary>The shelve (a changeset with a negative number) the spec names; null when none.</summary>
         public ChangesetInfo ResolveShelveSpec(ShelveSpec shelveSpec)
         {
-            throw new NotImplementedException();
+            RepositoryInfo repInfo = GetRepInfo(shelveSpec.repSpec, true);
+            return Codice.Client.Common.Store.StoreMerge.Load(repInfo).FindChangesetOrShelve(-shelveSpec.shNumber);
         }
 
         /// <summary>Null when the server has no such repository; no spec names the default repository.</summary>

@@ -733,13 +733,13 @@ namespace Codice.Client.BaseCommands.Merge
     /// <summary>Writes revision specs for messages.</summary>
     public class RevisionSpecResolver
     {
-        /// <summary>"cs:N" of the changeset that holds the revision; empty without a revision.</summary>
+        /// <summary>"cs:N" of the changeset (or "sh:N" of the shelve) that holds the revision; empty without a revision.</summary>
         public string GetRevisionSpec(RevisionInfo revInfo)
         {
             if (revInfo == null)
                 return string.Empty;
 
-            return "cs:" + revInfo.Changeset;
+            return revInfo.Changeset < 0 ? "sh:" + -revInfo.Changeset : "cs:" + revInfo.Changeset;
         }
     }
 

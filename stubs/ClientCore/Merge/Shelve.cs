@@ -124,9 +124,18 @@ namespace Codice.Client.BaseCommands
             mBaseCommands = baseCommands;
         }
 
+        /// <summary>The current user's shelves that carry the comment a shelve before a switch gets.</summary>
         public ShelvedChangesInfo GetShelvedChanges(WorkspaceInfo wkInfo)
         {
-            throw new NotImplementedException();
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
+            string comment = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ShelveBeforeSwitchComment);
+            SEID user = UserInfo.Get().GetCurrentSEID();
+            return new ShelvedChangesInfo
+            {
+                RepSpec = repInfo.GetRepSpec(),
+                ShelvedChanges = StoreMerge.Load(repInfo).Shelves
+                    .Where(s => s.Comment == comment && user.Equals(s.Owner)).ToList<ChangesetInfo>(),
+            };
         }
 
         readonly IBaseCommands mBaseCommands;

@@ -75,12 +75,13 @@ namespace Codice.Client.Common.Store
             return ServerStore.For(repInfo.Server).LoadRepository(repInfo);
         }
 
-        /// <summary>The tree and changeset a merge goes into: the workspace's loaded tree or the destination branch head.</summary>
+        /// <summary>The tree a merge goes into: the workspace's loaded tree (its changeset's whole tree when partial) or the destination branch head.</summary>
         public static TreeNode GetDestinationTree(WorkspaceInfo wkInfo, MergeSource source, RepositoryState repState)
         {
             if (source.dstBranch != null || wkInfo == null)
                 return repState.GetChangeset(source.dstCsetId).Tree;
-            return WorkspaceStore.Load(wkInfo).Tree;
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            return state.Partial == null ? state.Tree : repState.GetChangeset(state.ChangesetId).Tree;
         }
 
         public static MergeResult Calculate(
@@ -493,9 +494,25 @@ namespace Codice.Client.Common.Store
             source.dstCsetId = state.ChangesetId;
             MergeResult result = Calculate(wkInfo, source, null);
             AssertNoPendingDirectoryConflicts.Check(result);
+            if (state.Partial != null)
+                LoadTouchedPaths(wkInfo, state, result.ResultConflicts);
             ApplyToWorkspace(wkInfo, source, result,
                 new MergeResolutionOptions("forced", MergeContributorType.OnlyFromSource, false, true), notifier);
             return result;
+        }
+
+        /// <summary>A partial workspace first loads the items (and the parents of the adds) the shelve changes.</summary>
+        static void LoadTouchedPaths(WorkspaceInfo wkInfo, WorkspaceState state, MergeTreeResult r)
+        {
+            Dictionary<string, bool> partial = new Dictionary<string, bool>(state.Partial);
+            foreach (string path in r.FilesModifiedOnSource.Concat(r.FileConflicts).Select(f => f.Dst.Path)
+                .Concat(r.DeletesToApply.Select(d => d.Path)).Concat(r.MovesToApply.Select(m => m.SrcPath))
+                .Concat(r.AddsToApply.Select(a => MergePathOperations.GetParent(a.Path))))
+            {
+                if (Find(state.Tree, path) == null)
+                    partial[path] = true;
+            }
+            WorkspaceLoader.Run(wkInfo, state.Rule, null, false, true, partial, null, null);
         }
     }
 

@@ -542,9 +542,11 @@ namespace Codice.Client.Common.Store
                 UtcTimeStamp = DateTime.UtcNow,
             };
 
-            // Typed, so that xlink nodes stay xlink nodes.
+            // Typed, so that xlink nodes stay xlink nodes. A partial workspace changes the whole tree of
+            // its changeset, so that the items it does not load stay in the new one.
             JsonSerializerSettings typed = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
-            TreeNode tree = JsonConvert.DeserializeObject<TreeNode>(JsonConvert.SerializeObject(State.Tree, typed), typed);
+            TreeNode tree = JsonConvert.DeserializeObject<TreeNode>(JsonConvert.SerializeObject(
+                State.Partial == null ? State.Tree : repState.GetChangeset(State.ChangesetId).Tree, typed), typed);
             Dictionary<long, TreeNode> parents = new Dictionary<long, TreeNode>();
             Dictionary<long, TreeNode> nodes = new Dictionary<long, TreeNode>();
             IndexTree(tree, null, parents, nodes);
@@ -625,7 +627,7 @@ namespace Codice.Client.Common.Store
             branch.Changeset = cset.ChangesetId;
             Server.SaveRepository(repInfo, repState);
 
-            State.Tree = tree;
+            State.Tree = WorkspaceLoader.Filter(tree, "/", State.Partial);
             State.ChangesetId = cset.ChangesetId;
             // The moves left pending now start from the paths of the new tree.
             Dictionary<string, WkItem> view = GetView();

@@ -97,6 +97,8 @@ namespace Codice.Client.BaseCommands
         {
             PendingLocal.UndoCheckout(wkInfo, paths, modifiers, path =>
             {
+                if (progressNotifier == null)
+                    return;
                 progressNotifier.SetProgressElement(new ProgressEventArgs(path));
                 progressNotifier.NotifyProgress();
             });

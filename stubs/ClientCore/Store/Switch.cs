@@ -42,8 +42,7 @@ namespace Codice.Client.Common.Store
             if (rule.changeset != null)
                 return repState.GetChangeset(long.Parse(rule.changeset));
 
-            // Shelves are kept by the merge and shelve part of the server.
-            throw new CmClientException("SWITCH_OPERATION_NOT_SUPPORTED");
+            return GetShelveInfoFromShelvesetId.Get(repState, long.Parse(rule.shelve));
         }
 
         /// <summary>
@@ -244,7 +243,7 @@ namespace Codice.Client.Common.Store
         }
 
         /// <summary>The part of the tree a partial workspace loads (always at least the root).</summary>
-        static TreeNode Filter(TreeNode node, string cmPath, Dictionary<string, bool> partial)
+        internal static TreeNode Filter(TreeNode node, string cmPath, Dictionary<string, bool> partial)
         {
             if (partial == null)
                 return node;
