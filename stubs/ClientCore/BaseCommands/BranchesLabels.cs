@@ -370,7 +370,9 @@ namespace Codice.Client.BaseCommands
             RepositoryInfo target = RepositoryState.Resolve(spec.repSpec, repInfo, branchSpec);
             RepositoryState state = RepositoryState.Of(target);
             BranchInfo branch = state.GetBranch(spec.brName);
-            ChangesetState start = state.FindChangeset(branch.BaseChangeset);
+            // A branch with no base changeset (/main) starts at its first changeset.
+            ChangesetState start = state.FindChangeset(branch.BaseChangeset) ??
+                state.Changesets.Where(c => c.BranchId == branch.Id).OrderBy(c => c.ChangesetId).First();
 
             BranchHistory result = new BranchHistory
             {
@@ -378,12 +380,11 @@ namespace Codice.Client.BaseCommands
                 CreationPoint = new BranchHistoryEntry
                 {
                     OperationType = BranchHistoryEntryType.CreationPoint,
-                    Source = start == null ? null : BaseCommandsImpl.ToInfo(start),
+                    Source = BaseCommandsImpl.ToInfo(start),
                 },
             };
 
-            if (start != null)
-                result.ChangesetLabels[start.GUID] = state.Labels.Where(l => l.Changeset == start.ChangesetId).ToList();
+            result.ChangesetLabels[start.GUID] = state.Labels.Where(l => l.Changeset == start.ChangesetId).ToList();
 
             foreach (ChangesetState dst in state.Changesets.OrderBy(c => c.ChangesetId))
                 foreach (StoredMergeLink link in dst.MergeLinks)
