@@ -187,13 +187,12 @@ namespace Codice.Client.BaseCommands.Shelveset
 {
     public static class ShelvesetCommon
     {
-        /// <summary>Shelves the pending changes under the paths; the workspace keeps them.</summary>
+        /// <summary>Shelves the pending changes under the paths (a directory with all below it); the workspace keeps them.</summary>
         public static CheckinResult RunShelveOperation(CheckinParams ciParams, ICmdNotifier notifier)
         {
             PendingWorkspace wk = PendingWorkspace.ForPath(ciParams.paths[0]);
             List<ChangeInfo> changes = PendingLocal.Select(wk, ciParams.paths, WorkspaceStatusOptions.FindAdded |
-                WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved,
-                (ciParams.flags & CheckinFlags.Recursive) != 0);
+                WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved, true);
             if (changes.Count == 0)
                 throw new CmClientException("NO_CHANGES_TO_CHECKIN");
             return wk.Checkin(changes, ciParams.comment, true);
