@@ -88,6 +88,27 @@ namespace Cm.Tests
             }
         }
 
+        [Fact]
+        public async Task ShelvesetRouteShelvesTheWorkspaceChanges()
+        {
+            string wk = Path.Combine(mCm.Home, "wk");
+            mCm.Run("repo", "create", "r");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk", wk, "r").Code);
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "shelved");
+            Assert.Equal(0, mCm.RunIn(wk, null, "add", "a.txt").Code);
+            StartApi();
+
+            var response = await mHttp.PostAsync(Url("api/v1/wkspaces/wk/shelvesets"), Json("{\"comment\":\"over rest\"}"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            string status = "";
+            for (int i = 0; i < 100 && !status.Contains("sh:"); i++, Thread.Sleep(100))
+                status = await mHttp.GetStringAsync(Url("api/v1/wkspaces/wk/checkin"));
+            Assert.Contains("sh:1@r@localhost:8087", status);
+            Assert.Contains("over rest", mCm.RunIn(wk, null, "find", "shelve").Out);
+            await AssertError(404, "Unknown workspace: nowk",
+                await mHttp.PostAsync(Url("api/v1/wkspaces/nowk/shelvesets"), Json("{}")));
+        }
+
         [Fact(Skip = "Needs repositories, workspaces and check-in in the stand-in (issues 4, 5 and 6)")]
         public async Task BlobIsSentThenItsTemporaryFileRemoved()
         {

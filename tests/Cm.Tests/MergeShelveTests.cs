@@ -75,6 +75,9 @@ namespace Cm.Tests
             Assert.Contains("No merge is needed.", Cm("merge", "br:/main/task").Out);
             Assert.Contains("No merge is needed.", Cm("merge", "br:/main").Out);
             Assert.Contains("Merge to", Cm("branchhistory", "br:/main/task").Out);
+            string mainHistory = Cm("branch", "history", "main").Out;
+            Assert.Contains("Base changeset: cs:0", mainHistory);
+            Assert.Contains("Merge from", mainHistory);
             Assert.Equal(string.Empty, Cm("getmergeneededbranches", "b.txt").Out.Trim());
         }
 
@@ -97,12 +100,35 @@ namespace Cm.Tests
 
             string other = Path.Combine(mCm.Home, "wk2");
             Assert.Equal(0, mCm.Run("workspace", "create", "wk2", other, "r").Code);
+            Assert.Equal(0, mCm.RunIn(other, null, "update").Code);
             Assert.Equal(0, mCm.RunIn(other, null, "shelveset", "apply", "sh:1").Code);
             Assert.Equal("shelved", File.ReadAllText(Path.Combine(other, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(other, "b.txt")));
 
             Assert.Contains("Shelve sh:2 deleted.", Cm("shelve", "--delete=sh:2").Out);
             Assert.Contains("Shelve sh:1 deleted.", Cm("shelveset", "delete", "sh:1").Out);
             Assert.Contains("The shelve sh:1 does not exist.", Cm("shelve", "--apply=sh:1").Err);
+        }
+
+        [Fact]
+        public void PartialShelveIsCreatedAppliedAndDeletedAndKeepsWhatIsNotLoaded()
+        {
+            Assert.Equal(0, Cm("partial", "configure", "+a.txt").Code);
+            Write("a.txt", "partial");
+            Assert.Contains("sh:1@r@localhost:8087", Cm("partial", "shelveset", "create", "-c=p").Out);
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+            Assert.Equal(0, Cm("partial", "shelveset", "apply", "sh:1").Code);
+            Assert.Equal("partial", Read("a.txt"));
+
+            string other = Path.Combine(mCm.Home, "wk2");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk2", other, "r").Code);
+            Assert.Equal(0, mCm.RunIn(other, null, "update").Code);
+            Assert.Equal(0, mCm.RunIn(other, null, "shelveset", "apply", "sh:1").Code);
+            Assert.Equal("partial", File.ReadAllText(Path.Combine(other, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(other, "b.txt")));
+
+            Assert.Equal(0, Cm("partial", "shelveset", "delete", "sh:1").Code);
+            Assert.Contains("The shelve sh:1 does not exist.", Cm("partial", "shelveset", "apply", "sh:1").Err);
         }
     }
 }

@@ -94,6 +94,39 @@ namespace Cm.Tests
         }
 
         [Fact]
+        public void ShelveSettingBringsPendingChangesAcrossASwitchToABranchAShelveAndAPartialSwitch()
+        {
+            File.WriteAllText(Path.Combine(mCm.Home, ".cmclient", "client.conf"),
+                "<ClientConfigData><WorkspaceServer>localhost:8087</WorkspaceServer>" +
+                "<PendingChangesOnSwitchAction>Shelve</PendingChangesOnSwitchAction></ClientConfigData>");
+            Write(mWk, "src/b.txt", "mine");
+            Assert.Equal(0, mCm.RunIn(mWk, "b\n", "switch", "main/task").Code);
+            Assert.Equal("mine", Read("src/b.txt"));
+            Assert.Equal("a", Read("a.txt"));
+
+            Write(mWk, "a.txt", "mine");
+            var (code, output, _) = mCm.RunIn(mWk, "b\np\nn\n", "switch", "br:/main");
+            Assert.Equal(0, code);
+            Assert.Contains("Conflict in /a.txt: source sh:2, destination cs:2, base cs:1.", output);
+            Assert.Contains("The shelve 2 was not applied", output);
+            Assert.Equal("a2", Read("a.txt"));
+            Assert.Equal("b", Read("src/b.txt"));
+
+            Assert.Equal(0, Cm("switch", "sh:2").Code);
+            Assert.Equal("Shelve 2@r@localhost:8087", Cm("wi").Out.Trim());
+            Assert.Equal("mine", Read("a.txt"));
+            Assert.Equal("mine", Read("src/b.txt"));
+            Assert.Contains("sh:9 does not exist.", Cm("switch", "sh:9").Err);
+
+            Assert.Equal(0, Cm("switch", "main").Code);
+            Assert.Equal(0, Cm("partial", "configure", "+src").Code);
+            Write(mWk, "src/b.txt", "partial");
+            Assert.Equal(0, mCm.RunIn(mWk, "b\n", "partial", "switch", "main/task").Code);
+            Assert.Equal("Branch /main/task@r@localhost:8087", Cm("wi").Out.Trim());
+            Assert.Equal("partial", Read("src/b.txt"));
+        }
+
+        [Fact]
         public void UpdateBringsCheckinsOfAnotherWorkspaceAndNeedsAMergeOverLocalChanges()
         {
             string wk2 = Path.Combine(mCm.Home, "wk2");
