@@ -124,9 +124,18 @@ namespace Codice.Client.BaseCommands
             mBaseCommands = baseCommands;
         }
 
+        /// <summary>The current user's shelves that carry the comment a shelve before a switch gets.</summary>
         public ShelvedChangesInfo GetShelvedChanges(WorkspaceInfo wkInfo)
         {
-            throw new NotImplementedException();
+            RepositoryInfo repInfo = WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo));
+            string comment = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ShelveBeforeSwitchComment);
+            SEID user = UserInfo.Get().GetCurrentSEID();
+            return new ShelvedChangesInfo
+            {
+                RepSpec = repInfo.GetRepSpec(),
+                ShelvedChanges = StoreMerge.Load(repInfo).Shelves
+                    .Where(s => s.Comment == comment && user.Equals(s.Owner)).ToList<ChangesetInfo>(),
+            };
         }
 
         readonly IBaseCommands mBaseCommands;
@@ -178,13 +187,12 @@ namespace Codice.Client.BaseCommands.Shelveset
 {
     public static class ShelvesetCommon
     {
-        /// <summary>Shelves the pending changes under the paths; the workspace keeps them.</summary>
+        /// <summary>Shelves the pending changes under the paths (a directory with all below it); the workspace keeps them.</summary>
         public static CheckinResult RunShelveOperation(CheckinParams ciParams, ICmdNotifier notifier)
         {
             PendingWorkspace wk = PendingWorkspace.ForPath(ciParams.paths[0]);
             List<ChangeInfo> changes = PendingLocal.Select(wk, ciParams.paths, WorkspaceStatusOptions.FindAdded |
-                WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved,
-                (ciParams.flags & CheckinFlags.Recursive) != 0);
+                WorkspaceStatusOptions.FindCheckouts | WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved, true);
             if (changes.Count == 0)
                 throw new CmClientException("NO_CHANGES_TO_CHECKIN");
             return wk.Checkin(changes, ciParams.comment, true);
