@@ -42,7 +42,28 @@ namespace Codice.Client.Common.Store
             foreach (TreeNodePath node in before.Values.Where(n => !after.ContainsKey(n.Node.RevInfo.ItemId)))
                 result.Add(NewDiff(Difference.DiffNodeStatus.Deleted, node, node.Node.RevInfo));
 
-            return result.OrderBy(d => d.Path, StringComparer.Ordinal).Select(d => new ClientDiff(d, mount)).ToList();
+            return result.OrderBy(d => d.Path, StringComparer.Ordinal)
+                .Select(d => new ClientDiff(d, mount) { ItemMerge = GetItemMerge(state, d) }).ToList();
+        }
+
+        /// <summary>The merge links of the changeset that made the item's revision, from sources that hold the item.</summary>
+        static ItemMerge GetItemMerge(RepositoryState state, Difference diff)
+        {
+            ChangesetState made = diff.Status == Difference.DiffNodeStatus.Deleted ? null : state.FindChangeset(diff.RevInfo.Changeset);
+            if (made == null)
+                return null;
+            ItemMerge result = new ItemMerge();
+            foreach (StoredMergeLink link in made.MergeLinks)
+            {
+                ChangesetState source = state.FindChangesetOrShelve(link.SourceChangesetId);
+                if (source != null && RepositoryState.FindItem(source.Tree, diff.RevInfo.ItemId) != null)
+                    result.Merges.Add(new RevisionMerge
+                    {
+                        Type = link.Type,
+                        Link = new MergeLink { SourceObject = source, DestinationObject = made, Type = link.Type },
+                    });
+            }
+            return result;
         }
 
         static Difference NewDiff(Difference.DiffNodeStatus status, TreeNodePath node, RevisionInfo baseRev)
