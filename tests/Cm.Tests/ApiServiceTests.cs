@@ -109,6 +109,36 @@ namespace Cm.Tests
             Assert.Empty(Directory.GetFiles(tmp, "*", SearchOption.AllDirectories));
         }
 
+        [Fact]
+        public async Task AnswersTheReadsNoAreaTestCalls()
+        {
+            string wk = Directory.CreateDirectory(Path.Combine(mCm.Home, "wk")).FullName;
+            mCm.Run("repo", "create", "r");
+            mCm.Run("workspace", "create", "wk", wk, "r");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "one");
+            foreach (string line in new[] { "add a.txt", "ci -c=first", "mklabel lb:v1", "mkbr br:/main/task",
+                "switch br:/main/task", "add t.txt", "ci -c=onbranch", "switch br:/main", "merge br:/main/task --merge", "ci -c=merged" })
+            {
+                if (line == "add t.txt")
+                    File.WriteAllText(Path.Combine(wk, "t.txt"), "t");
+                Assert.Equal(0, mCm.RunIn(wk, null, line.Split(' ')).Code);
+            }
+            StartApi();
+
+            Task<string> Get(string path) => mHttp.GetStringAsync(Url("api/v1/repos/r/" + path));
+            Assert.Contains("\"name\":\"/main/task\"", await Get("branches/main/task"));
+            Assert.Contains("\"status\":\"Added\",\"path\":\"/t.txt\"", await Get("branches/main/task/diff"));
+            Assert.Contains("\"size\":3,\"name\":\"a.txt\"", await Get("branches/main/contents/a.txt"));
+            Assert.Contains("\"changesetId\":1", await Get("branches/main/history/a.txt"));
+            Assert.Contains("\"changeset\":1", await Get("labels/v1"));
+            Assert.Contains("\"name\":\"a.txt\"", await Get("labels/v1/contents/a.txt"));
+            Assert.Contains("\"comment\":\"first\"", await Get("labels/v1/history/a.txt"));
+            string changesets = await Get("changesets?q=changesetid%3E2");
+            Assert.Contains("\"comment\":\"merged\"", changesets);
+            Assert.DoesNotContain("\"comment\":\"first\"", changesets);
+            Assert.Contains("\"mergeType\":\"Merge\",\"sourceChangeset\":{\"id\":2", await Get("changesets/3/diff"));
+        }
+
         void StartApi(string tmp = null)
         {
             var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
