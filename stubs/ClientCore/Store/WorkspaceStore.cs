@@ -58,7 +58,8 @@ namespace Codice.Client.Common.Store
                 RepositoryId = repInfo.Id,
                 Rule = new ItemSelector("/") { branch = new BranchSelector(MAIN_BRANCH, null) },
                 ChangesetId = main.Changeset,
-                Tree = repState.FindChangeset(main.Changeset).Tree,
+                // Nothing is on disk yet: only the root is loaded until the first update.
+                Tree = new TreeNode(string.Empty, repState.FindChangeset(main.Changeset).Tree.RevInfo),
             };
 
             Directory.CreateDirectory(fullPath);
