@@ -89,11 +89,12 @@ namespace Codice.Client.Cm.Commands
 
             result.AppendLine(string.Format("ACL: {0}", mAclInfo.AclId));
 
-            int maximumUserLength = GetMaximumPermissionEntryUserLength(
-                mTable.Values);
+            int maximumUserLength = Math.Max(GetMaximumPermissionEntryUserLength(
+                mTable.Values), BaseCommandsLocalization.GetString(
+                    BaseCommandsLocalization.Name.CLEARTEXT_USER).Length);
 
-            // User column is padded to the longest user name plus 2; the other columns have fixed
-            // widths.
+            // User column is padded to the longest user name, or its heading, plus 2; the other
+            // columns have fixed widths.
             string formatString = "{0,-" + (maximumUserLength + 2).ToString() + "}"
                 + "{1,-19}{2,-9}{3,-8}{4,-15}\n";
 
