@@ -1,6 +1,7 @@
 // Stand-in for the vendor's client library: merge conflicts (directory and file), warnings and the merge tree result.
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Merge;
+using Newtonsoft.Json;
 
 namespace Codice.CM.Common.Merge
 {
@@ -60,9 +61,11 @@ namespace Codice.CM.Common.Merge
             get { return DstDiff; }
         }
 
+        [JsonProperty]
         public DirectoryConflictResolution Resolution { get; protected set; }
 
         /// <summary>New name of the destination item when the conflict was solved by renaming.</summary>
+        [JsonProperty]
         public string NewName { get; protected set; }
 
         public long GetSrcItemId()

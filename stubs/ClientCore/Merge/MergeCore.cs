@@ -1,4 +1,6 @@
 // Stand-in for the vendor's client library: merge source, merge result, options and the merge calculation/apply entry points.
+using System.IO;
+using Newtonsoft.Json;
 using Codice.Client.Commands.Tree;
 using Codice.CM.Common.Serialization;
 
@@ -424,20 +426,27 @@ namespace Codice.Client.BaseCommands.Merge
             string mergeResultFile,
             string solvedConflictsFile)
         {
-            if (string.IsNullOrEmpty(mergeResultFile) && string.IsNullOrEmpty(solvedConflictsFile))
-                return;
-
-            throw new NotImplementedException();
+            if (!string.IsNullOrEmpty(mergeResultFile))
+                File.WriteAllText(mergeResultFile, JsonConvert.SerializeObject(mergeResult, SavedConflictsSettings));
+            if (!string.IsNullOrEmpty(solvedConflictsFile))
+                File.WriteAllText(solvedConflictsFile, JsonConvert.SerializeObject(solvedConflicts, SavedConflictsSettings));
         }
 
         /// <summary>Loads the conflicts solved in an earlier call; none when no file is given.</summary>
         public static MergeConflictArray GetSolvedConflicts(string solvedConflictsFile)
         {
-            if (string.IsNullOrEmpty(solvedConflictsFile))
+            if (string.IsNullOrEmpty(solvedConflictsFile) || !File.Exists(solvedConflictsFile))
                 return new MergeConflictArray();
 
-            throw new NotImplementedException();
+            return JsonConvert.DeserializeObject<MergeConflictArray>(
+                File.ReadAllText(solvedConflictsFile), SavedConflictsSettings);
         }
+
+        static readonly JsonSerializerSettings SavedConflictsSettings = new JsonSerializerSettings
+        {
+            TypeNameHandling = TypeNameHandling.Auto,
+            Formatting = Formatting.Indented,
+        };
 
         readonly ICmdNotifier mNotifier;
     }
