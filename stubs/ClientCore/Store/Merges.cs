@@ -190,7 +190,7 @@ namespace Codice.Client.Common.Store
                     if (di == null)
                         result.DeleteDeleteWarnings.Add(new DeleteDeleteWarning(deleted, deleted));
                     else if (bDstMoved)
-                        Conflict(new MoveDeleteConflict(deleted, ToDiff(di, Difference.DiffNodeStatus.Moved), false),
+                        Conflict(new MoveDeleteConflict(deleted, Moved(bi, di), false),
                             solved, result, () => result.DeletesToApply.Add(ToDiff(di, Difference.DiffNodeStatus.Deleted)), null);
                     else if (bDstChanged)
                         Conflict(new ChangeDeleteConflict(deleted, ToDiff(di, Difference.DiffNodeStatus.Changed), false),
@@ -215,7 +215,7 @@ namespace Codice.Client.Common.Store
                     };
                     DiffChanged dstDeleted = new DiffChanged(Difference.DiffNodeStatus.Deleted, bi.Path, bi.Node.RevInfo);
                     if (bSrcMoved)
-                        Conflict(new MoveDeleteConflict(ToDiff(si, Difference.DiffNodeStatus.Moved), dstDeleted, true),
+                        Conflict(new MoveDeleteConflict(Moved(bi, si), dstDeleted, true),
                             solved, result, () => result.AddsToApply.Add(restored), null);
                     else
                         Conflict(new ChangeDeleteConflict(ToDiff(si, Difference.DiffNodeStatus.Changed), dstDeleted, true),
@@ -229,8 +229,7 @@ namespace Codice.Client.Common.Store
                     if (!bDstMoved)
                         result.MovesToApply.Add(move);
                     else if (di.ParentItemId != si.ParentItemId || di.Node.Name != si.Node.Name)
-                        Conflict(new DivergentMoveConflict(new DiffMoved(bi.Path, si.Path, bi.Node.RevInfo, si.Node.RevInfo),
-                            new DiffMoved(bi.Path, di.Path, bi.Node.RevInfo, di.Node.RevInfo)),
+                        Conflict(new DivergentMoveConflict(Moved(bi, si), Moved(bi, di)),
                             solved, result, () => result.MovesToApply.Add(move), null);
                 }
 
@@ -266,6 +265,11 @@ namespace Codice.Client.Common.Store
         static DiffChanged ToDiff(Item item, Difference.DiffNodeStatus status)
         {
             return new DiffChanged(status, item.Path, item.Node.RevInfo) { IsDirectory = item.Node.IsDirectory() };
+        }
+
+        static DiffMoved Moved(Item before, Item after)
+        {
+            return new DiffMoved(before.Path, after.Path, before.Node.RevInfo, after.Node.RevInfo);
         }
 
         static bool IsChanged(Item before, Item after)
