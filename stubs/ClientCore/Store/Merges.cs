@@ -168,9 +168,10 @@ namespace Codice.Client.Common.Store
                         IsDirectory = si.Node.IsDirectory()
                     };
                     if (path != null && dstByPath.TryGetValue(path, out twin))
-                        Conflict(new EvilTwinConflict(added, ToDiff(twin, Difference.DiffNodeStatus.Added), false),
-                            solved, result, () => { result.DeletesToApply.Add(ToDiff(twin, Difference.DiffNodeStatus.Deleted)); result.AddsToApply.Add(added); },
-                            name => { result.MovesToApply.Add(new DiffMoved(twin.Path, PendingWorkspace.Join(PendingWorkspace.GetParent(twin.Path), name), twin.Node.RevInfo, twin.Node.RevInfo)); result.AddsToApply.Add(added); });
+                        Twin(IsMoved(b, twin)
+                            ? new AddMoveConflict(added, Moved(b[twin.Node.RevInfo.ItemId], twin), true)
+                            : new EvilTwinConflict(added, ToDiff(twin, Difference.DiffNodeStatus.Added), false),
+                            twin, () => result.AddsToApply.Add(added), solved, result);
                     else if (path != null)
                         result.AddsToApply.Add(added);
                     continue;
@@ -226,7 +227,19 @@ namespace Codice.Client.Common.Store
                 if (bSrcMoved)
                 {
                     DiffMoved move = new DiffMoved(di.Path, GetDstPath(si, s, d) ?? si.Path, di.Node.RevInfo, si.Node.RevInfo);
-                    if (!bDstMoved)
+                    Item occupant, cycle = FindMovedAncestorUnder(d.GetValueOrDefault(si.ParentItemId), di, b, d);
+                    if (cycle != null)
+                        Conflict(new CycleMoveConflict(Moved(bi, si), Moved(b[cycle.Node.RevInfo.ItemId], cycle)), solved, result,
+                            () => result.MovesToApply.AddRange(new[] {
+                                new DiffMoved(cycle.Path, b[cycle.Node.RevInfo.ItemId].Path, cycle.Node.RevInfo, cycle.Node.RevInfo),
+                                new DiffMoved(di.Path, si.Path, di.Node.RevInfo, si.Node.RevInfo) }), null);
+                    else if (!bDstMoved && dstByPath.TryGetValue(move.DstPath, out occupant) && occupant != di &&
+                        (!b.ContainsKey(occupant.Node.RevInfo.ItemId) || IsMoved(b, occupant)))
+                        Twin(IsMoved(b, occupant)
+                            ? new EvilTwinConflict(Moved(bi, si), Moved(b[occupant.Node.RevInfo.ItemId], occupant), true)
+                            : new AddMoveConflict(Moved(bi, si), ToDiff(occupant, Difference.DiffNodeStatus.Added), false),
+                            occupant, () => result.MovesToApply.Add(move), solved, result);
+                    else if (!bDstMoved)
                         result.MovesToApply.Add(move);
                     else if (di.ParentItemId != si.ParentItemId || di.Node.Name != si.Node.Name)
                         Conflict(new DivergentMoveConflict(Moved(bi, si), Moved(bi, di)),
@@ -242,6 +255,32 @@ namespace Codice.Client.Common.Store
                 else
                     result.FilesModifiedOnSource.Add(file);
             }
+        }
+
+        /// <summary>Two items for one destination path: keeping the source deletes the destination's, a rename moves it aside.</summary>
+        static void Twin(DirectoryConflict conflict, Item twin, Action applySource, MergeConflictArray solved, MergeTreeResult result)
+        {
+            Conflict(conflict, solved, result,
+                () => { result.DeletesToApply.Add(ToDiff(twin, Difference.DiffNodeStatus.Deleted)); applySource(); },
+                name => { result.MovesToApply.Add(new DiffMoved(twin.Path, PendingWorkspace.Join(PendingWorkspace.GetParent(twin.Path), name), twin.Node.RevInfo, twin.Node.RevInfo)); applySource(); });
+        }
+
+        static bool IsMoved(Dictionary<long, Item> b, Item after)
+        {
+            Item before;
+            return b.TryGetValue(after.Node.RevInfo.ItemId, out before) && IsMoved(before, after);
+        }
+
+        /// <summary>A source move of an item under a directory the destination moved under that item: the directory, or null.</summary>
+        static Item FindMovedAncestorUnder(Item parent, Item moved, Dictionary<long, Item> b, Dictionary<long, Item> d)
+        {
+            for (Item item = parent; item != null && MergePathOperations.IsSameOrUnder(item.Path, moved.Path);
+                item = item.ParentItemId < 0 ? null : d[item.ParentItemId])
+            {
+                if (item != moved && IsMoved(b, item))
+                    return item;
+            }
+            return null;
         }
 
         /// <summary>A conflict solved earlier (same kind, same item) applies its answer; otherwise it is reported.</summary>
