@@ -91,6 +91,42 @@ namespace Cm.Tests
         }
 
         [Fact]
+        public void DirectoryConflictsArePreviewedSolvedOneByOneThroughFilesAndAutomatically()
+        {
+            Assert.Equal(0, Cm("br", "br:/main/task").Code);
+            Assert.Equal(0, Cm("switch", "br:/main/task").Code);
+            Write("c.txt", "task");
+            Assert.Equal(0, Cm("add", "c.txt").Code);
+            Assert.Equal(0, Cm("mv", "b.txt", "b1.txt").Code);
+            Assert.Equal(0, Cm("ci", "-c=task").Code);
+            Assert.Equal(0, Cm("switch", "br:/main").Code);
+            Write("c.txt", "main");
+            Assert.Equal(0, Cm("add", "c.txt").Code);
+            Assert.Equal(0, Cm("mv", "b.txt", "b2.txt").Code);
+            Assert.Equal(0, Cm("ci", "-c=main").Code);
+
+            string preview = Cm("merge", "br:/main/task", "--machinereadable").Out;
+            Assert.Contains("DIR_CONFLICT DIV_MV", preview);
+            Assert.Contains("DIR_CONFLICT EVIL", preview);
+            Assert.Contains("<Type>DIV_MV</Type>", Cm("merge", "br:/main/task", "--xml").Out);
+
+            string solved = Path.Combine(mCm.Home, "solved.json");
+            string result = Path.Combine(mCm.Home, "result.json");
+            Assert.Contains("not valid", Cm("merge", "br:/main/task", "--resolveconflict", "--conflict=1",
+                "--resolutionoption=rename", "--resolutioninfo=b3.txt").Err);
+            Assert.Equal(0, Cm("merge", "br:/main/task", "--resolveconflict", "--conflict=1", "--resolutionoption=dst",
+                "--mergeresultfile=" + result, "--solvedconflictsfile=" + solved).Code);
+            Assert.True(File.Exists(result));
+            Assert.DoesNotContain("DIV_MV", Cm("merge", "br:/main/task", "--machinereadable", "--solvedconflictsfile=" + solved).Out);
+
+            Assert.Equal(0, Cm("merge", "br:/main/task", "--merge", "--solvedconflictsfile=" + solved,
+                "--automaticresolution=eviltwin-src").Code);
+            Assert.Equal("task", Read("c.txt"));
+            Assert.True(File.Exists(Path.Combine(mWk, "b2.txt")));
+            Assert.False(File.Exists(Path.Combine(mWk, "b1.txt")));
+        }
+
+        [Fact]
         public void ShelveIsCreatedAppliedToAnotherWorkspaceAndDeleted()
         {
             Assert.Equal(0, Cm("co", "a.txt").Code);
