@@ -49,7 +49,25 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
             MergeSolvedFileConflicts solvedFileConflicts,
             IOperationsHandler operationsHandler)
         {
-            throw new NotImplementedException();
+            MergeTreeResult r = mergeResult.ResultConflicts;
+            ServerStore store = ServerStore.For(mergeSource.repInfo.Server);
+            foreach (FileConflict file in r.FileConflicts)
+            {
+                bool bDst = System.IO.File.ReadAllBytes(solvedFileConflicts.GetMergedFilePath(file.Dst.ItemId))
+                    .SequenceEqual(System.IO.File.ReadAllBytes(store.GetBlobPath(file.Dst.RevInfo.Hash)));
+                r.FilesModifiedOnSource.Add(new FileConflict(bDst ? file.Dst : file.Src, file.Dst, file.Base));
+            }
+            r.FileConflicts.Clear();
+            MergeToFileConflictCleaner.DeleteMergeToFileConflictsLocalData(solvedFileConflicts);
+
+            ClientMergeToResult result = new ClientMergeToResult();
+            result.CreatedCsets.Add(new ClientMergeToResult.CreatedCsInfo
+            {
+                ChangesetId = StoreMerge.ApplyToBranch(mergeSource, mergeResult, null, comment, null),
+                DestinationBranchInfo = mergeSource.dstBranch,
+                Mount = MountPointWithPath.BuildNotLoadedRootMountPoint(mergeSource.repInfo),
+            });
+            return result;
         }
     }
 
@@ -83,7 +101,22 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 || mergeResult.ResultConflicts.FileConflicts.Count == 0)
                 return true;
 
-            throw new NotImplementedException();
+            foreach (FileConflict file in mergeResult.ResultConflicts.FileConflicts)
+            {
+                RevisionInfo chosen;
+                try
+                {
+                    chosen = StoreMerge.ChooseContent(file, resolutionOptions, null);
+                }
+                catch (CmClientException)
+                {
+                    return false;
+                }
+                string merged = System.IO.Path.GetTempFileName();
+                System.IO.File.Copy(ServerStore.For(mergeSource.repInfo.Server).GetBlobPath(chosen.Hash), merged, true);
+                solvedFileConflicts.Add(file.Dst.ItemId, merged);
+            }
+            return true;
         }
     }
 
