@@ -168,9 +168,10 @@ namespace Codice.Client.Common.Store
                         IsDirectory = si.Node.IsDirectory()
                     };
                     if (path != null && dstByPath.TryGetValue(path, out twin))
-                        Conflict(new EvilTwinConflict(added, ToDiff(twin, Difference.DiffNodeStatus.Added), false),
-                            solved, result, () => { result.DeletesToApply.Add(ToDiff(twin, Difference.DiffNodeStatus.Deleted)); result.AddsToApply.Add(added); },
-                            name => { result.MovesToApply.Add(new DiffMoved(twin.Path, PendingWorkspace.Join(PendingWorkspace.GetParent(twin.Path), name), twin.Node.RevInfo, twin.Node.RevInfo)); result.AddsToApply.Add(added); });
+                        Twin(IsMoved(b, twin)
+                            ? new AddMoveConflict(added, Moved(b[twin.Node.RevInfo.ItemId], twin), true)
+                            : new EvilTwinConflict(added, ToDiff(twin, Difference.DiffNodeStatus.Added), false),
+                            twin, () => result.AddsToApply.Add(added), solved, result);
                     else if (path != null)
                         result.AddsToApply.Add(added);
                     continue;
@@ -190,7 +191,7 @@ namespace Codice.Client.Common.Store
                     if (di == null)
                         result.DeleteDeleteWarnings.Add(new DeleteDeleteWarning(deleted, deleted));
                     else if (bDstMoved)
-                        Conflict(new MoveDeleteConflict(deleted, ToDiff(di, Difference.DiffNodeStatus.Moved), false),
+                        Conflict(new MoveDeleteConflict(deleted, Moved(bi, di), false),
                             solved, result, () => result.DeletesToApply.Add(ToDiff(di, Difference.DiffNodeStatus.Deleted)), null);
                     else if (bDstChanged)
                         Conflict(new ChangeDeleteConflict(deleted, ToDiff(di, Difference.DiffNodeStatus.Changed), false),
@@ -215,7 +216,7 @@ namespace Codice.Client.Common.Store
                     };
                     DiffChanged dstDeleted = new DiffChanged(Difference.DiffNodeStatus.Deleted, bi.Path, bi.Node.RevInfo);
                     if (bSrcMoved)
-                        Conflict(new MoveDeleteConflict(ToDiff(si, Difference.DiffNodeStatus.Moved), dstDeleted, true),
+                        Conflict(new MoveDeleteConflict(Moved(bi, si), dstDeleted, true),
                             solved, result, () => result.AddsToApply.Add(restored), null);
                     else
                         Conflict(new ChangeDeleteConflict(ToDiff(si, Difference.DiffNodeStatus.Changed), dstDeleted, true),
@@ -226,11 +227,22 @@ namespace Codice.Client.Common.Store
                 if (bSrcMoved)
                 {
                     DiffMoved move = new DiffMoved(di.Path, GetDstPath(si, s, d) ?? si.Path, di.Node.RevInfo, si.Node.RevInfo);
-                    if (!bDstMoved)
+                    Item occupant, cycle = FindMovedAncestorUnder(d.GetValueOrDefault(si.ParentItemId), di, b, d);
+                    if (cycle != null)
+                        Conflict(new CycleMoveConflict(Moved(bi, si), Moved(b[cycle.Node.RevInfo.ItemId], cycle)), solved, result,
+                            () => result.MovesToApply.AddRange(new[] {
+                                new DiffMoved(cycle.Path, b[cycle.Node.RevInfo.ItemId].Path, cycle.Node.RevInfo, cycle.Node.RevInfo),
+                                new DiffMoved(di.Path, si.Path, di.Node.RevInfo, si.Node.RevInfo) }), null);
+                    else if (!bDstMoved && dstByPath.TryGetValue(move.DstPath, out occupant) && occupant != di &&
+                        (!b.ContainsKey(occupant.Node.RevInfo.ItemId) || IsMoved(b, occupant)))
+                        Twin(IsMoved(b, occupant)
+                            ? new EvilTwinConflict(Moved(bi, si), Moved(b[occupant.Node.RevInfo.ItemId], occupant), true)
+                            : new AddMoveConflict(Moved(bi, si), ToDiff(occupant, Difference.DiffNodeStatus.Added), false),
+                            occupant, () => result.MovesToApply.Add(move), solved, result);
+                    else if (!bDstMoved)
                         result.MovesToApply.Add(move);
                     else if (di.ParentItemId != si.ParentItemId || di.Node.Name != si.Node.Name)
-                        Conflict(new DivergentMoveConflict(new DiffMoved(bi.Path, si.Path, bi.Node.RevInfo, si.Node.RevInfo),
-                            new DiffMoved(bi.Path, di.Path, bi.Node.RevInfo, di.Node.RevInfo)),
+                        Conflict(new DivergentMoveConflict(Moved(bi, si), Moved(bi, di)),
                             solved, result, () => result.MovesToApply.Add(move), null);
                 }
 
@@ -243,6 +255,32 @@ namespace Codice.Client.Common.Store
                 else
                     result.FilesModifiedOnSource.Add(file);
             }
+        }
+
+        /// <summary>Two items for one destination path: keeping the source deletes the destination's, a rename moves it aside.</summary>
+        static void Twin(DirectoryConflict conflict, Item twin, Action applySource, MergeConflictArray solved, MergeTreeResult result)
+        {
+            Conflict(conflict, solved, result,
+                () => { result.DeletesToApply.Add(ToDiff(twin, Difference.DiffNodeStatus.Deleted)); applySource(); },
+                name => { result.MovesToApply.Add(new DiffMoved(twin.Path, PendingWorkspace.Join(PendingWorkspace.GetParent(twin.Path), name), twin.Node.RevInfo, twin.Node.RevInfo)); applySource(); });
+        }
+
+        static bool IsMoved(Dictionary<long, Item> b, Item after)
+        {
+            Item before;
+            return b.TryGetValue(after.Node.RevInfo.ItemId, out before) && IsMoved(before, after);
+        }
+
+        /// <summary>A source move of an item under a directory the destination moved under that item: the directory, or null.</summary>
+        static Item FindMovedAncestorUnder(Item parent, Item moved, Dictionary<long, Item> b, Dictionary<long, Item> d)
+        {
+            for (Item item = parent; item != null && MergePathOperations.IsSameOrUnder(item.Path, moved.Path);
+                item = item.ParentItemId < 0 ? null : d[item.ParentItemId])
+            {
+                if (item != moved && IsMoved(b, item))
+                    return item;
+            }
+            return null;
         }
 
         /// <summary>A conflict solved earlier (same kind, same item) applies its answer; otherwise it is reported.</summary>
@@ -266,6 +304,11 @@ namespace Codice.Client.Common.Store
         static DiffChanged ToDiff(Item item, Difference.DiffNodeStatus status)
         {
             return new DiffChanged(status, item.Path, item.Node.RevInfo) { IsDirectory = item.Node.IsDirectory() };
+        }
+
+        static DiffMoved Moved(Item before, Item after)
+        {
+            return new DiffMoved(before.Path, after.Path, before.Node.RevInfo, after.Node.RevInfo);
         }
 
         static bool IsChanged(Item before, Item after)
