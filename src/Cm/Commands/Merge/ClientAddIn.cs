@@ -516,7 +516,10 @@ namespace Codice.Client.Cm.Commands.Merge
 
                 string reply = mCmdReader.ReadLine();
                 // Replies are compared in lowercase after trimming, so "SRC", " src " and "src"
-                // all match. A null ReadLine result, such as at end of input, would throw here.
+                // all match. The end of input skips the conflict.
+                if (reply == null)
+                    return false;
+
                 reply = reply.Trim().ToLower();
 
                 if (reply == "skip" || reply == "0")
