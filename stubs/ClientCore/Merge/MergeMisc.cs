@@ -61,8 +61,9 @@ namespace Codice.Client.BaseCommands
 
         static string GetFilterFile(FilterTypes type, FilterMode mode, WorkspaceInfo wkInfo)
         {
+            // The patterns of every workspace live in the client's configuration folder.
             if (mode != FilterMode.Workspace)
-                throw new NotImplementedException();
+                return ConfigFileLocation.GetConfigFilePathWithFallback(null, GetFileName(type));
 
             if (wkInfo == null)
                 throw new ArgumentNullException("wkInfo");

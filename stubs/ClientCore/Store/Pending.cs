@@ -280,10 +280,11 @@ namespace Codice.Client.Common.Store
 
         List<string> LoadIgnoreRules()
         {
-            string file = Path.Combine(WkInfo.ClientPath, "ignore.conf");
-            return File.Exists(file)
-                ? File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList()
-                : new List<string>();
+            // The workspace's own patterns, then those of every workspace.
+            return new[] { Path.Combine(WkInfo.ClientPath, "ignore.conf"),
+                    ConfigFileLocation.GetConfigFilePathWithFallback(null, "ignore.conf") }
+                .Where(File.Exists).SelectMany(File.ReadAllLines)
+                .Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
         }
 
         /// <summary>A rule starting with "/" matches that path and below; any other rule matches a name (with * and ?).</summary>
