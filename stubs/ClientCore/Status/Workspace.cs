@@ -280,9 +280,14 @@ namespace Codice.CM.WorkspaceServer
             return WorkspaceStore.Load(wkInfo).ChangesetId;
         }
 
+        /// <summary>The path of each item in the newest changeset that holds it; null for an unknown item.</summary>
         public string[] GetItemLastPath(RepositoryInfo repInfo, WorkspaceInfo wkInfo, long[] itemIds)
         {
-            throw new NotImplementedException();
+            List<ChangesetState> changesets = Codice.Client.Common.Store.RepositoryState.Of(repInfo).Changesets
+                .OrderByDescending(c => c.ChangesetId).ToList();
+            return itemIds.Select(id => changesets
+                .Select(c => Codice.Client.Common.Store.RepositoryState.FindItem(c.Tree, id))
+                .Where(n => n != null).Select(n => n.Path).FirstOrDefault()).ToArray();
         }
 
         static readonly WorkspaceTreeHandler mInstance = new WorkspaceTreeHandler();
