@@ -97,6 +97,10 @@ namespace Cm.Tests
             Cm("label", "create", "lb:L1", "cs:1");
             Cm("label", "create", "lb:L2", "cs:2");
             Assert.Equal("C \"/a.txt\"\n", Cm("diff", "lb:L1", "lb:L2").Out);
+            string download = Path.Combine(mCm.Home, "dl");
+            Cm("diff", "cs:1", "cs:2", "--download=" + download);
+            Assert.NotEqual(File.ReadAllText(Path.Combine(download, "src", "a.txt")),
+                File.ReadAllText(Path.Combine(download, "dst", "a.txt")));
             Assert.Equal("- two\n+ TWO\n+ four\n", Cm("diff", "cs:1", "cs:2", "a.txt").Out);
             Assert.Equal("- two\n+ TWO\n+ four\n", Cm("diff", "a.txt").Out);
             Assert.Contains("no changes for nothere", Cm("diff", "cs:1", "cs:2", "nothere").Err);

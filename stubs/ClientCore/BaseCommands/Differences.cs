@@ -202,9 +202,44 @@ namespace Codice.Client.BaseCommands.Differences
         public string OutputDir { get; private set; }
         public DiffSelectedUserChanges SelectedChanges { get; private set; }
 
+        /// <summary>
+        /// Writes the files of the selected differences under the output folder: the source
+        /// revision in "src" and the destination one in "dst", each at its repository path.
+        /// </summary>
         public void DownloadDifferences(List<ClientDiff> diffs)
         {
-            throw new NotImplementedException();
+            foreach (ClientDiff clientDiff in diffs)
+            {
+                Difference diff = clientDiff.Diff;
+                if (diff.IsDirectory || !IsSelected(diff.Status))
+                    continue;
+
+                RepositoryInfo repInfo = RepositorySpecResolverProvider.Get().GetRepInfo(clientDiff.Mount.RepSpec);
+                Write("src", diff.Path, repInfo, diff.Base);
+                if (diff.Status != Difference.DiffNodeStatus.Deleted)
+                    Write("dst", diff.Path, repInfo, diff.RevInfo);
+            }
+        }
+
+        bool IsSelected(Difference.DiffNodeStatus status)
+        {
+            switch (status)
+            {
+                case Difference.DiffNodeStatus.Added: return SelectedChanges.bAdded;
+                case Difference.DiffNodeStatus.Deleted: return SelectedChanges.bDeleted;
+                case Difference.DiffNodeStatus.Moved: return SelectedChanges.bMoved;
+                default: return SelectedChanges.bChanged;
+            }
+        }
+
+        void Write(string side, string cmPath, RepositoryInfo repInfo, RevisionInfo revInfo)
+        {
+            if (revInfo == null || string.IsNullOrEmpty(revInfo.Hash))
+                return;
+
+            string path = System.IO.Path.Combine(OutputDir, side, cmPath.TrimStart('/'));
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            System.IO.File.WriteAllBytes(path, Codice.Client.Common.Store.Revisions.ReadContent(repInfo, revInfo));
         }
     }
 }
