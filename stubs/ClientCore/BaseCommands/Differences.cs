@@ -140,7 +140,7 @@ namespace Codice.Client.BaseCommands.Differences
             List<ClientDiff> diffs,
             ProgressStatus progress)
         {
-            throw new NotImplementedException();
+            return diffs.Where(d => !d.HasRelatedMerges()).ToList();
         }
 
         readonly ICmdNotifier mNotifier;
