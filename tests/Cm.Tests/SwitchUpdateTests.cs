@@ -148,7 +148,7 @@ namespace Cm.Tests
             Write(wk2, "a.txt", "a4");
             Assert.Equal(0, mCm.RunIn(wk2, null, "ci", "--all", "-c=fourth").Code);
             Write(mWk, "a.txt", "mine");
-            var merge = Cm("update", "a.txt", "--noinput");
+            var merge = Cm("update", "a.txt", "--noinput", "--dontmerge");
             Assert.Equal(2, merge.Code);
             Assert.Contains("need a merge", merge.Err);
             Assert.Equal("mine", Read("a.txt"));
@@ -158,6 +158,35 @@ namespace Cm.Tests
             Assert.Equal(0, progress.Code);
             Assert.Contains("100%", progress.Out);
             Assert.Equal("a4", Read("a.txt"));
+        }
+
+        [Fact]
+        public void UpdateMergesIncomingChangesIntoLocalOnes()
+        {
+            string wk2 = Path.Combine(mCm.Home, "wk2");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk2", wk2, "r").Code);
+            Assert.Equal(0, mCm.RunIn(wk2, null, "upd").Code);
+            Write(wk2, "a.txt", "theirs");
+            Write(wk2, "src/b.txt", "b3");
+            Assert.Equal(0, mCm.RunIn(wk2, null, "ci", "--all", "-c=third").Code);
+            Write(mWk, "a.txt", "mine");
+            Write(mWk, "c.txt", "c2");
+
+            var merge = mCm.RunIn(mWk, "dst\n", "update");
+            Assert.Equal(0, merge.Code);
+            Assert.Contains("/a.txt changed on both sides", merge.Out);
+            Assert.Equal("mine", Read("a.txt"));
+            Assert.Equal("b3", Read("src/b.txt"));
+            Assert.Equal("c2", Read("c.txt"));
+            string status = Cm("status").Out;
+            Assert.Contains("(cs:3 - head)", status);
+            Assert.Contains("CO+CH a.txt", status);
+            Assert.Contains("CH c.txt", status);
+
+            Write(wk2, "a.txt", "theirs2");
+            Assert.Equal(0, mCm.RunIn(wk2, null, "ci", "--all", "-c=fourth").Code);
+            Assert.Equal(0, mCm.RunIn(mWk, "src\n", "update").Code);
+            Assert.Equal("theirs2", Read("a.txt"));
         }
 
         [Fact]

@@ -294,7 +294,10 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             MergeResolutionOptions resolutionOptions)
         {
-            StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, filteredResult, resolutionOptions, Notifier);
+            // The update that runs this merge loads the other incoming changes itself.
+            MergeResult conflicts = new MergeResult { ResultStatus = fullResult.ResultStatus };
+            conflicts.ResultConflicts.FileConflicts.AddRange((filteredResult ?? fullResult).ResultConflicts.FileConflicts);
+            StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, conflicts, resolutionOptions, Notifier);
         }
 
         /// <summary>Merges straight into the destination branch and creates one changeset.</summary>

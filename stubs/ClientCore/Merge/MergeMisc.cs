@@ -217,13 +217,21 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
         public static ResultForFindMerge ApplyInMemoryForFindMerge(
             WorkspaceInfo wkInfo, MovedMatchingOptions movedMatchingOptions)
         {
-            throw new NotImplementedException();
+            return new ResultForFindMerge
+            {
+                ChangedTree = new WorkspaceTreeHandler().GetChangesTree(wkInfo),
+                AppliedChanges = new PendingWorkspace(wkInfo).GetChanges(WorkspaceLoader.LOCAL_CHANGES),
+            };
         }
 
+        /// <summary>The locally changed files keep their content as checkouts, so the merge and the load after it keep them.</summary>
         public static void ApplyForProcessMerge(
             WorkspaceInfo wkInfo, List<ChangeInfo> changes, MovedMatchingOptions movedMatchingOptions)
         {
-            throw new NotImplementedException();
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            foreach (ChangeInfo change in changes.Where(c => c.Is(ChangeTypes.Changed)))
+                wk.Checkout(change.Path);
+            wk.Save();
         }
     }
 
@@ -234,7 +242,10 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
             if (appliedChanges == null || appliedChanges.Count == 0)
                 return new List<ChangeInfo>();
 
-            throw new NotImplementedException();
+            MergeTreeResult r = mergeResult.ResultConflicts;
+            HashSet<long> itemIds = new HashSet<long>(r.FileConflicts.Concat(r.FilesModifiedOnSource).Select(f => f.Dst.ItemId)
+                .Concat(r.DeletesToApply.Select(d => d.ItemId)));
+            return appliedChanges.Where(c => c.RevInfo != null && itemIds.Contains(c.RevInfo.ItemId)).ToList();
         }
     }
 }
@@ -246,7 +257,11 @@ namespace Codice.Client.BaseCommands.Filters
         /// <summary>Throws when a cloaked item of the workspace has pending changes.</summary>
         public static void Check(WorkspaceInfo wkInfo)
         {
-            throw new NotImplementedException();
+            WkCloakedFilesFilter filter = WkCloakedFilesFilter.CreateForWorkspace(GlobalConfig.Instance, wkInfo.ClientPath, true);
+            ChangeInfo cloaked = new PendingWorkspace(wkInfo).GetChanges(WorkspaceLoader.LOCAL_CHANGES)
+                .FirstOrDefault(c => filter.IsCloaked(c.Path));
+            if (cloaked != null)
+                throw new CmClientException("CLOAKED_ITEM_WITH_CHANGES", cloaked.Path);
         }
     }
 }

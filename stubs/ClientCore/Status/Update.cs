@@ -221,14 +221,14 @@ namespace Codice.Client.BaseCommands
             if (mWkInfo != null)
             {
                 return WorkspaceLoader.Update(mWkInfo, selector, new PendingWorkspace(mWkInfo).ToCmPath(path),
-                    true, formatString, xmlConfig, mFlags, mNotifier, null);
+                    true, formatString, xmlConfig, mFlags, mNotifier, null, mergeController);
             }
 
             // Without a workspace, every workspace below the folder is updated.
             UpdateResult result = new UpdateResult();
             foreach (WorkspaceInfo wkInfo in WorkspaceStore.GetAll().Where(
                 wk => wk.ClientPath.StartsWith(path.TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar)))
-                WorkspaceLoader.Update(wkInfo, null, null, true, formatString, xmlConfig, mFlags, mNotifier, null);
+                WorkspaceLoader.Update(wkInfo, null, null, true, formatString, xmlConfig, mFlags, mNotifier, null, mergeController);
             return result;
         }
 

@@ -82,7 +82,22 @@ namespace Codice.Client.Common.Store
             if (source.dstBranch != null || wkInfo == null)
                 return repState.GetChangeset(source.dstCsetId).Tree;
             WorkspaceState state = WorkspaceStore.Load(wkInfo);
-            return state.Partial == null ? state.Tree : repState.GetChangeset(state.ChangesetId).Tree;
+            TreeNode tree = state.Partial == null ? state.Tree : repState.GetChangeset(state.ChangesetId).Tree;
+            return (source.mergeOptions & MergeOptions.IncomingChanges) == 0 ? tree : WithLocalContents(wkInfo, tree);
+        }
+
+        /// <summary>A copy of the tree whose locally changed files have the content on the disk.</summary>
+        static TreeNode WithLocalContents(WorkspaceInfo wkInfo, TreeNode tree)
+        {
+            TreeNode result = JsonConvert.DeserializeObject<TreeNode>(JsonConvert.SerializeObject(tree));
+            Dictionary<long, Item> items = Index(result);
+            Item item;
+            foreach (ChangeInfo change in new PendingWorkspace(wkInfo).GetChanges(WorkspaceStatusOptions.FindChanged))
+            {
+                if (change.RevInfo != null && items.TryGetValue(change.RevInfo.ItemId, out item))
+                    item.Node.RevInfo.Hash = PendingWorkspace.HashFile(change.Path);
+            }
+            return result;
         }
 
         public static MergeResult Calculate(
@@ -353,9 +368,12 @@ namespace Codice.Client.Common.Store
 
             while (true)
             {
+                string question = string.Format(BaseCommandsLocalization.GetString(
+                    BaseCommandsLocalization.Name.ChooseFileContributor), conflict.Dst.Path);
                 if (notifier != null)
-                    notifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(
-                        BaseCommandsLocalization.Name.ChooseFileContributor), conflict.Dst.Path));
+                    notifier.NotifyMessage(question);
+                else
+                    Console.Out.WriteLine(question);
                 string reply = Console.ReadLine();
                 if (reply == null)
                     throw new CmClientException("MERGE_FILE_CONFLICT_UNSOLVED", conflict.Dst.Path);
@@ -400,10 +418,11 @@ namespace Codice.Client.Common.Store
             {
                 string fullPath = wk.ToFullPath(content.Key);
                 wk.Checkout(fullPath);
-                WriteContent(wk, content.Value, fullPath);
+                if (!File.Exists(fullPath) || PendingWorkspace.HashFile(fullPath) != content.Value.Hash)
+                    WriteContent(wk, content.Value, fullPath);
             }
 
-            if (!source.IsShelve)
+            if (!source.IsShelve && (source.mergeOptions & MergeOptions.IncomingChanges) == 0)
             {
                 wk.State.PendingMergeLinks.RemoveAll(l => l.SourceChangesetId == source.srcCsetId);
                 wk.State.PendingMergeLinks.Add(NewLink(source));

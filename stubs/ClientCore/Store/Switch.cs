@@ -48,12 +48,12 @@ namespace Codice.Client.Common.Store
         /// <summary>
         /// Loads the changeset the rule names (or, with bKeepChangeset, the loaded one again),
         /// only below scopeCmPath when one is given. With bCheckMerge, local changes on items the
-        /// load would change need a merge, which the stand-in does not do.
+        /// load would change need a merge: the merge controller runs it, or without one the load is refused.
         /// </summary>
         public static OutOfDateItemsByMount Run(
             WorkspaceInfo wkInfo, ItemSelector rule, string scopeCmPath, bool bCheckMerge,
             bool bKeepChangeset, Dictionary<string, bool> partial, UpdateNotifier updateNotifier,
-            UpdateProgress progress)
+            UpdateProgress progress, IRunMergeDuringUpdate mergeController = null)
         {
             PendingWorkspace pw = new PendingWorkspace(wkInfo);
             WorkspaceState state = pw.State;
@@ -77,7 +77,21 @@ namespace Codice.Client.Common.Store
 
             if (bCheckMerge && oldItems.Values.Any(n => changed.Contains(n.RevInfo.ItemId) &&
                 newRevisions.ContainsKey(n.RevInfo.ItemId) && newRevisions[n.RevInfo.ItemId] != n.RevInfo.Id))
-                throw new CmClientException("INCOMING_CHANGES_DONT_MERGE");
+            {
+                if (mergeController == null)
+                    throw new CmClientException("INCOMING_CHANGES_DONT_MERGE");
+
+                // The merge leaves the merged files as pending changes on the loaded tree; the load then keeps them.
+                RepositoryInfo repInfo = WorkspaceStore.GetRepository(state);
+                mergeController.ProcessMerge(wkInfo, new MergeSource
+                {
+                    mergeOptions = MergeOptions.Merge | MergeOptions.ProcessAllMerges | MergeOptions.IncomingChanges,
+                    repInfo = repInfo,
+                    srcCsetId = target.ChangesetId,
+                    dstCsetId = state.ChangesetId,
+                }, new MountPointWithPath(new MountPoint(repInfo.GetRepSpec()), MountPointWithPath.ROOT_PATH));
+                return Run(wkInfo, rule, scopeCmPath, false, bKeepChangeset, partial, updateNotifier, progress);
+            }
 
             OutOfDateItemsByMount result = new OutOfDateItemsByMount();
 
@@ -175,7 +189,7 @@ namespace Codice.Client.Common.Store
         public static UpdateResult Update(
             WorkspaceInfo wkInfo, WorkspaceSelector selector, string scopeCmPath, bool bCheckMerge,
             string formatString, XmlOutputConfig xmlConfig, UpdateFlags flags, ICmdNotifier notifier,
-            UpdateNotifier updateNotifier)
+            UpdateNotifier updateNotifier, IRunMergeDuringUpdate mergeController = null)
         {
             WorkspaceState state = WorkspaceStore.Load(wkInfo);
             ItemSelector rule = state.Rule;
@@ -189,7 +203,7 @@ namespace Codice.Client.Common.Store
             }
 
             UpdateNotifier progress = updateNotifier ?? notifier as UpdateNotifier;
-            OutOfDateItemsByMount items = Run(wkInfo, rule, scopeCmPath, bCheckMerge, false, null, progress, null);
+            OutOfDateItemsByMount items = Run(wkInfo, rule, scopeCmPath, bCheckMerge, false, null, progress, null, mergeController);
 
             if (xmlConfig != null)
                 XmlOutputSerializer.Serialize(xmlConfig, ToUpdatedItems(items, wkInfo.ClientPath));
@@ -323,7 +337,7 @@ namespace Codice.Client.BaseCommands
         public IUpdateResult UpdateToLatest(WorkspaceInfo wkInfo, string outputFormat, XmlOutputConfig xmlOutputConfig,
             UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
         {
-            return WorkspaceLoader.Update(wkInfo, null, null, true, outputFormat, xmlOutputConfig, flags, notifier, null);
+            return WorkspaceLoader.Update(wkInfo, null, null, true, outputFormat, xmlOutputConfig, flags, notifier, null, mergeController);
         }
     }
 }
