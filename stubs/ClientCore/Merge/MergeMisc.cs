@@ -312,7 +312,20 @@ namespace Codice.Client.BaseCommands.Irep
             IBranchHandler branchHandler,
             out long changesetId)
         {
-            throw new NotImplementedException();
+            changesetId = -1;
+            Codice.Client.Common.Store.RepositoryState state = Codice.Client.Common.Store.RepositoryState.Of(repInfo);
+            BranchInfo branch = state.Branches.FirstOrDefault(b => b.Id == branchInfo.Id);
+            BranchInfo parent = branch == null ? null : state.Branches.FirstOrDefault(b => b.Id == branch.ParentBranch);
+            if (parent == null)
+                return false;
+
+            HashSet<long> parentAncestors = state.GetAncestors(parent.Changeset);
+            List<long> common = state.GetAncestors(branch.Changeset).Where(parentAncestors.Contains).ToList();
+            if (common.Count == 0)
+                return false;
+
+            changesetId = common.Max();
+            return true;
         }
     }
 }

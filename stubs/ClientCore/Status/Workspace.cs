@@ -343,30 +343,16 @@ namespace Codice.Client.BaseCommands
         }
     }
 
-    /// <summary>Gives the cloaked rules of a workspace.</summary>
+    /// <summary>Gives the cloaked rules of a workspace to the merge.</summary>
     public interface ICloakedRulesLoader
     {
-        IList<string> LoadRules();
     }
 
-    /// <summary>Loads the cloaked rules from the global configuration and the workspace's cloaked.conf.</summary>
     public class CloakedRulesLoader : ICloakedRulesLoader
     {
         public CloakedRulesLoader(GlobalConfig globalConfig, string wkPath, bool bIncludeGlobalRules)
         {
-            mGlobalConfig = globalConfig;
-            mWkPath = wkPath;
-            mbIncludeGlobalRules = bIncludeGlobalRules;
         }
-
-        public IList<string> LoadRules()
-        {
-            throw new NotImplementedException();
-        }
-
-        readonly GlobalConfig mGlobalConfig;
-        readonly string mWkPath;
-        readonly bool mbIncludeGlobalRules;
     }
 
     /// <summary>Tells whether a path is cloaked (by the rules of its workspace and the global ones).</summary>

@@ -8,13 +8,6 @@ namespace Codice.Client.BaseCommands
     {
         public QueryResult FindQuery(RepositoryInfo repInfo, string query, IUnityOrgResolver unityOrgResolver)
         {
-            // The history of an item asks for its removals and moves by item id.
-            string[] words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (repInfo != null && words.Length == 6 && (words[1] == "removed" || words[1] == "moved") &&
-                words[2] == "where" && words[3] == "itemid" && words[4] == "=" && long.TryParse(words[5], out long itemId))
-                return new QueryResult(words[1] == "removed" ? EnumQueryObjectType.REMOVEDREALIZATION : EnumQueryObjectType.MOVEDREALIZATION,
-                    new[] { Revisions.FindRealizations(repInfo, words[1], itemId) }, new[] { repInfo });
-
             return new FindQueryRunner(query, unityOrgResolver).Run(repInfo);
         }
 
@@ -72,9 +65,11 @@ namespace Codice.Client.BaseCommands
             Kind(EnumQueryObjectType.REPLICATIONLOG, typeof(ReplicationLogState),
                 "id owner date server repository repname package", (s, r) => s.ReplicationLogs),
             Kind(EnumQueryObjectType.REMOVEDREALIZATION, typeof(RemovedRealizationInfo),
-                "id itemid branch changeset item path comment date owner" + REP_FIELDS),
+                "id itemid branch changeset item path comment date owner" + REP_FIELDS,
+                (s, r) => Revisions.FindRealizations(s, "removed")),
             Kind(EnumQueryObjectType.MOVEDREALIZATION, typeof(MoveRealizationInfo),
-                "id itemid srcbranch srcchangeset dstbranch dstchangeset srcpath dstpath comment date owner" + REP_FIELDS),
+                "id itemid srcbranch srcchangeset dstbranch dstchangeset srcpath dstpath comment date owner" + REP_FIELDS,
+                (s, r) => Revisions.FindRealizations(s, "moved")),
             Kind(EnumQueryObjectType.SECUREDPATH, typeof(object), "id owner date path tag branches",
                 (s, r) => ServerStore.For(r.Server).LoadSecurity().SecuredPaths.Where(p => p.RepId == r.Id)
                     .Select(p => new Dictionary<string, object> { { "id", p.Id }, { "owner", p.Owner }, { "date", p.LocalTimeStamp },

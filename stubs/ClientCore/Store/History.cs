@@ -109,34 +109,38 @@ namespace Codice.Client.Common.Store
             return result;
         }
 
-        /// <summary>Removals ("removed") or moves ("moved") of an item, each in the changeset that made it.</summary>
-        public static IList FindRealizations(RepositoryInfo repInfo, string what, long itemId)
+        /// <summary>The removals ("removed") or moves ("moved") of the repository's items, each in the changeset that made it.</summary>
+        public static IList FindRealizations(RepositoryState state, string what)
         {
-            RepositoryState state = RepositoryState.Of(repInfo);
             List<RemovedRealizationInfo> removed = new List<RemovedRealizationInfo>();
             List<MoveRealizationInfo> moved = new List<MoveRealizationInfo>();
             foreach (ChangesetState cset in state.Changesets)
             {
                 ChangesetState parent = state.FindChangeset(cset.ParentId);
-                TreeNodePath before = parent == null ? null : RepositoryState.FindItem(parent.Tree, itemId);
-                if (before == null)
+                if (parent == null)
                     continue;
-                TreeNodePath after = RepositoryState.FindItem(cset.Tree, itemId);
-                string branch = state.Branches.Where(b => b.Id == cset.BranchId).Select(b => b.Name).FirstOrDefault();
-                RevisionInfo dirRev = cset.Tree.RevInfo;
-                if (after == null)
-                    removed.Add(new RemovedRealizationInfo
-                    {
-                        ItemId = itemId, CmPath = before.Path, DirRev = dirRev, Branch = branch,
-                        Owner = cset.Owner, UtcTimeStamp = cset.UtcTimeStamp, Comment = cset.Comment, RepId = cset.RepId,
-                    });
-                else if (after.Path != before.Path)
-                    moved.Add(new MoveRealizationInfo
-                    {
-                        ItemId = itemId, SrcCmPath = before.Path, DstCmPath = after.Path, SrcDirRev = dirRev,
-                        DstDirRev = dirRev, SrcBranch = branch, DstBranch = branch,
-                        Owner = cset.Owner, UtcTimeStamp = cset.UtcTimeStamp, Comment = cset.Comment, RepId = cset.RepId,
-                    });
+                Dictionary<long, TreeNodePath> afterItems = RepositoryState.AllNodes(cset.Tree, "/")
+                    .ToDictionary(n => n.Node.RevInfo.ItemId);
+                foreach (TreeNodePath before in RepositoryState.AllNodes(parent.Tree, "/"))
+                {
+                    long itemId = before.Node.RevInfo.ItemId;
+                    TreeNodePath after = afterItems.GetValueOrDefault(itemId);
+                    string branch = state.Branches.Where(b => b.Id == cset.BranchId).Select(b => b.Name).FirstOrDefault();
+                    RevisionInfo dirRev = cset.Tree.RevInfo;
+                    if (after == null)
+                        removed.Add(new RemovedRealizationInfo
+                        {
+                            ItemId = itemId, CmPath = before.Path, DirRev = dirRev, Branch = branch,
+                            Owner = cset.Owner, UtcTimeStamp = cset.UtcTimeStamp, Comment = cset.Comment, RepId = cset.RepId,
+                        });
+                    else if (after.Path != before.Path)
+                        moved.Add(new MoveRealizationInfo
+                        {
+                            ItemId = itemId, SrcCmPath = before.Path, DstCmPath = after.Path, SrcDirRev = dirRev,
+                            DstDirRev = dirRev, SrcBranch = branch, DstBranch = branch,
+                            Owner = cset.Owner, UtcTimeStamp = cset.UtcTimeStamp, Comment = cset.Comment, RepId = cset.RepId,
+                        });
+                }
             }
             return what == "removed" ? (IList)removed : moved;
         }
