@@ -202,7 +202,7 @@ namespace Codice.Client.BaseCommands.FastExport
             if (file.RevInfo.Type == EnumRevisionType.Symlink)
                 return Encoding.UTF8.GetBytes(file.RevInfo.SymlinkTarget ?? string.Empty);
 
-            string blob = file.RevInfo.Hash == null ? null : store.GetBlobFile(file.RevInfo.Hash);
+            string blob = file.RevInfo.Hash == null ? null : store.GetBlobPath(file.RevInfo.Hash);
             return blob != null && File.Exists(blob) ? File.ReadAllBytes(blob) : new byte[0];
         }
 
@@ -498,7 +498,7 @@ namespace Codice.Client.BaseCommands.FastImport
 
             if (commitData && !bSymlink)
             {
-                string blob = store.GetBlobFile(hash);
+                string blob = store.GetBlobPath(hash);
                 Directory.CreateDirectory(Path.GetDirectoryName(blob));
                 if (!File.Exists(blob))
                     File.WriteAllBytes(blob, data);

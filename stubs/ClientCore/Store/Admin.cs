@@ -54,7 +54,7 @@ namespace Codice.Client.Common.Store
                 .GroupBy(r => r.Id).Select(g => g.First()).ToList();
 
             foreach (RevisionInfo rev in files.Where(r => r.Hash != null && !state.PurgedRevisions.Contains(r.Id)
-                && !File.Exists(GetBlobFile(r.Hash))))
+                && !File.Exists(GetBlobPath(r.Hash))))
                 result.Add(string.Format("revision {0} (cs:{1}) has no data ({2})", rev.Id, rev.Changeset, rev.Hash));
 
             changesets = state.Changesets.Count;

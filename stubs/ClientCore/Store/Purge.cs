@@ -115,7 +115,7 @@ namespace Codice.Client.Common.Store
                 .Where(r => purged.Contains(r.Node.RevInfo.Id)).Select(r => r.Node.RevInfo.Hash).Distinct())
             {
                 if (hash != null && !kept.Contains(hash))
-                    File.Delete(mStore.GetBlobFile(hash));
+                    File.Delete(mStore.GetBlobPath(hash));
             }
 
             purge.Status = PurgeStatus.Completed;
@@ -223,12 +223,6 @@ namespace Codice.Client.Common.Store
         internal void SavePurges(List<StoredPurge> purges)
         {
             JsonStore.Write(Path.Combine(mFolder, "purges.json"), purges);
-        }
-
-        /// <summary>File contents are blobs named by their hash, in the server's "blobs" folder.</summary>
-        internal string GetBlobFile(string hash)
-        {
-            return Path.Combine(mFolder, "blobs", hash);
         }
     }
 

@@ -173,8 +173,8 @@ namespace Codice.Client.Common.Store
             if (hash == null)
                 return;
 
-            string srcBlob = ServerStore.For(srcServer).GetBlobFile(hash);
-            string dstBlob = ServerStore.For(dstServer).GetBlobFile(hash);
+            string srcBlob = ServerStore.For(srcServer).GetBlobPath(hash);
+            string dstBlob = ServerStore.For(dstServer).GetBlobPath(hash);
             if (!File.Exists(srcBlob) || File.Exists(dstBlob))
                 return;
 
