@@ -78,12 +78,6 @@ namespace Codice.CM.Common
             return SpecParser.ParseRepObjectSpec(spec, DefaultServer, unityOrgResolver);
         }
 
-        /// <summary>Any object spec: repository object, revision, repository or server; null when unknown.</summary>
-        public ObjectSpec GenObjectSpec(string spec, IUnityOrgResolver unityOrgResolver)
-        {
-            return SpecParser.ParseObjectSpec(spec, DefaultServer, unityOrgResolver);
-        }
-
         /// <summary>The spec text that names the object on the server (needs the store for the repository part).</summary>
         public string GetSpecFromObjectInfo(
             string server, ObjectInfo objectInfo, WorkspaceInfo wkInfo, IUnityOrgResolver unityOrgResolver)

@@ -222,8 +222,6 @@ namespace Codice.Client.Common
             mDefaultRep = defaultRep;
         }
 
-        public RepositoryInfo DefaultRepository { get { return mDefaultRep; } }
-
         /// <summary>Revision contents are given as stored (no end-of-line or encoding conversion).</summary>
         public bool RawMode { get; set; }
 

@@ -64,11 +64,6 @@ namespace Codice.Client.Common
 
         public string Command { get; private set; }
 
-        public string[] GetRawArguments()
-        {
-            return (string[])mRaw.Clone();
-        }
-
         /// <summary>Value of "--opt=value", "" for a bare "--opt", null when absent.</summary>
         public string this[string option]
         {
@@ -133,11 +128,6 @@ namespace Codice.Client.Common
         public int ArgumentReadCount()
         {
             return mArgumentsRead;
-        }
-
-        public int ArgumentCount()
-        {
-            return mArguments.Count;
         }
 
         public List<string> ReadRemainingArguments()

@@ -476,11 +476,6 @@ namespace Codice.Client.Common.Threading
             mTimerBuilder = timerBuilder;
         }
 
-        public static IPlasticTimerBuilder GetTimerBuilder()
-        {
-            return mTimerBuilder;
-        }
-
         static IPlasticTimerBuilder mTimerBuilder;
     }
 }

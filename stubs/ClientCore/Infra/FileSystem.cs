@@ -341,11 +341,6 @@ namespace Codice.Utils
         {
             return OperatingSystem.IsWindows();
         }
-
-        public static bool IsMac()
-        {
-            return OperatingSystem.IsMacOS();
-        }
     }
 
     public static class ProcessExecutor

@@ -299,8 +299,6 @@ namespace Codice.Client.BaseCommands
             TooSlow,
         }
 
-        public const int MAX_CHANGES = 100000;
-
         public static StatusThreshold GetPerformanceThresholdForStatus(object statusResult)
         {
             return StatusThreshold.None;
@@ -324,12 +322,6 @@ namespace Codice.Client.BaseCommands
         }
 
         public bool CheckCapability(EnumEditionCapabilities capability)
-        {
-            return false;
-        }
-
-        /// <summary>Licence checks always refuse.</summary>
-        public bool IsLicensed()
         {
             return false;
         }

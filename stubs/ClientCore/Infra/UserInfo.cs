@@ -91,14 +91,6 @@ namespace Codice.Client.Common
             return encrypted == null ? null : Codice.Utils.CryptoServices.GetDecryptedPassword(encrypted);
         }
 
-        public static bool IsTokenSecurityConfig(string securityConfig)
-        {
-            if (string.IsNullOrEmpty(securityConfig))
-                return false;
-            string[] parts = securityConfig.Split(SEPARATOR);
-            return parts.Length == 3 && parts[1] == TOKEN_MARK;
-        }
-
         const char SEPARATOR = ':';
         const string TOKEN_MARK = "token";
         static readonly UserInfo mInstance = new UserInfo();

@@ -19,16 +19,6 @@ namespace Codice.Client.Commands.Merge
         {
             return (options & MergeOptions.CherryPicking) == MergeOptions.CherryPicking;
         }
-
-        public static bool IsSubtractive(MergeOptions options)
-        {
-            return (options & MergeOptions.Subtractive) == MergeOptions.Subtractive;
-        }
-
-        public static bool IsInterval(MergeOptions options)
-        {
-            return (options & MergeOptions.Interval) == MergeOptions.Interval;
-        }
     }
 
     /// <summary>Mount points of the repositories reached through writable xlinks.</summary>

@@ -17,9 +17,6 @@ namespace Codice.Client.BaseCommands
         public long dstCsetId;
         public long ancestorCsetId = -1;
 
-        /// <summary>First changeset of an interval merge (-1 when the merge is not an interval).</summary>
-        public long intervalStartCsetId = -1;
-
         public MergeOptions mergeOptions;
 
         /// <summary>Destination branch of a merge-to (null for a workspace merge).</summary>
@@ -49,20 +46,10 @@ namespace Codice.CM.Common.Serialization
             mSolvedContents[itemId] = mergedFilePath;
         }
 
-        public bool IsSolved(long itemId)
-        {
-            return mSolvedContents.ContainsKey(itemId);
-        }
-
         public string GetMergedFilePath(long itemId)
         {
             string result;
             return mSolvedContents.TryGetValue(itemId, out result) ? result : null;
-        }
-
-        public IEnumerable<long> GetItemIds()
-        {
-            return mSolvedContents.Keys.ToList();
         }
 
         public IEnumerable<string> GetMergedFilePaths()
@@ -140,11 +127,6 @@ namespace Codice.Client.BaseCommands.Merge
         public string ResultEncoding { get; set; }
 
         public string ComparisonMethod { get; set; }
-
-        public bool IsForced
-        {
-            get { return string.Equals(ResolutionType, "forced", StringComparison.OrdinalIgnoreCase); }
-        }
     }
 
     public class MergeParameters

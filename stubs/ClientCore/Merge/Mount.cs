@@ -82,11 +82,6 @@ namespace Codice.CM.Common.Mount
             get { return Mount == null ? null : Mount.RepSpec; }
         }
 
-        public bool IsRoot
-        {
-            get { return MountPath == ROOT_PATH; }
-        }
-
         /// <summary>
         /// Turns a path relative to this mount into a path from the workspace root, e.g. with
         /// MountPath "/lib" the path "/a.c" gives "/lib/a.c".

@@ -68,11 +68,6 @@ namespace Codice.Client.BaseCommands
             return (types & match) != ChangeTypes.None;
         }
 
-        public static bool ContainsAll(ChangeTypes types, ChangeTypes match)
-        {
-            return (types & match) == match;
-        }
-
         public static ChangeTypes Add(ChangeTypes types, ChangeTypes toAdd)
         {
             return types | toAdd;
@@ -139,10 +134,5 @@ namespace Codice.Client.BaseCommands
         /// <summary>Milliseconds the search took (for the performance hints).</summary>
         [System.Xml.Serialization.XmlIgnore]
         public long ElapsedMilliseconds { get; set; }
-
-        public bool HasChanges()
-        {
-            return Changes != null && Changes.Count > 0;
-        }
     }
 }

@@ -47,12 +47,6 @@ namespace Codice.Client.BaseCommands
                 return mLastMessage;
         }
 
-        public IList<string> GetErrors()
-        {
-            lock (mLock)
-                return new List<string>(mErrors);
-        }
-
         public void NotifyMessage(string message)
         {
             lock (mLock)
@@ -181,11 +175,6 @@ namespace Codice.Client.BaseCommands
         public bool HasErrors()
         {
             return mLines.Any(l => l.Severity == ReportSeverity.Error);
-        }
-
-        public bool HasWarnings()
-        {
-            return mLines.Any(l => l.Severity == ReportSeverity.Warning);
         }
 
         public IList<ReportLine> GetMessages()

@@ -571,11 +571,6 @@ namespace Codice.Client.BaseCommands
         {
             return string.Join(" " + TYPES_SEPARATOR + " ", GetLongTypesArray(types));
         }
-
-        public static string GetShortTypeStr(ChangeTypes type)
-        {
-            return GetShortTypesStr(type);
-        }
     }
 
 }

@@ -240,17 +240,6 @@ namespace Codice.CM.WorkspaceServer
             }
         }
 
-        /// <summary>The custom resolver of the workspace, or null.</summary>
-        public static IWorkingBranchIdResolver GetCustomWorkingBranchResolver(WorkspaceInfo wkInfo)
-        {
-            lock (mResolvers)
-            {
-                IWorkingBranchIdResolver result;
-                mResolvers.TryGetValue(GetKey(wkInfo), out result);
-                return result;
-            }
-        }
-
         static string GetKey(WorkspaceInfo wkInfo)
         {
             return wkInfo == null ? string.Empty : (wkInfo.ClientPath ?? wkInfo.Name ?? string.Empty);
@@ -318,8 +307,6 @@ namespace Codice.Client.BaseCommands
     /// <summary>Progress of a long server-side calculation (can be canceled).</summary>
     public class ProgressStatus
     {
-        public long TotalWork { get; set; }
-        public long DoneWork { get; set; }
         public bool IsCanceled { get; private set; }
 
         public void Cancel()
