@@ -9,7 +9,7 @@ namespace Cm.Tests
     public class ApiServiceTests : IDisposable
     {
         readonly CmProcess mCm = new CmProcess();
-        readonly int mPort = GetFreePort();
+        int mPort;
         readonly HttpClient mHttp = new HttpClient();
         Process mApi;
 
@@ -162,41 +162,7 @@ namespace Cm.Tests
 
         void StartApi(string tmp = null)
         {
-            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
-            {
-                WorkingDirectory = mCm.Home,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + mPort);
-            info.Environment["HOME"] = mCm.Home;
-            if (tmp != null)
-            {
-                info.Environment["TMPDIR"] = tmp;
-                // The runtime's own diagnostic pipes would live in the temporary folder too.
-                info.Environment["DOTNET_EnableDiagnostics"] = "0";
-            }
-            mApi = Process.Start(info);
-            mApi.OutputDataReceived += (_, _) => { };
-            mApi.ErrorDataReceived += (_, _) => { };
-            mApi.BeginOutputReadLine();
-            mApi.BeginErrorReadLine();
-
-            for (int i = 0; i < 300 && !mApi.HasExited; i++)
-            {
-                try
-                {
-                    using var client = new TcpClient("127.0.0.1", mPort);
-                    return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            Assert.Fail("cm api did not start listening");
+            mApi = mCm.StartApi(out mPort, tmp);
         }
 
         static async Task AssertError(int code, string message, HttpResponseMessage response)
@@ -210,14 +176,5 @@ namespace Cm.Tests
         string Url(string path) => $"http://127.0.0.1:{mPort}/{path}";
 
         static StringContent Json(string body) => new StringContent(body, Encoding.UTF8, "application/json");
-
-        static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

@@ -126,22 +126,11 @@ namespace Cm.Tests
         public async Task RestServiceManagesBranchesAndLabels()
         {
             mCm.Run("repo", "create", "localhost:9999", "doom");
-            int port = RepositoryWorkspaceTests.GetFreePort();
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + port);
-            info.Environment["HOME"] = mCm.Home;
-            using Process api = Process.Start(info);
-            _ = api.StandardOutput.ReadToEndAsync();
+            using Process api = mCm.StartApi(out int port);
 
             try
             {
                 using HttpClient http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/api/v1/") };
-                await RepositoryWorkspaceTests.WaitForService(http);
 
                 HttpResponseMessage response = await http.PostAsync("repos/quake/branches",
                     RepositoryWorkspaceTests.Json("{\"name\":\"task\",\"originType\":\"changeset\",\"origin\":\"0\"}"));

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Cm.Tests
 {
@@ -37,6 +39,57 @@ namespace Cm.Tests
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000), "cm did not finish");
             return (process.ExitCode, output, err.Result);
+        }
+
+        /// <summary>
+        /// Starts `cm api` on a free port of 127.0.0.1 with its input held open (a line on it stops
+        /// the service) and returns once it listens. With tmp, its temporary files go there.
+        /// </summary>
+        public Process StartApi(out int port, string tmp = null)
+        {
+            using (TcpListener listener = new TcpListener(IPAddress.Loopback, 0))
+            {
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
+            {
+                WorkingDirectory = Home,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.ArgumentList.Add("api");
+            info.ArgumentList.Add("--port=" + port);
+            info.Environment["HOME"] = Home;
+            if (tmp != null)
+            {
+                info.Environment["TMPDIR"] = tmp;
+                // The runtime's own diagnostic pipes would live in the temporary folder too.
+                info.Environment["DOTNET_EnableDiagnostics"] = "0";
+            }
+
+            Process api = Process.Start(info);
+            api.OutputDataReceived += (_, _) => { };
+            api.ErrorDataReceived += (_, _) => { };
+            api.BeginOutputReadLine();
+            api.BeginErrorReadLine();
+
+            for (int i = 0; i < 300 && !api.HasExited; i++)
+            {
+                try
+                {
+                    using TcpClient client = new TcpClient("127.0.0.1", port);
+                    return api;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            Assert.Fail("cm api did not start listening");
+            return null;
         }
 
         public void Dispose()

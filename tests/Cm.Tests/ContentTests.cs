@@ -180,24 +180,7 @@ namespace Cm.Tests
         [Fact]
         public async Task RestGivesContentsHistoryDiffsAndRevertsAndUndeletes()
         {
-            int port;
-            using (var listener = new TcpListener(IPAddress.Loopback, 0))
-            {
-                listener.Start();
-                port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-            }
-            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
-            {
-                WorkingDirectory = mCm.Home,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + port);
-            info.Environment["HOME"] = mCm.Home;
-            using Process api = Process.Start(info);
+            using Process api = mCm.StartApi(out int port);
             try
             {
                 using HttpClient http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/v1/") };

@@ -151,18 +151,7 @@ namespace Cm.Tests
         [Fact]
         public async Task RestListsUndoesAndChecksInChanges()
         {
-            int port = GetFreePort();
-            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
-            {
-                WorkingDirectory = mCm.Home,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + port);
-            info.Environment["HOME"] = mCm.Home;
-            using Process api = Process.Start(info);
+            using Process api = mCm.StartApi(out int port);
             try
             {
                 using HttpClient http = new HttpClient();
@@ -206,15 +195,6 @@ namespace Cm.Tests
                     await Task.Delay(100);
                 }
             }
-        }
-
-        static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

@@ -120,22 +120,11 @@ namespace Cm.Tests
         [Fact]
         public async Task RestServiceManagesRepositories()
         {
-            int port = GetFreePort();
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "cm"))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + port);
-            info.Environment["HOME"] = mCm.Home;
-            using Process api = Process.Start(info);
-            _ = api.StandardOutput.ReadToEndAsync();
+            using Process api = mCm.StartApi(out int port);
 
             try
             {
                 using HttpClient http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/api/v1/") };
-                await WaitForService(http);
 
                 HttpResponseMessage response = await http.PostAsync("repos", Json("{\"name\":\"quake\"}"));
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -158,28 +147,5 @@ namespace Cm.Tests
         }
 
         internal static StringContent Json(string text) => new StringContent(text, Encoding.UTF8, "application/json");
-
-        internal static int GetFreePort()
-        {
-            using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        internal static async Task WaitForService(HttpClient http)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    await http.GetAsync("repos");
-                    return;
-                }
-                catch (HttpRequestException)
-                {
-                    await Task.Delay(200);
-                }
-            }
-        }
     }
 }
