@@ -33,8 +33,6 @@ namespace CM.fant.CM
 			}
 			else
 			{
-				SqlCommand command=SqlHelper.GetCommand1(DBStr);
-
 				SqlHelper.ExecuteNonQuery(DBStr,"AcmCount_sp",Request.QueryString["cmno"].ToString());
 			}
 			else

@@ -332,6 +332,7 @@ namespace renrato.Components.CM
 
         VasyDoFlow df = new VasyDoFlow("CM_CM_AFFAIR", DBStr, "acmaffairh", "danno", danno, "m", "1");
         df.DoWithFlow();
+        cmd.Connection.Close();
         return "";
       }
       catch (Exception e)
@@ -461,6 +462,7 @@ namespace renrato.Components.CM
 
           nl = dom.SelectNodes("//rs:data/z:row[@chkd='1']", nsmgr);
         }
+        cmd.Connection.Close();
         return "";
       }
       catch (Exception e)
@@ -586,6 +588,7 @@ namespace renrato.Components.CM
 
           nl = dom.SelectNodes("//rs:data/z:row[@chkd='1']", nsmgr);
         }
+        cmd.Connection.Close();
         return "";
       }
       catch (Exception e)
@@ -740,6 +743,7 @@ namespace renrato.Components.CM
 
       }
 
+        cmd.Connection.Close();
         return "";
       }
       catch (Exception e)
