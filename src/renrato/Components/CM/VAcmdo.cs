@@ -47,7 +47,7 @@ namespace renrato.Components.CM
 			bool ifDoflow;
 			VasyAlert lVS= new VasyAlert();
 			lVS.setDBStr=DBStr;
-			
+			lDom.LoadXml(lDom.InnerXml.Replace("'","''"));
 			XmlNamespaceManager nsmgr  = new XmlNamespaceManager(lDom.NameTable);
 			nsmgr.AddNamespace("z", "#RowsetSchema");
 			XmlElement lhroot  = (XmlElement)lDom.SelectSingleNode("//z:row", nsmgr);//单据主表节点
@@ -359,7 +359,7 @@ namespace renrato.Components.CM
 							lsqlCmd.ExecuteNonQuery();
 							if (hbomkey.Length>0)
 							{
-								lsqlCmd.CommandText = "delete acmcmdoi where left(bomkey,"+hbomkey.Length+")='"+hbomkey+"'" +
+								lsqlCmd.CommandText = "delete acmcmbom where left(bomkey,"+hbomkey.Length+")='"+hbomkey+"'" +
 									" and danno='"+cDanno+"'";
 								lsqlCmd.ExecuteNonQuery();
 							}

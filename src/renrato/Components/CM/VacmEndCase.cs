@@ -65,7 +65,7 @@ namespace renrato.Components.CM
                 tempSQLStr  = "select a.*,b.lname as dobyname,c.cmname from acmendcaseh a left outer join asyuser b on a.doby=b.userno left outer join acmbacase c on a.cmno=c.cmno where a.endno=@endno";
 				lhdsSource  = SqlHelper.ExecuteDataset(DBStr, System.Data.CommandType.Text, tempSQLStr, new SqlParameter("@endno", endno ?? ""));
 				
-                tempSQLStr  = "select b.lname as persname,a.pers_no,a.seqno,a.summary,a.result,a.remark,a.createdt,a.lasteditby,a.lasteditdt from acmendcasei a left outer join asyuser b on a.pers_no=b.userno  where a.endno=@endno order by a.sortno";
+                tempSQLStr  = "select b.lname as persname,a.pers_no,a.seqno,a.sortno,a.summary,a.result,a.remark,a.createdt,a.lasteditby,a.lasteditdt from acmendcasei a left outer join asyuser b on a.pers_no=b.userno  where a.endno=@endno order by a.sortno";
 				System.Data.DataSet iSource = SqlHelper.ExecuteDataset(DBStr, System.Data.CommandType.Text, tempSQLStr, new SqlParameter("@endno", endno ?? ""));
 				
 				string lDoc= ConvertXml.AddChildNodes2(lhdsSource,iSource);
