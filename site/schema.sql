@@ -8,6 +8,15 @@ create function tsql_adddays(timestamp, numeric) returns timestamp language sql 
 create function tsql_subdays(timestamp, numeric) returns timestamp language sql immutable as 'select $1 - $2 * interval ''1 day''';
 create operator + (leftarg = timestamp, rightarg = numeric, function = tsql_adddays);
 create operator - (leftarg = timestamp, rightarg = numeric, function = tsql_subdays);
+-- '' as SQL Server reads it: the stand-in sends an empty string as tsql_empty, which is 1900-01-01 as a datetime,
+-- 0 as an int and '' as a string.
+create type tsql_empty as enum ('');
+create cast (tsql_empty as text) with inout as implicit;
+create cast (tsql_empty as varchar) with inout as implicit;
+create function tsql_empty_timestamp(tsql_empty) returns timestamp language sql immutable as 'select timestamp ''1900-01-01''';
+create function tsql_empty_int(tsql_empty) returns int language sql immutable as 'select 0';
+create cast (tsql_empty as timestamp) with function tsql_empty_timestamp(tsql_empty) as assignment;
+create cast (tsql_empty as int) with function tsql_empty_int(tsql_empty) as assignment;
 
 -- base data, system tables
 create table asyuser (userno varchar primary key, lname varchar);

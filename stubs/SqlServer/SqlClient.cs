@@ -62,9 +62,12 @@ namespace System.Data.SqlClient
         public string ParameterName { get; set; }
         public object Value { get; set; }
 
-        // String values go untyped, so PostgreSQL converts them as SQL Server converts its strings.
+        // String values go untyped, so PostgreSQL converts them as SQL Server converts its strings; an empty one
+        // as tsql_empty (site/schema.sql), which converts as SQL Server's ''.
         internal NpgsqlParameter ToNpgsql()
         {
+            if ((Value as string) == "")
+                return new NpgsqlParameter(ParameterName, Value) { DataTypeName = "tsql_empty" };
             if (Value is string)
                 return new NpgsqlParameter(ParameterName, NpgsqlDbType.Unknown) { Value = Value };
             return new NpgsqlParameter(ParameterName, Value ?? DBNull.Value);
@@ -111,8 +114,8 @@ namespace System.Data.SqlClient
             return cmd;
         }
 
-        // T-SQL forms the statements use and PostgreSQL lacks. getdate(), + on strings and
-        // date + number come from the schema instead.
+        // T-SQL forms the statements use and PostgreSQL lacks. getdate(), + on strings,
+        // date + number and '' as a date or an int come from the schema instead.
         internal static string Translate(string sql)
         {
             sql = Regex.Replace(sql, @"^\s*if\s+(exists.*?)\s*select\s+'true'\s+else\s+select\s+'false'\s*$",
@@ -129,6 +132,8 @@ namespace System.Data.SqlClient
                 s = Regex.Replace(s, @"\bdelete\s+(?!from\b)", "delete from ", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"\bconvert\s*\(\s*(\w+(?:\(\d+\))?)\s*,\s*([\w.]+)\s*(?:,\s*\d+\s*)?\)", "cast($2 as $1)", RegexOptions.IgnoreCase);
                 parts[i] = s;
+                if (i < parts.Length - 1 && parts[i + 1] == "''")
+                    parts[i + 1] = "''::tsql_empty";
             }
             return string.Concat(parts);
         }
