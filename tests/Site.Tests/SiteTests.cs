@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using static Site.Tests.Site;
 
 namespace Site.Tests;
@@ -20,6 +21,10 @@ public class SiteTests
         var bom = Lines(Get($"acmCMdoeditItem.aspx?save=2&oseqno={shaft}"));
         Assert.Equal(["001-001", "001-002"], bom.Select(b => b.Attribute("bomkey").Value));
         Assert.Equal(["Bolt", "Nut"], bom.Select(b => b.Attribute("partdesc").Value));
+
+        // A line deleted takes its BOM along.
+        Assert.Equal("ok" + danno, Post("acmCMdoeditItem.aspx?save=1", $"danno=\"{danno}\" editmode=\"0\" temlen=\"3\"", $"editmode=\"3\" sortno=\"1\" seqno=\"{shaft}\""));
+        Assert.Equal("0", Sql($"select count(*) from acmcmbom where danno = '{danno}'"));
 
         // An empty or unknown number and a malformed seqno give an empty rowset.
         Assert.Null(Head(Get("acmCMdoeditItem.aspx?danno=")));
@@ -49,6 +54,17 @@ public class SiteTests
         Assert.Equal("ok", Get($"acmCMdoeditItem.aspx?save=6&danno={danno}"));
         Assert.Equal("0|0|0", Sql($"select (select count(*) from acmaffairh where orefno = '{danno}'), (select count(*) from apupurh where tranfrom = '{danno}'), (select count(*) from apdprodi where orefno = '{danno}')"));
         Assert.Equal("ok", Get("acmCMdoeditItem.aspx?save=6&danno=CM000000999"));
+
+        // Generations and recounts give their database connections back.
+        const string connections = "select count(*) from pg_stat_activity where datname = 'renrato'";
+        int before = int.Parse(Sql(connections));
+        for (int i = 0; i < 10; i++)
+        {
+            Get($"acmCMdoeditItem.aspx?save=5&danno=CM000000999&cmno={cmno}");
+            Get($"acmCMdoeditItem.aspx?save=7&danno=CM000000999&cmno={cmno}&pdate=2024-03-01&pstyle=1");
+            Get($"acmEndCaseItem.aspx?save=2&cmno={cmno}");
+        }
+        Assert.InRange(int.Parse(Sql(connections)), 0, before + 5);
     }
 
     [Fact]
@@ -57,9 +73,11 @@ public class SiteTests
         string cmno = NewCase();
         var (from, _) = SaveDocument(cmno);
         string to = Post("acmCMdoeditItem.aspx?save=1",
-            $"danno=\"\" editmode=\"1\" temlen=\"3\" cmno=\"{cmno}\" mendcontent=\"\" doby=\"U01\" deptno=\"D1\" dayqty=\"1\" precost=\"0\" " +
+            $"danno=\"\" editmode=\"1\" temlen=\"3\" cmno=\"{cmno}\" mendcontent=\"Lin's copy\" doby=\"U01\" deptno=\"D1\" dayqty=\"1\" precost=\"0\" " +
             "cmgoal=\"\" ifsucceed=\"0\" chkdt=\"\" remark=\"\" classreg=\"\" risk=\"0\" createby=\"U01\" lasteditby=\"U01\"",
-            Line(1, "Shaft", "$", 10, "U01"))[2..];
+            Line(1, "Shaft", "$", 10, "U01").Replace("yydt=\"2024-02-01\"", "yydt=\"\"").Replace("dantype=\"0\"", "dantype=\"\""))[2..];
+        // A quote in a text; an empty date or number is read as SQL Server reads it.
+        Assert.Equal("Lin's copy|1900-01-01 00:00:00|0", Sql($"select mendcontent, yydt, dantype from acmcmdoh h join acmcmdoi i using (danno) where danno = '{to}'"));
 
         Assert.Equal("", Get($"acmCMdoeditItem.aspx?save=bom&danno={to}&openbom={from}&userNo=U02"));
         string shaft = Lines(Get($"acmCMdoeditItem.aspx?danno={to}"))[0].Attribute("seqno").Value;
@@ -83,6 +101,10 @@ public class SiteTests
         string end = Get($"acmEndCaseItem.aspx?endno={endno}");
         Assert.Equal(("14", "It's closed", $"Case {cmno}", "1"), (Head(end).Attribute("dodays").Value, Head(end).Attribute("remarks").Value, Head(end).Attribute("cmname").Value, Head(end).Attribute("dook").Value));
         Assert.Equal("Wang|Noise down", string.Join(",", Lines(end).Select(l => l.Attribute("persname").Value + "|" + l.Attribute("summary").Value)));
+        // What was loaded is saved back edited.
+        string Edited(XElement row) => "editmode=\"2\" " + string.Join(" ", row.Attributes().Select(a => new XAttribute(a.Name.LocalName, a.Name == "result" ? "better" : a.Value)));
+        Assert.Equal(ok, Post("acmEndCaseItem.aspx?save=1", Edited(Head(end)), Edited(Lines(end).Single())));
+        Assert.Equal("1|better", Sql($"select sortno, result from acmendcasei where endno = '{endno}'"));
 
         Assert.Equal("", Get($"acmEndCaseItem.aspx?save=2&cmno={cmno}"));
         var doc = Head(Get($"acmCMdoeditItem.aspx?danno={danno}"));
@@ -113,6 +135,9 @@ public class SiteTests
 
         // A second notice on the same affair line is refused.
         Assert.Equal("20", Post("acmtellItem.aspx?save=1", head, line));
+        // A notice without a due date.
+        ok = Post("acmtellItem.aspx?save=1", head.Replace("duedt=\"2024-03-20\"", "duedt=\"\""));
+        Assert.Equal("1900-01-01 00:00:00", Sql($"select duedt from acmtellh where acmtellno = '{ok[3..]}'"));
         Assert.Null(Head(Get("acmtellItem.aspx?acmtellno=CT000000999")));
     }
 }
