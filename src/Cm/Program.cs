@@ -54,19 +54,19 @@ namespace Codice.Client.Cm
                 return 0;
             }
 
-            if (args[0] == SHELL_COMMAND && args.Length == 2)
-                return new FileShellRunner(commands, args[1]).Run();
-
-            CommandWithName command;
-            if (!commands.TryGetValue(args[0], out command))
-            {
-                Console.Error.WriteLine(CmLocalization.GetString(
-                    CmLocalization.Name.MsgCommandnotfound, args[0]));
-                return 1;
-            }
-
             try
             {
+                if (args[0] == SHELL_COMMAND && args.Length == 2)
+                    return new FileShellRunner(commands, args[1]).Run();
+
+                CommandWithName command;
+                if (!commands.TryGetValue(args[0], out command))
+                {
+                    Console.Error.WriteLine(CmLocalization.GetString(
+                        CmLocalization.Name.MsgCommandnotfound, args[0]));
+                    return 1;
+                }
+
                 CommandLineArguments cla = new CommandLineArguments(args);
 
                 string argumentsError;

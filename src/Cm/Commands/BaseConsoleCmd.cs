@@ -407,7 +407,7 @@ namespace Codice.Client.Cm.Commands
             if (result == null)
             {
                 NotifyError(Localization.GetCorrectExceptionMessage(
-                    "ISNOT_WK|" + pathOrWkSpec));
+                    (pathOrWkSpec.StartsWith(WORKSPACE_SPEC_PREFIX) ? "WK_NOT_FOUND|" : "ISNOT_WK|") + pathOrWkSpec));
             }
 
             return result;

@@ -22,7 +22,10 @@ namespace Codice.Client.Cm.Commands
             return CmHelpLocalization.GetString("CMD_HELP_CHECKCONNECTION");
         }
 
-        /// <summary>Checks the configured server: a valid name that answers with its working mode.</summary>
+        /// <summary>
+        /// Checks the configured server: a valid name that answers with its working mode and
+        /// accepts the configured user and password.
+        /// </summary>
         public override int Execute(CommandLineArguments cla)
         {
             if (!CheckCommandOptions.Check(cla, null, out string error))
@@ -40,6 +43,10 @@ namespace Codice.Client.Cm.Commands
                     BaseCommandsLocalization.Name.InvalidServer, server));
                 return 1;
             }
+
+            string securityConfig = ClientConfig.Get().GetClientConfigData().SecurityConfig;
+            CmConnection.Get().GetSecurityHandler(server).CheckCredentials(
+                UserInfo.Get().GetCurrentUserName(), UserInfo.GetPasswordFromSecurityConfig(securityConfig));
 
             NotifyMessage(BaseCommandsLocalization.GetString(
                 BaseCommandsLocalization.Name.CheckConnectionOk,

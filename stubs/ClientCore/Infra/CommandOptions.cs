@@ -160,7 +160,9 @@ namespace Codice.Client.Common
 
         /// <summary>
         /// userFormat with each "{field" of fields replaced by "{index", "{tab}" by a tab and
-        /// "{newline}" by a new line; defaultFormat when userFormat is null or empty.
+        /// "{newline}" by a new line; defaultFormat when userFormat is null or empty. Only the
+        /// fields that are names (strings that start with a letter) are field names; numbers and
+        /// other sample values keep their index.
         /// </summary>
         public static string GetInfoFormatString(
             string userFormat, string defaultFormat, params object[] fields)
@@ -177,8 +179,8 @@ namespace Codice.Client.Common
 
             // Longer names first, so that "{fullpath" is not taken by "{path".
             var ordered = fields
-                .Select((f, i) => new { Name = f == null ? null : f.ToString(), Index = i })
-                .Where(f => !string.IsNullOrEmpty(f.Name))
+                .Select((f, i) => new { Name = f as string, Index = i })
+                .Where(f => !string.IsNullOrEmpty(f.Name) && char.IsLetter(f.Name[0]))
                 .OrderByDescending(f => f.Name.Length);
 
             foreach (var field in ordered)

@@ -52,6 +52,7 @@ namespace Codice.Client.Common
         void DeleteSecuredPath(RepositoryInfo repInfo, string path, string[] branches);
         List<Codice.Client.Common.Store.UserEntry> GetUsersAndGroups();
         void ChangePassword(string user, string currentPassword, string newPassword);
+        void CheckCredentials(string user, string password);
         void SetOwner(ObjectInfo objectInfo, SEID owner);
         AccessTokenInfo CreateAccessToken(string description);
         LicenseInfo GetLicenseInfo();
@@ -150,12 +151,12 @@ namespace Codice.Client.Common
             return !string.IsNullOrEmpty(server) && mBuildPlasticServer.FromString(server) != PlasticServer.Invalid;
         }
 
-        /// <summary>The stand-in servers identify users by user name and password.</summary>
+        /// <summary>The working mode the server keeps in its state (UPWorkingMode unless set).</summary>
         public SEIDWorkingMode GetServerSecurityWorkingMode(string server)
         {
             if (!IsValidServer(server))
                 throw new CmException("INVALID_SERVER", server);
-            return SEIDWorkingMode.UPWorkingMode;
+            return Codice.Client.Common.Store.ServerStore.For(server).GetWorkingMode();
         }
 
         public void InitCallContextWithDefaultUser() { }

@@ -166,6 +166,26 @@ namespace Codice.Client.Common.Store
             mStore.SaveUsers(users);
         }
 
+        /// <summary>
+        /// Throws unless user is an active user of the server and password is its password or
+        /// the secret of one of its access tokens.
+        /// </summary>
+        public void CheckCredentials(string user, string password)
+        {
+            UserEntry entry = mStore.LoadUsers().FirstOrDefault(u => !u.IsGroup && u.Name == user);
+            if (entry == null)
+                throw new CmException("SECURITY_USER_GROUP_UNKNOWN", user);
+            if (!entry.IsActive)
+                throw new CmException("USER_IS_DEACTIVATED", user);
+
+            string stored = entry.EncryptedPassword == null
+                ? string.Empty : CryptoServices.GetDecryptedPassword(entry.EncryptedPassword);
+            if (stored != (password ?? string.Empty) && !mStore.LoadSecurity().AccessTokens.Any(t =>
+                    t.Owner != null && t.Owner.Data == user &&
+                    CryptoServices.GetDecryptedPassword(t.EncryptedSecret) == password))
+                throw new CmException("WRONG_CREDENTIALS", user, mServer);
+        }
+
         /// <summary>A user the list lacks gets an entry; its current password is then the configured one.</summary>
         public void ChangePassword(string user, string currentPassword, string newPassword)
         {

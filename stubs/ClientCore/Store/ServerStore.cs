@@ -30,6 +30,14 @@ namespace Codice.Client.Common.Store
 
         public string Server { get; private set; }
 
+        /// <summary>The WorkingMode of server.json (a SEIDWorkingMode name); UPWorkingMode unless set.</summary>
+        public SEIDWorkingMode GetWorkingMode()
+        {
+            string mode = LoadServer().WorkingMode;
+            return string.IsNullOrEmpty(mode)
+                ? SEIDWorkingMode.UPWorkingMode : (SEIDWorkingMode)Enum.Parse(typeof(SEIDWorkingMode), mode);
+        }
+
         public List<RepositoryInfo> GetRepositories()
         {
             return LoadServer().Repositories.Cast<RepositoryInfo>().ToList();
@@ -179,6 +187,7 @@ namespace Codice.Client.Common.Store
         class ServerState
         {
             public long LastRepositoryId;
+            public string WorkingMode;
             public List<StoredRepository> Repositories = new List<StoredRepository>();
         }
 
