@@ -106,9 +106,9 @@ namespace Cm.Tests
             Assert.Equal("br:/main@rep:quake@localhost:8087", Cm("gtb", "1234").Out.Trim());
 
             File.WriteAllText(Path.Combine(mCm.Home, ".cmclient", "issuetracker.conf"), "mode=TaskOnBranch\nprefix=task\n");
-            Cm("br", "br:/main/task77");
+            Cm("br", "br:/main/task77", "-c=fix");
             Assert.Equal("TaskOnBranch task", Cm("issuetracker", "status").Out.Trim());
-            Assert.Equal("/main/task77", Cm("gettaskbranches", "77", "--format={name}").Out.Trim());
+            Assert.Equal("/main/task77|fix", Cm("gettaskbranches", "77", "--format={name}|{comment}").Out.Trim());
         }
 
         [Fact]

@@ -105,6 +105,7 @@ namespace Cm.Tests
             Assert.Equal("- two\n+ TWO\n+ four\n", Cm("diff", "a.txt").Out);
             Assert.Contains("no changes for nothere", Cm("diff", "cs:1", "cs:2", "nothere").Err);
             Assert.Equal("1 lines changed, 1 added, 0 deleted", Cm("dm", "a.txt#cs:1", "a.txt#cs:2").Out.Trim());
+            Assert.Equal("1/1/0", Cm("dm", "a.txt#cs:1", "a.txt#cs:2", "--format={0}/{1}/{2}").Out.Trim());
 
             string patch = Cm("patch", "cs:1", "cs:2").Out;
             Assert.Contains("+++ b/a.txt", patch);
@@ -117,6 +118,9 @@ namespace Cm.Tests
         [Fact]
         public void LsAndFileinfoShowTheLoadedRevisions()
         {
+            string[] sizeAndIds = Cm("ls", "a.txt", "--format={formattedsize}|{revid}|{parentrevid}").Out.Trim().Split('|');
+            Assert.Equal("19 bytes", sizeAndIds[0]);
+            Assert.NotEqual(sizeAndIds[1], sizeAndIds[2]);
             Write("priv.txt", "p");
             Assert.Equal(0, Cm("co", "a.txt").Code);
             string ls = Cm("ls", "--format={name}|{changeset}|{checkout}|{location}").Out;

@@ -123,13 +123,14 @@ namespace Cm.Tests
             Assert.Equal("5\n2", Cm("wktreenodestatus", "a.txt", "c.txt").Out.Trim());
             Assert.Contains("Locally changed " + Path.Combine(mWk, "a.txt"), Cm("gs", "a.txt").Out);
 
-            var (code, output, _) = Cm("unc", "a.txt");
+            var (code, output, _) = Cm("unc", "a.txt", "--format=U {0}");
             Assert.Equal(0, code);
-            Assert.Contains("a.txt", output);
+            Assert.Contains("U " + Path.Combine(mWk, "a.txt"), output);
             Assert.Equal("a", Read("a.txt"));
 
             Assert.Equal(0, Cm("co", "src/b.txt").Code);
             Assert.Contains("src/b.txt", Cm("fco").Out);
+            Assert.Equal(Environment.UserName, Cm("fco", "--format={1}").Out.Trim());
             Assert.Contains("src/b.txt", Cm("unuc", "src/b.txt").Out);
             Assert.Empty(Cm("fco").Out.Trim());
 

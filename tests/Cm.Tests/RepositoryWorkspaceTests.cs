@@ -27,6 +27,15 @@ namespace Cm.Tests
 
             Assert.Equal("alice", mCm.Run("whoami").Out.Trim());
             Assert.Equal(0, mCm.Run("checkconnection").Code);
+
+            // The server checks the credentials: a wrong password, an unknown user, a deactivated one.
+            string other = "--clientconf=" + Path.Combine(mCm.Home, "other.conf");
+            mCm.Run("configure", "--language=en", "--workingmode=UPWorkingMode", "--user=alice", "--password=bad", "--server=build:9090", other);
+            Assert.Contains("password of alice", mCm.Run("checkconnection", other).Err);
+            mCm.Run("configure", "--language=en", "--workingmode=UPWorkingMode", "--user=eve", "--password=secret", "--server=build:9090", other);
+            Assert.Equal(1, mCm.Run("cc", other).Code);
+            mCm.Run("deactivateuser", "alice");
+            Assert.Contains("deactivated", mCm.Run("cc").Err);
             Assert.Equal(Path.Combine(mCm.Home, ".cmclient", "client.conf"), mCm.Run("getconfig", "location").Out.Trim());
         }
 
@@ -51,6 +60,13 @@ namespace Cm.Tests
 
             Assert.Equal(0, mCm.Run("profile", "delete", "1").Code);
             Assert.DoesNotContain("other:9000", mCm.Run("profile").Out);
+
+            // Asked interactively, a server whose state makes it an LDAP one gets a profile.
+            string ldap = Path.Combine(mCm.Home, ".cmclient", "servers", "ldap_9000");
+            Directory.CreateDirectory(ldap);
+            File.WriteAllText(Path.Combine(ldap, "server.json"), "{\"WorkingMode\":\"LDAPWorkingMode\"}");
+            Assert.Contains("ldap:9000_LDAPWorkingMode created", mCm.RunIn(mCm.Home, "ldap:9000\ndan\npw\n", "profile", "create").Out);
+            Assert.DoesNotContain("UPWorkingMode", mCm.Run("help", "profile", "create").Out);
         }
 
         [Fact]
@@ -103,6 +119,7 @@ namespace Cm.Tests
             Assert.Equal(0, mCm.Run("repo", "rename", "doom", "doom3").Code);
             Assert.Equal(0, mCm.Run("wk", "rename", "wk:second", "two").Code);
             Assert.Equal(0, mCm.Run("cwk", "wk:two", moved).Code);
+            Assert.Contains("wk:nosuch was not found", mCm.Run("rnwk", "wk:nosuch", "x").Err);
             Assert.Equal("two " + moved, mCm.Run("gwp", moved).Out.Trim());
             Assert.Equal("Branch /main@doom3@localhost:8087", mCm.Run("workspaceinfo", moved).Out.Trim());
             Assert.Equal(

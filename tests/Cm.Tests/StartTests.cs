@@ -93,6 +93,7 @@ namespace Cm.Tests
             Assert.Equal(0, mCm.Run("configure", "--language=en", "--workingmode=UPWorkingMode",
                 "--username=" + Environment.UserName, "--password=pw", "--server=localhost:8087").Code);
             Assert.Equal(Environment.UserName, mCm.Run("whoami").Out.Trim());
+            Assert.DoesNotContain("<server>", mCm.Run("help", "whoami").Out);
         }
 
         [Fact]
@@ -115,6 +116,7 @@ namespace Cm.Tests
             var result = await shell.WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Equal(0, result.Code);
             Assert.Contains("1.0.0.0", result.Out);
+            Assert.Equal(1, mCm.Run("shell", Path.Combine(mCm.Home, "no", "dir", "f")).Code);
         }
 
         static void WaitFor(Func<bool> condition)
