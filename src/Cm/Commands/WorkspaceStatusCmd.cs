@@ -203,8 +203,8 @@ namespace Codice.Client.Cm.Commands
             printerParams.HasToForcePrintWkRootRelativePaths = options.bForceWkRootRelativePrinting;
             printerParams.HasToForcePrintFullPaths = options.bForceFullPathsPrinting;
             // Machine-readable output always forces the legacy table and drops the new header and
-            // pretty format.
-            printerParams.NewHeader = options.bNewHeader && !bMachineReadable;
+            // pretty format. --noheader, --nostatus and --short drop the header too.
+            printerParams.NewHeader = options.bNewHeader && !bMachineReadable && !options.bNoStatus;
             printerParams.LegacyTableFormat = options.bLegacyTableFormat || bMachineReadable;
             printerParams.PrettyFormat = options.bPrettyFormat && !bMachineReadable;
             // Changed items count as verified only when content was checked, meaning FindChanged

@@ -370,7 +370,8 @@ namespace Codice.Client.BaseCommands.WkStatus.Printers
                 return;
             }
 
-            if (printerParams != null && printerParams.NewHeader && output.WorkspaceConfiguration != null)
+            bool bNewHeader = printerParams != null && printerParams.NewHeader && output.WorkspaceConfiguration != null;
+            if (bNewHeader)
             {
                 WorkspaceConfiguration config = output.WorkspaceConfiguration;
                 string line = string.Format("{0}{1}@{2}",
@@ -383,13 +384,13 @@ namespace Codice.Client.BaseCommands.WkStatus.Printers
                 }
 
                 notifier.NotifyMessage(line);
-                return;
             }
 
             if (output.WorkspaceStatusList == null)
                 return;
 
-            foreach (object status in output.WorkspaceStatusList)
+            // The new header stands for the first status (the loaded changeset); the selector follows it.
+            foreach (object status in output.WorkspaceStatusList.Cast<object>().Skip(bNewHeader ? 1 : 0))
             {
                 if (status != null)
                     notifier.NotifyMessage(status.ToString());
