@@ -58,10 +58,12 @@ namespace Codice.Client.Cm.Commands
 
                 bool shouldRemovePatterns = GetRemovePatterns(cla);
 
+                // Without --allworkspaces and --workspace, the current workspace is used.
+                if (mode == FilterMode.Workspace && string.IsNullOrEmpty(wkPath))
+                    wkPath = CurrentDirectory.Get();
+
                 WorkspaceInfo wkInfo = GetWorkspaceInfo(wkPath);
 
-                // Without --allworkspaces, a workspace must be named through --workspace;
-                // otherwise the usage text is shown.
                 if (mode == FilterMode.Workspace && wkInfo == null)
                 {
                     notifier.NotifyError(GetUsage(cla));

@@ -167,6 +167,10 @@ namespace Codice.Client.Cm.Commands
         {
             switch (status)
             {
+                case Codice.Client.Commands.Status.Private:
+                    return BaseCommandsLocalization.GetString(
+                        BaseCommandsLocalization.Name.Private);
+
                 case Codice.Client.Commands.Status.PrivateUnmovable:
                     return BaseCommandsLocalization.GetString(
                         BaseCommandsLocalization.Name.UnmovablePrivateObjectStatus);

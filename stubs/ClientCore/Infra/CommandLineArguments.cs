@@ -151,7 +151,7 @@ namespace Codice.Client.Common
                 if (mbExpandWildcards && ContainsWildcards(arg))
                 {
                     WildcardArgument wildcard = GetWildCardArgument(arg);
-                    result.AddRange(GetMatchingItems(new FsReader(), wildcard, true, true, false));
+                    result.AddRange(GetMatchingItems(new FsReader(), wildcard, true, true, false, false));
                     continue;
                 }
 
@@ -257,12 +257,17 @@ namespace Codice.Client.Common
                 ? RegexOptions.None : RegexOptions.IgnoreCase);
         }
 
+        /// <summary>
+        /// The entries of the wildcard's directory whose names match; in a workspace (unless
+        /// bWorkspace is false) also its controlled items that are no longer on disk.
+        /// </summary>
         public static List<string> GetMatchingItems(
             FsReader fsReader,
             WildcardArgument wildcardArg,
             bool bDirectories,
             bool bFiles,
-            bool bRecursive)
+            bool bRecursive,
+            bool bWorkspace = true)
         {
             List<string> result = new List<string>();
             if (wildcardArg == null)
@@ -270,17 +275,19 @@ namespace Codice.Client.Common
 
             Regex regex = WildcardToRegex(wildcardArg.Wildcard);
             CollectMatches(fsReader ?? new FsReader(), Path.GetFullPath(wildcardArg.Directory),
-                regex, bDirectories, bFiles, bRecursive, result);
+                regex, bDirectories, bFiles, bRecursive, bWorkspace, result);
             return result;
         }
 
         static void CollectMatches(
             FsReader reader, string dir, Regex regex,
-            bool bDirectories, bool bFiles, bool bRecursive, List<string> result)
+            bool bDirectories, bool bFiles, bool bRecursive, bool bWorkspace, List<string> result)
         {
             IList<FsNode> nodes = reader.GetNodes(dir);
             if (nodes == null)
                 return;
+            if (bWorkspace)
+                nodes = nodes.Concat(Store.PendingWorkspace.GetMissingNodes(dir)).ToList();
 
             foreach (FsNode node in nodes)
             {
@@ -290,7 +297,7 @@ namespace Codice.Client.Common
                     result.Add(full);
 
                 if (bRecursive && node.IsDir && !node.IsSymlink)
-                    CollectMatches(reader, full, regex, bDirectories, bFiles, bRecursive, result);
+                    CollectMatches(reader, full, regex, bDirectories, bFiles, bRecursive, bWorkspace, result);
             }
         }
 
@@ -407,7 +414,7 @@ namespace Codice.Client.Common
                 if (cla.ExpandsWildcards() && CommandLineArguments.ContainsWildcards(arg))
                 {
                     foreach (string match in CommandLineArguments.GetMatchingItems(
-                        new FsReader(), CommandLineArguments.GetWildCardArgument(arg), true, true, false))
+                        new FsReader(), CommandLineArguments.GetWildCardArgument(arg), true, true, false, false))
                         result.Add(GetPath(match, bProcessSymlinks));
                     continue;
                 }

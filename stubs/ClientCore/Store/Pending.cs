@@ -154,6 +154,20 @@ namespace Codice.Client.Common.Store
             return index <= 0 ? "/" : cmPath.Substring(0, index);
         }
 
+        /// <summary>The controlled items right in a directory of a workspace that the disk no longer has (deleted, moved away).</summary>
+        public static IEnumerable<FsNode> GetMissingNodes(string dir)
+        {
+            WorkspaceInfo wkInfo = WorkspaceStore.FindByPath(dir);
+            if (wkInfo == null)
+                return Enumerable.Empty<FsNode>();
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            string dirCm = wk.ToCmPath(dir);
+            return wk.GetView().Values.Concat(wk.GetLoadedItems().Values)
+                .Where(i => i.CmPath != "/" && GetParent(i.CmPath) == dirCm &&
+                    !File.Exists(wk.ToFullPath(i.CmPath)) && !Directory.Exists(wk.ToFullPath(i.CmPath)))
+                .GroupBy(i => i.CmPath).Select(g => new FsNode(Path.GetFileName(g.Key), g.First().IsDir, false, true, 0, DateTime.MinValue, -1));
+        }
+
         public static bool IsSameOrUnder(string cmPath, string dir)
         {
             return dir == "/" || cmPath == dir || cmPath.StartsWith(dir + "/", StringComparison.Ordinal);
@@ -287,17 +301,23 @@ namespace Codice.Client.Common.Store
                 .Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
         }
 
-        /// <summary>A rule starting with "/" matches that path and below; any other rule matches a name (with * and ?).</summary>
+        /// <summary>A rule starting with "/" matches that path and below; any other rule matches a name (both with * and ?).</summary>
         static bool IsIgnored(string cmPath, List<string> rules)
         {
             foreach (string rule in rules)
             {
-                if (rule.StartsWith("/") ? IsSameOrUnder(cmPath, rule.TrimEnd('/'))
-                    : cmPath.Split('/').Any(part => System.Text.RegularExpressions.Regex.IsMatch(part,
-                        "^" + System.Text.RegularExpressions.Regex.Escape(rule).Replace("\\*", ".*").Replace("\\?", ".") + "$")))
+                if (rule.StartsWith("/")
+                    ? System.Text.RegularExpressions.Regex.IsMatch(cmPath, "^" + ToRegex(rule.TrimEnd('/'), "[^/]") + "(/.*)?$")
+                    : cmPath.Split('/').Any(part => System.Text.RegularExpressions.Regex.IsMatch(part, "^" + ToRegex(rule, ".") + "$")))
                     return true;
             }
             return false;
+        }
+
+        /// <summary>A rule as a regular expression: * and ? stand for any characters of the kind given.</summary>
+        static string ToRegex(string rule, string anyChar)
+        {
+            return System.Text.RegularExpressions.Regex.Escape(rule).Replace("\\*", anyChar + "*").Replace("\\?", anyChar);
         }
 
         static bool IsWanted(ChangeTypes types, WorkspaceStatusOptions options)
@@ -397,6 +417,15 @@ namespace Codice.Client.Common.Store
             if (item.Node == null)
                 return item;
             long itemId = item.Node.RevInfo.ItemId;
+            // Another workspace of the repository holding the file's lock refuses the checkout.
+            foreach (WorkspaceInfo other in WorkspaceStore.GetAll().Where(w => !item.IsDir && !w.Equals(WkInfo)))
+            {
+                WorkspaceState otherState = WorkspaceStore.Load(other);
+                ItemLock held = otherState.Locks.FirstOrDefault(l => l.ItemId == itemId);
+                if (held != null && otherState.RepositoryId.Equals(State.RepositoryId) &&
+                    string.Equals(otherState.Server, State.Server, StringComparison.OrdinalIgnoreCase))
+                    throw new CmException("ITEM_LOCKED", path, held.Owner, other.Name);
+            }
             if (!State.CheckedOut.Contains(itemId))
                 State.CheckedOut.Add(itemId);
             if (!item.IsDir && !State.Locks.Any(l => l.ItemId == itemId))

@@ -278,15 +278,19 @@ namespace Codice.Client.BaseCommands
 
     public partial class WorkspaceStatusCmdImpl
     {
-        /// <summary>The loaded changeset and the repository, as the header shows them.</summary>
+        /// <summary>The loaded changeset and the repository, as the header shows them; then the selector when asked.</summary>
         public IList GetStatus(WorkspaceInfo wkInfo, bool bSelector)
         {
             WorkspaceState state = WorkspaceStore.Load(wkInfo);
-            return new List<WorkspaceStatus>
+            List<WorkspaceStatus> result = new List<WorkspaceStatus>
             {
                 new WorkspaceStatus("cs", "cs:" + state.ChangesetId,
                     WorkspaceStore.GetRepository(state).GetRepSpec().ToString()),
             };
+            if (bSelector)
+                result.Add(new WorkspaceStatus("selector",
+                    CmConnection.Get().GetSelectorHandler().GetSelector(wkInfo, false).ToString(), null));
+            return result;
         }
 
         /// <summary>The merge links the next check-in records, under the root mount; none without a pending merge.</summary>
@@ -337,14 +341,18 @@ namespace Codice.Client.BaseCommands
                     .Where(p => !wk.ToCmPath(p).StartsWith("/" + WorkspaceStore.METADATA_FOLDER)).OrderBy(p => p, StringComparer.Ordinal))
                 : new[] { path };
             RepositoryInfo repInfo = WorkspaceStore.GetRepository(wk.State);
+            List<BranchInfo> branches = wk.Server.LoadRepository(repInfo).Branches;
 
             foreach (string itemPath in paths)
             {
                 string fullPath = Path.GetFullPath(itemPath);
+                if (!view.ContainsKey(wk.ToCmPath(fullPath)) && !File.Exists(fullPath) && !Directory.Exists(fullPath))
+                    throw new CmException("CMD_ITEM_DOES_NOT_EXIST", itemPath);
                 Status status = ToGetStatus(PendingStatus.Of(wk, view, changes, fullPath));
                 WkItem item;
                 if ((modifiers & GetStatusModifiers.WithRevInfo) != 0 && view.TryGetValue(wk.ToCmPath(fullPath), out item) && item.Node != null)
-                    mNotifier.DisplayObject(new object[] { fullPath, status, item.Node.RevInfo, repInfo, null });
+                    mNotifier.DisplayObject(new object[] { fullPath, status, item.Node.RevInfo, repInfo,
+                        branches.FirstOrDefault(b => b.Id == item.Node.RevInfo.BranchId) });
                 else
                     mNotifier.DisplayObject(new object[] { fullPath, status });
             }
@@ -392,11 +400,15 @@ namespace Codice.Client.BaseCommands
             WorkspaceStatusOptions options = WorkspaceStatusOptions.FindChanged;
             if ((modifiers & FindChangedModifiers.OnlyChanged) == 0)
                 options |= WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts;
-            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, options,
-                (modifiers & FindChangedModifiers.Recursive) != 0 || Directory.Exists(path)))
+            string cmPath = wk.ToCmPath(path);
+            // Without -R only the path itself and the items right in it.
+            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, options, true).Where(c =>
+                (modifiers & FindChangedModifiers.Recursive) != 0 || PendingWorkspace.GetParent(wk.ToCmPath(c.Path)) == cmPath ||
+                wk.ToCmPath(c.Path) == cmPath))
             {
+                // The node as the workspace has it: a checked-out or added item carries its local revision.
                 mNotifier.DisplayObject(new ChangedItem(change.Path,
-                    new WorkspaceTreeNode(Path.GetFileName(change.Path), change.RevInfo, null)));
+                    Revisions.GetWorkspaceNode(wk.WkInfo, change.Path, false, false)));
             }
         }
     }
@@ -466,7 +478,7 @@ namespace Codice.Client.BaseCommands
 
     public partial class UndoChangeCmdImpl
     {
-        /// <summary>Puts back the loaded content of changed files, keeping them checked out.</summary>
+        /// <summary>Puts back the loaded content of changed files (those under a directory), keeping them checked out.</summary>
         public void UndoChange(IList<string> paths)
         {
             foreach (string path in paths)
@@ -476,6 +488,15 @@ namespace Codice.Client.BaseCommands
                     PendingWorkspace wk = PendingWorkspace.ForPath(path);
                     WkItem item = wk.GetItem(path);
                     string fullPath = Path.GetFullPath(path);
+                    if (item.IsDir)
+                    {
+                        foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, WorkspaceStatusOptions.FindChanged, true))
+                        {
+                            wk.Restore(wk.GetItem(change.Path).Node, change.Path);
+                            mNotifier.DisplayObject(change.Path);
+                        }
+                        continue;
+                    }
                     if (item.Node == null || item.IsDir || !File.Exists(fullPath) ||
                         !PendingWorkspace.IsChanged(item.Node, fullPath))
                         throw new CmException("CMD_GENERIC_ITEMDOESNOTEXIST", path);
