@@ -56,6 +56,9 @@ namespace Cm.Tests
             Assert.Contains(" AD c.txt", status);
             Assert.Contains("cs:1@r@localhost:8087", Cm("status", "--compact").Out);
             Assert.Equal("br:/main@r@localhost:8087 (cs:1 - head)", Cm("status", "--header").Out.Trim());
+            Assert.DoesNotContain("br:/main", Cm("status", "--noheader").Out);
+            Assert.DoesNotContain("br:/main", Cm("status", "--nostatus").Out);
+            Assert.Contains("smartbranch \"/main\"", Cm("status", "--selector").Out);
             Assert.Contains(Path.Combine(mWk, "c.txt"), Cm("status", "--short").Out);
             Assert.Contains($"MV 0% {Path.Combine(mWk, "src", "b.txt")} {Path.Combine(mWk, "src", "b2.txt")}",
                 Cm("status", "--machinereadable").Out);
@@ -75,6 +78,10 @@ namespace Cm.Tests
             Assert.Equal("b", Read("src/b2.txt"));
             Assert.Equal("c", Read("c.txt"));
             Assert.Empty(Cm("status", "--machinereadable", "--noheader").Out.Trim());
+            // Without a path, undo also finds what is no longer on disk.
+            Assert.Equal(0, Cm("rm", "c.txt").Code);
+            Assert.Equal(0, Cm("undo", "-r").Code);
+            Assert.Equal("c", Read("c.txt"));
 
             Write("c.txt", "c3");
             Assert.Equal(0, Cm("ci", "--all", "--commentsfile=" + Path.Combine(mCm.Home, "comment")).Code);
@@ -106,6 +113,17 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("unlock", "a.txt").Code);
             Assert.Empty(Cm("lock", "list").Out.Trim());
 
+            // While one workspace holds the lock, another refuses the checkout.
+            string wk2 = Path.Combine(mCm.Home, "wk2");
+            Assert.Equal(0, mCm.Run("workspace", "create", "wk2", wk2, "r").Code);
+            Assert.Equal(0, mCm.RunIn(wk2, null, "update").Code);
+            Assert.Equal(0, Cm("co", "a.txt").Code);
+            var (code, _, error) = mCm.RunIn(wk2, null, "co", "a.txt");
+            Assert.NotEqual(0, code);
+            Assert.Contains("is locked by", error);
+            Assert.Equal(0, Cm("unco", "a.txt").Code);
+            Assert.Equal(0, mCm.RunIn(wk2, null, "co", "a.txt").Code);
+
             Assert.Equal(0, Cm("clist", "create", "ui", "screen").Code);
             Assert.Equal(0, Cm("clist", "add", "ui", "a.txt").Code);
             Assert.Equal(0, Cm("clist", "edit", "ui", "ux").Code);
@@ -122,11 +140,26 @@ namespace Cm.Tests
             Assert.Equal(Path.Combine(mWk, "c.txt"), Cm("fp").Out.Trim());
             Assert.Equal("5\n2", Cm("wktreenodestatus", "a.txt", "c.txt").Out.Trim());
             Assert.Contains("Locally changed " + Path.Combine(mWk, "a.txt"), Cm("gs", "a.txt").Out);
+            Assert.Contains("Private " + Path.Combine(mWk, "c.txt"), Cm("gs", "c.txt").Out);
+            Assert.Contains("does not exist", Cm("gs", "nosuch.txt").Err);
+            Assert.Contains("br:/main#1", Cm("gs", "--withrevinfo", "--format={0} {5}", "src/b.txt").Out);
 
             var (code, output, _) = Cm("unc", "a.txt");
             Assert.Equal(0, code);
             Assert.Contains("a.txt", output);
             Assert.Equal("a", Read("a.txt"));
+            Write("src/b.txt", "b2");
+            Assert.Equal(0, Cm("unc", "-R", "src").Code);
+            Assert.Equal("b", Read("src/b.txt"));
+
+            // fc tells checked-out (4), added (3) and changed (5) items; without -R not those in subfolders.
+            Assert.Equal(0, Cm("co", "a.txt").Code);
+            Assert.Equal(0, Cm("add", "c.txt").Code);
+            Write("src/b.txt", "b2");
+            Assert.Equal($"{Path.Combine(mWk, "a.txt")} 4\n{Path.Combine(mWk, "c.txt")} 3",
+                Cm("fc", "--format={0} {1}").Out.Trim());
+            Assert.EndsWith("b.txt 5", Cm("fc", "--format={0} {1}", "-R").Out.Trim());
+            Assert.Equal(0, Cm("undo", ".", "-r").Code);
 
             Assert.Equal(0, Cm("co", "src/b.txt").Code);
             Assert.Contains("src/b.txt", Cm("fco").Out);
@@ -141,6 +174,12 @@ namespace Cm.Tests
 
             Assert.Equal(0, Cm("addignorepattern", "--workspace=wk", "c.txt").Code);
             Assert.Contains(" IG c.txt", Cm("status", "--ignored").Out);
+            // Without --workspace the current one; a rooted rule with a wildcard.
+            Write("src/x.o", "o");
+            Write("x.o", "o");
+            Assert.Equal(0, Cm("addignorepattern", "/src/*.o").Code);
+            Assert.Contains(" IG src/x.o", Cm("status", "--ignored").Out);
+            Assert.Contains(" PR x.o", Cm("status", "--private").Out);
 
             Write("src/b.txt", "b2");
             (code, output, _) = Cm("autoci", "-c=auto");
