@@ -410,25 +410,31 @@ namespace Codice.Client.Common.Store
             return result;
         }
 
-        /// <summary>Checks out a controlled item; a file also gets the exclusive lock.</summary>
-        public WkItem Checkout(string path)
+        /// <summary>
+        /// Checks out a controlled item; a file also gets the exclusive lock, unless another workspace of
+        /// the repository holds it: then a checkout asked for (bRefuseLocked) is refused, one of a merge goes without.
+        /// </summary>
+        public WkItem Checkout(string path, bool bRefuseLocked = false)
         {
             WkItem item = GetItem(path);
             if (item.Node == null)
                 return item;
             long itemId = item.Node.RevInfo.ItemId;
-            // Another workspace of the repository holding the file's lock refuses the checkout.
+            bool bLockedElsewhere = false;
             foreach (WorkspaceInfo other in WorkspaceStore.GetAll().Where(w => !item.IsDir && !w.Equals(WkInfo)))
             {
                 WorkspaceState otherState = WorkspaceStore.Load(other);
                 ItemLock held = otherState.Locks.FirstOrDefault(l => l.ItemId == itemId);
-                if (held != null && otherState.RepositoryId.Equals(State.RepositoryId) &&
-                    string.Equals(otherState.Server, State.Server, StringComparison.OrdinalIgnoreCase))
+                if (held == null || !otherState.RepositoryId.Equals(State.RepositoryId) ||
+                    !string.Equals(otherState.Server, State.Server, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                if (bRefuseLocked)
                     throw new CmException("ITEM_LOCKED", path, held.Owner, other.Name);
+                bLockedElsewhere = true;
             }
             if (!State.CheckedOut.Contains(itemId))
                 State.CheckedOut.Add(itemId);
-            if (!item.IsDir && !State.Locks.Any(l => l.ItemId == itemId))
+            if (!item.IsDir && !bLockedElsewhere && !State.Locks.Any(l => l.ItemId == itemId))
                 State.Locks.Add(new ItemLock
                 {
                     Id = Guid.NewGuid(),

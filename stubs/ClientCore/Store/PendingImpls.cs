@@ -55,7 +55,7 @@ namespace Codice.Client.BaseCommands
                 try
                 {
                     PendingWorkspace wk = PendingWorkspace.ForPath(path);
-                    WkItem item = wk.Checkout(path);
+                    WkItem item = wk.Checkout(path, true);
                     wk.Save();
                     result.WkNodes.Add(new WorkspaceTreeNode(path, item.Node == null ? null : item.Node.RevInfo, null));
                 }
@@ -401,10 +401,10 @@ namespace Codice.Client.BaseCommands
             if ((modifiers & FindChangedModifiers.OnlyChanged) == 0)
                 options |= WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts;
             string cmPath = wk.ToCmPath(path);
+            bool bRecursive = (modifiers & FindChangedModifiers.Recursive) != 0;
             // Without -R only the path itself and the items right in it.
-            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, options, true).Where(c =>
-                (modifiers & FindChangedModifiers.Recursive) != 0 || PendingWorkspace.GetParent(wk.ToCmPath(c.Path)) == cmPath ||
-                wk.ToCmPath(c.Path) == cmPath))
+            foreach (ChangeInfo change in PendingLocal.Select(wk, new[] { path }, options, true).Where(c => bRecursive ||
+                wk.ToCmPath(c.Path) == cmPath || PendingWorkspace.GetParent(wk.ToCmPath(c.Path)) == cmPath))
             {
                 // The node as the workspace has it: a checked-out or added item carries its local revision.
                 mNotifier.DisplayObject(new ChangedItem(change.Path,
