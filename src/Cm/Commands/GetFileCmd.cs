@@ -363,6 +363,8 @@ namespace Codice.Client.Cm.Commands
                 if (!String.IsNullOrEmpty(fileInfo.error))
                 {
                     notifier.NotifyError(fileInfo.error);
+                    // Nothing was written for it, so nothing is printed for it.
+                    revisionsData.TmpFiles.Remove(fileInfo.outputFile);
                     iExitCode = 1;
                 }
             }

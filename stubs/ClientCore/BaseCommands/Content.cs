@@ -43,21 +43,55 @@ namespace Codice.Client.Common.Store
             return RepositoryState.Resolve(repSpec, CurrentRepository(), repSpec == null ? string.Empty : repSpec.ToString());
         }
 
-        /// <summary>For each line of the revision, the revision that last changed it.</summary>
-        public static List<AnnotateInfo> Annotate(RepositoryInfo repInfo, RevisionInfo rev)
+        /// <summary>
+        /// For each line of the revision, then of the local file when there is one, the revision that last
+        /// changed it (a local line has changeset -1). Lines compare as the comparison method says
+        /// (ignoring end of lines and/or white space), read in the given encoding (UTF-8 without one).
+        /// </summary>
+        public static List<AnnotateInfo> Annotate(
+            RepositoryInfo repInfo, RevisionInfo rev, string localFile, string comparisonMethod, string encoding)
         {
+            Codice.CM.Client.Differences.ComparisonMethodTypes method;
+            Codice.CM.Client.Differences.ComparisonMethod.TryGetTypeFromString(comparisonMethod, out method);
+            Encoding textEncoding = EncodingManager.GetEncodingFromType(encoding) ?? Encoding.UTF8;
+
+            List<KeyValuePair<RevisionInfo, byte[]>> versions = RepositoryState.Of(repInfo).GetItemRevisions(rev)
+                .Select(each => new KeyValuePair<RevisionInfo, byte[]>(each, ReadContent(repInfo, each))).ToList();
+            if (localFile != null)
+                versions.Add(new KeyValuePair<RevisionInfo, byte[]>(new RevisionInfo
+                {
+                    Id = -1, ItemId = rev.ItemId, ParentId = rev.Id, BranchId = -1, Changeset = -1, Type = rev.Type,
+                    Owner = UserInfo.Get().GetCurrentSEID(), UtcTimeStamp = File.GetLastWriteTimeUtc(localFile),
+                    Comment = string.Empty, RepId = rev.RepId,
+                }, File.ReadAllBytes(localFile)));
+
             List<AnnotateInfo> result = new List<AnnotateInfo>();
             string[] previous = new string[0];
-            foreach (RevisionInfo each in RepositoryState.Of(repInfo).GetItemRevisions(rev))
+            foreach (KeyValuePair<RevisionInfo, byte[]> each in versions)
             {
-                string[] lines = ReadLines(repInfo, each);
-                int[] match = LineDiff.Match(previous, lines);
+                string text = textEncoding.GetString(each.Value);
+                List<string> lines = text.Split('\n').Select(line => line + "\n").ToList();
+                lines[lines.Count - 1] = lines[lines.Count - 1].TrimEnd('\n');
+                if (lines[lines.Count - 1].Length == 0)
+                    lines.RemoveAt(lines.Count - 1);
+                string[] keys = lines.Select(line => CompareKey(line, method)).ToArray();
+                int[] match = LineDiff.Match(previous, keys);
                 result = lines.Select((line, i) => match[i] >= 0
                     ? new AnnotateInfo(result[match[i]].Rev, line, false)
-                    : new AnnotateInfo(each, line, false)).ToList();
-                previous = lines;
+                    : new AnnotateInfo(each.Key, line, false)).ToList();
+                previous = keys;
             }
             return result;
+        }
+
+        /// <summary>What of a line (with its end of line) is compared: without the end of line and/or without white space.</summary>
+        static string CompareKey(string line, Codice.CM.Client.Differences.ComparisonMethodTypes method)
+        {
+            if ((method & Codice.CM.Client.Differences.ComparisonMethodTypes.IgnoreEol) != 0)
+                line = line.TrimEnd('\r', '\n');
+            if ((method & Codice.CM.Client.Differences.ComparisonMethodTypes.IgnoreWhitespaces) != 0)
+                line = new string(line.Where(c => c == '\r' || c == '\n' || !char.IsWhiteSpace(c)).ToArray());
+            return line;
         }
 
         /// <summary>Writes the content of a revision where the workspace has the item, as a checkout.</summary>
@@ -153,7 +187,12 @@ namespace Codice.Client.BaseCommands
             string comparisonMethod,
             string encoding)
         {
-            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo);
+            // A workspace path without a selector annotates the file as it is on disk.
+            PathUserRevSpec pathSpec = SpecParser.ParseRevSpec(
+                false, path, ClientConfig.Get().GetWorkspaceServer(), null) as PathUserRevSpec;
+            string localFile = pathSpec == null || pathSpec.repSpec != null || pathSpec.brName != null
+                || pathSpec.lbName != null || pathSpec.csNumber != null || !File.Exists(pathSpec.path) ? null : pathSpec.path;
+            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo, localFile, comparisonMethod, encoding);
         }
 
         public List<AnnotateInfo> AnnotateOnServer(
@@ -166,7 +205,7 @@ namespace Codice.Client.BaseCommands
             string encoding,
             IUnityOrgResolver unityOrgResolver)
         {
-            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo);
+            return Revisions.Annotate(Revisions.GetRepInfo(repSpec), revInfo, null, comparisonMethod, encoding);
         }
     }
 
@@ -399,16 +438,28 @@ namespace Codice.Client.BaseCommands
             try
             {
                 StringBuilder patch = new StringBuilder();
+                // A moved file is a Git-style rename (which patch applies), followed by its changes from the old path.
+                Dictionary<long, string> movedFrom = new Dictionary<long, string>();
                 foreach (ClientDiff clientDiff in Revisions.Diff(repInfo, srcChangesetId, dstChangesetId))
                 {
                     Difference diff = clientDiff.Diff;
-                    if (diff.IsDirectory || diff.Status == Difference.DiffNodeStatus.Moved)
+                    if (diff.IsDirectory)
                         continue;
+                    DiffMoved moved = diff as DiffMoved;
+                    if (moved != null)
+                    {
+                        movedFrom[moved.ItemId] = moved.SrcPath;
+                        patch.AppendFormat("diff --git a{0} b{1}\nrename from {2}\nrename to {3}\n",
+                            moved.SrcPath, moved.DstPath, moved.SrcPath.Substring(1), moved.DstPath.Substring(1));
+                        continue;
+                    }
                     string oldFile = Write(tmpDir, "old", repInfo, diff.Status == Difference.DiffNodeStatus.Added ? null : diff.Base);
                     string newFile = Write(tmpDir, "new", repInfo, diff.Status == Difference.DiffNodeStatus.Deleted ? null : diff.RevInfo);
                     string output;
-                    Patches.Run(diffExecutable, tmpDir, out output, "-u", "--label", "a" + diff.Path,
-                        "--label", "b" + diff.Path, oldFile, newFile);
+                    // A deleted file goes to /dev/null, so that patch removes it.
+                    Patches.Run(diffExecutable, tmpDir, out output, "-u",
+                        "--label", "a" + movedFrom.GetValueOrDefault(diff.RevInfo.ItemId, diff.Path),
+                        "--label", diff.Status == Difference.DiffNodeStatus.Deleted ? "/dev/null" : "b" + diff.Path, oldFile, newFile);
                     patch.Append(output);
                 }
                 File.WriteAllText(outputFile, patch.ToString());

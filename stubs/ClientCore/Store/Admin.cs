@@ -31,7 +31,7 @@ namespace Codice.Client.Common.Store
 
         /// <summary>
         /// The faults found in a repository: changesets whose branch or parent is missing, branch
-        /// heads that are not changesets, and file revisions whose data is gone without a purge.
+        /// heads that are not changesets, and file revisions whose data is gone without a purge or an archive.
         /// </summary>
         public List<string> CheckRepository(RepositoryInfo repInfo, out int changesets, out int revisions)
         {
@@ -54,7 +54,7 @@ namespace Codice.Client.Common.Store
                 .GroupBy(r => r.Id).Select(g => g.First()).ToList();
 
             foreach (RevisionInfo rev in files.Where(r => r.Hash != null && !state.PurgedRevisions.Contains(r.Id)
-                && !File.Exists(GetBlobPath(r.Hash))))
+                && !state.ArchivedRevisions.Contains(r.Id) && !File.Exists(GetBlobPath(r.Hash))))
                 result.Add(string.Format("revision {0} (cs:{1}) has no data ({2})", rev.Id, rev.Changeset, rev.Hash));
 
             changesets = state.Changesets.Count;

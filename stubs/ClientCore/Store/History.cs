@@ -101,6 +101,9 @@ namespace Codice.Client.Common.Store
                     Id = rev.Id, ItemId = rev.ItemId, ChangeSet = rev.Changeset, BranchId = rev.BranchId,
                     Type = rev.Type, Size = rev.Size, Hash = rev.Hash, Owner = rev.Owner,
                     Comment = rev.Comment, UtcTimeStamp = rev.UtcTimeStamp, GUID = rev.GUID, RepId = rev.RepId,
+                    DataStatus = state.ArchivedRevisions.Contains(rev.Id) ? HistoryRevision.DataAvailability.ARCHIVED
+                        : state.PurgedRevisions.Contains(rev.Id) ? HistoryRevision.DataAvailability.PURGED
+                        : HistoryRevision.DataAvailability.AVAILABLE,
                 });
                 BranchInfo branch = state.Branches.FirstOrDefault(b => b.Id == rev.BranchId);
                 if (branch != null)

@@ -553,11 +553,14 @@ namespace Codice.Client.Common.Store
             IndexTree(tree, null, parents, nodes);
 
             TreeChangedNode result = new TreeChangedNode(string.Empty, "/") { Normal = true };
+            // A directory whose children are added, moved or deleted gets a new revision too.
+            HashSet<TreeNode> changedDirs = new HashSet<TreeNode>();
 
             foreach (ChangeInfo change in changes.Where(c => c.Is(ChangeTypes.Deleted | ChangeTypes.LocalDeleted)))
             {
                 long itemId = change.RevInfo.ItemId;
                 parents[itemId].Children.Remove(nodes[itemId]);
+                changedDirs.Add(parents[itemId]);
                 result.AddChild(new TreeChangedNode(Path.GetFileName(change.Path), ToCmPath(change.Path)) { Deleted = true });
                 Forget(itemId, change.Path);
             }
@@ -570,6 +573,8 @@ namespace Codice.Client.Common.Store
                 TreeNode node = nodes[itemId];
                 parents[itemId].Children.Remove(node);
                 TreeNode newParent = FindDir(tree, GetParent(dstCm));
+                changedDirs.Add(parents[itemId]);
+                changedDirs.Add(newParent);
                 node.Name = Path.GetFileName(change.Path);
                 newParent.AddChild(node);
                 parents[itemId] = newParent;
@@ -593,10 +598,13 @@ namespace Codice.Client.Common.Store
                 TreeNode node = new TreeNode(Path.GetFileName(change.Path), new RevisionInfo
                 {
                     ItemId = repState.NewObjectId(),
-                    Type = change.IsDirectory ? EnumRevisionType.Directory : EnumRevisionType.Text,
+                    Type = change.IsDirectory ? EnumRevisionType.Directory
+                        : new FileTypeChecker(null, null, false).IsBinary(change.Path)
+                        ? EnumRevisionType.Binary : EnumRevisionType.Text,
                 });
                 node = PendingXlinks.ToNode(State, cmPath, node);
                 FindDir(tree, GetParent(cmPath)).AddChild(node);
+                changedDirs.Add(FindDir(tree, GetParent(cmPath)));
                 NewRevision(node, cset, repState, change.IsDirectory ? null : change.Path);
                 result.AddChild(new TreeChangedNode(node.Name, cmPath) { Added = true });
                 State.Added.Remove(cmPath);
@@ -617,6 +625,8 @@ namespace Codice.Client.Common.Store
                 Forget(itemId, change.Path);
             }
 
+            foreach (TreeNode dir in changedDirs.Where(d => d != tree && d.RevInfo.Changeset != cset.ChangesetId))
+                NewRevision(dir, cset, repState, null);
             if (!bShelve)
                 StoreMerge.OnCheckin(State, cset, tree, repState);
             NewRevision(tree, cset, repState, null);

@@ -88,8 +88,14 @@ namespace Codice.Client.Common.Store
         public static byte[] ReadContent(RepositoryInfo repInfo, RevisionInfo rev)
         {
             string blob = ServerStore.For(repInfo.Server).GetBlobPath(rev.Hash ?? string.Empty);
-            if (rev.Type == EnumRevisionType.Directory || !File.Exists(blob))
-                throw new CmException("REVISION_NOT_FOUND", rev.Id);
+            if (rev.Type == EnumRevisionType.Directory)
+                throw new CmException("GET_REVISION_DIRECTORY_NOT_SUPPORTED");
+            if (!File.Exists(blob))
+            {
+                RepositoryState state = RepositoryState.Of(repInfo);
+                throw new CmException(state.ArchivedRevisions.Contains(rev.Id) ? "REVISION_DATA_ARCHIVED"
+                    : state.PurgedRevisions.Contains(rev.Id) ? "REVISION_DATA_PURGED" : "REVISION_NOT_FOUND", rev.Id);
+            }
             return File.ReadAllBytes(blob);
         }
 
