@@ -55,12 +55,16 @@ namespace Cm.Tests
             Assert.Equal("one\ntwo\nthree\n", Cm("getfile", "a.txt#cs:1").Out);
             Assert.Equal("c\n", Cm("cat", "serverpath:/c.txt#cs:3").Out);
             string firstRev = History("a.txt")[0].Split(':')[1];
-            Assert.Equal(0, Cm("cat", "revid:" + firstRev, "--file=" + Path.Combine(mCm.Home, "old.txt")).Code);
+            Assert.Equal(0, Cm("cat", "revid:" + firstRev + "@r", "--file=" + Path.Combine(mCm.Home, "old.txt")).Code);
             Assert.Equal("one\ntwo\nthree\n", File.ReadAllText(Path.Combine(mCm.Home, "old.txt")));
 
             var (code, _, error) = Cm("cat", "revid:999");
             Assert.Equal(1, code);
             Assert.Contains("revid:999 could not be downloaded", error);
+            (code, _, error) = Cm("cat", "src");
+            Assert.Equal(1, code);
+            Assert.Contains("The revision of a directory cannot be downloaded.", error);
+            Assert.DoesNotContain("Could not find file", error);
 
             Assert.Equal(0, Cm("gr", "a.txt#cs:1").Code);
             Assert.Equal("one\ntwo\nthree\n", Read("a.txt"));
@@ -70,6 +74,7 @@ namespace Cm.Tests
         public void HistoryAndAnnotateFollowTheItemAcrossItsChangesets()
         {
             Assert.Equal(new[] { "1", "2" }, History("a.txt").Select(l => l.Split(':')[0]));
+            Assert.Equal(new[] { "1", "3" }, History("src").Select(l => l.Split(':')[0]));
             string moved = Cm("history", "src/b2.txt", "--moveddeleted").Out;
             Assert.Contains("CS:1", moved);
             Assert.Contains("Moved from /src/b.txt to /src/b2.txt", moved);
@@ -79,6 +84,11 @@ namespace Cm.Tests
             Assert.Equal("1 one|2 TWO|1 three|2 four|",
                 Cm("annotate", "a.txt", "--format={changeset} {content}|").Out.Replace("\n", ""));
             Assert.Equal("1 two|", Cm("blame", "a.txt#cs:1", "--format={changeset} {content}|").Out.Split('\n')[1]);
+            Write("a.txt", "one\n TWO\nthree\nfour\nfive\n");
+            Assert.Equal("1 one|-1  TWO|1 three|2 four|-1 five|",
+                Cm("annotate", "a.txt", "--format={changeset} {content}|").Out.Replace("\n", ""));
+            Assert.Equal("1 one|2  TWO|1 three|2 four|-1 five|",
+                Cm("annotate", "a.txt", "--ignore=ignorewhitespaces", "--format={changeset} {content}|").Out.Replace("\n", ""));
 
             var (code, _, error) = Cm("annotate", "nothere.txt");
             Assert.Equal(1, code);
@@ -112,6 +122,14 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("revert", "a.txt#cs:1").Code);
             Assert.Equal(0, Cm("patch", "--apply", Path.Combine(mCm.Home, "p.diff")).Code);
             Assert.Equal("one\nTWO\nthree\nfour\n", Read("a.txt"));
+
+            // A move and a deletion, applied on cs:2.
+            File.WriteAllText(Path.Combine(mCm.Home, "m.diff"), Cm("patch", "cs:2", "cs:4").Out);
+            Cm("undo", "a.txt");
+            Assert.Equal(0, Cm("switch", "cs:2").Code);
+            Assert.Equal(0, Cm("patch", "--apply", Path.Combine(mCm.Home, "m.diff")).Code);
+            Assert.Equal("b\n", Read("src/b2.txt"));
+            Assert.False(File.Exists(Path.Combine(mWk, "c.txt")) || File.Exists(Path.Combine(mWk, "src/b.txt")));
         }
 
         [Fact]
@@ -121,7 +139,7 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("co", "a.txt").Code);
             string ls = Cm("ls", "--format={name}|{changeset}|{checkout}|{location}").Out;
             Assert.Contains("a.txt|CO|CO|br:/main", ls);
-            Assert.Contains("src|1||br:/main", ls);
+            Assert.Contains("src|3||br:/main", ls);
             Assert.Contains("priv.txt|||(private)", ls);
             Assert.DoesNotContain(".cmwk", ls);
             Assert.Contains("b2.txt|3", Cm("ls", "-R", "--format={name}|{changeset}").Out);
@@ -135,6 +153,27 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("crt", "src/b2.txt", "--type=bin").Code);
             Assert.Contains("bin", Cm("fileinfo", "src/b2.txt", "--format={Type}").Out);
             Assert.Equal(1, Cm("crt", "src/b2.txt", "--type=exe").Code);
+            File.WriteAllBytes(Path.Combine(mWk, "d.bin"), new byte[] { 0, 1, 2 });
+            Cm("add", "d.bin");
+            Cm("ci", "d.bin", "-c=binary");
+            Assert.Equal("bin", Cm("fileinfo", "d.bin", "--format={Type}").Out.Trim());
+
+            string example = Cm("help", "fileinfo").Out.Split("cm fileinfo main.c ")[1].Trim();
+            string fields = Cm("fileinfo", "a.txt", example).Out;
+            Assert.Contains("ServerPath: /a.txt", fields);
+            Assert.DoesNotContain("Owner:", fields);
+        }
+
+        [Fact]
+        public void ArchivedDataIsShownAsArchivedAndIsNoFault()
+        {
+            Assert.Contains("Archived revid:", Cm("archive", "a.txt#cs:1", "--file=" + Path.Combine(mCm.Home, "arch")).Out);
+            Assert.Equal("1 Archived|2 Available|", Cm("history", "a.txt", "--format={changesetid} {datastatus}|").Out.Replace("\n", ""));
+            var (code, _, error) = Cm("cat", "a.txt#cs:1");
+            Assert.Equal(1, code);
+            Assert.Contains("is archived", error);
+            Assert.DoesNotContain("Could not find file", error);
+            Assert.Contains(", 0 errors.", Cm("chkdb", "rep:r").Out);
         }
 
         [Fact]
