@@ -39,12 +39,10 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // Both arguments are read before the count check, so a missing one is caught by the
-            // count below rather than here.
             string oldName = cla.ReadArgument();
             string newName = cla.ReadArgument();
 
-            if (cla.ArgumentReadCount() < 2)
+            if (newName == null)
             {
                 notifier.NotifyError(GetUsage(cla));
                 return 1;

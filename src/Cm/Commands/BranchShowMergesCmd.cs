@@ -56,7 +56,7 @@ namespace Codice.Client.Cm.Commands
             }
 
             // At least one path is required.
-            if (cla.ArgumentReadCount() == 0)
+            if (paths.Count == 0)
             {
                 notifier.NotifyError(GetUsage(cla));
                 return 1;

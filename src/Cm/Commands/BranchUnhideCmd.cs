@@ -45,7 +45,7 @@ namespace Codice.Client.Cm.Commands
                 paths.Add(path);
 
             // At least one branch argument is required.
-            if (cla.ArgumentReadCount() == 0)
+            if (paths.Count == 0)
             {
                 notifier.NotifyError(GetUsage(cla));
                 return 1;
