@@ -33,6 +33,9 @@ namespace Cm.Tests
             Assert.Contains("does not exist", Cm("mkbr", "br:/nope/x").Err);
 
             Assert.Contains("path", Cm("branch", "rename", "br:/main/task1", "br:/main/t1").Err);
+            Assert.Contains("Usage", Cm("branch", "rename", "br:/main/task1").Err);
+            Assert.Equal(1, Cm("branch", "unhide").Code);
+            Assert.Equal(1, Cm("branch", "showmerges").Code);
             Assert.Equal(0, Cm("rnbr", "br:/main/task1", "t1").Code);
             Assert.Equal(new[] { "/main", "/main/t1", "/main/t1/sub" }, Branches());
 
@@ -46,6 +49,24 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("branch", "delete", "br:/main/t1/sub").Code);
             Assert.Equal(0, Cm("br", "rm", "br:/main/t1").Code);
             Assert.Equal(new[] { "/main" }, Branches());
+        }
+
+        [Fact]
+        public void AChildStartsAtItsParentsHeadAndHistoryShowsTheMerge()
+        {
+            Cm("br", "br:/main/task1");
+            Cm("switch", "br:/main/task1");
+            File.WriteAllText(Path.Combine(mWk, "a.txt"), "a");
+            Cm("add", "a.txt");
+            Cm("ci", "-c=one");
+            Cm("switch", "br:/main");
+            Assert.Equal(0, Cm("br", "br:/main/task1/sub").Code);
+            Assert.Contains("br:/main/task1/sub parent:/main/task1 base:1", Cm("brex").Out);
+
+            Cm("merge", "br:/main/task1", "--merge");
+            Cm("ci", "-c=merge");
+            Assert.Contains("Type: Merge to\n", Cm("dbh", "br:/main/task1").Out.Replace("\r", ""));
+            Assert.Contains("MERGEENTRY;Merge to;", Cm("dbh", "br:/main/task1", "--machinereadable", "--fieldseparator=;").Out);
         }
 
         [Fact]
@@ -76,6 +97,10 @@ namespace Cm.Tests
             Assert.Equal(0, Cm("statt", "att:status", "br:/main", "done").Code);
             Assert.Equal(0, Cm("attribute", "set", "att:status", "lb:v1", "ok").Code);
             Assert.Contains("lb:nope", Cm("att", "set", "att:status", "lb:nope", "ok").Err);
+            File.WriteAllText(Path.Combine(mWk, "a.txt"), "a");
+            Cm("add", "a.txt");
+            Cm("shelveset", "create", "-c=shelf");
+            Assert.Equal(0, Cm("att", "set", "att:status", "sh:1", "shelved").Code);
 
             Assert.Equal(0, Cm("rnatt", "att:status", "state").Code);
             Assert.Equal(0, Cm("att", "edit", "att:state", "other comment").Code);
@@ -119,7 +144,7 @@ namespace Cm.Tests
             string tree = Path.Combine(mCm.Home, "tree.json");
             Assert.Equal(0, Cm("branchexplorer", "tree", "--outputfile=" + tree).Code);
             Assert.Equal("cs:0 row:0 column:0 current", Cm("brex", "layout", "--tree=" + tree).Out.Trim());
-            Assert.Contains("br:", Cm("objectspec").Out);
+            Assert.Contains("br:<name>[@<repository>[@<server>]]", Cm("objectspec").Out);
         }
 
         [Fact]
@@ -138,8 +163,8 @@ namespace Cm.Tests
                 response = await http.PatchAsync("repos/quake/branches/main/task", RepositoryWorkspaceTests.Json("{\"name\":\"/main/t2\"}"));
                 Assert.Contains("/main/t2", await response.Content.ReadAsStringAsync());
                 Assert.Contains("/main/t2", await http.GetStringAsync("repos/quake/branches"));
-                Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("repos/quake/branches?q=where%20x")).StatusCode);
-                Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("repos/quake/branches/main/changesets?q=where%20x")).StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("repos/quake/branches?q=find%20%7Bx")).StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("repos/quake/branches/main/changesets?q=find%20%7Bx")).StatusCode);
                 Assert.Contains("\"id\":0", await http.GetStringAsync("repos/quake/branches/main/changesets"));
                 Assert.Contains("\"id\":0", await http.GetStringAsync("repos/quake/changesets/0"));
 

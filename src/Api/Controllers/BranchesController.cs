@@ -30,7 +30,7 @@ namespace Codice.Client.Api.Controllers
             // An invalid query is answered with 400 before any lookup.
             if (!QueryChecker.IsValid(q, out var error))
             {
-                return ExceptionsBuilder.BuildBadRequestError(error);
+                return ExceptionsBuilder.BuildBadRequestError("{0}", error);
             }
 
             List<ApiBranch> branchList;
@@ -56,7 +56,7 @@ namespace Codice.Client.Api.Controllers
                 branchName.Length - "/changesets".Length);
             if (!QueryChecker.IsValid(q, out var error))
             {
-                return ExceptionsBuilder.BuildBadRequestError(error);
+                return ExceptionsBuilder.BuildBadRequestError("{0}", error);
             }
 
             List<ApiChangeset> branchChangesetsList =

@@ -25,12 +25,15 @@ namespace Codice.Client.Cm.Commands
         public override int Execute(CommandLineArguments cla)
         {
             string errorMsg;
-            if (!CheckCommandOptions.Check(cla, new string[] { "--dateformat", "--machinereadable" }, out errorMsg))
+            if (!CheckCommandOptions.Check(cla, new string[] { "--dateformat", "--machinereadable",
+                "--startlineseparator", "--endlineseparator", "--fieldseparator" }, out errorMsg))
             {
                 NotifyError(errorMsg);
                 NotifyError(GetUsage(cla));
                 return 1;
             }
+
+            ReadMachineReadableOptions(cla);
 
             string branchSpec = cla.ReadArgument();
 

@@ -106,7 +106,7 @@ namespace Codice.Client.Common
 
     public partial class SpecResolver
     {
-        /// <summary>The branch, changeset or label a spec names; null when it does not exist.</summary>
+        /// <summary>The branch, changeset, label or shelve a spec names; null when it does not exist.</summary>
         public ObjectInfo GetObjectInfoFromSpec(ObjectSpec spec)
         {
             RepObjectSpec repObjectSpec = spec as RepObjectSpec;
@@ -125,6 +125,9 @@ namespace Codice.Client.Common
 
             if (spec is BranchNameSpec)
                 return state.FindBranch(((BranchNameSpec)spec).brName);
+
+            if (spec is ShelveSpec)
+                return state.FindChangesetOrShelve(-((ShelveSpec)spec).shNumber);
 
             throw new NotImplementedException();
         }
@@ -272,7 +275,7 @@ namespace Codice.Client.BaseCommands
     {
         public BranchCmdImpl(ICmdNotifier notifier) : base(notifier) { }
 
-        /// <summary>Starts at the changeset or label given, else at the workspace's changeset, else at the parent's head.</summary>
+        /// <summary>Starts at the changeset or label given, else at the parent's head.</summary>
         public BranchInfo CreateBranch(
             WorkspaceInfo wkInfo, RepositoryInfo repInfo, string branchSpec, string changesetSpec, string labelSpec,
             string comment, IUnityOrgResolver unityOrgResolver)
@@ -299,10 +302,6 @@ namespace Codice.Client.BaseCommands
                 if (label == null)
                     throw new CmException("LABEL_DOESNTEXIST", labelSpec);
                 changesetId = label.Changeset;
-            }
-            else if (wkInfo != null && WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo)).Id == target.Id)
-            {
-                changesetId = WorkspaceStore.Load(wkInfo).ChangesetId;
             }
             else
             {
