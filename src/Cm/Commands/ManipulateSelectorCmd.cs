@@ -66,10 +66,6 @@ namespace Codice.Client.Cm.Commands
             if (wkInfo == null)
                 throw new CmException("ISNOT_WK", new object[] { workspace });
 
-            notifier.NotifyMessage(
-                BaseCommandsLocalization.GetString(
-                    BaseCommandsLocalization.Name.SELECTOR_VERSION_SUCCESS, wkInfo.Name));
-
             // The option takes no value, so only its presence counts.
             bool useEquivalent = cla["--equivalent"] != null;
 
@@ -152,7 +148,7 @@ namespace Codice.Client.Cm.Commands
             }
 
             // Keep the highest changeset id rather than the last result, because the result order
-            // is not relied on. For example, ids 12, 40 and 33 give "cs:40".
+            // is not relied on. For example, ids 12, 40 and 33 give "40", as a selector writes it.
             long maxChangeset = 0;
             foreach (var result in results)
             {
@@ -163,7 +159,7 @@ namespace Codice.Client.Cm.Commands
                 }
             }
 
-            return "cs:" + maxChangeset;
+            return maxChangeset.ToString();
         }
     }
 }

@@ -99,10 +99,24 @@ namespace Codice.Client.Cm.Commands
                 if (string.IsNullOrEmpty(path))
                     continue;
 
-                result.Add(new ConfiguredPath(Path.GetFullPath(path), bLoad));
+                result.Add(new ConfiguredPath(GetFullPath(path), bLoad));
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// A path that starts with "/" and is in no workspace names an item of the current
+        /// directory's workspace ("/src" is the src folder at its root).
+        /// </summary>
+        static string GetFullPath(string path)
+        {
+            string fullPath = Path.GetFullPath(path);
+            if (!path.StartsWith("/") || GetWorkspaceInfo.FromPath(fullPath) != null)
+                return fullPath;
+
+            WorkspaceInfo wkInfo = GetWorkspaceInfo.FromPath(CurrentDirectory.Get());
+            return wkInfo == null ? fullPath : Path.GetFullPath(Path.Combine(wkInfo.ClientPath, path.TrimStart('/')));
         }
 
         const string LOAD_PREFIX = "+";

@@ -351,7 +351,8 @@ namespace Codice.Client.Cm.Commands
             if (seid == null)
                 throw new CmException("SECURITY_USER_GROUP_UNKNOWN", new object[] { name });
 
-            return seid.Data;
+            // The owner columns hold the SEID data, so it goes into the query as a string literal.
+            return "'" + seid.Data.Replace("'", "''") + "'";
         }
 
         static string SubstituteRegularExpression(

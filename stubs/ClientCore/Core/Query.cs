@@ -362,7 +362,9 @@ namespace Codice.CM.Common
                 switch (field)
                 {
                     case "itemid": return moved.ItemId.ToString(CultureInfo.InvariantCulture);
+                    case "srcitem":
                     case "srcpath": return moved.SrcCmPath ?? string.Empty;
+                    case "dstitem":
                     case "dstpath": return moved.DstCmPath ?? string.Empty;
                     case "srcdirrevid": return moved.SrcDirRev == null ? string.Empty : moved.SrcDirRev.Id.ToString(CultureInfo.InvariantCulture);
                     case "dstdirrevid": return moved.DstDirRev == null ? string.Empty : moved.DstDirRev.Id.ToString(CultureInfo.InvariantCulture);

@@ -365,7 +365,6 @@ namespace Codice.Client.BaseCommands
             RepositoryResultHeader,
             RevisionSpecResultHeader,
             SELECTOR_NOTFOUND,
-            SELECTOR_VERSION_SUCCESS,
             SHELVE_CREATED,
             STR_UNLIMITED,
             ServerResultHeader,

@@ -65,10 +65,11 @@ namespace Codice.Client.BaseCommands
             Kind(EnumQueryObjectType.REPLICATIONLOG, typeof(ReplicationLogState),
                 "id owner date server repository repname package", (s, r) => s.ReplicationLogs),
             Kind(EnumQueryObjectType.REMOVEDREALIZATION, typeof(RemovedRealizationInfo),
-                "id itemid branch changeset item path comment date owner" + REP_FIELDS,
+                "id itemid branch dirrevid changeset item path comment date owner repid" + REP_FIELDS,
                 (s, r) => Revisions.FindRealizations(s, "removed")),
             Kind(EnumQueryObjectType.MOVEDREALIZATION, typeof(MoveRealizationInfo),
-                "id itemid srcbranch srcchangeset dstbranch dstchangeset srcpath dstpath comment date owner" + REP_FIELDS,
+                "id itemid srcbranch srcdirrevid srcchangeset dstbranch dstdirrevid dstchangeset srcpath srcitem dstpath dstitem" +
+                " comment date owner repid" + REP_FIELDS,
                 (s, r) => Revisions.FindRealizations(s, "moved")),
             Kind(EnumQueryObjectType.SECUREDPATH, typeof(object), "id owner date path tag branches",
                 (s, r) => ServerStore.For(r.Server).LoadSecurity().SecuredPaths.Where(p => p.RepId == r.Id)
@@ -183,7 +184,10 @@ namespace Codice.Client.BaseCommands
                         throw Syntax(Peek());
                     do
                     {
-                        RepositoryInfo repInfo = new BaseCommandsImpl().GetRepositoryInfo(Value(), mResolver);
+                        string repSpec = Value();
+                        RepositoryInfo repInfo = new BaseCommandsImpl().GetRepositoryInfo(repSpec, mResolver);
+                        if (repInfo == null)
+                            throw new CmException("REP_NOT_FOUND", repSpec);
                         repInfos.Add(repInfo);
                     } while (Accept(","));
                 }
@@ -227,6 +231,7 @@ namespace Codice.Client.BaseCommands
                     case EnumQueryObjectType.CHANGESET: return new ChangesetFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.LABEL: return new MarkerFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REVISION: return new RevisionFormatter(repInfo, null, rows, fields, DATE_FORMAT);
+                    case EnumQueryObjectType.SHELVE: return new ShelveFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REVIEW: return new ReviewFormatter(repInfo, rows, fields, DATE_FORMAT);
                     case EnumQueryObjectType.REPLICATIONLOG:
                     case EnumQueryObjectType.REPLICATIONSOURCE: return new ReplicationLogFormatter(repInfo, rows, fields, DATE_FORMAT);

@@ -363,8 +363,11 @@ namespace Codice.Client.Common.Store
                     return conflict.Src.RevInfo;
             }
 
+            // An update merges incoming changes with no contributor: it has no --keepsource or --keepdestination.
+            string unsolved = options.Contributor == MergeContributorType.None
+                ? "UPDATE_FILE_CONFLICT_UNSOLVED" : "MERGE_FILE_CONFLICT_UNSOLVED";
             if (options.NonInteractive)
-                throw new CmClientException("MERGE_FILE_CONFLICT_UNSOLVED", conflict.Dst.Path);
+                throw new CmClientException(unsolved, conflict.Dst.Path);
 
             while (true)
             {
@@ -376,7 +379,7 @@ namespace Codice.Client.Common.Store
                     Console.Out.WriteLine(question);
                 string reply = Console.ReadLine();
                 if (reply == null)
-                    throw new CmClientException("MERGE_FILE_CONFLICT_UNSOLVED", conflict.Dst.Path);
+                    throw new CmClientException(unsolved, conflict.Dst.Path);
                 reply = reply.Trim().ToLowerInvariant();
                 if (reply == "src" || reply == "s")
                     return conflict.Src.RevInfo;

@@ -7,7 +7,8 @@ namespace Codice.Client.Common.Store
     /// <summary>
     /// The tables: branch, changeset, label, revision, attributetype and attribute (the values an
     /// attribute type has on objects). Objects refer to each other by id (a changeset's parent and a
-    /// label's changeset by changeset number); owners are user ids, dates local "yyyy-MM-dd HH:mm:ss".
+    /// label's changeset by changeset number); owners are user names (the SEID data), dates local
+    /// "yyyy-MM-dd HH:mm:ss".
     /// </summary>
     public partial class ItemHandler
     {

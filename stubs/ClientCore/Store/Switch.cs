@@ -128,8 +128,9 @@ namespace Codice.Client.Common.Store
                     continue;
                 }
 
-                if (changed.Contains(item.Value.RevInfo.ItemId) || (old != null && File.Exists(fullPath) &&
-                    !PendingWorkspace.IsChanged(item.Value, fullPath)))
+                // A private file where the tree brings a new item is kept, as a locally changed one.
+                if (changed.Contains(item.Value.RevInfo.ItemId) || (File.Exists(fullPath) &&
+                    (old == null || !PendingWorkspace.IsChanged(item.Value, fullPath))))
                     continue;
 
                 writes.Add(item);
@@ -333,11 +334,22 @@ namespace Codice.Client.BaseCommands
 {
     public partial class BaseCommandsImpl
     {
-        /// <summary>Loads the head of the workspace's branch (its rule's object again for a label or changeset).</summary>
+        /// <summary>
+        /// Loads the head of the workspace's branch, also when its rule is pinned to a changeset of
+        /// the branch (its rule's object again for a label or changeset).
+        /// </summary>
         public IUpdateResult UpdateToLatest(WorkspaceInfo wkInfo, string outputFormat, XmlOutputConfig xmlOutputConfig,
             UpdateFlags flags, IRunMergeDuringUpdate mergeController, ICmdNotifier notifier)
         {
-            return WorkspaceLoader.Update(wkInfo, null, null, true, outputFormat, xmlOutputConfig, flags, notifier, null, mergeController);
+            WorkspaceState state = WorkspaceStore.Load(wkInfo);
+            WorkspaceSelector head = null;
+            if (state.Rule.branch != null && !string.IsNullOrEmpty(state.Rule.branch.changeset))
+            {
+                head = new WorkspaceSelector();
+                head.Selectors.Add(new RepositorySelector(WorkspaceStore.GetRepository(state).Name));
+                head.Selectors[0].items.Add(new ItemSelector("/") { branch = new BranchSelector(state.Rule.branch.name, null) });
+            }
+            return WorkspaceLoader.Update(wkInfo, head, null, true, outputFormat, xmlOutputConfig, flags, notifier, null, mergeController);
         }
     }
 }
