@@ -50,6 +50,11 @@ namespace Cm.Tests
             // Outside a workspace the repository is named in the query.
             Assert.Equal("status", mCm.Run("find", "attributetypes", "on repository 'quake'", "--format={name}", "--nototal").Out.Trim());
             Assert.Equal("/", Cm("find", "revisions", "where", "type = dir", "--format={path}", "--nototal").Out.Trim());
+
+            File.WriteAllText(Path.Combine(mWk, "a.txt"), "a");
+            Cm("add", "a.txt");
+            Assert.Equal(0, Cm("shelveset", "-c=wip").Code);
+            Assert.Equal("1|0|wip", Cm("find", "shelves", "where", "shelveid = 1", "--format={shelveid}|{parent}|{comment}", "--nototal").Out.Trim());
         }
 
         [Fact]
@@ -87,6 +92,7 @@ namespace Cm.Tests
             Assert.Equal(1, code);
             Assert.Contains("not valid near", error);
             Assert.Contains("no such table: items", Cm("query", "select * from items").Err);
+            Assert.Contains("The repository nosuch was not found.", Cm("find", "branches", "on repository 'nosuch'").Err);
         }
 
         [Fact]
@@ -95,6 +101,9 @@ namespace Cm.Tests
             // The words of the query are joined with spaces (C-14).
             Assert.Equal(new[] { "/main/task1;first", "/main/task2;second" }, Lines(Cm("query", "select", "name,", "comment",
                 "from", "branch", "where", "name", "like", "'%task%'", "order", "by", "name", "--nocolumnname", "--columnseparator=;").Out));
+            string user = Cm("whoami").Out.Trim();
+            Assert.Equal(new[] { "/main/task1;" + user }, Lines(Cm("query", "select name, owner from branch where owner = SolveUser(" + user +
+                ") and name like '%task1'", "--solveuser=owner", "--nocolumnname", "--columnseparator=;").Out));
         }
 
         [Fact]
@@ -103,6 +112,14 @@ namespace Cm.Tests
             string output = Cm("sfo").Out;
             Assert.Contains("branch: id, comment, date, owner, name, parent,", output);
             Assert.Contains("attribute: id, comment, date, owner, type,", output);
+
+            // find takes in a condition every field that sfo lists.
+            foreach (string line in Lines(output))
+            {
+                string[] kind = line.Split(": ");
+                string condition = string.Join(" or ", kind[1].Split(", ").Select(f => f + (f.EndsWith("date") ? " = '2000-01-01'" : " = 1")));
+                Assert.Equal((kind[0], 0), (kind[0], Cm("find", kind[0], "where", condition).Code));
+            }
         }
     }
 }

@@ -66,6 +66,12 @@ namespace Cm.Tests
             var error = Cm("switch", "nothere");
             Assert.Equal(1, error.Code);
             Assert.Contains("nothere does not exist.", error.Err);
+
+            // A private file where the switch brings an item is kept.
+            Assert.Equal(0, Cm("switch", "BL1").Code);
+            File.WriteAllText(Path.Combine(mWk, "c.txt"), "mine");
+            Assert.Equal(0, Cm("switch", "br:/main").Code);
+            Assert.Equal("mine", Read("c.txt"));
         }
 
         [Fact]
@@ -185,6 +191,8 @@ namespace Cm.Tests
 
             Write(wk2, "a.txt", "theirs2");
             Assert.Equal(0, mCm.RunIn(wk2, null, "ci", "--all", "-c=fourth").Code);
+            Write(mWk, "a.txt", "mine2");
+            Assert.Contains("changed on both sides; update again and answer", Cm("update").Err);
             Assert.Equal(0, mCm.RunIn(mWk, "src\n", "update").Code);
             Assert.Equal("theirs2", Read("a.txt"));
         }
@@ -196,6 +204,14 @@ namespace Cm.Tests
             string selector = Cm("showselector").Out;
             Assert.Equal(0, mCm.RunIn(mWk, selector, "css").Code);
             Assert.Equal("Branch /main@r@localhost:8087", mCm.RunIn(mWk, selector, "checkselectorsyntax", "--spec").Out.Trim());
+            Assert.Equal(0, Cm("update", "--changeset=1").Code);
+            Assert.Equal("a", Read("a.txt"));
+            string atDate = Cm("ms", "--atdate=2999-01-01").Out;
+            Assert.Equal("Changeset 2@r@localhost:8087", mCm.RunIn(mWk, atDate, "css", "--spec").Out.Trim());
+            Assert.Equal(0, Cm("update", "--last").Code);
+            Assert.Equal("a2", Read("a.txt"));
+            Assert.DoesNotContain("changeset", Cm("ss").Out);
+
             var bad = mCm.RunIn(mWk, "repository \"r\" nonsense", "css");
             Assert.Equal(1, bad.Code);
             Assert.Contains("The selector is not valid near 'nonsense'", bad.Err);
@@ -221,6 +237,8 @@ namespace Cm.Tests
             Assert.Equal("a", Read("a.txt"));
             Assert.False(Exists("src/b.txt"));
             Assert.Equal(0, Cm("partial", "update").Code);
+            Assert.Equal(0, Cm("partial", "configure", "+/src").Code);
+            Assert.True(Exists("src/b.txt"));
 
             var missing = Cm("partial", "configure", "+nothere.txt");
             Assert.Equal(1, missing.Code);
