@@ -151,9 +151,10 @@ namespace Codice.Client.Cm.Commands
 
             MergeCmdImpl mergeCmdImpl = new MergeCmdImpl(this);
 
-            // A server-side xlink resolution hands the whole merge to the server and skips every
-            // local step below.
-            if (mUserOptions.bServerXlinkResolution)
+            // A server-side xlink resolution hands the whole merge-to to the server and skips every
+            // local step below; a preview or a workspace merge goes on below.
+            if (mUserOptions.bServerXlinkResolution && mUserOptions.bDoMerge &&
+                !string.IsNullOrEmpty(mUserOptions.destination))
             {
                 return mergeCmdImpl.ExecuteInternalServerSideMergeTo(
                     mergeSource, GetComment(cla));
@@ -179,9 +180,10 @@ namespace Codice.Client.Cm.Commands
 
             // A merge-to with server-side merge disabled is applied directly and reports the one
             // created changeset; no conflict resolution or contributor printing runs on this path.
+            // A merge-to into a shelve goes on below, where the created shelve is reported.
             if (!ClientConfig.Get().GetClientConfigData().IsServerSideMergeEnabled() &&
                 !string.IsNullOrEmpty(mUserOptions.destination) &&
-                mUserOptions.bDoMerge)
+                mUserOptions.bDoMerge && !mUserOptions.bCreateShelve)
             {
                 MergeToResult mergeToResult = applyMerge.MergeTo(
                     mergeSource, GetComment(cla));

@@ -398,7 +398,14 @@ namespace Codice.Client.BaseCommands.Merge
         /// <summary>Asks the server to run the whole merge-to (xlinks included); returns the exit code.</summary>
         public int ExecuteInternalServerSideMergeTo(MergeSource mergeSource, string comment)
         {
-            throw new NotImplementedException();
+            long created = new ApplyMerge(null, mNotifier, null, null, MergeProgressKind.Merge)
+                .MergeTo(mergeSource, comment).CreatedChangesetId;
+            RepositoryInfo rep = mergeSource.repInfo;
+            mNotifier.NotifyMessage(created < 0
+                ? string.Format(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.SHELVE_CREATED),
+                    string.Format("sh:{0}@{1}@{2}", -created, rep.Name, rep.Server))
+                : string.Format(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.CHANGESET_CREATED), created));
+            return 0;
         }
 
         /// <summary>

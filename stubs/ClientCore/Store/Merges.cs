@@ -76,14 +76,14 @@ namespace Codice.Client.Common.Store
             return ServerStore.For(repInfo.Server).LoadRepository(repInfo);
         }
 
-        /// <summary>The tree a merge goes into: the workspace's loaded tree (its changeset's whole tree when partial) or the destination branch head.</summary>
+        /// <summary>The tree a merge goes into: the workspace's loaded tree (its changeset's whole tree when partial) with the local contents, or the destination branch head.</summary>
         public static TreeNode GetDestinationTree(WorkspaceInfo wkInfo, MergeSource source, RepositoryState repState)
         {
             if (source.dstBranch != null || wkInfo == null)
                 return repState.GetChangeset(source.dstCsetId).Tree;
             WorkspaceState state = WorkspaceStore.Load(wkInfo);
             TreeNode tree = state.Partial == null ? state.Tree : repState.GetChangeset(state.ChangesetId).Tree;
-            return (source.mergeOptions & MergeOptions.IncomingChanges) == 0 ? tree : WithLocalContents(wkInfo, tree);
+            return WithLocalContents(wkInfo, tree);
         }
 
         /// <summary>A copy of the tree whose locally changed files have the content on the disk.</summary>
@@ -144,6 +144,16 @@ namespace Codice.Client.Common.Store
             return wk.State.PendingMergeLinks.Any(l => l.SourceChangesetId == srcCsetId) &&
                 wk.GetChanges(WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts |
                     WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved).Count > 0;
+        }
+
+        /// <summary>After an undo that left no pending change, the merge links (and merged item ids) go with the merge.</summary>
+        public static void ForgetUndoneMerges(PendingWorkspace wk)
+        {
+            if (wk.GetChanges(WorkspaceStatusOptions.FindAdded | WorkspaceStatusOptions.FindCheckouts |
+                    WorkspaceStatusOptions.FindDeleted | WorkspaceStatusOptions.FindMoved).Count > 0)
+                return;
+            wk.State.PendingMergeLinks.Clear();
+            wk.State.MergedItemIds.Clear();
         }
 
         static Dictionary<long, Item> Index(TreeNode root)
@@ -390,12 +400,13 @@ namespace Codice.Client.Common.Store
             MergeResolutionOptions options, ICmdNotifier notifier)
         {
             MergeTreeResult r = mergeResult.ResultConflicts;
+            PendingWorkspace wk = new PendingWorkspace(wkInfo);
+            Dictionary<long, WkItem> loaded = wk.GetLoadedItems();
             List<KeyValuePair<string, RevisionInfo>> contents = r.FilesModifiedOnSource
                 .Select(f => new KeyValuePair<string, RevisionInfo>(f.Dst.Path, f.Src.RevInfo))
-                .Concat(r.FileConflicts.Select(f => new KeyValuePair<string, RevisionInfo>(f.Dst.Path, ChooseContent(f, options, notifier))))
+                .Concat(r.FileConflicts.Select(f => new KeyValuePair<string, RevisionInfo>(f.Dst.Path,
+                    ChooseContent(f, IsLocalEdit(f, loaded) ? AskForLocalEdit(options) : options, notifier))))
                 .ToList();
-
-            PendingWorkspace wk = new PendingWorkspace(wkInfo);
 
             foreach (DiffChanged deleted in r.DeletesToApply)
                 wk.Delete(wk.ToFullPath(deleted.Path), false);
@@ -430,6 +441,20 @@ namespace Codice.Client.Common.Store
             wk.Save();
         }
 
+        static bool IsLocalEdit(FileConflict conflict, Dictionary<long, WkItem> loaded)
+        {
+            WkItem item;
+            return loaded.TryGetValue(conflict.Dst.ItemId, out item) && item.Node.RevInfo.Hash != conflict.Dst.RevInfo.Hash;
+        }
+
+        /// <summary>A shelve's side does not win over a local edit: the user is asked, as in an update.</summary>
+        static MergeResolutionOptions AskForLocalEdit(MergeResolutionOptions options)
+        {
+            if (options == null || (options.Contributor != MergeContributorType.OnlyFromSource && options.Contributor != MergeContributorType.Shelve))
+                return options;
+            return new MergeResolutionOptions(options.ResolutionType, MergeContributorType.None, options.SkipPromotedCheck, options.NonInteractive);
+        }
+
         static StoredMergeLink NewLink(MergeSource source)
         {
             ChangesetState src = Load(source.repInfo).GetChangeset(source.srcCsetId);
@@ -449,17 +474,18 @@ namespace Codice.Client.Common.Store
             File.Copy(wk.Server.GetBlobPath(revInfo.Hash), fullPath, true);
         }
 
-        /// <summary>Merges into the head of the destination branch and creates the changeset there, with its merge link.</summary>
+        /// <summary>Merges into the head of the destination branch and creates the changeset there, with its merge link; with CreateShelve a shelve, and the head stays.</summary>
         public static long ApplyToBranch(MergeSource source, MergeResult mergeResult, MergeResolutionOptions options,
             string comment, ICmdNotifier notifier)
         {
             return RepositoryState.Edit(source.repInfo, repState =>
             {
                 BranchInfo branch = repState.Branches.First(b => b.Id == source.dstBranch.Id);
+                bool bShelve = (source.mergeOptions & MergeOptions.CreateShelve) != 0;
                 ChangesetState cset = new ChangesetState
                 {
                     Id = repState.NewObjectId(),
-                    ChangesetId = repState.Changesets.Max(c => c.ChangesetId) + 1,
+                    ChangesetId = bShelve ? -(++repState.LastShelveNumber) : repState.Changesets.Max(c => c.ChangesetId) + 1,
                     BranchId = branch.Id,
                     ParentId = branch.Changeset,
                     RepId = source.repInfo.Id,
@@ -468,8 +494,9 @@ namespace Codice.Client.Common.Store
                     Comment = comment,
                     UtcTimeStamp = DateTime.UtcNow,
                 };
+                JsonSerializerSettings typed = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
                 TreeNode tree = JsonConvert.DeserializeObject<TreeNode>(
-                    JsonConvert.SerializeObject(repState.GetChangeset(branch.Changeset).Tree));
+                    JsonConvert.SerializeObject(repState.GetChangeset(branch.Changeset).Tree, typed), typed);
                 MergeTreeResult r = mergeResult.ResultConflicts;
 
                 foreach (DiffChanged deleted in r.DeletesToApply)
@@ -495,6 +522,11 @@ namespace Codice.Client.Common.Store
                 StoredMergeLink link = NewLink(source);
                 link.Id = repState.NewObjectId();
                 cset.MergeLinks.Add(link);
+                if (bShelve)
+                {
+                    repState.Shelves.Add(cset);
+                    return cset.ChangesetId;
+                }
                 repState.Changesets.Add(cset);
                 branch.Changeset = cset.ChangesetId;
                 return cset.ChangesetId;

@@ -217,6 +217,7 @@ namespace Codice.Client.BaseCommands
                     wk.Undo(change, UndoCheckoutCmdImpl.IsFlagEnabled(flags, UndoCheckoutModifiers.KeepChanges));
                     undone(change.Path);
                 }
+                StoreMerge.ForgetUndoneMerges(wk);
                 wk.Save();
                 return 0;
             }, null, "CM_ITEMS", string.Join("\n", paths));
@@ -560,6 +561,7 @@ namespace Codice.Client.BaseCommands.UndoCmdImpl
                     mNotifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(
                         BaseCommandsLocalization.Name.FORMAT_ITEM_AS_MERGE), change.Path));
             }
+            StoreMerge.ForgetUndoneMerges(wk);
             wk.Save();
             return 0;
         }

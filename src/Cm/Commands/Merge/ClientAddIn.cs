@@ -300,6 +300,7 @@ namespace Codice.Client.Cm.Commands.Merge
         readonly AutomaticConflictConfigurator mConfigurator;
         readonly IConsoleReader mCmdReader;
         readonly IFilterMergeResult mFilter;
+        bool mbInputEnded;
 
         public InteractiveDirConflictsResolver(WorkspaceInfo wkInfo,
             ICmdNotifier cmdNotifier,
@@ -351,13 +352,17 @@ namespace Codice.Client.Cm.Commands.Merge
 
             // Loops until the queue is empty. A conflict the user skips is put back at the tail,
             // so it comes up again after the others. The loop only ends once every unsolved
-            // directory conflict has been resolved, or the recalculation stops reporting it.
+            // directory conflict has been resolved, or the recalculation stops reporting it, or
+            // the input has ended (nobody is left to answer).
             while (conflictsQueue.Count>0)
             {
                 DirectoryConflict conflict = conflictsQueue.Dequeue() as DirectoryConflict;
 
                 if (!ResolveConflict(conflict, mount, bIsCherrypickMerge))
                 {
+                    if (mbInputEnded)
+                        break;
+
                     conflictsQueue.Enqueue(conflict);
                     continue;
                 }
@@ -516,9 +521,12 @@ namespace Codice.Client.Cm.Commands.Merge
 
                 string reply = mCmdReader.ReadLine();
                 // Replies are compared in lowercase after trimming, so "SRC", " src " and "src"
-                // all match. The end of input skips the conflict.
+                // all match. The end of input skips the conflict and ends the questions.
                 if (reply == null)
+                {
+                    mbInputEnded = true;
                     return false;
+                }
 
                 reply = reply.Trim().ToLower();
 
@@ -551,7 +559,7 @@ namespace Codice.Client.Cm.Commands.Merge
                         BaseCommandsLocalization.Name.LABEL_SOLVE_CONFLICT_RENAME_MSG));
 
                     // The new name is trimmed but keeps its case, unlike the menu reply.
-                    reply = mCmdReader.ReadLine().Trim();
+                    reply = (mCmdReader.ReadLine() ?? string.Empty).Trim();
 
                     ((IRenameResolution)conflict).RenameDestination(reply);
                 }
