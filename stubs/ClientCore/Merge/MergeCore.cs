@@ -263,6 +263,9 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             MergeResolutionOptions resolutionOptions)
         {
+            // The workspace keeps no pending changes below an xlink.
+            if (mount != null && mount.MountPath != MountPointWithPath.ROOT_PATH)
+                throw new CmClientException("MERGE_XLINK_MOUNT_NOT_IN_WORKSPACE", mount.MountPath);
             StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, filteredResult, resolutionOptions, Notifier);
         }
 
@@ -716,7 +719,7 @@ namespace Codice.Client.BaseCommands.Merge
     {
         /// <summary>
         /// The mount of the repository in the workspace; a null, empty or "/" mount path means
-        /// the root mount.
+        /// the root mount, another path the xlink there, which must link the repository.
         /// </summary>
         public static MountPointWithPath Get(
             WorkspaceInfo wkInfo,
@@ -727,7 +730,16 @@ namespace Codice.Client.BaseCommands.Merge
             if (string.IsNullOrEmpty(mountPath) || mountPath == MountPointWithPath.ROOT_PATH)
                 return MountPointWithPath.BuildRootMountPoint(repInfo.GetRepSpec());
 
-            throw new NotImplementedException();
+            ClientXlink xlink = GetXlink(wkInfo, mountPath);
+            if (!xlink.RepSpec.EqualsToRepInfo(repInfo))
+                throw new CmClientException("MUST_BE_ON_SAME_REP", repInfo.Name, xlink.RepSpec.ToDisplayString());
+            return new MountPointWithPath(new MountPoint(xlink.RepSpec), mountPath);
+        }
+
+        /// <summary>The xlink at a workspace path (from the workspace root).</summary>
+        public static ClientXlink GetXlink(WorkspaceInfo wkInfo, string mountPath)
+        {
+            return new XLinkCmdImpl(null).GetXlink(new PendingWorkspace(wkInfo).ToFullPath(mountPath));
         }
     }
 

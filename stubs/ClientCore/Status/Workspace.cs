@@ -266,6 +266,8 @@ namespace Codice.CM.WorkspaceServer
 
         public long GetLoadedChangeset(WorkspaceInfo wkInfo, MountPointWithPath mount)
         {
+            if (mount != null && mount.MountPath != MountPointWithPath.ROOT_PATH)
+                return GetMountPointForRep.GetXlink(wkInfo, mount.MountPath).ChangesetId;
             return WorkspaceStore.Load(wkInfo).ChangesetId;
         }
 

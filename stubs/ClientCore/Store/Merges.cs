@@ -110,6 +110,9 @@ namespace Codice.Client.Common.Store
                     source.IsShelve ? "sh:" + (-source.srcCsetId) : source.srcCsetId.ToString());
 
             MergeResult result = new MergeResult { ResultStatus = MergeResultStatus.MERGE_DETERMINED };
+            // An xlinked repository merges into the changeset the xlink loads, not into the workspace's tree.
+            if (wkInfo != null && !source.repInfo.GetRepSpec().EqualsToRepInfo(WorkspaceStore.GetRepository(WorkspaceStore.Load(wkInfo))))
+                wkInfo = null;
             HashSet<long> dstAncestors = repState.GetAncestors(source.dstCsetId);
             if (wkInfo != null && source.dstBranch == null && HasPendingLink(wkInfo, src.ChangesetId))
             {
