@@ -91,6 +91,69 @@ namespace Cm.Tests
         }
 
         [Fact]
+        public void MergeAndShelveApplyKeepALocalEditAndUndoDropsThePendingLink()
+        {
+            Assert.Equal(0, Cm("br", "br:/main/task").Code);
+            Assert.Equal(0, Cm("switch", "br:/main/task").Code);
+            Change("b.txt", "task", "task");
+            Assert.Equal(0, Cm("switch", "br:/main").Code);
+
+            Write("b.txt", "local");
+            Assert.Contains("changed on both sides", Cm("merge", "br:/main/task", "--merge").Err);
+            Assert.Equal("local", Read("b.txt"));
+            Assert.Equal(0, mCm.RunIn(mWk, "dst\n", "merge", "br:/main/task", "--merge").Code);
+            Assert.Equal("local", Read("b.txt"));
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+
+            Write("a.txt", "shelved");
+            Assert.Equal(0, Cm("shelveset", "--all", "-c=s").Code);
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+            Write("a.txt", "local");
+            Assert.Contains("changed on both sides", Cm("shelve", "--apply=sh:1").Err);
+            Assert.Equal("local", Read("a.txt"));
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+
+            Assert.Equal(0, Cm("merge", "br:/main/task", "--merge").Code);
+            Assert.Equal("Merge from cs:2@r@localhost:8087", Cm("spl").Out.Trim());
+            Assert.Equal(0, Cm("undo", "-r", ".").Code);
+            Assert.Equal(string.Empty, Cm("spl").Out.Trim());
+            Write("u.txt", "u");
+            Assert.Equal(0, Cm("add", "u.txt").Code);
+            Assert.Equal(0, Cm("ci", "-c=unrelated").Code);
+            Assert.Contains("/b.txt", Cm("merge", "br:/main/task").Out);
+        }
+
+        [Fact]
+        public void MergeToMakesAShelveRunsServerSideAndMergesAnXlinkMount()
+        {
+            Assert.Equal(0, Cm("br", "br:/main/rel").Code);
+            Assert.Equal(0, Cm("br", "br:/main/task").Code);
+            Assert.Equal(0, Cm("switch", "br:/main/task").Code);
+            Change("b.txt", "task", "task");
+
+            Assert.Contains("Shelve sh:1@r@localhost:8087", Cm("merge", "br:/main/task", "--to=br:/main/rel", "--merge", "--shelve", "-c=sh").Out);
+            Assert.Equal(string.Empty, Cm("find", "changesets where branch = 'br:/main/rel'", "--format={changesetid}", "--nototal").Out.Trim());
+            Assert.Contains("/b.txt", Cm("merge", "br:/main/task", "--to=br:/main/rel", "--server-xlink-merge").Out);
+            Assert.Contains("Changeset 3 created.", Cm("merge", "br:/main/task", "--to=br:/main/rel", "--merge", "--server-xlink-merge", "-c=x").Out);
+
+            mCm.Run("repo", "create", "lib");
+            string lib = Path.Combine(mCm.Home, "lib");
+            Assert.Equal(0, mCm.Run("workspace", "create", "lib", lib, "lib").Code);
+            File.WriteAllText(Path.Combine(lib, "l.txt"), "l");
+            Assert.Equal(0, mCm.RunIn(lib, null, "add", "l.txt").Code);
+            Assert.Equal(0, mCm.RunIn(lib, null, "ci", "-c=l").Code);
+            Assert.Equal(0, mCm.RunIn(lib, null, "br", "br:/main/t").Code);
+            Assert.Equal(0, mCm.RunIn(lib, null, "switch", "br:/main/t").Code);
+            File.WriteAllText(Path.Combine(lib, "l.txt"), "l2");
+            Assert.Equal(0, mCm.RunIn(lib, null, "ci", "-a", "-c=t").Code);
+            Assert.Equal(0, Cm("xlink", "lib", "/", "cs:1@lib").Code);
+            Assert.Equal(0, Cm("ci", "-a", "-c=xlink").Code);
+            Assert.Contains("/lib/l.txt", Cm("merge", "br:/main/t@lib", "--mount=/lib").Out);
+            Assert.Contains("no changes below the xlink /lib", Cm("merge", "br:/main/t@lib", "--mount=/lib", "--merge").Err);
+            Assert.Contains("There is no xlink", Cm("merge", "br:/main/t@lib", "--mount=/b.txt").Err);
+        }
+
+        [Fact]
         public void DirectoryConflictsArePreviewedSolvedOneByOneThroughFilesAndAutomatically()
         {
             Assert.Equal(0, Cm("br", "br:/main/task").Code);
