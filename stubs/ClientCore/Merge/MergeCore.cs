@@ -263,6 +263,9 @@ namespace Codice.Client.BaseCommands.Merge
             MergeConflictArray solvedConflicts,
             MergeResolutionOptions resolutionOptions)
         {
+            // The workspace keeps no pending changes below an xlink.
+            if (mount != null && mount.MountPath != MountPointWithPath.ROOT_PATH)
+                throw new CmClientException("MERGE_XLINK_MOUNT_NOT_IN_WORKSPACE", mount.MountPath);
             StoreMerge.ApplyToWorkspace(WkInfo, mergeSource, filteredResult, resolutionOptions, Notifier);
         }
 
@@ -398,7 +401,14 @@ namespace Codice.Client.BaseCommands.Merge
         /// <summary>Asks the server to run the whole merge-to (xlinks included); returns the exit code.</summary>
         public int ExecuteInternalServerSideMergeTo(MergeSource mergeSource, string comment)
         {
-            throw new NotImplementedException();
+            long created = new ApplyMerge(null, mNotifier, null, null, MergeProgressKind.Merge)
+                .MergeTo(mergeSource, comment).CreatedChangesetId;
+            RepositoryInfo rep = mergeSource.repInfo;
+            mNotifier.NotifyMessage(created < 0
+                ? string.Format(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.SHELVE_CREATED),
+                    string.Format("sh:{0}@{1}@{2}", -created, rep.Name, rep.Server))
+                : string.Format(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.CHANGESET_CREATED), created));
+            return 0;
         }
 
         /// <summary>
@@ -709,7 +719,7 @@ namespace Codice.Client.BaseCommands.Merge
     {
         /// <summary>
         /// The mount of the repository in the workspace; a null, empty or "/" mount path means
-        /// the root mount.
+        /// the root mount, another path the xlink there, which must link the repository.
         /// </summary>
         public static MountPointWithPath Get(
             WorkspaceInfo wkInfo,
@@ -720,7 +730,16 @@ namespace Codice.Client.BaseCommands.Merge
             if (string.IsNullOrEmpty(mountPath) || mountPath == MountPointWithPath.ROOT_PATH)
                 return MountPointWithPath.BuildRootMountPoint(repInfo.GetRepSpec());
 
-            throw new NotImplementedException();
+            ClientXlink xlink = GetXlink(wkInfo, mountPath);
+            if (!xlink.RepSpec.EqualsToRepInfo(repInfo))
+                throw new CmClientException("MUST_BE_ON_SAME_REP", repInfo.Name, xlink.RepSpec.ToDisplayString());
+            return new MountPointWithPath(new MountPoint(xlink.RepSpec), mountPath);
+        }
+
+        /// <summary>The xlink at a workspace path (from the workspace root).</summary>
+        public static ClientXlink GetXlink(WorkspaceInfo wkInfo, string mountPath)
+        {
+            return new XLinkCmdImpl(null).GetXlink(new PendingWorkspace(wkInfo).ToFullPath(mountPath));
         }
     }
 
