@@ -207,8 +207,19 @@ namespace Codice.Client.Common.Store
                     Size = rev.Size, Hash = rev.Hash, Owner = rev.Owner, UtcTimeStamp = rev.UtcTimeStamp, RepId = rev.RepId,
                     CheckedOut = true,
                 };
-            WorkspaceTreeNode result = new WorkspaceTreeNode(
-                Path.GetFileName(cmPath == "/" ? wk.WkInfo.ClientPath : cmPath), rev, repSpec);
+            string name = Path.GetFileName(cmPath == "/" ? wk.WkInfo.ClientPath : cmPath);
+            ClientXlink xlink = PendingXlinks.GetXlink(wk.State, item);
+            if (xlink != null)
+            {
+                // An xlink holds the linked tree, whose items belong to the linked repository.
+                WorkspaceTreeNode xlinkNode = new XlinkWorkspaceTreeNode { Name = name, RevInfo = rev, RepSpec = repSpec, Xlink = xlink };
+                if (depth > 0)
+                    foreach (TreeNode child in PendingXlinks.GetLinkedTree(xlink).GetChildrenCopy())
+                        xlinkNode.AddChild(Linked(child, xlink.RepSpec, depth - 1));
+                return xlinkNode;
+            }
+
+            WorkspaceTreeNode result = new WorkspaceTreeNode(name, rev, repSpec);
             if (depth == 0 || !item.IsDir)
                 return result;
 
@@ -223,6 +234,15 @@ namespace Codice.Client.Common.Store
                 node.Parent = result;
                 result.Children.Add(node);
             }
+            return result;
+        }
+
+        static WorkspaceTreeNode Linked(TreeNode node, RepositorySpec repSpec, int depth)
+        {
+            WorkspaceTreeNode result = new WorkspaceTreeNode(node.Name, node.RevInfo, repSpec);
+            if (depth > 0)
+                foreach (TreeNode child in node.GetChildrenCopy())
+                    result.AddChild(Linked(child, repSpec, depth - 1));
             return result;
         }
     }

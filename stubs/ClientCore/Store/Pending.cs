@@ -476,6 +476,7 @@ namespace Codice.Client.Common.Store
         public void Undo(ChangeInfo change, bool bKeepContent)
         {
             string cmPath = ToCmPath(change.Path);
+            bool bXlinkUndone = State.Xlinks.Remove(cmPath);
             if (change.Is(ChangeTypes.Added))
             {
                 State.Added.RemoveAll(a => IsSameOrUnder(a, cmPath));
@@ -505,7 +506,9 @@ namespace Codice.Client.Common.Store
 
             if (change.IsDirectory)
             {
-                if (!Directory.Exists(loadedFull))
+                if (bXlinkUndone)
+                    PendingXlinks.Write(XlinkTreeNode.GetXlink(loaded.Node), loadedFull);
+                else if (!Directory.Exists(loadedFull))
                     Restore(loaded.Node, loadedFull);
                 return;
             }

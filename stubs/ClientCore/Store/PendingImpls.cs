@@ -548,8 +548,10 @@ namespace Codice.Client.BaseCommands.UndoCmdImpl
         public int Execute(UndoOptions options, FsReader fsReader)
         {
             PendingWorkspace wk = new PendingWorkspace(options.wkInfo);
+            // A pending xlink is an item, also where it is named as a directory.
             List<ChangeInfo> changes = wk.GetChanges(WorkspaceStatusOptions.Controlled).Where(c =>
-                IsSelected(c.Path, options) || (c.OldPath != null && IsSelected(c.OldPath, options))).ToList();
+                IsSelected(c.Path, options) || (c.OldPath != null && IsSelected(c.OldPath, options)) ||
+                (options.Directories.Contains(c.Path) && wk.State.Xlinks.ContainsKey(wk.ToCmPath(c.Path)))).ToList();
 
             foreach (ChangeInfo change in changes)
             {

@@ -103,7 +103,9 @@ namespace Codice.Client.Common.Store
                 string fullPath = pw.ToFullPath(old.Key);
                 if (old.Value.IsDirectory())
                 {
-                    if (Directory.Exists(fullPath) && !Directory.EnumerateFileSystemEntries(fullPath).Any())
+                    if (XlinkTreeNode.IsXlinkNode(old.Value))
+                        PendingWorkspace.DeleteFromDisk(fullPath);
+                    else if (Directory.Exists(fullPath) && !Directory.EnumerateFileSystemEntries(fullPath).Any())
                         Directory.Delete(fullPath);
                 }
                 else if (File.Exists(fullPath) && !changed.Contains(old.Value.RevInfo.ItemId))
@@ -123,6 +125,8 @@ namespace Codice.Client.Common.Store
                 if (item.Value.IsDirectory())
                 {
                     Directory.CreateDirectory(fullPath);
+                    if (XlinkTreeNode.IsXlinkNode(item.Value) && (old == null || old.RevInfo.Id != item.Value.RevInfo.Id))
+                        PendingXlinks.Write(XlinkTreeNode.GetXlink(item.Value), fullPath);
                     if (old == null)
                         result.Added.Add(new DiffChanged(Difference.DiffNodeStatus.Added, item.Key, item.Value.RevInfo));
                     continue;

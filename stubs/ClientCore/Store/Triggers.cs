@@ -1,6 +1,7 @@
 // Stand-in for the vendor's client library: the triggers of a server, kept in its folder, and running them with /bin/sh.
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Codice.Client.Common.Store
@@ -118,6 +119,21 @@ namespace Codice.Client.Common.Store
                 Console.Error.WriteLine(Localization.GetCorrectExceptionMessage(failure.Message));
         }
 
+        /// <summary>
+        /// A trigger with a filter runs only when one of its objects matches it (* and ? as wildcards): the
+        /// items (CM_ITEMS), else the branch, label, repository or workspace name.
+        /// </summary>
+        static bool Matches(string filter, IDictionary<string, string> environment)
+        {
+            string key = new[] { "CM_ITEMS", "CM_BRANCH_NAME", "CM_LABEL_NAME", "CM_REPOSITORY_NAME", "CM_WORKSPACE_NAME" }
+                .FirstOrDefault(environment.ContainsKey);
+            if (string.IsNullOrEmpty(filter) || key == null)
+                return true;
+
+            string pattern = "^" + Regex.Escape(filter).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+            return environment[key].Split('\n').Any(o => Regex.IsMatch(o, pattern));
+        }
+
         static Exception Run(string server, EnumTriggerType type, EnumTriggerEventType eventType,
             IDictionary<string, string> environment, bool bStopOnFailure)
         {
@@ -126,7 +142,7 @@ namespace Codice.Client.Common.Store
                 return result;
 
             foreach (TriggerInfo trigger in ServerStore.For(server).LoadTriggers()
-                .Where(t => t.Type == type && t.EventType == eventType).OrderBy(t => t.Position))
+                .Where(t => t.Type == type && t.EventType == eventType && Matches(t.Filter, environment)).OrderBy(t => t.Position))
             {
                 ProcessStartInfo info = new ProcessStartInfo("/bin/sh")
                 {

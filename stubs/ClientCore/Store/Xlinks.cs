@@ -35,6 +35,31 @@ namespace Codice.Client.Common.Store
         {
             return XlinkTreeNode.IsXlinkNode(item.Node) || state.Xlinks.ContainsKey(item.CmPath);
         }
+
+        /// <summary>The xlink at a workspace item, pending or loaded; null when there is none.</summary>
+        public static ClientXlink GetXlink(WorkspaceState state, WkItem item)
+        {
+            ClientXlink result;
+            return state.Xlinks.TryGetValue(item.CmPath, out result) ? result : XlinkTreeNode.GetXlink(item.Node);
+        }
+
+        /// <summary>The tree an xlink links: its changeset's tree at its root path.</summary>
+        public static TreeNode GetLinkedTree(ClientXlink xlink)
+        {
+            TreeNode result = RepositoryState.Of(RepositoryState.Resolve(xlink.RepSpec, null, xlink.RepSpec.ToString()))
+                .GetChangeset(xlink.ChangesetId).Tree;
+            foreach (string part in xlink.Root.Split('/', StringSplitOptions.RemoveEmptyEntries))
+                result = result.GetChild(part);
+            return result;
+        }
+
+        /// <summary>Writes the linked tree of the xlink at the path, in place of what was there.</summary>
+        public static void Write(ClientXlink xlink, string fullPath)
+        {
+            if (Directory.Exists(fullPath))
+                Directory.Delete(fullPath, true);
+            XLinkCmdImpl.Write(ServerStore.For(xlink.RepSpec.Server), GetLinkedTree(xlink), fullPath);
+        }
     }
 }
 
@@ -166,7 +191,7 @@ namespace Codice.Client.BaseCommands
             wk.Save();
         }
 
-        static void Write(ServerStore store, TreeNode dir, string fullPath)
+        internal static void Write(ServerStore store, TreeNode dir, string fullPath)
         {
             Directory.CreateDirectory(fullPath);
             foreach (TreeNode child in dir.GetChildrenCopy())
