@@ -411,7 +411,7 @@ namespace Codice.Client.BaseCommands.Acl
             return currentRep != null ? currentRep.Server : defaultServer;
         }
 
-        /// <summary>The server, repository, branch or secured path named (null for a secured path not created yet).</summary>
+        /// <summary>The server, repository, branch, label or secured path named (null for a secured path not created yet).</summary>
         public static ObjectInfo GetObjectInfo(RepositoryInfo currentRep, ObjectSpec objSpec)
         {
             ServerObjectSpec serverSpec = objSpec as ServerObjectSpec;
@@ -441,6 +441,16 @@ namespace Codice.Client.BaseCommands.Acl
                 if (branch == null)
                     throw new CmException("BRANCH_DOESNOTEXIST", branchSpec.brName);
                 return branch;
+            }
+
+            MarkerSpec labelSpec = objSpec as MarkerSpec;
+            if (labelSpec != null)
+            {
+                MarkerInfo label = Codice.Client.Common.Store.ServerStore.For(repInfo.Server)
+                    .LoadRepository(repInfo).FindLabel(labelSpec.markerName);
+                if (label == null)
+                    throw new CmException("LABEL_DOESNTEXIST", labelSpec.markerName);
+                return label;
             }
 
             SecuredPathSpec pathSpec = objSpec as SecuredPathSpec;

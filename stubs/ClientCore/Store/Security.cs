@@ -284,6 +284,13 @@ namespace Codice.Client.Common.Store
                 repState.Branches.First(b => b.Id == objectInfo.Id).Owner = owner;
                 mStore.SaveRepository(repInfo, repState);
             }
+            else if (objectInfo is MarkerInfo)
+            {
+                RepositoryInfo repInfo = GetRepository(((MarkerInfo)objectInfo).RepId);
+                RepositoryState repState = mStore.LoadRepository(repInfo);
+                repState.Labels.First(l => l.Id == objectInfo.Id).Owner = owner;
+                mStore.SaveRepository(repInfo, repState);
+            }
             else
             {
                 throw new CmException("OBJECT_NOT_FOUND");
