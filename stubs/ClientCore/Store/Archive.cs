@@ -59,9 +59,10 @@ namespace Codice.Client.BaseCommands
                 Directory.CreateDirectory(folder);
                 File.Copy(blob, archived, true);
                 state.ArchivedRevisions.Add(rev.Id);
-                // Data another revision still loads stays in the repository too.
+                // Data another revision still loads, here or in another repository of the server, stays too.
                 if (!state.Changesets.SelectMany(c => state.Walk(c.Tree, "/"))
-                    .Any(n => n.Node.RevInfo.Hash == rev.Hash && !state.ArchivedRevisions.Contains(n.Node.RevInfo.Id)))
+                    .Any(n => n.Node.RevInfo.Hash == rev.Hash && !state.ArchivedRevisions.Contains(n.Node.RevInfo.Id))
+                    && !store.IsBlobUsedElsewhere(repInfo, rev.Hash))
                     File.Delete(blob);
             }
             store.SaveRepository(repInfo, state);

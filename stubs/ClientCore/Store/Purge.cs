@@ -7,7 +7,7 @@ namespace Codice.Client.Common.Store
     /// <summary>
     /// A purge request names file extensions and dates. It covers the file revisions with that
     /// extension created before the date, except those that a branch head loads; running it drops
-    /// their data (the revisions stay, listed as purged, and a blob no other revision uses is deleted).
+    /// their data (the revisions stay, listed as purged, and a blob no other revision of the server uses is deleted).
     /// </summary>
     public partial class ItemHandler
     {
@@ -114,7 +114,7 @@ namespace Codice.Client.Common.Store
             foreach (string hash in AllFileRevisions(state)
                 .Where(r => purged.Contains(r.Node.RevInfo.Id)).Select(r => r.Node.RevInfo.Hash).Distinct())
             {
-                if (hash != null && !kept.Contains(hash))
+                if (hash != null && !kept.Contains(hash) && !mStore.IsBlobUsedElsewhere(repInfo, hash))
                     File.Delete(mStore.GetBlobPath(hash));
             }
 
@@ -223,6 +223,14 @@ namespace Codice.Client.Common.Store
         internal void SavePurges(List<StoredPurge> purges)
         {
             JsonStore.Write(Path.Combine(mFolder, "purges.json"), purges);
+        }
+
+        /// <summary>Whether a repository of the server other than repInfo loads the blob (blobs are per server, named by content).</summary>
+        internal bool IsBlobUsedElsewhere(RepositoryInfo repInfo, string hash)
+        {
+            return GetRepositories().Where(r => r.Id.id != repInfo.Id.id).Select(LoadRepository).Any(state =>
+                state.Changesets.SelectMany(c => Replicator.AllNodes(c.Tree)).Any(n => n.RevInfo.Hash == hash
+                    && !state.PurgedRevisions.Contains(n.RevInfo.Id) && !state.ArchivedRevisions.Contains(n.RevInfo.Id)));
         }
     }
 

@@ -80,7 +80,7 @@ namespace Codice.Client.Common.Store
                 copy.RepId = dstRep.Id;
 
                 foreach (TreeNode node in AllNodes(copy.Tree))
-                    CopyRevision(srcRep, dstRep, dst, node.RevInfo, copy, dstRevisions, itemIds);
+                    CopyRevision(srcRep, dstRep, src, dst, node.RevInfo, copy, dstRevisions, itemIds);
                 copy.RootRevisionId = copy.Tree.RevInfo.Id;
 
                 dst.Changesets.Add(copy);
@@ -136,7 +136,7 @@ namespace Codice.Client.Common.Store
             return copy;
         }
 
-        static void CopyRevision(RepositoryInfo srcRep, RepositoryInfo dstRep, RepositoryState dst, RevisionInfo rev,
+        static void CopyRevision(RepositoryInfo srcRep, RepositoryInfo dstRep, RepositoryState src, RepositoryState dst, RevisionInfo rev,
             ChangesetState copy, Dictionary<Guid, RevisionInfo> dstRevisions, Dictionary<long, long> itemIds)
         {
             Guid guid = GetGuid(srcRep, rev);
@@ -156,14 +156,25 @@ namespace Codice.Client.Common.Store
             if (!itemIds.TryGetValue(rev.ItemId, out long itemId))
                 itemIds[rev.ItemId] = itemId = dst.NewObjectId();
 
+            // The previous revision was copied before (an older changeset), or is not in the copy.
+            TreeNodePath parent = rev.ParentId < 0 ? null : src.FindRevision(rev.ParentId);
+            RevisionInfo dstParent = null;
+            bool bPurged = src.PurgedRevisions.Contains(rev.Id), bArchived = src.ArchivedRevisions.Contains(rev.Id);
+
             rev.Id = dst.NewObjectId();
             rev.ItemId = itemId;
             rev.BranchId = copy.BranchId;
             rev.Changeset = copy.ChangesetId;
-            rev.ParentId = -1;
+            rev.ParentId = parent != null && dstRevisions.TryGetValue(GetGuid(srcRep, parent.Node.RevInfo), out dstParent)
+                ? dstParent.Id : -1;
             rev.RepId = dstRep.Id;
             rev.GUID = guid;
             dstRevisions[guid] = rev;
+            // Data that a purge dropped or an archive moved out stays so in the copy.
+            if (bPurged)
+                dst.PurgedRevisions.Add(rev.Id);
+            if (bArchived)
+                dst.ArchivedRevisions.Add(rev.Id);
 
             CopyBlob(srcRep.Server, dstRep.Server, rev.Hash);
         }

@@ -88,7 +88,10 @@ namespace Codice.Client.Common.Store
         public static byte[] ReadContent(RepositoryInfo repInfo, RevisionInfo rev)
         {
             string blob = ServerStore.For(repInfo.Server).GetBlobPath(rev.Hash ?? string.Empty);
-            if (rev.Type == EnumRevisionType.Directory || !File.Exists(blob))
+            RepositoryState state = RepositoryState.Of(repInfo);
+            // A blob that another revision or repository still uses stays after a purge or archive of this one.
+            if (rev.Type == EnumRevisionType.Directory || !File.Exists(blob) ||
+                state.PurgedRevisions.Contains(rev.Id) || state.ArchivedRevisions.Contains(rev.Id))
                 throw new CmException("REVISION_NOT_FOUND", rev.Id);
             return File.ReadAllBytes(blob);
         }
