@@ -49,6 +49,10 @@ namespace Cm.Tests
             Assert.False(File.Exists(log));
             Assert.Contains("Created cs:1@r@localhost:8087", mCm.RunIn(wk, null, "ci", "-c=done").Out);
             Assert.Equal("cs:1@r@localhost:8087", File.ReadAllText(log).Trim());
+            // A filter limits the trigger to the items that match it.
+            mCm.Run("chtr", "before-checkin", "1", "--filter=*.never");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "b");
+            Assert.Equal(0, mCm.RunIn(wk, null, "ci", "-a", "-c=wip").Code);
             Assert.Equal(1, mCm.RunIn(wk, null, "br", "create", "/main/x").Code);
             Assert.DoesNotContain("/main/x", mCm.RunIn(wk, null, "branch", "list").Out);
         }
@@ -78,6 +82,13 @@ namespace Cm.Tests
             mCm.RunIn(app, null, "ci", "-c=edit");
             Assert.Equal(ext + " --> cs:2@lib@localhost:8087 (writable)", mCm.RunIn(app, null, "xlink", "-s", "ext").Out.Trim());
 
+            // Another workspace loads the checked-in xlink's tree, and lists it as controlled.
+            string app2 = Path.Combine(mCm.Home, "app2");
+            mCm.Run("mkwk", "app2", app2, "app@localhost:8087");
+            mCm.RunIn(app2, null, "update");
+            Assert.Equal("v2", File.ReadAllText(Path.Combine(app2, "ext", "src", "lib.c")));
+            Assert.DoesNotContain("private", mCm.RunIn(app2, null, "ls", "-R", "ext").Out);
+
             Assert.Equal(Path.Combine(app, "src") + " --> cs:2@lib@localhost:8087 (relative)",
                 mCm.RunIn(app, null, "xlink", "-rr", "src", "/src", "cs:2@lib").Out.Trim());
             Assert.True(File.Exists(Path.Combine(app, "src", "lib.c")));
@@ -85,6 +96,8 @@ namespace Cm.Tests
             Assert.Contains("The changeset 9 does not exist", mCm.RunIn(app, null, "xlink", "x", "/", "cs:9@lib").Err);
             Assert.Contains("Only xlinks to root (/)", mCm.RunIn(app, null, "xlink", "-w", "y", "/src", "cs:2@lib").Out);
             Assert.Contains("There is no xlink at", mCm.RunIn(app, null, "xlink", "-s", "src/lib.c").Err);
+            Assert.Equal(0, mCm.RunIn(app, null, "undo", "src").Code);
+            Assert.Contains("There is no xlink at", mCm.RunIn(app, null, "xlink", "-s", "src").Err);
         }
 
         [Fact]
@@ -109,6 +122,13 @@ namespace Cm.Tests
             Assert.Equal(2, Blobs());
             Assert.Contains("is not archived", mCm.RunIn(wk, null, "arch", "big.bin#cs:1", "--restore", "--file=" + archive).Err);
             Assert.Equal(1, mCm.RunIn(wk, null, "arch", "big.bin").Code);
+
+            // Blobs are per server: a clone's data stays when the original's revision is archived.
+            mCm.Run("clone", "r", "r2");
+            mCm.RunIn(wk, null, "archive", "big.bin#cs:1", "--file=" + archive);
+            Assert.Equal(2, Blobs());
+            Assert.Equal(1, mCm.RunIn(wk, null, "cat", "big.bin#cs:1").Code);
+            Assert.Equal("one", mCm.Run("cat", "serverpath:/big.bin#cs:1@r2@localhost:8087").Out);
         }
 
         void EnablePurge()
@@ -146,6 +166,9 @@ namespace Cm.Tests
             string exported = File.ReadAllText(Path.Combine(mCm.Home, "out.dat"));
             Assert.Contains("old.png\ndata 0\n", exported);
             Assert.Contains("old.png\ndata 4\nPNG2", exported);
+            // The purged mark goes with a copy, whose data is then complete.
+            mCm.Run("clone", "r2", "r3");
+            Assert.Contains(", 0 errors", mCm.Run("chkdb", "rep:r3").Out);
         }
 
         static string Commit(string branch, int mark, string comment, string file, string content, string from = null)
@@ -189,6 +212,8 @@ namespace Cm.Tests
 
             Assert.Equal("Copied 2 changesets and 0 new branches to r2@localhost:8087.", mCm.Run("push", "br:/main@r1", "r2").Out.Trim());
             Assert.StartsWith("Copied 0 changesets", mCm.Run("push", "br:/main@r1", "r2").Out);
+            Assert.Equal(new[] { "1", "2" }, mCm.Run("hist", "serverpath:/a.txt#br:/main@r2@localhost:8087",
+                "--format={changesetid}").Out.Trim().Split(Environment.NewLine));
             Assert.Equal("Copied 1 changesets and 1 new branches to r2@localhost:8087.", mCm.Run("pull", "br:/main/task@r1", "r2").Out.Trim());
             Assert.Equal(0, mCm.Run("replicate", "br:/main/task@r2", "r3@other:9000").Code);
             Assert.Equal(0, mCm.Run("clone", "r2@localhost:8087", "r4").Code);

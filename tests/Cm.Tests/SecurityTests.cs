@@ -60,10 +60,14 @@ namespace Cm.Tests
         [Fact]
         public void OwnersAreSetAndShown()
         {
+            const string Label = "lb:L1@proj@localhost:8087";
+            mCm.Run("label", "create", Label, "cs:0@proj@localhost:8087");
             Assert.Equal("alice", mCm.Run("showowner", Rep).Out.Trim());
-            Assert.Equal(0, mCm.Run("setowner", "--user=" + Me, Rep, Main, "repserver:localhost:8087").Code);
-            Assert.Equal(new[] { Me, Me, Me },
-                mCm.Run("so", Rep, Main, "repserver:localhost:8087").Out.Trim().Split(Environment.NewLine));
+            Assert.Equal(0, mCm.Run("setowner", "--user=" + Me, Rep, Main, Label, "repserver:localhost:8087").Code);
+            Assert.Equal(new[] { Me, Me, Me, Me },
+                mCm.Run("so", Rep, Main, Label, "repserver:localhost:8087").Out.Trim().Split(Environment.NewLine));
+            Assert.Equal(0, mCm.Run("acl", "--user=alice", "-allowed=+read", Label).Code);
+            Assert.Matches(@"alice +read +yes +--", mCm.Run("sa", Label).Out);
             Assert.Equal($"proj {Me}", mCm.Run("repository", "list", "--format={repname} {repowner}").Out.Trim());
             Assert.Contains("The user or group ghost is unknown.", mCm.Run("sto", "--user=ghost", Rep).Err);
         }
