@@ -90,12 +90,14 @@ namespace Codice.Client.Common.Store
             string blob = ServerStore.For(repInfo.Server).GetBlobPath(rev.Hash ?? string.Empty);
             if (rev.Type == EnumRevisionType.Directory)
                 throw new CmException("GET_REVISION_DIRECTORY_NOT_SUPPORTED");
+            RepositoryState state = RepositoryState.Of(repInfo);
+            // A blob that another revision or repository still uses stays after a purge or archive of this one.
+            if (state.ArchivedRevisions.Contains(rev.Id))
+                throw new CmException("REVISION_DATA_ARCHIVED", rev.Id);
+            if (state.PurgedRevisions.Contains(rev.Id))
+                throw new CmException("REVISION_DATA_PURGED", rev.Id);
             if (!File.Exists(blob))
-            {
-                RepositoryState state = RepositoryState.Of(repInfo);
-                throw new CmException(state.ArchivedRevisions.Contains(rev.Id) ? "REVISION_DATA_ARCHIVED"
-                    : state.PurgedRevisions.Contains(rev.Id) ? "REVISION_DATA_PURGED" : "REVISION_NOT_FOUND", rev.Id);
-            }
+                throw new CmException("REVISION_NOT_FOUND", rev.Id);
             return File.ReadAllBytes(blob);
         }
 
