@@ -95,6 +95,10 @@ namespace Cm.Tests
             Assert.Equal(1, code);
             Assert.Contains("is not in a workspace", error);
 
+            (code, _, error) = mCm.Run("status");
+            Assert.Equal(1, code);
+            Assert.Equal(mCm.Home + " is not in a workspace.", error.Trim());
+
             (code, _, error) = Cm("ci", "-c=nothing");
             Assert.Equal(1, code);
             Assert.Contains("There are no changes to check in.", error);

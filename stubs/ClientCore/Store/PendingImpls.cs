@@ -282,6 +282,9 @@ namespace Codice.Client.BaseCommands
         /// <summary>The loaded changeset and the repository, as the header shows them; then the selector when asked.</summary>
         public IList GetStatus(WorkspaceInfo wkInfo, bool bSelector)
         {
+            // Outside a workspace there is no status: the caller has reported it already.
+            if (wkInfo == null)
+                return null;
             WorkspaceState state = WorkspaceStore.Load(wkInfo);
             List<WorkspaceStatus> result = new List<WorkspaceStatus>
             {
