@@ -130,8 +130,8 @@ namespace Codice.Client.Common.Store
             if (string.IsNullOrEmpty(filter) || key == null)
                 return true;
 
-            string pattern = "^" + Regex.Escape(filter).Replace("\\*", ".*").Replace("\\?", ".") + "$";
-            return environment[key].Split('\n').Any(o => Regex.IsMatch(o, pattern));
+            Regex pattern = CommandLineArguments.WildcardToRegex(filter);
+            return environment[key].Split('\n').Any(o => pattern.IsMatch(o));
         }
 
         static Exception Run(string server, EnumTriggerType type, EnumTriggerEventType eventType,
