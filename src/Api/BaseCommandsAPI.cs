@@ -380,12 +380,12 @@ namespace Codice.Client.Api
             BranchInfo brInfo = mObjectInfoProvider.GetBranchInfo(fullBranchName, repInfo);
 
             // The branch filter always comes first, and the caller's query is joined after it with
-            // "and". For example, branch id 7 with "date > x" becomes "branch = 7 and date > x".
+            // "and", in parentheses. For example, branch id 7 with "date > x" becomes "branch = 7 and (date > x)".
             string brQuery = "branch = " + brInfo.BranchId.ToString();
 
             if (!string.IsNullOrEmpty(query))
             {
-                brQuery = string.Format("{0} and {1}", brQuery, query);
+                brQuery = string.Format("{0} and ({1})", brQuery, query);
             }
 
             QueryResult result = mBaseCommands.FindQuery(repInfo, GetQueryString("changesets", brQuery), unityOrgResolver);

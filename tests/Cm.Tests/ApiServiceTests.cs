@@ -157,6 +157,10 @@ namespace Cm.Tests
             string changesets = await Get("changesets?q=changesetid%3E2");
             Assert.Contains("\"comment\":\"merged\"", changesets);
             Assert.DoesNotContain("\"comment\":\"first\"", changesets);
+            // A branch's changesets stay on the branch whatever the query joins with "or".
+            string onTask = await Get("branches/main/task/changesets?q=changesetid%3D2%20or%20changesetid%3D3");
+            Assert.Contains("\"comment\":\"onbranch\"", onTask);
+            Assert.DoesNotContain("\"comment\":\"merged\"", onTask);
             Assert.Contains("\"mergeType\":\"Merge\",\"sourceChangeset\":{\"id\":2", await Get("changesets/3/diff"));
         }
 
