@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace Codice.Client.Api.Controllers
 {
@@ -43,10 +44,9 @@ namespace Codice.Client.Api.Controllers
 
         private static bool IsRepositoryKeywordPresent(string query)
         {
-            // This check is case-sensitive and needs a space before "on", so "ON REPOSITORY"
-            // passes it.
-            return query.Contains(" on repository") ||
-                query.Contains(" on repositories");
+            // This check ignores case and accepts any whitespace around "on".
+            return Regex.IsMatch(query, @"(^|\s)on\s+repositor(y|ies)",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
     }
 }
