@@ -31,7 +31,7 @@ namespace Codice.Client.Api.Operations
                 CmConnection.Get().GetWorkspaceTreeHandler();
             RepositoryInfo srcRepInfo = workspaceTreeHandler
                 .GetRepositoryFromPath(wkInfo.ClientPath);
-            RepositorySpec repSpec = srcRepInfo.GetRepSpec();
+            RepositorySpec repSpec = srcRepInfo?.GetRepSpec();
             // Resolves the source text against the workspace repository. A null result means the
             // text cannot be read as a merge spec.
             RepObjectSpec sourceObjSpec = MergeSpecResolver.ResolveMergeSourceSpec(
