@@ -25,7 +25,8 @@ namespace Codice.Client.Api {
             Task launchedTask;
 
             // All per-workspace state (watcher, last exception) is read and written under that
-            // workspace's own lock, so different workspaces run in parallel.
+            // workspace's own lock, so different workspaces run in parallel; the maps that hold it
+            // are shared, so each access to them also takes the global lock.
             lock (GetWorkspaceLock(wkInfo.Id)) {
                 CheckIsUnlockedWorkspace(wkInfo);
 
@@ -50,8 +51,10 @@ namespace Codice.Client.Api {
             lock (GetWorkspaceLock(wkId)) {
                 IOperationWatcher watcher;
 
-                if (!mWatchers.TryGetValue(wkId, out watcher))
-                    return null;
+                lock (mGlobalLock) {
+                    if (!mWatchers.TryGetValue(wkId, out watcher))
+                        return null;
+                }
 
                 return watcher;
             }
@@ -61,8 +64,10 @@ namespace Codice.Client.Api {
             lock (GetWorkspaceLock(wkId)) {
                 Exception cmdException;
 
-                if (!mCmdExceptions.TryGetValue(wkId, out cmdException))
-                    return null;
+                lock (mGlobalLock) {
+                    if (!mCmdExceptions.TryGetValue(wkId, out cmdException))
+                        return null;
+                }
 
                 return cmdException;
             }
@@ -96,7 +101,8 @@ namespace Codice.Client.Api {
         }
 
         private void SetWatcher(Guid wkId, IOperationWatcher watcher) {
-            mWatchers[wkId] = watcher;
+            lock (mGlobalLock)
+                mWatchers[wkId] = watcher;
             // The base commands keep one notifier, so launching on any workspace replaces it for
             // all.
             mBaseCommands.SetNotifier(watcher.GetCmdNotifier());
@@ -117,7 +123,8 @@ namespace Codice.Client.Api {
         }
 
         private void SetException(Guid wkId, Exception exception) {
-            mCmdExceptions[wkId] = exception;
+            lock (mGlobalLock)
+                mCmdExceptions[wkId] = exception;
         }
 
         object mGlobalLock = new object();
