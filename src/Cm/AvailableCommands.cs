@@ -233,8 +233,8 @@ namespace Codice.Client.Cm
         }
 
         /// <summary>
-        /// Widens num1 and num2 to the longest long and short names. The short column is also made
-        /// wide enough for its localized header label.
+        /// Widens num1 and num2 to the longest long and short names. Both columns are also made
+        /// wide enough for their localized header labels.
         /// </summary>
         static void GetMaxCommandLengths(
             ref int num1, ref int num2, List<CommandWithName> commands)
@@ -251,6 +251,10 @@ namespace Codice.Client.Cm
             string helpLongName = CmLocalization.GetString(CmLocalization.Name.ShortName);
             if (helpLongName.Length > num2)
                 num2 = helpLongName.Length;
+
+            string helpLongLabel = CmLocalization.GetString(CmLocalization.Name.LongName);
+            if (helpLongLabel.Length > num1)
+                num1 = helpLongLabel.Length;
         }
 
         /// <summary>
@@ -309,6 +313,13 @@ namespace Codice.Client.Cm
                         index = index + splitAt + 0;
                     else if (nextWord == 1)
                         index = index + splitAt + 1;
+                }
+                else if (end == index && input[index] != ' ')
+                {
+                    // No space in the window, so the word is cut at the window edge
+                    result.Add(input.Substring(index, splitAt));
+
+                    index = index + splitAt;
                 }
                 else
                 {
