@@ -248,7 +248,7 @@ namespace Codice.Client.Cm.Commands
                     resultInfo.LineNumber,
                     resultInfo.Id,
                     resultInfo.ParentId,
-                    resultInfo.RepSpec.ToDisplayString(),
+                    resultInfo.RepSpec == null ? string.Empty : resultInfo.RepSpec.ToDisplayString(),
                     resultInfo.Branch,
                     resultInfo.IsMergeRev));
             }
