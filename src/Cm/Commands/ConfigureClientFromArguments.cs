@@ -29,8 +29,8 @@ namespace Codice.Client.Cm.Commands
             {
                 // Parsed again here because validation has already passed, so this parse is
                 // expected to succeed.
-                SEIDWorkingMode cleanWorkingMode = EnumNet35.Parse<SEIDWorkingMode>(
-                    configureClientArgs.WorkingMode);
+                SEIDWorkingMode cleanWorkingMode = (SEIDWorkingMode)Enum.Parse(
+                    typeof(SEIDWorkingMode), configureClientArgs.WorkingMode, true);
                 // The config file is saved before the token, so a token-saving failure still
                 // leaves the new config on disk while returning 1.
                 ClientConfig.SafeGetToEnsureSave().Save(clientConfigData);

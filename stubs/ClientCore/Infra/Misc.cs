@@ -97,11 +97,6 @@ namespace Codice.Client.Common
 
     public static class EnumNet35
     {
-        public static T Parse<T>(string value) where T : struct
-        {
-            return (T)Enum.Parse(typeof(T), value, true);
-        }
-
         public static bool TryParse<T>(string value, bool ignoreCase, out T result) where T : struct
         {
             result = default(T);
