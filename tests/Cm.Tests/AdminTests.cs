@@ -195,6 +195,8 @@ namespace Cm.Tests
             Assert.Contains("commit refs/heads/main-task\nmark :3\ncommitter ann <ann> 978310200 +0000\ndata 4\ntask\nfrom :1\n"
                 + "M 100644 inline \"q \\\"x\\\".txt\"\ndata 1\nq\n", a);
             Assert.Contains("M 100644 inline b.txt\ndata 6\nhello\n", a);
+            Assert.Equal(0, mCm.Run("fe", "r1", "task.dat", "--branch=main/task").Code);
+            Assert.StartsWith("commit refs/heads/main-task\nmark :3\n", File.ReadAllText(Path.Combine(mCm.Home, "task.dat")));
 
             File.WriteAllText(Path.Combine(mCm.Home, "bad.dat"), "commit refs/heads/main\ncommitter a <a> 1 +0000\ndata 0\nfrom :7\n");
             Assert.Contains("mark :7 is not defined", mCm.Run("fi", "r3", "bad.dat").Err);

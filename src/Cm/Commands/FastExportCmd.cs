@@ -56,8 +56,11 @@ namespace Codice.Client.Cm.Commands
 
             var impl = new FastExportCmdImpl(this, repInfo, cla["--nodata"] != null);
 
-            // Passed empty, so no branch filter is applied from the command line.
+            // Filled from --branch (space-separated names); empty means no branch filter.
             var branchesName = new System.Collections.Generic.List<string>();
+            if (!string.IsNullOrEmpty(cla["--branch"]))
+                branchesName.AddRange(cla["--branch"].Split(
+                    new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries));
 
             // The second positional argument is the output file; without it "fast-export.dat" is
             // written in the current directory.

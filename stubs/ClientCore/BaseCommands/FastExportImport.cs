@@ -49,8 +49,12 @@ namespace Codice.Client.BaseCommands.FastExport
         {
             long from = ParseChangeset(range.From, 1);
             long to = ParseChangeset(range.To, long.MaxValue);
+            List<string> branches = branchNames.Select(n => "/" + n.TrimStart('/')).ToList();
+            RepositoryState state = ServerStore.For(RepInfo.Server).LoadRepository(RepInfo);
+            Func<ChangesetState, bool> onBranch = c => branches.Count == 0 ||
+                branches.Contains(state.Branches.First(b => b.Id == c.BranchId).Name);
             List<string> marks = Export(exportFileName, branchSeparator,
-                c => c.ChangesetId >= from && c.ChangesetId <= to, c => c.ChangesetId >= from);
+                c => c.ChangesetId >= from && c.ChangesetId <= to && onBranch(c), c => c.ChangesetId >= from && onBranch(c));
 
             if (exportMarksFile != null)
                 File.WriteAllLines(exportMarksFile, marks);
