@@ -56,7 +56,7 @@ namespace Codice.Client.Cm.Commands
             ReadMachineReadableOptions(cla);
 
             bool bSilent = cla["--silent"] != null;
-            bool bFailOnFailedProcessingFiles = cla["--ignorefailed"] != null;
+            bool bFailOnFailedProcessingFiles = cla["--ignorefailed"] == null;
 
             bool bSymlink = cla["--symlink"] != null;
 
