@@ -179,8 +179,8 @@ namespace Codice.Client.Cm.Commands
             }
 
             // Both are never non-empty here, so this picks whichever was supplied.
-            string passwordOrToken = cla["--password"]
-                ?? cla["--token"];
+            string passwordOrToken = string.IsNullOrEmpty(cla["--password"])
+                ? cla["--token"] : cla["--password"];
 
             CreateProfileFromInformation(notifier,
                 server,
