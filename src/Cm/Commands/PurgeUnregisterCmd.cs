@@ -53,8 +53,8 @@ namespace Codice.Client.Cm.Commands
         {
             validatedArguments = null;
 
-            // No options are declared as allowed here, though --server is read below.
-            if (!CheckCommandOptions.Check(cla, null, out errorMessage))
+            // --server is the only option allowed here; it is read below.
+            if (!CheckCommandOptions.Check(cla, new string[] { "--server" }, out errorMessage))
             {
                 return false;
             }
