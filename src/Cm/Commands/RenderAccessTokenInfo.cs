@@ -164,13 +164,13 @@ namespace Codice.Client.Cm.Commands
                 string.IsNullOrEmpty(solvedOwner) ? accessTokenInfo.Owner.Data : solvedOwner);
 
             AddDateRow(table, BaseCommandsLocalization.Name.TOKEN_CREATION_DATE,
-                accessTokenInfo.UtcTimeStamp.ToLocalTime(), dateFormat);
+                accessTokenInfo.UtcTimeStamp, dateFormat);
 
             AddDateRow(table, BaseCommandsLocalization.Name.TOKEN_EXPIRATION_DATE,
-                accessTokenInfo.ExpirationUtcTimeStamp.ToLocalTime(), dateFormat);
+                accessTokenInfo.ExpirationUtcTimeStamp, dateFormat);
 
             AddDateRow(table, BaseCommandsLocalization.Name.TOKEN_LAST_USE_DATE,
-                accessTokenInfo.LastUseUtcTimeStamp.ToLocalTime(), dateFormat);
+                accessTokenInfo.LastUseUtcTimeStamp, dateFormat);
 
             return table;
         }
@@ -184,7 +184,7 @@ namespace Codice.Client.Cm.Commands
             // ordinary dates. An empty dateFormat gives the general "G" format.
             string formattedDate = value == DateTime.MinValue || value == DateTime.MaxValue ?
                 BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.STR_UNLIMITED) :
-                value.ToString(dateFormat);
+                value.ToLocalTime().ToString(dateFormat);
 
             AddRow(table, key, formattedDate);
         }
