@@ -23,6 +23,7 @@ namespace Cm.Tests
 
             Assert.Equal(0, mCm.Run("chtr", "before-mkrep", "1", "--name=guard2", "--position=3").Code);
             Assert.Equal("3 guard2", mCm.Run("tr", "list", "before-mkrep", "--format={0} {1}").Out.Trim());
+            Assert.Contains("log after-mkrep|", mCm.Run("tr", "list", "--format={name} {type}|{filter}").Out);
             Assert.Contains("'after-foo' is not valid", mCm.Run("ltr", "after-foo").Err);
             Assert.Equal(0, mCm.Run("rmtr", "before-mkrep", "3").Code);
             Assert.Contains("does not exist", mCm.Run("tr", "delete", "before-mkrep", "3").Err);

@@ -73,7 +73,7 @@ namespace Codice.Client.Cm.Commands
         // if format empty make default format info
         strFormatInfo = FormatString.GetInfoFormatString(strFormatInfo, TRIGGER_FORMAT_WITH_TYPE,
             FormatString.KEY_POSITION, FormatString.KEY_NAME, "/path",
-            FormatString.KEY_OWNER, FormatString.KEY_FILTER, FormatString.KEY_TYPE);
+            FormatString.KEY_OWNER, FormatString.KEY_TYPE, FormatString.KEY_FILTER);
       }
       else
       {
@@ -90,7 +90,7 @@ namespace Codice.Client.Cm.Commands
         // if format empty make default format info
         strFormatInfo = FormatString.GetInfoFormatString(strFormatInfo, TRIGGER_FORMAT,
             FormatString.KEY_POSITION, FormatString.KEY_NAME, "/path",
-            FormatString.KEY_OWNER, FormatString.KEY_FILTER);
+            FormatString.KEY_OWNER, FormatString.KEY_TYPE, FormatString.KEY_FILTER);
       }
 
       PrintTriggers(notifier, triggers, strFormatInfo);
