@@ -86,6 +86,12 @@ namespace Cm.Tests
             Write("c.txt", "c3");
             Assert.Equal(0, Cm("ci", "--all", "--commentsfile=" + Path.Combine(mCm.Home, "comment")).Code);
             Assert.Contains("cs:3", Cm("status", "--header").Out);
+
+            // Directory-only undo goes down the tree with -r.
+            Directory.CreateDirectory(Path.Combine(mWk, "n", "m"));
+            Assert.Equal(0, Cm("add", "-R", "n").Code);
+            Assert.Equal(0, Cm("undo", "--dir-only", "-r", "n").Code);
+            Assert.DoesNotContain("AD", Cm("status", "--machinereadable", "--noheader").Out);
         }
 
         [Fact]

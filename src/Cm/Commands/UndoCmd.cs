@@ -131,9 +131,6 @@ namespace Codice.Client.Cm.Commands
             undoOptions.DirOnly = cla["--dir-only"] != null;
             undoOptions.Symlink = cla["--symlink"] != null;
             undoOptions.IsRecursive = cla.IsRecursive();
-            // Directory-only and recursive are rejected together here, before any path is read.
-            if (undoOptions.DirOnly && undoOptions.IsRecursive)
-                return null;
 
             undoOptions.OnlyCheckedOut = cla["--checkedout"] != null;
             undoOptions.OnlyUnchanged = cla["--unchanged"] != null;
