@@ -104,6 +104,9 @@ namespace Codice.Client.Cm.Commands
 
             IUpdateResult result;
 
+            if (bLast && wkInfo == null)
+                throw new CmException("ISNOT_WK", path);
+
             // An explicit --last, or running from the workspace root without --changeset, takes
             // the update-to-latest route. That route skips the pending-changes questions and the
             // shelve and reapply steps below.
@@ -152,8 +155,7 @@ namespace Codice.Client.Cm.Commands
                 cla.ContainsOption("--xml") || cla.ContainsOption("--machinereadable"),
                 null, notifier);
 
-            // This throws for a path outside any workspace. The --last route above runs before
-            // this check.
+            // This throws for a path outside any workspace. The --last route is checked above.
             if (wkInfo == null)
                 throw new CmException("ISNOT_WK", path);
 
