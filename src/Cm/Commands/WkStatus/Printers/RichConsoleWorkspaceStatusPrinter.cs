@@ -76,17 +76,25 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
             if (output.ChangeLists != null &&
                 output.ChangeLists.Count > 0)
             {
+                // Pending merge links are written first so they stay above the changelists.
+                AnsiConsole.Write(root);
+                root.Nodes.Clear();
+
                 foreach (ChangeList changeList in output.ChangeLists)
                 {
                     PrintChangeListHeader.Print(changeList, notifier);
+
+                    Tree changeListRoot = new Tree("");
 
                     PrintGroupedChangesTable(
                         changeList.Changes,
                         output.ChangesMergeSearcher,
                         printerParams,
                         wkPath,
-                        root
+                        changeListRoot
                     );
+
+                    AnsiConsole.Write(changeListRoot);
                 }
 
                 return;
@@ -127,7 +135,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                         group.GetAllowedChangeTypesInThisGroup());
 
                 if (statusChangeInfos.Count == 0)
-                    return;
+                    continue;
 
                     // Size and date strings are reformatted across the whole group before rows are
                     // added, so the column text is consistent.
@@ -155,21 +163,21 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                             table.AddRow(
                                     changeInfo.TypeVerbose,
                                     changeInfo.PrintableSize,
-                                    changeInfo.Path
+                                    changeInfo.Path.EscapeMarkup()
                                     );
                         else if (group is MovedGroup)
                             table.AddRow(
                                     changeInfo.TypeVerbose,
                                     changeInfo.PrintableSize,
                                     changeInfo.Similarity,
-                                    changeInfo.PrintableMovedPath
+                                    changeInfo.PrintableMovedPath.EscapeMarkup()
                                     );
                         else
                             table.AddRow(
                                     changeInfo.TypeVerbose,
                                     changeInfo.PrintableSize,
                                     changeInfo.PrintableLastModified,
-                                    changeInfo.Path
+                                    changeInfo.Path.EscapeMarkup()
                                     );
 
                     node.AddNode(table);
