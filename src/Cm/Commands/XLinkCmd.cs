@@ -131,6 +131,9 @@ namespace Codice.Client.Cm.Commands
             XLinkCmdImpl.XlinkParams xlinkParams = BuildXlinkParams(
                 userOptions, csetSpec, impl, parentRepInfo, unityOrgResolver);
 
+            if (xlinkParams == null)
+                return null;
+
             // Writable links are only accepted when the link points at the root of the target
             // tree. Any other root is rejected before anything is created or edited.
             if (xlinkParams.bWritable && xlinkParams.rootPath != "/")
@@ -172,9 +175,12 @@ namespace Codice.Client.Cm.Commands
 
             if (userOptions.Action == XlinkAction.CsetEdit)
             {
-                // The existing link is read before the new parameters are filled in. This path
-                // assumes GetXlink returned a link.
+                // The existing link is read before the new parameters are filled in. A missing
+                // link yields no parameters.
                 ClientXlink existingXlink = impl.GetXlink(result.path);
+
+                if (existingXlink == null)
+                    return null;
 
                 result.rootPath = existingXlink.Root;
                 result.bWritable = existingXlink.Writable;
