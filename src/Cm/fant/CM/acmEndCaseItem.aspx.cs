@@ -26,6 +26,7 @@ namespace CM.fant.CM
 				if (save=="1")
 			{
 				System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
+				xmldoc.XmlResolver = null;
 				xmldoc.Load(Request.InputStream);
 
 				Response.ContentType="text/xml";
