@@ -85,6 +85,15 @@ namespace renrato.Components.CM
 			
 		
 		          
+		private static void DoubleQuotes(XmlNode node)
+		{
+			if (node.Attributes != null)
+				foreach (XmlAttribute a in node.Attributes)
+					a.Value = a.Value.Replace("'","''");
+			foreach (XmlNode c in node.ChildNodes)
+				DoubleQuotes(c);
+		}
+
 		public static string   SaveItem(string domXmlStr,string DBStr)
 		{
 			XmlDocument lDom=new XmlDocument();
@@ -106,8 +115,9 @@ namespace renrato.Components.CM
 			try  
 			{
 				XmlDocument ldom = new XmlDocument();
-				domXmlStr=((string)domXmlStr).Replace("'","''");
+				ldom.XmlResolver = null;
 				ldom.LoadXml(domXmlStr.ToString());
+				DoubleQuotes(ldom);
 				
                 lsqlCmd = SqlHelper.GetTranCommand1(DBStr);
 
@@ -237,8 +247,8 @@ namespace renrato.Components.CM
 							
 							SQLStr 	= 
 								"insert acmendcasei(endno,sortno,pers_no,summary,result,remark,createby,lasteditby) " +
-								"values(N'"+cDanno+"'," +
-								lhdroot.GetAttribute("sortno")+",N'" +
+								"values(N'"+cDanno+"','" +
+								lhdroot.GetAttribute("sortno")+"',N'" +
 								lhdroot.GetAttribute("pers_no")+"',N'" +
 								lhdroot.GetAttribute("summary")+"',N'" +
 								lhdroot.GetAttribute("result")+"',N'" +
@@ -252,12 +262,12 @@ namespace renrato.Components.CM
 						case "2": 
 							
 							SQLStr=
-								"update acmendcasei set sortno=" +
-								lhdroot.GetAttribute("sortno")+",pers_no='" +
+								"update acmendcasei set sortno='" +
+								lhdroot.GetAttribute("sortno")+"',pers_no='" +
 								lhdroot.GetAttribute("pers_no")+"'," +
-								"summary='"+
+								"summary=N'"+
 								lhdroot.GetAttribute("summary")+"'," +
-								"result='"+
+								"result=N'"+
 								lhdroot.GetAttribute("result")+"'," +
 								"lasteditby=N'"+
 								lhdroot.GetAttribute("lasteditby")+"'," +
