@@ -86,9 +86,10 @@ namespace renrato.Components.CM
 
 
 			System.Xml.XmlDocument dom = new System.Xml.XmlDocument();
-			domXmlStr=domXmlStr.Replace("'","''");
-
+			dom.XmlResolver = null;
 			dom.LoadXml(domXmlStr.ToString());
+			foreach (System.Xml.XmlNode attr in dom.SelectNodes("//@*"))
+				attr.Value = attr.Value.Replace("'","''");
 			System.Xml.XmlNamespaceManager nsmgr = new System.Xml.XmlNamespaceManager(dom.NameTable);
 			nsmgr.AddNamespace("z", "#RowsetSchema");
 
@@ -290,7 +291,7 @@ namespace renrato.Components.CM
 
           strWhere = "";
           rowT = (System.Xml.XmlElement)domC.SelectSingleNode("//rs:data/z:row", nsmgr);
-          strWhere = "@pers_no='" + root.GetAttribute("pers_no").Trim() + "'";
+          strWhere = "@pers_no='" + root.GetAttribute("pers_no") + "'";
 
 
           if (strWhere == "") strWhere = "@chkd='1'";
@@ -404,9 +405,9 @@ namespace renrato.Components.CM
 
           rowT = (System.Xml.XmlElement)domC.SelectSingleNode("//rs:data/z:row", nsmgr);
 
-          strWhere = "@curcode='" + root.GetAttribute("curcode").Trim() + "'";
-          strWhere = strWhere + " and @userno='" + root.GetAttribute("userno").Trim() + "'";
-          strWhere = strWhere + " and @vendno='" + root.GetAttribute("vendno").Trim() + "'";
+          strWhere = "@curcode='" + root.GetAttribute("curcode") + "'";
+          strWhere = strWhere + " and @userno='" + root.GetAttribute("userno") + "'";
+          strWhere = strWhere + " and @vendno='" + root.GetAttribute("vendno") + "'";
 
           if (strWhere == "") strWhere = "@chkd='1'";
           else strWhere = strWhere + " and @chkd='1'";
