@@ -1,7 +1,8 @@
 -- The site's database on PostgreSQL: the tables and views the components read and write, the number
--- sequences, the workflow tables, and the stored procedures as functions. getdate(), + on strings and
+-- sequences, the workflow tables, and the stored procedures as functions. getdate(), len(), + on strings and
 -- date + days stand in for the SQL Server forms the statements use.
 create function getdate() returns timestamp language sql as 'select localtimestamp';
+create function len(text) returns int language sql immutable as 'select length(rtrim($1))';
 create function tsql_concat(text, text) returns text language sql immutable as 'select $1 || $2';
 create operator + (leftarg = text, rightarg = text, function = tsql_concat);
 create function tsql_adddays(timestamp, numeric) returns timestamp language sql immutable as 'select $1 + $2 * interval ''1 day''';

@@ -21,6 +21,12 @@ public class SiteTests
         var bom = Lines(Get($"acmCMdoeditItem.aspx?save=2&oseqno={shaft}"));
         Assert.Equal(["001-001", "001-002"], bom.Select(b => b.Attribute("bomkey").Value));
         Assert.Equal(["Bolt", "Nut"], bom.Select(b => b.Attribute("partdesc").Value));
+        // Two lines that swap their sort numbers swap their keys.
+        string Edited(int sortno, XElement b) => Line(sortno, b.Attribute("partdesc").Value, b.Attribute("routetype").Value, 4, "U02")
+            .Replace("editmode=\"1\"", $"editmode=\"2\" seqno=\"{b.Attribute("seqno").Value}\"");
+        Assert.Equal("ok" + danno, Post("acmCMdoeditItem.aspx?save=3", $"temlen=\"3\" oseqno=\"{shaft}\" danno=\"{danno}\" lbomkey=\"001\" partno=\"{cmno}\"",
+            Edited(2, bom[0]), Edited(1, bom[1])));
+        Assert.Equal(["001-001|Nut", "001-002|Bolt"], Lines(Get($"acmCMdoeditItem.aspx?save=2&oseqno={shaft}")).Select(b => b.Attribute("bomkey").Value + "|" + b.Attribute("partdesc").Value));
 
         // A line deleted takes its BOM along.
         Assert.Equal("ok" + danno, Post("acmCMdoeditItem.aspx?save=1", $"danno=\"{danno}\" editmode=\"0\" temlen=\"3\"", $"editmode=\"3\" sortno=\"1\" seqno=\"{shaft}\""));

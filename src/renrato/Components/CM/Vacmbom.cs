@@ -101,9 +101,10 @@ namespace renrato.Components.CM
                             // This prefix rewrite applies to every row in the same document whose
                             // key starts with the row's old key, and that includes its
                             // descendants. With old key "A01-002" and new key "A01-005",
-                            // "A01-002-001" becomes "A01-005-001". Only the first 150 characters
+                            // "A01-002-001" becomes "~A01-005-001" until the "~" marker is removed
+                            // after the loop. Only the first 150 characters
                             // after the old prefix are kept.
-                            ltran.CommandText = "UPDATE acmcmbom set bomkey=@bomkey+substring(bomkey," + (lbomkey_old.Length + 1) + ",150)" +
+                            ltran.CommandText = "UPDATE acmcmbom set bomkey='~'+@bomkey+substring(bomkey," + (lbomkey_old.Length + 1) + ",150)" +
                                 "  where left(bomkey," + lbomkey_old.Length + ")=@bomkey_old and danno=@danno";
                             ltran.Parameters.AddWithValue("@bomkey", lsortno);
                             ltran.Parameters.AddWithValue("@bomkey_old", lbomkey_old);
@@ -261,6 +262,11 @@ namespace renrato.Components.CM
 						break;
 					}
 				}
+
+                ltran.Parameters.Clear();
+                ltran.CommandText = "UPDATE acmcmbom set bomkey=substring(bomkey,2,len(bomkey)) where left(bomkey,1)='~' and danno=@danno";
+                ltran.Parameters.AddWithValue("@danno", lDanno);
+                ltran.ExecuteNonQuery();
 
                 // The estimated cost is the sum of qty*price over component rows and detail rows
                 // for this document. UNION drops rows that are exact duplicates across the four
