@@ -31,6 +31,7 @@ namespace renrato.fant.CM
 				{
 					case "1":
 						System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
+						xmldoc.XmlResolver = null;
 						xmldoc.Load(Request.InputStream);
 						Response.ContentType="text/xml";					
 						Response.Write(renrato.Components.CM.VAcmdo.SaveItem(xmldoc,DBStr));
@@ -43,6 +44,7 @@ namespace renrato.fant.CM
 						break;
 					case "3":
 						System.Xml.XmlDocument xmldoc3 = new System.Xml.XmlDocument();
+						xmldoc3.XmlResolver = null;
 						xmldoc3.Load(Request.InputStream);
 						Response.ContentType="text/xml";	
 						Response.Write(renrato.Components.CM.Vacmbom.SaveItem(xmldoc3,DBStr));
