@@ -24,6 +24,7 @@ namespace renrato.fant.CM
 			if (save!=null && save=="1")
 			{
 				System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
+				xmldoc.XmlResolver = null;
 				xmldoc.Load(Request.InputStream);
 				Response.ContentType="text/xml";
 				Response.Write(renrato.Components.CM.Vacmtellno.SaveItem(xmldoc,(string)Session["DBStr"]));
