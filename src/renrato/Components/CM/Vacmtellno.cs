@@ -93,6 +93,7 @@ namespace renrato.Components.CM
 				temp_xmldoc= xmldoc.InnerXml;
 
 				XmlDocument mydoc= new XmlDocument();
+				mydoc.XmlResolver = null;
 				mydoc.LoadXml(temp_xmldoc);
 				XmlNamespaceManager mgr = ConvertXml.getNamespaceManager_rsz(mydoc.NameTable);
 				xmlelem = (XmlElement)mydoc.SelectSingleNode("//rs:data/z:row",mgr);
