@@ -47,7 +47,8 @@ namespace renrato.Components.CM
 			bool ifDoflow;
 			VasyAlert lVS= new VasyAlert();
 			lVS.setDBStr=DBStr;
-			lDom.LoadXml(lDom.InnerXml.Replace("'","''"));
+			foreach (XmlNode attr in lDom.SelectNodes("//@*"))
+				attr.Value = attr.Value.Replace("'","''");
 			XmlNamespaceManager nsmgr  = new XmlNamespaceManager(lDom.NameTable);
 			nsmgr.AddNamespace("z", "#RowsetSchema");
 			XmlElement lhroot  = (XmlElement)lDom.SelectSingleNode("//z:row", nsmgr);//单据主表节点
