@@ -76,7 +76,7 @@ namespace Codice.Client.Cm.Commands
             string path = GetWorkspacePath(cla);
             WorkspaceInfo wkInfo = GetWorkspaceFromPath(path, true);
 
-            string outputFile = (string)cla["--outputfile"];
+            string outputFile = cla["--outputfile"];
 
             if (subcommand == "tree")
             {
@@ -86,7 +86,7 @@ namespace Codice.Client.Cm.Commands
 
             // Any subcommand other than "tree" is treated as "layout", reading the tree from the
             // --tree option.
-            string input = (string)cla["--tree"];
+            string input = cla["--tree"];
             cmd.GetLayoutFromExplorerTree(repInfo, input, outputFile);
             return 0;
         }

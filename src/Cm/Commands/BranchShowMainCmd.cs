@@ -39,9 +39,9 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            string userFormat = (string)cla["--format"];
-            string dateFormat = (string)cla["--dateformat"];
-            string encoding = (string)cla["--encoding"];
+            string userFormat = cla["--format"];
+            string dateFormat = cla["--dateformat"];
+            string encoding = cla["--encoding"];
 
             string dstrepos = cla.ReadArgument();
 

@@ -65,12 +65,12 @@ namespace Codice.Client.Cm.Commands
             // The sample values let the user format be checked against the same eleven argument
             // positions PrintResults uses.
             string format = FormatString.GetInfoFormatString(
-                ReplaceUserFormat((string)cla["--format"]),
+                ReplaceUserFormat(cla["--format"]),
                 DEFAULT_FORMAT,
                 new object[] { 4, "Main branch",
                     DateTime.Now, "/main", "T", -1, "br:/main/FixBL187", "user", 1, "codice", "localhost:8084" });
 
-            string dateFormat = (string)cla["--dateformat"];
+            string dateFormat = cla["--dateformat"];
             // Only the plain "{2}" placeholder gets the date format; a "{2:...}" already in the
             // format is left alone.
             if (dateFormat != null && format.IndexOf("{2}") > -1)
