@@ -195,9 +195,9 @@ namespace Codice.Client.Cm.Commands
                 LaunchUpdate(notifier, wkInfo, path, updateFlags, cla, UnityOrgResolver);
 
             // A null result means the update needed a merge that was not done, and LaunchUpdate
-            // already reported it. The exit code 2 matches MERGE_NEEDED_ERROR_CODE.
+            // already reported it.
             if (result == null)
-                return 2;
+                return MERGE_NEEDED_ERROR_CODE;
 
             if (result.HasErrors())
             {
@@ -290,7 +290,7 @@ namespace Codice.Client.Cm.Commands
                     cla, UnityOrgResolver);
 
             if (result == null)
-                return 2;
+                return MERGE_NEEDED_ERROR_CODE;
 
             if (!result.HasErrors())
                 return 0;
