@@ -248,9 +248,9 @@ namespace Codice.Client.Cm
                     num2 = c.ShortCommandName.Length;
             }
 
-            string helpLongName = CmLocalization.GetString(CmLocalization.Name.ShortName);
-            if (helpLongName.Length > num2)
-                num2 = helpLongName.Length;
+            string helpShortLabel = CmLocalization.GetString(CmLocalization.Name.ShortName);
+            if (helpShortLabel.Length > num2)
+                num2 = helpShortLabel.Length;
 
             string helpLongLabel = CmLocalization.GetString(CmLocalization.Name.LongName);
             if (helpLongLabel.Length > num1)
