@@ -85,15 +85,6 @@ namespace renrato.Components.CM
 			
 		
 		          
-		private static void DoubleQuotes(XmlNode node)
-		{
-			if (node.Attributes != null)
-				foreach (XmlAttribute a in node.Attributes)
-					a.Value = a.Value.Replace("'","''");
-			foreach (XmlNode c in node.ChildNodes)
-				DoubleQuotes(c);
-		}
-
 		public static string   SaveItem(string domXmlStr,string DBStr)
 		{
 			XmlDocument lDom=new XmlDocument();
@@ -117,7 +108,8 @@ namespace renrato.Components.CM
 				XmlDocument ldom = new XmlDocument();
 				ldom.XmlResolver = null;
 				ldom.LoadXml(domXmlStr.ToString());
-				DoubleQuotes(ldom);
+				foreach (XmlNode attr in ldom.SelectNodes("//@*"))
+					attr.Value = attr.Value.Replace("'","''");
 				
                 lsqlCmd = SqlHelper.GetTranCommand1(DBStr);
 
