@@ -50,9 +50,9 @@ namespace Codice.Client.BaseCommands.FastExport
             long from = ParseChangeset(range.From, 1);
             long to = ParseChangeset(range.To, long.MaxValue);
             List<string> branches = branchNames.Select(n => "/" + n.TrimStart('/')).ToList();
-            RepositoryState state = ServerStore.For(RepInfo.Server).LoadRepository(RepInfo);
-            Func<ChangesetState, bool> onBranch = c => branches.Count == 0 ||
-                branches.Contains(state.Branches.First(b => b.Id == c.BranchId).Name);
+            HashSet<long> branchIds = new HashSet<long>(ServerStore.For(RepInfo.Server).LoadRepository(RepInfo).Branches
+                .Where(b => branches.Contains(b.Name)).Select(b => b.Id));
+            Func<ChangesetState, bool> onBranch = c => branches.Count == 0 || branchIds.Contains(c.BranchId);
             List<string> marks = Export(exportFileName, branchSeparator,
                 c => c.ChangesetId >= from && c.ChangesetId <= to && onBranch(c), c => c.ChangesetId >= from && onBranch(c));
 

@@ -124,12 +124,12 @@ namespace Codice.Client.Common.Store
                     continue;
                 Dictionary<long, TreeNodePath> afterItems = RepositoryState.AllNodes(cset.Tree, "/")
                     .ToDictionary(n => n.Node.RevInfo.ItemId);
+                string branch = state.Branches.Where(b => b.Id == cset.BranchId).Select(b => b.Name).FirstOrDefault();
+                RevisionInfo dirRev = cset.Tree.RevInfo;
                 foreach (TreeNodePath before in RepositoryState.AllNodes(parent.Tree, "/"))
                 {
                     long itemId = before.Node.RevInfo.ItemId;
                     TreeNodePath after = afterItems.GetValueOrDefault(itemId);
-                    string branch = state.Branches.Where(b => b.Id == cset.BranchId).Select(b => b.Name).FirstOrDefault();
-                    RevisionInfo dirRev = cset.Tree.RevInfo;
                     if (after == null)
                         removed.Add(new RemovedRealizationInfo
                         {

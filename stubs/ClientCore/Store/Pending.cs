@@ -641,8 +641,9 @@ namespace Codice.Client.Common.Store
                         ? EnumRevisionType.Binary : EnumRevisionType.Text,
                 });
                 node = PendingXlinks.ToNode(State, cmPath, node);
-                FindDir(tree, GetParent(cmPath)).AddChild(node);
-                changedDirs.Add(FindDir(tree, GetParent(cmPath)));
+                TreeNode parentDir = FindDir(tree, GetParent(cmPath));
+                parentDir.AddChild(node);
+                changedDirs.Add(parentDir);
                 NewRevision(node, cset, repState, change.IsDirectory ? null : change.Path);
                 result.AddChild(new TreeChangedNode(node.Name, cmPath) { Added = true });
                 State.Added.Remove(cmPath);
