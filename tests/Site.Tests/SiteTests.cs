@@ -32,6 +32,11 @@ public class SiteTests
         Assert.Equal("ok" + danno, Post("acmCMdoeditItem.aspx?save=1", $"danno=\"{danno}\" editmode=\"0\" temlen=\"3\"", $"editmode=\"3\" sortno=\"1\" seqno=\"{shaft}\""));
         Assert.Equal("0", Sql($"select count(*) from acmcmbom where danno = '{danno}'"));
 
+        // A line with no sort number is numbered 0.
+        Assert.Equal("ok" + danno, Post("acmCMdoeditItem.aspx?save=1", $"danno=\"{danno}\" editmode=\"0\" temlen=\"3\" cmno=\"{cmno}\"",
+            Line(0, "Pin", "$", 1, "U01").Replace("sortno=\"0\" ", "")));
+        Assert.Equal("0|000", Sql($"select sortno, bomkey from acmcmdoi where danno = '{danno}' and partdesc = 'Pin'"));
+
         // An empty or unknown number and a malformed seqno give an empty rowset.
         Assert.Null(Head(Get("acmCMdoeditItem.aspx?danno=")));
         Assert.Null(Head(Get("acmCMdoeditItem.aspx?danno=CM000000999")));

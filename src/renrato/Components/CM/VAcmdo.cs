@@ -47,8 +47,6 @@ namespace renrato.Components.CM
 			bool ifDoflow;
 			VasyAlert lVS= new VasyAlert();
 			lVS.setDBStr=DBStr;
-			foreach (XmlNode attr in lDom.SelectNodes("//@*"))
-				attr.Value = attr.Value.Replace("'","''");
 			XmlNamespaceManager nsmgr  = new XmlNamespaceManager(lDom.NameTable);
 			nsmgr.AddNamespace("z", "#RowsetSchema");
 			XmlElement lhroot  = (XmlElement)lDom.SelectSingleNode("//z:row", nsmgr);//单据主表节点
@@ -68,6 +66,11 @@ namespace renrato.Components.CM
 					temlen=Convert.ToInt16(lhroot.GetAttribute("temlen"));
 
 				hpartno		=	lhroot.GetAttribute("cmno");
+				lsqlCmd.Parameters.AddWithValue("@danno", cDanno);
+				foreach (string name in new string[] {"cmno","mendcontent","doby","deptno","dayqty","precost","cmgoal",
+					"ifsucceed","remark","classreg","risk","createby","lasteditby"})
+					lsqlCmd.Parameters.AddWithValue("@"+name, lhroot.GetAttribute(name));
+				lsqlCmd.Parameters.AddWithValue("@chkdt", TypeCheck.SubString(lhroot.GetAttribute("chkdt"),0,10));
 			
 				switch (lhroot.GetAttribute("editmode"))
 				{
@@ -89,28 +92,15 @@ namespace renrato.Components.CM
 							"createby,"+
 							"lasteditby"+
 				
-							") values('"+cDanno+"','"+
-							lhroot.GetAttribute("cmno")+"', N'"+
-							lhroot.GetAttribute("mendcontent")+"','"+
-							lhroot.GetAttribute("doby")+"','" +
-							lhroot.GetAttribute("deptno")+"'," +
-							lhroot.GetAttribute("dayqty")+"," +
-							lhroot.GetAttribute("precost")+",N'" +
-							lhroot.GetAttribute("cmgoal")+"'," +
-							lhroot.GetAttribute("ifsucceed")+",'" +
-							TypeCheck.SubString(lhroot.GetAttribute("chkdt"),0,10)+"',N'" +
-              lhroot.GetAttribute("remark")+"',N'"+
-              lhroot.GetAttribute("classreg") + "'," +
-							lhroot.GetAttribute("risk")+",'" +
-							lhroot.GetAttribute("createby")+"','"+
-							lhroot.GetAttribute("createby")+"')";
+							") values(@danno,@cmno,@mendcontent,@doby,@deptno,@dayqty,@precost,@cmgoal,@ifsucceed,"+
+							"@chkdt,@remark,@classreg,@risk,@createby,@createby)";
 
 						
 						lsqlCmd.CommandText = SQLStr;
 						lsqlCmd.ExecuteNonQuery();
 						if(ifDoflow==false)
 						{
-							lsqlCmd.CommandText="update acmcmdoh set dook=1 where danno='"+cDanno+"'";
+							lsqlCmd.CommandText="update acmcmdoh set dook=1 where danno=@danno";
 							lsqlCmd.ExecuteNonQuery();
 						}
 		
@@ -119,45 +109,31 @@ namespace renrato.Components.CM
 						
 						SQLStr=
 							"update acmcmdoh set "+
-							"cmno='" +
-							lhroot.GetAttribute("cmno")+"'," +
-							"mendcontent='"+
-							lhroot.GetAttribute("mendcontent")+"'," +
-							"doby='"+
-							lhroot.GetAttribute("doby")+"'," +
-							"deptno='"+
-							lhroot.GetAttribute("deptno")+"'," +
-							"dayqty="+
-							lhroot.GetAttribute("dayqty")+"," +
-							"precost="+
-							lhroot.GetAttribute("precost")+"," +
-							"chkdt='" +
-							TypeCheck.SubString(lhroot.GetAttribute("chkdt"),0,10)+"'," +
-							"risk="+
-							lhroot.GetAttribute("risk")+"," +
-							"remark=N'"+
-							lhroot.GetAttribute("remark")+"'," +
-							"cmgoal=N'"+
-							lhroot.GetAttribute("cmgoal")+"'," +
-							"classreg=N'"+
-							lhroot.GetAttribute("classreg")+"'," +
-							"ifsucceed='"+
-							lhroot.GetAttribute("ifsucceed")+"'," +
-							"lasteditby='"+
-				
-							lhroot.GetAttribute("lasteditby")+
-							"',lasteditdt=getdate()"
-						    + " where danno='"+cDanno+"'";
+							"cmno=@cmno," +
+							"mendcontent=@mendcontent," +
+							"doby=@doby," +
+							"deptno=@deptno," +
+							"dayqty=@dayqty," +
+							"precost=@precost," +
+							"chkdt=@chkdt," +
+							"risk=@risk," +
+							"remark=@remark," +
+							"cmgoal=@cmgoal," +
+							"classreg=@classreg," +
+							"ifsucceed=@ifsucceed," +
+							"lasteditby=@lasteditby"+
+							",lasteditdt=getdate()"
+						    + " where danno=@danno";
 						lsqlCmd.CommandText = SQLStr;
 						lsqlCmd.ExecuteNonQuery();
 						//自动修改子表的料号
-						lsqlCmd.CommandText = "update acmcmdoi set partno='"+hpartno+"'" +
-							"  where danno='"+cDanno+"'";
+						lsqlCmd.CommandText = "update acmcmdoi set partno=@cmno" +
+							"  where danno=@danno";
 						lsqlCmd.ExecuteNonQuery();
 						
 						if(ifDoflow==false)
 						{
-							lsqlCmd.CommandText="update acmcmdoh set dook=1 where danno='"+cDanno+"'";
+							lsqlCmd.CommandText="update acmcmdoh set dook=1 where danno=@danno";
 							lsqlCmd.ExecuteNonQuery();
 						}
 					 
@@ -165,11 +141,11 @@ namespace renrato.Components.CM
 					case "3":
 						
 						//进行串联表数据删除
-						lsqlCmd.CommandText="delete acmcmdoh where danno='"+cDanno+"'";
+						lsqlCmd.CommandText="delete acmcmdoh where danno=@danno";
 						lsqlCmd.ExecuteNonQuery();
-						lsqlCmd.CommandText="delete acmcmdoi where danno='"+cDanno+"'";
+						lsqlCmd.CommandText="delete acmcmdoi where danno=@danno";
 						lsqlCmd.ExecuteNonQuery();
-						lsqlCmd.CommandText="delete acmcmbom where danno='"+cDanno+"'";
+						lsqlCmd.CommandText="delete acmcmbom where danno=@danno";
 						lsqlCmd.ExecuteNonQuery();
 						SqlHelper.SqlCommit(lsqlCmd);
 						return "ok"+cDanno;
@@ -181,14 +157,8 @@ namespace renrato.Components.CM
 				for (i=0;i<lhd_n.Count;i++)
 				{
 					XmlElement lhd	=(XmlElement)lhd_n[i];
-					try
-					{ 
-						lhd.GetAttribute("sortno");
-					}
-					catch
-					{
+					if (lhd.GetAttribute("sortno")=="")
 						lhd.SetAttribute("sortno","0");
-					}
 					bomkey =	lhd.GetAttribute("sortno").ToString();
 					//自动补0
 					if(bomkey.Trim().Length<temlen)
@@ -196,20 +166,28 @@ namespace renrato.Components.CM
 						s=bomkey.Trim().Length;
 						for(j=0;j<temlen-s;j++)  bomkey	="0"+bomkey;
 					}
+					lsqlCmd.Parameters.Clear();
+					lsqlCmd.Parameters.AddWithValue("@danno", cDanno);
+					lsqlCmd.Parameters.AddWithValue("@partno", hpartno);
+					lsqlCmd.Parameters.AddWithValue("@bomkey", bomkey);
+					foreach (string name in new string[] {"seqno","partdesc","sizes","sortno","cpartno","usage","unit","curcode",
+						"routetype","vendno","shiptono","remark","userno","plugno","risk","account","dantype","lasteditby"})
+						lsqlCmd.Parameters.AddWithValue("@"+name, lhd.GetAttribute(name));
 					if (lhd.GetAttribute("editmode")!="1" && lhd.GetAttribute("editmode")!="3" && lhd.GetAttribute("editmode")!="")
 					{//只修改位阶KEY
-						lsqlCmd.CommandText = "select bomkey,partno from acmcmdoi where seqno='"+lhd.GetAttribute("seqno")+"'";
+						lsqlCmd.CommandText = "select bomkey,partno from acmcmdoi where seqno=@seqno";
 						SqlDataReader laySqlDataReader=lsqlCmd.ExecuteReader();
 						if (laySqlDataReader.Read())
 						{
 							string hbomkey	=laySqlDataReader[0].ToString().Trim();
 							string bompartno	=laySqlDataReader[1].ToString().Trim();
 							laySqlDataReader.Close();
-							lsqlCmd.CommandText = "UPDATE acmcmbom set bomkey='"+bomkey+"'+substring(bomkey,"+
-								(hbomkey.Length+1)+",150)  where left(bomkey,"+hbomkey.Length+")='"+hbomkey+"'" +
-								" and danno='"+cDanno+"'";
+							lsqlCmd.Parameters.AddWithValue("@hbomkey", hbomkey);
+							lsqlCmd.CommandText = "UPDATE acmcmbom set bomkey=@bomkey+substring(bomkey,"+
+								(hbomkey.Length+1)+",150)  where left(bomkey,"+hbomkey.Length+")=@hbomkey" +
+								" and danno=@danno";
 							lsqlCmd.ExecuteNonQuery();
-							lsqlCmd.CommandText = "update acmcmdoi set bomkey='"+bomkey+"' where seqno='"+lhd.GetAttribute("seqno")+"'";
+							lsqlCmd.CommandText = "update acmcmdoi set bomkey=@bomkey where seqno=@seqno";
 							lsqlCmd.ExecuteNonQuery();
 						}
 						laySqlDataReader.Close();
@@ -225,47 +203,28 @@ namespace renrato.Components.CM
 								"routetype,batproddays,leaddays,puprice,price,proddays,dayqty,"+
 								"vendno,shiptono,remark,createby,lasteditby,plugno,persum,fysum,"+
 								"devsum,othsum,difflag,risk,account,yydt,fidt,cost,dantype,userno,bomkey"+
-								")values('"+cDanno+"',N'"+hpartno+"',N'"+
-								lhd.GetAttribute("partdesc")+"','" +
-								lhd.GetAttribute("sizes")+"'," +
-								lhd.GetAttribute("sortno")+",'" +
-								lhd.GetAttribute("cpartno")+"','" +
-								lhd.GetAttribute("usage")+"'," +
+								")values(@danno,@partno,@partdesc,@sizes,@sortno,@cpartno,@usage," +
 								Convert.ToDouble(lhd.GetAttribute("qty"))+"," +
-								Convert.ToDouble(lhd.GetAttribute("shrate"))+",'" +
-								lhd.GetAttribute("unit")+"'," +
-								Convert.ToDouble(lhd.GetAttribute("unitrate"))+",'" +
-								lhd.GetAttribute("curcode")+"'," +
+								Convert.ToDouble(lhd.GetAttribute("shrate"))+",@unit," +
+								Convert.ToDouble(lhd.GetAttribute("unitrate"))+",@curcode," +
 								Convert.ToDouble(lhd.GetAttribute("exrate"))+
-								",'" +
-								lhd.GetAttribute("routetype")+"'," +
+								",@routetype," +
 								Convert.ToDouble(lhd.GetAttribute("batproddays"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("leaddays"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("puprice"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("price"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("proddays"))+"," +
-								Convert.ToDouble(lhd.GetAttribute("dayqty"))+",'" +
+								Convert.ToDouble(lhd.GetAttribute("dayqty"))+"," +
 								
-								lhd.GetAttribute("vendno")+"','"+lhd.GetAttribute("shiptono")+"',N'"+
-								lhd.GetAttribute("remark")+"'," +
-								"'"+lhd.GetAttribute("userno")+"',"+
-								"'"+lhd.GetAttribute("userno")+"'," +
-								"'"+lhd.GetAttribute("plugno")+"'," +
+								"@vendno,@shiptono,@remark,@userno,@userno,@plugno," +
 								Convert.ToDouble(lhd.GetAttribute("persum"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("fysum"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("devsum"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("othsum"))+"," +
-								Convert.ToDouble(lhd.GetAttribute("difflag"))+ ",'" +
-								lhd.GetAttribute("risk")+"','" +
-								lhd.GetAttribute("account")+"','" +
-								lhd.GetAttribute("yydt")+"','" +
-								lhd.GetAttribute("fidt")
-								+"'," +
-					
-								Convert.ToDouble(lhd.GetAttribute("cost"))+ ",'" +
-								lhd.GetAttribute("dantype")+"','" +
-								lhd.GetAttribute("userno")+"','" +
-								bomkey+"')";
+								Convert.ToDouble(lhd.GetAttribute("difflag"))+ ",@risk,@account,@yydt,@fidt," +
+								Convert.ToDouble(lhd.GetAttribute("cost"))+ ",@dantype,@userno,@bomkey)";
+								lsqlCmd.Parameters.AddWithValue("@yydt", lhd.GetAttribute("yydt"));
+								lsqlCmd.Parameters.AddWithValue("@fidt", lhd.GetAttribute("fidt"));
 					
 							lsqlCmd.CommandText = SQLStr;
 							lsqlCmd.ExecuteNonQuery();
@@ -274,31 +233,22 @@ namespace renrato.Components.CM
 						case "2": 
 							
 							SQLStr=
-								"update acmcmdoi set danno='" +
-								cDanno+"',partdesc='" +
-								lhd.GetAttribute("partdesc")+"'," +
-								"sizes='"+
-								lhd.GetAttribute("sizes")+"'," +
-								"sortno="+
-								lhd.GetAttribute("sortno")+"," +
-								"cpartno='"+
-								lhd.GetAttribute("cpartno")+"'," +
-								"usage='"+
-								lhd.GetAttribute("usage")+"'," +
+								"update acmcmdoi set danno=@danno,partdesc=@partdesc," +
+								"sizes=@sizes," +
+								"sortno=@sortno," +
+								"cpartno=@cpartno," +
+								"usage=@usage," +
 								"qty="+
 								Convert.ToDouble(lhd.GetAttribute("qty"))+"," +
 								"shrate="+
 								Convert.ToDouble(lhd.GetAttribute("shrate"))+"," +
-								"unit='"+
-								lhd.GetAttribute("unit")+"',"+
+								"unit=@unit,"+
 								"unitrate="+
 								Convert.ToDouble(lhd.GetAttribute("unitrate"))+"," +
-								"curcode='"+
-								lhd.GetAttribute("curcode")+"'," +
+								"curcode=@curcode," +
 								"exrate="+
 								Convert.ToDouble(lhd.GetAttribute("exrate"))+"," +
-								"routetype='"+
-								lhd.GetAttribute("routetype")+"'," +
+								"routetype=@routetype," +
 								"batproddays="+
 								Convert.ToDouble(lhd.GetAttribute("batproddays"))+"," +
 								"leaddays="+
@@ -311,17 +261,12 @@ namespace renrato.Components.CM
 								Convert.ToDouble(lhd.GetAttribute("proddays"))+"," +
 								" dayqty="+
 								Convert.ToDouble(lhd.GetAttribute("dayqty"))+"," +
-								" vendno='"+
-								lhd.GetAttribute("vendno")+"'," +
-								"shiptono='"+lhd.GetAttribute("shiptono")+"'," +
-								"remark=N'"+
-								lhd.GetAttribute("remark")+"'," +
-								"dantype='"+
-								lhd.GetAttribute("dantype")+"'," +
-								"plugno='"+
-								lhd.GetAttribute("plugno")+"'," +
-								"lasteditby='"+
-								lhd.GetAttribute("lasteditby")+"'," +
+								" vendno=@vendno," +
+								"shiptono=@shiptono," +
+								"remark=@remark," +
+								"dantype=@dantype," +
+								"plugno=@plugno," +
+								"lasteditby=@lasteditby," +
 								"lasteditdt=getdate(),"+
 								"persum="+
 								Convert.ToDouble(lhd.GetAttribute("persum"))+"," +
@@ -332,15 +277,11 @@ namespace renrato.Components.CM
 								"othsum="+
 								Convert.ToDouble(lhd.GetAttribute("othsum"))+"," +
 								"difflag="+
-								Convert.ToDouble(lhd.GetAttribute("difflag"))+",risk='"+
-								lhd.GetAttribute("risk")+"',account='"+
-								lhd.GetAttribute("account")+"',yydt='" +
-								TypeCheck.SubString(lhd.GetAttribute("yydt"),0,10)+"',fidt='" +
-								TypeCheck.SubString(lhd.GetAttribute("fidt"),0,10)+"',cost=" +
+								Convert.ToDouble(lhd.GetAttribute("difflag"))+",risk=@risk,account=@account,yydt=@yydt,fidt=@fidt,cost=" +
 								Convert.ToDouble(lhd.GetAttribute("cost"))+"," +
-								"userno='" +
-								lhd.GetAttribute("userno")+
-								"' where seqno='"+lhd.GetAttribute("seqno")+"'";
+								"userno=@userno where seqno=@seqno";
+								lsqlCmd.Parameters.AddWithValue("@yydt", TypeCheck.SubString(lhd.GetAttribute("yydt"),0,10));
+								lsqlCmd.Parameters.AddWithValue("@fidt", TypeCheck.SubString(lhd.GetAttribute("fidt"),0,10));
 
 							lsqlCmd.CommandText = SQLStr;
 							lsqlCmd.ExecuteNonQuery();
@@ -349,19 +290,20 @@ namespace renrato.Components.CM
 						case "3":
 							
 							//删除下级所有零件
-							lsqlCmd.CommandText = "select bomkey,partno from acmcmdoi where seqno='"+lhd.GetAttribute("seqno")+"'";
+							lsqlCmd.CommandText = "select bomkey,partno from acmcmdoi where seqno=@seqno";
 							SqlDataReader laySqlDataReader=lsqlCmd.ExecuteReader();
 							string hbomkey	="";
 							if (laySqlDataReader.Read())
 								hbomkey	=laySqlDataReader[0].ToString().Trim();
 							laySqlDataReader.Close();
 							//进行串联表数据删除
-							lsqlCmd.CommandText="delete acmcmdoi where seqno='"+lhd.GetAttribute("seqno")+"'";
+							lsqlCmd.CommandText="delete acmcmdoi where seqno=@seqno";
 							lsqlCmd.ExecuteNonQuery();
 							if (hbomkey.Length>0)
 							{
-								lsqlCmd.CommandText = "delete acmcmbom where left(bomkey,"+hbomkey.Length+")='"+hbomkey+"'" +
-									" and danno='"+cDanno+"'";
+								lsqlCmd.CommandText = "delete acmcmbom where left(bomkey,"+hbomkey.Length+")=@hbomkey" +
+									" and danno=@danno";
+								lsqlCmd.Parameters.AddWithValue("@hbomkey", hbomkey);
 								lsqlCmd.ExecuteNonQuery();
 							}
 						break;
