@@ -326,7 +326,8 @@ namespace renrato.Components.CM
           rowT.SetAttribute("remark", "");
 
 
-          SaveItem(domC.InnerXml, DBStr);
+          string saved = SaveItem(domC.InnerXml, DBStr);
+          if (!saved.StartsWith("ok")) throw new Exception(saved);
 
           nl = dom.SelectNodes("//rs:data/z:row[@chkd='1']", nsmgr);
         }
@@ -459,7 +460,8 @@ namespace renrato.Components.CM
           rowT.SetAttribute("otot", psum.ToString());
           rowT.SetAttribute("pufrom", "1");
           rowT.SetAttribute("remarks", "");
-          VApupur.SaveItem(domC, DBStr);
+          string saved = VApupur.SaveItem(domC, DBStr);
+          if (!saved.StartsWith("ok")) throw new Exception(saved);
 
           nl = dom.SelectNodes("//rs:data/z:row[@chkd='1']", nsmgr);
         }
@@ -585,7 +587,8 @@ namespace renrato.Components.CM
           rowT.SetAttribute("otaxchg", "1");
           rowT.SetAttribute("remarks", "");
 
-          VApdprod.SaveItem(DBStr, domC.InnerXml);
+          string saved = VApdprod.SaveItem(DBStr, domC.InnerXml);
+          if (!saved.StartsWith("ok")) throw new Exception(saved);
 
           nl = dom.SelectNodes("//rs:data/z:row[@chkd='1']", nsmgr);
         }
