@@ -82,6 +82,8 @@ namespace Cm.Tests
             Assert.Equal("alice", mCm.Run("lu", "--filter=lic").Out.Trim());
             Assert.Contains("The user nobody does not exist.", mCm.Run("au", "nobody").Err);
             Assert.Contains("--nosolveuser", mCm.Run("deactivateuser", "nobody").Err);
+            mCm.Run("du", "--nosolveuser", "bob", "--server=localhost:9097");
+            Assert.Equal("User bob activated.", mCm.Run("au", "bob", "--server=localhost:9097").Out.Trim());
 
             Assert.Contains("not correct", mCm.RunIn(mCm.Home, "wrong\nnew\nnew\n", "passwd").Err);
             Assert.Equal(1, mCm.RunIn(mCm.Home, "secret\nnew\nother\n", "cp").Code);

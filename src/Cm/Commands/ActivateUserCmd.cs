@@ -79,10 +79,9 @@ namespace Codice.Client.Cm.Commands
         {
             try
             {
-                // The user is looked up on the default server, even though activation uses the
-                // server chosen by --server.
-                SEID idSeid = Codice.Client.Common.UserInfo.Get().GetSeidFromNameOnDefaultServer(
-                    userName, false);
+                // The user is looked up on the server chosen by --server, where it is activated.
+                SEID idSeid = Codice.Client.Common.UserInfo.Get().GetSeidFromNameOnServer(
+                    server, userName, false);
 
                 if (idSeid == null)
                 {
