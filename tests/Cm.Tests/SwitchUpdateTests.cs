@@ -89,6 +89,9 @@ namespace Cm.Tests
 
             Assert.Equal(0, Cm("switch", "main", "--noinput").Code);
             Assert.Equal("Branch /main@r@localhost:8087", Cm("wi").Out.Trim());
+            Assert.Equal(0, mCm.RunIn(mWk, "y\n", "update", "--changeset=1").Code);
+            Assert.Equal("Changeset 1@r@localhost:8087", Cm("wi").Out.Trim());
+            Assert.Equal("mine", Read("a.txt"));
 
             File.WriteAllText(Path.Combine(mCm.Home, ".cmclient", "client.conf"),
                 "<ClientConfigData><WorkspaceServer>localhost:8087</WorkspaceServer>" +

@@ -176,9 +176,11 @@ namespace Codice.Client.Cm.Commands
             if (!allowResult.IsOperationAllowed)
                 return 0;
 
-            // With a changeset selector, the workspace must have no pending changes left after
-            // AllowSwitch. Any change that was not shelved aborts the switch here.
-            if (selector != null && BaseCommandsImpl.GetChangesTree(wkInfo) != null)
+            // With a changeset selector, changes shelved to be brought across must leave none
+            // behind: any change that was not shelved aborts the switch here. Changes the user
+            // chose to keep stay in the workspace.
+            if (selector != null && allowResult.BringPendingChanges &&
+                BaseCommandsImpl.GetChangesTree(wkInfo) != null)
             {
                 throw new PendingChangesException(
                     "CANNOT_SWITCH_WITH_PENDING_CHANGES");
