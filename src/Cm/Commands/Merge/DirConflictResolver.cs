@@ -39,9 +39,15 @@ namespace Codice.Client.Cm.Commands.Merge
             int conflictIndex = GetConflictToResolveIndex(conflictToResolve);
             int baseIndex = 0;
 
-            return DoResolveConflict(wkInfo, mergeCmdImpl, mergeSource, mergeResult, mount,
+            MergeResult result = DoResolveConflict(wkInfo, mergeCmdImpl, mergeSource, mergeResult, mount,
                 changedTree, storeMergeProgress, cloakedRulesLoader, solvedConflicts, conflictIndex,
                 resolutionOption, resolutionInfo, ref baseIndex);
+
+            // The index went past every conflict in this merge and its xlinks.
+            if (result == null && mergeResult != null && mergeResult.ResultConflicts != null)
+                throw new CmClientException("WRONG_CONFLICT_TO_RESOLVE", conflictIndex);
+
+            return result;
         }
 
         static MergeResult DoResolveConflict(
@@ -85,8 +91,9 @@ namespace Codice.Client.Cm.Commands.Merge
             // one ended.
             baseIndex += dirConfictList.Count;
 
+            // Not found here: null lets the caller go on to the next sibling xlink.
             if (mergeResult.ResultConflicts.WritableXlinkConflicts.Count == 0)
-                throw new CmClientException("WRONG_CONFLICT_TO_RESOLVE", conflictIndex);
+                return null;
 
             foreach (ClientWritableXlinkConflict writableXlinkConflict in mergeResult.ResultConflicts.WritableXlinkConflicts)
             {
@@ -109,8 +116,7 @@ namespace Codice.Client.Cm.Commands.Merge
                 }
             }
 
-            // The index went past every conflict in this merge and its xlinks.
-            throw new CmClientException("WRONG_CONFLICT_TO_RESOLVE", conflictIndex);
+            return null;
         }
 
         /// <summary>
