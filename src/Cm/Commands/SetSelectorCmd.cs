@@ -208,7 +208,7 @@ namespace Codice.Client.Cm.Commands
                 return true;
 
             if (SetSelectorAndUpdate(
-                    cmdImpl, wkInfo, selector, updateFlags, setSelectorFlags).HasErrors())
+                    cmdImpl, wkInfo, selector, updateFlags, setSelectorFlags, null).HasErrors())
                 return false;
 
             pendingChangesAfterSwitch.Apply(wkInfo, result);
@@ -231,7 +231,7 @@ namespace Codice.Client.Cm.Commands
             waiter.Execute(() =>
                 {
                     result = SetSelectorAndUpdate(
-                        cmdImpl, wkInfo, selector, updateFlags, setSelectorFlags);
+                        cmdImpl, wkInfo, selector, updateFlags, setSelectorFlags, updateNotifier);
                 },
                 () =>
                 {
@@ -268,10 +268,11 @@ namespace Codice.Client.Cm.Commands
             WorkspaceInfo wkInfo,
             string selector,
             UpdateFlags updateFlags,
-            SetSelectorFlags setSelectorFlags)
+            SetSelectorFlags setSelectorFlags,
+            UpdateNotifier updateNotifier)
         {
             return cmdImpl.SetSelectorAndUpdate(
-                wkInfo, null, null, selector, updateFlags, setSelectorFlags, null, null);
+                wkInfo, null, null, selector, updateFlags, setSelectorFlags, null, updateNotifier);
         }
 
         static List<string> GetOptions()
