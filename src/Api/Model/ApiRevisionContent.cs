@@ -127,9 +127,8 @@ namespace Codice.Client.Api.Model
         }
         void BuildFromNode(string path, TreeNode node, bool bExpandChildren)
         {
-            // Reads RevInfo before its null check below, so a node with no revision info fails
-            // here.
-            RevisionId = node.RevInfo.Id;
+            // A node with no revision info has no id; the null check below marks it unknown.
+            RevisionId = node.RevInfo?.Id;
 
             // Xlink is tested before directory so a mounted repository is reported as an xlink,
             // not as a plain folder.
