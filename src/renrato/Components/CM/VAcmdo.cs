@@ -223,8 +223,8 @@ namespace renrato.Components.CM
 								Convert.ToDouble(lhd.GetAttribute("othsum"))+"," +
 								Convert.ToDouble(lhd.GetAttribute("difflag"))+ ",@risk,@account,@yydt,@fidt," +
 								Convert.ToDouble(lhd.GetAttribute("cost"))+ ",@dantype,@userno,@bomkey)";
-								lsqlCmd.Parameters.AddWithValue("@yydt", lhd.GetAttribute("yydt"));
-								lsqlCmd.Parameters.AddWithValue("@fidt", lhd.GetAttribute("fidt"));
+							lsqlCmd.Parameters.AddWithValue("@yydt", lhd.GetAttribute("yydt"));
+							lsqlCmd.Parameters.AddWithValue("@fidt", lhd.GetAttribute("fidt"));
 					
 							lsqlCmd.CommandText = SQLStr;
 							lsqlCmd.ExecuteNonQuery();
@@ -280,8 +280,8 @@ namespace renrato.Components.CM
 								Convert.ToDouble(lhd.GetAttribute("difflag"))+",risk=@risk,account=@account,yydt=@yydt,fidt=@fidt,cost=" +
 								Convert.ToDouble(lhd.GetAttribute("cost"))+"," +
 								"userno=@userno where seqno=@seqno";
-								lsqlCmd.Parameters.AddWithValue("@yydt", TypeCheck.SubString(lhd.GetAttribute("yydt"),0,10));
-								lsqlCmd.Parameters.AddWithValue("@fidt", TypeCheck.SubString(lhd.GetAttribute("fidt"),0,10));
+							lsqlCmd.Parameters.AddWithValue("@yydt", TypeCheck.SubString(lhd.GetAttribute("yydt"),0,10));
+							lsqlCmd.Parameters.AddWithValue("@fidt", TypeCheck.SubString(lhd.GetAttribute("fidt"),0,10));
 
 							lsqlCmd.CommandText = SQLStr;
 							lsqlCmd.ExecuteNonQuery();
@@ -301,9 +301,9 @@ namespace renrato.Components.CM
 							lsqlCmd.ExecuteNonQuery();
 							if (hbomkey.Length>0)
 							{
+								lsqlCmd.Parameters.AddWithValue("@hbomkey", hbomkey);
 								lsqlCmd.CommandText = "delete acmcmbom where left(bomkey,"+hbomkey.Length+")=@hbomkey" +
 									" and danno=@danno";
-								lsqlCmd.Parameters.AddWithValue("@hbomkey", hbomkey);
 								lsqlCmd.ExecuteNonQuery();
 							}
 						break;
